@@ -1,0 +1,43 @@
+using DG.Tweening;
+using DG.Tweening.Plugins;
+using DG.Tweening.Plugins.Options;
+using DG.Tweening.Core;
+using DG.Tweening.Core.Enums;
+using UnityEngine;
+
+namespace DG.Tweening.NGUI
+{
+	/// <summary>
+	/// Extension helpers that tween NGUI transforms; each helper first completes any running tween
+	/// on the same transform so a new call never fights an older one.
+	/// </summary>
+	public static class DOTweenExtension {
+		static float AlphaGetter(this UIPanel panel){return panel.alpha;}
+		static void AlphaSetter(this UIPanel panel,float alpha){panel.alpha = alpha;}
+
+		static float AlphaGetter(this UIWidget sprite){return sprite.alpha;}
+		static void AlphaSetter(this UIWidget sprite,float alpha){sprite.alpha = alpha;}
+
+		static Color Color2Getter(this UIWidget sprite){return sprite.color;}
+		static void Color2Setter(this UIWidget sprite,Color color){sprite.color = color;}
+
+		public static Tweener SlideY(this Transform sprite , float yPos, float dur, Ease ease = Ease.OutQuad, float easeParam = 1.7f)
+		{
+			// Jumps earlier tweens targeting this transform to their end state, so a repeated
+			// SlideY starts from the last target, not mid-flight.
+			DOTween.Complete(sprite, false);
+
+			// Moves to local (0, yPos, 0), so any local x or z offset is lost; SetTarget lets the
+			// next call's Complete find this tween.
+			return sprite.DOLocalMove(new Vector3(0,yPos,0), dur, false).SetEase(ease, easeParam).SetTarget(sprite);
+		}
+
+		public static Tweener Rotate(this GameObject go, float eulerZ , float dur)
+		{
+			// Same completion rule as SlideY, keyed on the transform rather than the GameObject.
+			DOTween.Complete(go.transform, false);
+
+			return go.transform.DOLocalRotate(new Vector3(0,0,eulerZ), dur, RotateMode.Fast).SetTarget(go.transform);
+		}
+	}
+}

@@ -1,0 +1,86 @@
+using UnityEngine;
+
+public static class M5UIPrefs
+{
+	/// <summary>
+	/// Goes through M5UITools.SetActive, so activating also enables the children when none of them
+	/// is active.
+	/// </summary>
+	public static void SetLabelObvious(UILabel s, bool b)
+	{
+		GameObject go = s.gameObject;
+        M5UITools.SetActive(go, b);
+	}
+
+
+	public static void SetSpriteObvious(UISprite s, bool b)
+	{
+		GameObject go = s.gameObject;
+        M5UITools.SetActive(go, b);
+	}
+
+	/// <summary>
+	/// Transform.Find accepts a '/' separated path and searches only below Ts, not Ts itself.
+	/// </summary>
+	public static Transform FindCall(Transform Ts, string node)
+	{
+		Transform ts2 = Ts.Find(node);
+		if(ts2 == null)
+		{
+			return null;
+		}
+		return ts2;
+	}
+	
+	public static GameObject GO_FindCall(Transform Ts, string node)
+    {
+		Transform ts2 = Ts.Find(node);
+		if(ts2 == null)
+		{
+			return null;
+		}
+		return ts2.gameObject;
+	}
+	
+	public static GameObject GO_FindCall_X( this GameObject s, string n)
+	{
+		// Unity's == treats destroyed objects as null, so a destroyed source returns null instead
+		// of throwing.
+		if(s == null) return null;
+		return M5UIPrefs.GO_FindCall(s.transform, n);
+	}
+	
+	public static UILabel FindCall_label( this GameObject s, string n)
+	{
+		if(s == null) return null;
+		GameObject go = M5UIPrefs.GO_FindCall(s.transform, n);
+		if(go == null)
+		{
+			return null;
+		}
+		return GCOptimize.X_GetComponent<UILabel>(go);
+	}
+	
+	public static UISprite FindCall_sprite( this GameObject s, string n)
+	{
+		if(s == null) return null;
+		GameObject go = M5UIPrefs.GO_FindCall(s.transform, n);
+		if(go == null)
+		{
+			return null;
+		}
+		return GCOptimize.X_GetComponent<UISprite>(go);
+	}
+
+	public static UI2DSprite FindCall_UI2DSprite( this GameObject s, string n)
+	{
+		if(s == null) return null;
+		GameObject go = M5UIPrefs.GO_FindCall(s.transform, n);
+		if(go == null)
+		{
+			return null;
+		}
+		return GCOptimize.X_GetComponent<UI2DSprite>(go);
+	}
+
+}

@@ -1,0 +1,55 @@
+using UnityEngine;
+
+public class ScrollSurface : LuaToVariables
+{
+	private int index;
+
+	private void Awake()
+	{
+		Init();
+		CallOnLoadFunction();
+	}
+
+	public bool changed
+	{
+		get;
+		private set;
+	}
+
+	public int gid
+	{
+		get
+		{
+			return index;
+		}
+		set
+		{
+			// Set only when gid really changes. ResetItem forces it.
+			changed = index != value;
+			index = value;
+		}
+	}
+
+	public void ResetItem()
+	{
+		changed = true;
+	}
+
+	/// <summary>
+	/// Runs after all updates, so several gid changes in one frame cause a single Lua call.
+	/// </summary>
+	private void LateUpdate()
+	{
+		if(!changed)
+			return;
+
+		changed = false;
+		var L = LuaToAddonMgr.m_L;
+		var r = LuaToAddonMgr.m_ref_OnScrollChanged;
+		if (!LuaToAddonMgr.CallCheck(mLuaModule, r))
+			return;
+		LuaInterface.LuaDLL.lua_rawgeti(L, LuaInterface.LuaIndexes.LUA_REGISTRYINDEX, m_ref_self);
+		// One argument, the self reference pushed above, and no results.
+		LuaToAddonMgr.CallFunction(1, 0);
+	}
+}
