@@ -522,7 +522,7 @@ public class GameUpdater : MonoBehaviour {
 					// patch file returns false without touching the folder.
 					if (File.Exists(ppath))
 					{
-						using (Waste.PkgTools.Xpq3Updater m = new PkgTools.Xpq3Updater(sdir))
+						using (Waste.PkgTools.Xpq3Updater m = new Waste.PkgTools.Xpq3Updater(sdir))
 						{
 							m.applyPatch(ppath);
 						}

@@ -2202,6 +2202,29 @@ internal static class LuaRgsHelper
         return value;
     }
 
+    /// <summary>
+    /// Values up to 2^53 go out as numbers, which are exact in a double. Larger ones, negative
+    /// longs among them, go out as unsigned decimal text that GetULong parses back.
+    /// </summary>
+    private static void PutULong(ulong v)
+    {
+        IntPtr L = LuaToAddonMgr.m_L;
+        if (v <= (1UL << 53))
+        {
+            LuaDLL.lua_pushnumber(L, v);
+            return;
+        }
+
+        int n = 0;
+        do
+        {
+            bufferUlong[n++] = (byte)('0' + (int)(v % 10));
+            v /= 10;
+        } while (v != 0);
+        Array.Reverse(bufferUlong, 0, n);
+        LuaDLL.lua_pushlstring(L, bufferUlong, n);
+    }
+
     // convenience function
 
     public static int luaL_argcheck(IntPtr L, int count, string usage)

@@ -110,7 +110,7 @@ public partial class LuaToAddonMgr
 	static bool InitStep_basic()
 	{
 		var app = GameApp.mInstance;
-		if (app == null || app.gamePlay == default(GameApp.Param.GamePlay))
+		if (app == null || app.gamePlay == default(GameApp.GameChoose))
 			return false;
 
 		// A second Init after Unload only reloads the modules and reuses the existing engine

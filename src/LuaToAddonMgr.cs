@@ -9,12 +9,12 @@ using LuaInterface;
 /// Missing keys give default(V), null for reference types, instead of throwing. The Hashtable
 /// version gives null.
 /// </summary>
-public static class ShortcutExtensionsDict10
+public static partial class GCOptimize
 {
 	/// <summary>
 	/// try get a value, if not exists, return the default value.
 	/// </summary>
-	public static V TryGetValue<K, V>(this Dictionary<K, V> d, K k)
+	public static V X_TryGetValue<K, V>(this Dictionary<K, V> d, K k)
 	{
 		V v = default (V);
 		d.TryGetValue(k, out v);
@@ -139,8 +139,8 @@ class LuaToLoadAddon
 		{
 			AddonTOC info = mInfos[ind];
 			LuaToAddonMgr.AddonStruct addon = info.addon;
-			// Addons in WAIT state are never checked or reloaded.
-			if (addon.m_LoadState == LuaToAddonMgr.AddonStruct.ELoadState.WAIT)
+			// Addons not loaded yet (None state) are never checked or reloaded.
+			if (addon.m_LoadState == LuaToAddonMgr.AddonStruct.State.None)
 				continue;
 			DateTime filetime = GetAddonTime(info);
 			if (filetime > addon.m_Time && filetime > mLastCheckTime)
@@ -191,7 +191,7 @@ class LuaToLoadAddon
 		{
 			AddonTOC info = mInfos[ii];
 			LuaToAddonMgr.AddonStruct addon = info.addon;
-			if (addon.m_LoadState == LuaToAddonMgr.AddonStruct.ELoadState.WAIT)
+			if (addon.m_LoadState == LuaToAddonMgr.AddonStruct.State.None)
 				continue;
 			DateTime filetime = GetAddonTime(info);
 			if(filetime > addon.m_Time)
@@ -214,7 +214,7 @@ class LuaToLoadAddon
 
 	/// <summary>
 	/// Adds manifest addons missing from mAddons, with no Lua module reference yet. It then loads
-	/// every addon in the snapshot that is not in WAIT state, in m_Index order.
+	/// every addon in the snapshot that is not in None state (not loaded yet), in m_Index order.
 	/// </summary>
 	void LoadAll()
 	{
@@ -224,7 +224,7 @@ class LuaToLoadAddon
 		for (int ii = 0; ii < mods.Count; ii++)
 		{
 			var m = mods[ii];
-			var a1 = ref_addons.TryGetValue(m.m_Name);
+			var a1 = ref_addons.X_TryGetValue(m.m_Name);
 			if (a1 == null) // if not exists, create
 			{
 				var addon = new LuaToAddonMgr.AddonStruct
@@ -242,7 +242,7 @@ class LuaToLoadAddon
 		{
 			AddonTOC info = mInfos[ii];
 			LuaToAddonMgr.AddonStruct addon = info.addon;
-			if (addon.m_LoadState == LuaToAddonMgr.AddonStruct.ELoadState.WAIT)
+			if (addon.m_LoadState == LuaToAddonMgr.AddonStruct.State.None)
 				continue;
 
             lst.Add(addon);

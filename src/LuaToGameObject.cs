@@ -2,7 +2,7 @@ using UnityEngine;
 using System;
 using LuaInterface;
 using DG.Tweening;
-using LuaToAddonMgr;
+using static LuaToAddonMgr;
 using DG.Tweening.NGUI;
 using NGUI.ToLua;
 

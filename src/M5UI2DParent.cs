@@ -237,7 +237,7 @@ public static class M5UI2DParent
     public static void BindEventAndFrame(string eventName, LuaCSFrame target)
     {
         // This TryGetValue overload returns null for an unbound event name.
-        BetterListOnEvent beo = eventsCSFrame.TryGetValue(eventName);
+        BetterListOnEvent beo = eventsCSFrame.X_TryGetValue(eventName);
         if (beo == null)
         {
             beo = new BetterListOnEvent();
@@ -247,7 +247,7 @@ public static class M5UI2DParent
     }
     public static void RemoveEventAndFrame(string eventName, LuaCSFrame target)
     {
-        BetterListOnEvent beo = eventsCSFrame.TryGetValue(eventName);
+        BetterListOnEvent beo = eventsCSFrame.X_TryGetValue(eventName);
         if (beo != null)
         {
             beo.RemoveCheck(target);
@@ -266,7 +266,7 @@ public static class M5UI2DParent
     /// </summary>
     public static void CallOnEvent(string eventName, params object[] args)
     {
-        BetterListOnEvent beo = eventsCSFrame.TryGetValue(eventName);
+        BetterListOnEvent beo = eventsCSFrame.X_TryGetValue(eventName);
         if (beo == null)
         {
             return;

@@ -358,7 +358,7 @@ namespace GM_TOOL {
 
 		IEnumerator waitForConnect ()
 		{
-			yield return GM_TOOL.CoroutineTool.waitForSeconds_5;
+			yield return CoroutineTool.waitForSeconds_5;
 			ConnectServer();
 		}
 		

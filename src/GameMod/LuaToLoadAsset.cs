@@ -2,7 +2,6 @@ using System;
 using LuaInterface;
 using Waste;
 using UnityEngine;
-using LuaStateSetup;
 
 namespace GameMod
 {
@@ -68,7 +67,7 @@ namespace GameMod
             AssetBundleManager.Xpq3AssetInfo assetInfo = AssetBundleManager.GetAssetInfo(assetName);
             // Prefabs that came from a bundle are destroyed. Everything else goes through
             // Resources.UnloadAsset, which Unity does not allow on prefab GameObjects.
-            if (assetInfo.sourceType == AssetBundleManager.ASSET_SOURCE.TYPE_BUNDLE && assetInfo.fileType == AssetBundleManager.ASSET_TYPE.TYPE_PREFAB)
+            if (assetInfo.sourceType == (byte)AssetBundleManager.SourceType.AssetBundle && assetInfo.assetType == (byte)AssetBundleManager.LoadType.PrefabRef)
             {
                 UnityEngine.Object.Destroy(asset);
             }

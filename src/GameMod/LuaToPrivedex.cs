@@ -1,10 +1,9 @@
 using System;
 using UnityEngine;
-using Loader;
 using Waste;
-using Bltx;
 using GameMod;
 using LuaInterface;
+using LitJson;
 using LuaDll = LuaInterface.LuaDLL;
 using Ctypes = LuaInterface.LuaTypes;
 

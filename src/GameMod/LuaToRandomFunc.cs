@@ -2,7 +2,6 @@ using System;
 using LuaInterface;
 using Waste;
 using UnityEngine;
-using LuaStateSetup;
 namespace GameMod
 {
 	/// <summary>

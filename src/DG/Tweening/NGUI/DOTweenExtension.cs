@@ -8,8 +8,8 @@ using UnityEngine;
 namespace DG.Tweening.NGUI
 {
 	/// <summary>
-	/// Extension helpers that tween NGUI transforms; each helper first completes any running tween
-	/// on the same transform so a new call never fights an older one.
+	/// Extension helpers that tween NGUI objects; each transform helper first completes any running
+	/// tween on the same transform so a new call never fights an older one.
 	/// </summary>
 	public static class DOTweenExtension {
 		static float AlphaGetter(this UIPanel panel){return panel.alpha;}
@@ -20,6 +20,22 @@ namespace DG.Tweening.NGUI
 
 		static Color Color2Getter(this UIWidget sprite){return sprite.color;}
 		static void Color2Setter(this UIWidget sprite,Color color){sprite.color = color;}
+
+		/// <summary>
+		/// Tweens the panel's alpha to endValue; the caller sets target, ease and playback.
+		/// </summary>
+		public static Tweener DOPanelFade(this UIPanel panel, float endValue, float duration)
+		{
+			return DOTween.To(panel.AlphaGetter, panel.AlphaSetter, endValue, duration);
+		}
+
+		/// <summary>
+		/// Tweens the widget's alpha to endValue; the caller sets target, ease and playback.
+		/// </summary>
+		public static Tweener DOSpriteFade(this UIWidget sprite, float endValue, float duration)
+		{
+			return DOTween.To(sprite.AlphaGetter, sprite.AlphaSetter, endValue, duration);
+		}
 
 		public static Tweener SlideY(this Transform sprite , float yPos, float dur, Ease ease = Ease.OutQuad, float easeParam = 1.7f)
 		{
