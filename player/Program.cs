@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Text.Json.Nodes;
 using UnityEngine;
 
 // The host's part: does what Unity does for the start scene and nothing more. It sets the engine
@@ -9,31 +10,10 @@ public static class Player
 {
     public static int Main(string[] args)
     {
-        int frames = 600;
-        var mode = GameApp.GameChoose.Develop;
-        Application.dataPath = Path.GetFullPath("data");
-        Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "game-persistent");
-        for (int i = 0; i + 1 < args.Length; i += 2)
-        {
-            string v = args[i + 1];
-            switch (args[i])
-            {
-                case "--data": Application.dataPath = Path.GetFullPath(v); break;
-                case "--persistent": Application.persistentDataPath = Path.GetFullPath(v); break;
-                case "--mode": mode = Enum.Parse<GameApp.GameChoose>(v, true); break;
-                case "--frames": frames = int.Parse(v); break;
-                case "--platform": Application.platform = Enum.Parse<RuntimePlatform>(v, true); break;
-                case "--language": Application.systemLanguage = Enum.Parse<SystemLanguage>(v, true); break;
-                default: Console.Error.WriteLine("unknown option " + args[i]); return 2;
-            }
-        }
-
-        // The start scene: the GameApp object, with gamePlay set before it wakes.
-        var app = new GameObject("GameApp");
-        app.SetActive(false);
-        app.AddComponent<GameApp>().gamePlay = mode;
-        app.SetActive(true);
-
+        int frames;
+        GameApp.GameChoose mode;
+        if (!Configure(args, out frames, out mode)) { return 2; }
+        StartScene(mode);
         for (int f = 0; f < frames && !EngineLoop.QuitRequested; ++f)
         {
             EngineLoop.RunFrame();
@@ -41,5 +21,53 @@ public static class Player
         EngineLoop.SendApplicationQuit();
         Debug.Log("player: quit after " + Time.frameCount + " frames");
         return 0;
+    }
+
+    public static bool Configure(string[] args, out int frames, out GameApp.GameChoose mode)
+    {
+        frames = 600;
+        mode = GameApp.GameChoose.Develop;
+        Application.dataPath = Path.GetFullPath("data");
+        Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "game-persistent");
+        for (int i = 0; i < args.Length; i += 2)
+        {
+            string v = i + 1 < args.Length ? args[i + 1] : null;
+            switch (v == null ? null : args[i])
+            {
+                case "--data": Application.dataPath = Path.GetFullPath(v); break;
+                case "--persistent": Application.persistentDataPath = Path.GetFullPath(v); break;
+                case "--mode": mode = Enum.Parse<GameApp.GameChoose>(v, true); break;
+                case "--frames": frames = int.Parse(v); break;
+                case "--platform": Application.platform = Enum.Parse<RuntimePlatform>(v, true); break;
+                case "--language": Application.systemLanguage = Enum.Parse<SystemLanguage>(v, true); break;
+                default: Console.Error.WriteLine("unknown option " + args[i]); return false;
+            }
+        }
+        return true;
+    }
+
+    // The start scene: the GameApp object, with gamePlay set before it wakes.
+    public static GameApp StartScene(GameApp.GameChoose mode)
+    {
+        PointGMToolAtThisMachine();
+        var go = new GameObject("GameApp");
+        go.SetActive(false);
+        var app = go.AddComponent<GameApp>();
+        app.gamePlay = mode;
+        go.SetActive(true);
+        return app;
+    }
+
+    // The GM tool connects at start to GMTool.json's server_ip and falls back to an address on
+    // another network; the player's setting points it at this machine unless one is set.
+    static void PointGMToolAtThisMachine()
+    {
+        string file = Path.Combine(Application.persistentDataPath, "gh", "GMTool.json");
+        var cfg = File.Exists(file) ? JsonNode.Parse(File.ReadAllText(file)) as JsonObject : null;
+        cfg ??= new JsonObject();
+        if (cfg["server_ip"] != null) { return; }
+        cfg["server_ip"] = "127.0.0.1";
+        Directory.CreateDirectory(Path.GetDirectoryName(file));
+        File.WriteAllText(file, cfg.ToJsonString());
     }
 }

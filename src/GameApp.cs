@@ -360,7 +360,9 @@ class GameAppLoad
     {
         bool b = LuaRgsHelper.Get<bool>(1);
         GameGlobal.IsAppStarted = b;
-        int total = GameApp.GetTickCount() - mInstance.mInitTick;
+        GameAppLoad m = mInstance;
+        if (m == null) { return 0; }
+        int total = GameApp.GetTickCount() - m.mInitTick;
         FWDebugUtil.LogNote("AppLoad start time : {0}ms", total);
         return 0;
     }
