@@ -1629,7 +1629,7 @@ namespace Waste
         public static PackageInfo OpenPkgInAssets(String pkgFileName)
         {
             String fileName = pkgFileName;
-            String uri = Application.dataPath;
+            String uri = Application.dataPath + "!assets/" + pkgFileName;
             int offset = 0;
 
             IntPtr handle = PkgFunctions.openPkgInAssets(fileName, out offset);

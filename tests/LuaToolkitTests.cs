@@ -1,0 +1,146 @@
+using System;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.ExceptionServices;
+using System.Text;
+using LuaInterface;
+using UnityEngine;
+using Xunit;
+
+// The Lua toolkit as the started game has it: C# functions registered with LuaRgsHelper (RgsM,
+// FunctionX; PropertyX through the game's own GameObject bindings), called from Lua chunks.
+[Collection("game")]
+public class LuaToolkitTests
+{
+    public LuaToolkitTests(StartedGame game)
+    {
+        Assert.True(GameGlobal.IsAppStarted);
+    }
+
+    // LuaRgsHelper is internal to the game's assembly: its public members are reached by reflection.
+    static readonly Type H = typeof(LuaToAddonMgr).Assembly.GetType("LuaRgsHelper", true);
+
+    static object Invoke(MethodInfo m, params object[] args)
+    {
+        try { return m.Invoke(null, args); }
+        catch (TargetInvocationException e) { ExceptionDispatchInfo.Capture(e.InnerException).Throw(); throw; }
+    }
+
+    static MethodInfo Generic(string name, int parameters, params Type[] types)
+    {
+        return H.GetMethods().Single(m => m.Name == name && m.GetGenericArguments().Length == types.Length
+            && m.GetParameters().Length == parameters).MakeGenericMethod(types);
+    }
+
+    static T Get<T>(int i) { return (T)Invoke(Generic("Get", 1, typeof(T)), i); }
+    static void Put<T>(T v) { Invoke(Generic("Put", 1, typeof(T)), v); }
+
+    static void Register(string module, params (string name, LuaCSFunction fn)[] fns)
+    {
+        using ((IDisposable)Invoke(H.GetMethod("RgsM"), module))
+        {
+            foreach (var f in fns) { Invoke(H.GetMethod("FunctionX"), f.name, f.fn); }
+        }
+    }
+
+    // Runs a chunk and hands back its results as the toolkit reads them (Get<object>).
+    static object[] Run(string chunk)
+    {
+        IntPtr L = LuaToAddonMgr.m_L;
+        int top = LuaDLL.lua_gettop(L);
+        byte[] b = Encoding.UTF8.GetBytes(chunk);
+        Assert.Equal(0, LuaDLL.luaL_loadbuffer(L, b, b.Length, "test"));
+        int err = LuaDLL.lua_pcall(L, 0, -1, 0);
+        object[] r = Enumerable.Range(top + 1, LuaDLL.lua_gettop(L) - top).Select(i => Get<object>(i)).ToArray();
+        LuaDLL.lua_settop(L, top);
+        Assert.True(err == 0, err == 0 ? "" : (string)r[0]);
+        return r;
+    }
+
+    [Fact]
+    public void NumbersStringsBooleansNilAndTablesCrossBothWays()
+    {
+        object[] seen = null;
+        Register("TV", ("args", L =>
+        {
+            LuaTable t = Get<LuaTable>(6);
+            seen ??= new object[] { Get<double>(1), Get<int>(2), Get<string>(3), Get<bool>(4), Get<string>(5), t["x"], t[1] };
+            Put(Get<double>(1) * 2);
+            Put(Get<string>(3).ToUpperInvariant());
+            Put(!Get<bool>(4));
+            Put<string>(null);
+            Put(t);
+            return 5;
+        }));
+        object[] r = Run(@"local t = { x = 4, 'a' }
+            local a, b, c, d, e = TV.args(2.5, 7.9, 'héllo', false, nil, t)
+            return a, b, c, d == nil, e == t, select('#', TV.args(1, 1, '', true, nil, {}))");
+        Assert.Equal(new object[] { 2.5, 7, "héllo", false, null, 4.0, "a" }, seen);
+        Assert.Equal(new object[] { 5.0, "HÉLLO", true, true, true, 5.0 }, r);
+    }
+
+    [Fact]
+    public void UnityObjectsArePushedWeakAndReachTheGameObjectProperties()
+    {
+        var go = new GameObject("Box");
+        new GameObject("Child").transform.parent = go.transform;
+        Register("TU", ("make", L => { Put(go); return 1; }),
+                       ("name", L => { GameObject g = Get<GameObject>(1); Put(g == null ? null : g.name); return 1; }));
+        try
+        {
+            object[] r = Run(@"Box = TU.make()
+                Box.GO_active = false
+                return TU.name(Box), Box.GO_active, Box.GO_childCount");
+            Assert.Equal(new object[] { "Box", false, 1.0 }, r);
+            Assert.False(go.activeSelf);
+            Assert.Contains(LuaToAddonMgr.mTranslator.objects.Values, o => o is WeakReference w && ReferenceEquals(w.Target, go));
+        }
+        finally
+        {
+            UnityEngine.Object.DestroyImmediate(go);
+        }
+        // A destroyed object the script still holds reads back as nothing.
+        Assert.Equal(new object[] { null }, Run("local n = TU.name(Box); Box = nil; return n"));
+    }
+
+    [Fact]
+    public void LuaFunctionsCrossBothWaysAndAreCalledFromCSharp()
+    {
+        LuaFunction kept = null;
+        Register("TF", ("keep", L => { kept = Get<LuaFunction>(1); return 0; }),
+                       ("give", L => { Put(kept); return 1; }));
+        object[] r = Run(@"local f = function(s, n) Got = s .. n end
+            TF.keep(f)
+            local g = TF.give()
+            g('x', 1)
+            return rawequal(f, g), Got");
+        Assert.Equal(new object[] { true, "x1" }, r);
+
+        // The game calls a kept function back as GlobalTimer does (VCall).
+        Invoke(Generic("VCall", 3, typeof(string), typeof(int)), kept, "y", 2);
+        Assert.Equal(new object[] { "y2" }, Run("local g = Got; Got = nil; return g"));
+    }
+
+    [Fact]
+    public void CSharpExceptionsReachLuaAsErrorsWithTheStackBalanced()
+    {
+        Register("TE", ("boom", L => { Put("half-pushed"); throw new InvalidOperationException("boom 42"); }),
+                       ("fn", L => { Get<LuaFunction>(1); return 0; }),
+                       ("add", L => { Put(Get<double>(1) + Get<double>(2)); return 1; }));
+        int top = LuaDLL.lua_gettop(LuaToAddonMgr.m_L);
+        object[] r = Run(@"local n1, ok1, e1 = select('#', pcall(TE.boom)), pcall(TE.boom)
+            local n2, ok2, e2 = select('#', pcall(TE.fn, 5)), pcall(TE.fn, 5)
+            return n1, ok1, e1, n2, ok2, e2, TE.add(1, 2)");
+        Assert.Equal(new object[] { 2.0, false }, r.Take(2));
+        Assert.Contains("InvalidOperationException: boom 42", (string)r[2]);
+        Assert.Equal(new object[] { 2.0, false }, r.Skip(3).Take(2));
+        Assert.Contains("bad function", (string)r[5]);
+        Assert.Equal(3.0, r[6]);
+        Assert.Equal(top, LuaDLL.lua_gettop(LuaToAddonMgr.m_L));
+
+        // Uncaught in Lua, the error reaches the caller of the chunk with the message.
+        var e = Assert.ThrowsAny<Exception>(() => Run("TE.boom()"));
+        Assert.Contains("boom 42", e.Message);
+        Assert.Equal(top, LuaDLL.lua_gettop(LuaToAddonMgr.m_L));
+    }
+}
