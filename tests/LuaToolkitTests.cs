@@ -1,11 +1,10 @@
 using System;
 using System.Linq;
-using System.Reflection;
-using System.Runtime.ExceptionServices;
 using System.Text;
 using LuaInterface;
 using UnityEngine;
 using Xunit;
+using static LuaRgsHelper;
 
 // The Lua toolkit as the started game has it: C# functions registered with LuaRgsHelper (RgsM,
 // FunctionX; PropertyX through the game's own GameObject bindings), called from Lua chunks.
@@ -17,29 +16,11 @@ public class LuaToolkitTests
         Assert.True(GameGlobal.IsAppStarted);
     }
 
-    // LuaRgsHelper is internal to the game's assembly: its public members are reached by reflection.
-    static readonly Type H = typeof(LuaToAddonMgr).Assembly.GetType("LuaRgsHelper", true);
-
-    static object Invoke(MethodInfo m, params object[] args)
-    {
-        try { return m.Invoke(null, args); }
-        catch (TargetInvocationException e) { ExceptionDispatchInfo.Capture(e.InnerException).Throw(); throw; }
-    }
-
-    static MethodInfo Generic(string name, int parameters, params Type[] types)
-    {
-        return H.GetMethods().Single(m => m.Name == name && m.GetGenericArguments().Length == types.Length
-            && m.GetParameters().Length == parameters).MakeGenericMethod(types);
-    }
-
-    static T Get<T>(int i) { return (T)Invoke(Generic("Get", 1, typeof(T)), i); }
-    static void Put<T>(T v) { Invoke(Generic("Put", 1, typeof(T)), v); }
-
     static void Register(string module, params (string name, LuaCSFunction fn)[] fns)
     {
-        using ((IDisposable)Invoke(H.GetMethod("RgsM"), module))
+        using (RgsM(module))
         {
-            foreach (var f in fns) { Invoke(H.GetMethod("FunctionX"), f.name, f.fn); }
+            foreach (var f in fns) { FunctionX(f.name, f.fn); }
         }
     }
 
@@ -117,7 +98,7 @@ public class LuaToolkitTests
         Assert.Equal(new object[] { true, "x1" }, r);
 
         // The game calls a kept function back as GlobalTimer does (VCall).
-        Invoke(Generic("VCall", 3, typeof(string), typeof(int)), kept, "y", 2);
+        kept.VCall("y", 2);
         Assert.Equal(new object[] { "y2" }, Run("local g = Got; Got = nil; return g"));
     }
 
