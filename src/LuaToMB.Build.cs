@@ -356,11 +356,7 @@ unsafe partial class LuaToMB
                     LC.lua_pushstring(L, names[c]);
                     LC.lua_pushvalue(L, -1);
                     LC.lua_rawseti(L, meta, c + 1);
-                    LC.lua_pushvalue(L, -1);
-                    LC.lua_rawget(L, fieldTable);
-                    bool named = LC.lua_type(L, -1) != LuaTypes.LUA_TNIL;
-                    LC.lua_pop(L, 1);
-                    if (named)
+                    if (HasKey(L, fieldTable, -1))
                     {
                         LC.lua_pop(L, 1);
                         continue;

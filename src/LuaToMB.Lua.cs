@@ -574,11 +574,7 @@ unsafe partial class LuaToMB
                 LC.lua_pop(L, 1);
                 break;
             }
-            LC.lua_pushvalue(L, -1);
-            LC.lua_rawget(L, copy);
-            bool seen = LC.lua_type(L, -1) != LuaTypes.LUA_TNIL;
-            LC.lua_pop(L, 1);
-            if (seen)
+            if (HasKey(L, copy, -1))
             {
                 LC.lua_pop(L, 1);
                 continue;
@@ -593,11 +589,7 @@ unsafe partial class LuaToMB
         LC.lua_pushnil(L);
         while (LC.lua_next(L, row) != 0)
         {
-            LC.lua_pushvalue(L, -2);
-            LC.lua_rawget(L, copy);
-            bool seen = LC.lua_type(L, -1) != LuaTypes.LUA_TNIL;
-            LC.lua_pop(L, 1);
-            if (seen)
+            if (HasKey(L, copy, -2))
             {
                 LC.lua_pop(L, 1);
                 continue;
@@ -609,5 +601,17 @@ unsafe partial class LuaToMB
             LC.lua_rawset(L, copy);
         }
         return 1;
+    }
+
+    /// <summary>
+    /// Whether the table at index t holds the key at stack index key (relative); the stack is left as it was.
+    /// </summary>
+    private static bool HasKey(lua_State L, int t, int key)
+    {
+        LC.lua_pushvalue(L, key);
+        LC.lua_rawget(L, t);
+        bool has = LC.lua_type(L, -1) != LuaTypes.LUA_TNIL;
+        LC.lua_pop(L, 1);
+        return has;
     }
 }

@@ -95,7 +95,8 @@ namespace DG.Tweening
             return t < 0.5f ? MathF.Pow(2, p - 1) * MathF.Pow(t, p) : 1 - MathF.Pow(2 - 2 * t, p) / 2;
         }
 
-        static float OutBounce(float t)
+        // Also NGUI's UITweener bounce (the same curve).
+        internal static float OutBounce(float t)
         {
             const float n = 7.5625f, d = 2.75f;
             if (t < 1 / d) return n * t * t;

@@ -1,6 +1,5 @@
 // Stand-in for DOTween's fluent tween settings (DOTween is not here): each returns the tween it was
 // given. Loops, delay and speed-based are taken only before the tween starts and not once nested.
-using DG.Tweening.Core;
 
 namespace DG.Tweening
 {

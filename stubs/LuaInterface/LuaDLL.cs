@@ -140,10 +140,10 @@ namespace LuaInterface
         /// <summary>The string (UTF-8) at idx, a number as Lua writes it, null for any other value.</summary>
         public static unsafe string lua_tostring(IntPtr L, int idx)
         {
-            UIntPtr n;
-            IntPtr p = native_tolstring(L, idx, out n);
+            int n;
+            IntPtr p = lua_tolstring(L, idx, out n);
             if (p == IntPtr.Zero) return null;
-            return Encoding.UTF8.GetString((byte*)p, (int)n);
+            return Encoding.UTF8.GetString((byte*)p, n);
         }
 
         // ---- pushing values ----
@@ -354,7 +354,7 @@ namespace LuaInterface
             {
                 // another resolver owns this assembly; the load-context event below still answers
             }
-            AssemblyLoadContext.Default.ResolvingUnmanagedDll += (asm, name) => name == LuaDLL.LUADLL ? Library : IntPtr.Zero;
+            AssemblyLoadContext.Default.ResolvingUnmanagedDll += (asm, name) => Resolve(name, asm, null);
         }
 #pragma warning restore CA2255
 

@@ -5,31 +5,16 @@ using System;
 
 namespace LuaInterface
 {
-    public partial class LuaFunction : IDisposable
+    public partial class LuaFunction : LuaBase
     {
-        protected int reference;
-        protected LuaState state;
-
-        public LuaFunction(int reference, LuaState state)
+        public LuaFunction(int reference, LuaState state) : base(reference, state)
         {
-            this.reference = reference;
-            this.state = state;
-        }
-
-        public int GetReference()
-        {
-            return reference;
         }
 
         /// <summary>Pushes the function on the running thread of its state.</summary>
         public void push()
         {
             LuaDLL.lua_getref(state.ActiveL, reference);
-        }
-
-        public void push(IntPtr L)
-        {
-            LuaDLL.lua_getref(L, reference);
         }
 
         /// <summary>Pushes the traceback handler and the function; the caller pushes the arguments. Returns the
@@ -60,30 +45,6 @@ namespace LuaInterface
         public void EndPCall(int oldTop)
         {
             LuaDLL.lua_settop(state.ActiveL, oldTop);
-        }
-
-        /// <summary>Calls with the arguments and returns all results (numbers as double).</summary>
-        public object[] Call(params object[] args)
-        {
-            IntPtr L = state.ActiveL;
-            int oldTop = BeginPCall();
-            int n = args != null ? args.Length : 0;
-            for (int i = 0; i < n; i++)
-                LuaScriptMgr.PushVarObject(L, args[i]);
-            PCall(oldTop, n);
-            int top = LuaDLL.lua_gettop(L);
-            object[] results = new object[top - oldTop - 1];
-            for (int i = 0; i < results.Length; i++)
-                results[i] = LuaScriptMgr.GetLuaObject(L, oldTop + 2 + i);
-            EndPCall(oldTop);
-            return results;
-        }
-
-        public void Dispose()
-        {
-            if (reference != LuaIndexes.LUA_NOREF && state.L != IntPtr.Zero)
-                LuaDLL.lua_unref(state.L, reference);
-            reference = LuaIndexes.LUA_NOREF;
         }
     }
 }

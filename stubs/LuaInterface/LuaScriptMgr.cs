@@ -151,8 +151,7 @@ namespace LuaInterface
             else if (o is bool) LuaDLL.lua_pushboolean(L, (bool)o);
             else if (o is string) LuaDLL.lua_pushstring(L, (string)o);
             else if (o is IntPtr) LuaDLL.lua_pushlightuserdata(L, (IntPtr)o);
-            else if (o is LuaFunction) ((LuaFunction)o).push(L);
-            else if (o is LuaTable) ((LuaTable)o).push(L);
+            else if (o is LuaBase) ((LuaBase)o).push(L);
             else if (o is LuaStringBuffer) LuaDLL.lua_pushlstring(L, ((LuaStringBuffer)o).buffer, ((LuaStringBuffer)o).buffer.Length);
             else if (o is Vector3) Push(L, (Vector3)o);
             else if (o is Vector2) Push(L, (Vector2)o);

@@ -4,25 +4,10 @@ using System;
 
 namespace LuaInterface
 {
-    public partial class LuaTable : IDisposable
+    public partial class LuaTable : LuaBase
     {
-        protected int reference;
-        protected LuaState state;
-
-        public LuaTable(int reference, LuaState state)
+        public LuaTable(int reference, LuaState state) : base(reference, state)
         {
-            this.reference = reference;
-            this.state = state;
-        }
-
-        public int GetReference()
-        {
-            return reference;
-        }
-
-        public void push(IntPtr L)
-        {
-            LuaDLL.lua_getref(L, reference);
         }
 
         /// <summary>Pushes the table on the running thread of its state.</summary>
@@ -62,13 +47,6 @@ namespace LuaInterface
             LuaScriptMgr.PushVarObject(L, value);
             LuaDLL.lua_rawset(L, -3);
             LuaDLL.lua_pop(L, 1);
-        }
-
-        public void Dispose()
-        {
-            if (reference != LuaIndexes.LUA_NOREF && state.L != IntPtr.Zero)
-                LuaDLL.lua_unref(state.L, reference);
-            reference = LuaIndexes.LUA_NOREF;
         }
     }
 }

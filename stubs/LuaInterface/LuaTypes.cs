@@ -23,10 +23,8 @@ namespace LuaInterface
     public partial class LuaIndexes
     {
         public const int LUA_REGISTRYINDEX = -10000;
-        public const int LUA_ENVIRONINDEX = -10001;
         public const int LUA_GLOBALSINDEX = -10002;
         public const int LUA_NOREF = -2;
-        public const int LUA_REFNIL = -1;
     }
 
     /// <summary>A C function as Lua calls it: reads its arguments from the stack, returns the result count.</summary>

@@ -7,11 +7,6 @@ namespace LuaInterface
     {
         readonly Type proxy;
 
-        public ProxyType(Type proxy)
-        {
-            this.proxy = proxy;
-        }
-
         public Type UnderlyingSystemType
         {
             get { return proxy; }

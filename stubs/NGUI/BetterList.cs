@@ -1,6 +1,5 @@
 // Stand-in for NGUI's BetterList<T> (NGUI is not here): a growable array whose `buffer` and `size` the callers
-// read directly, with Add/Insert/Remove/RemoveAt/Contains/IndexOf/Clear/ToArray/Sort and foreach over the used
-// part of the buffer.
+// read directly, with Add/Remove/RemoveAt/Contains/IndexOf/ToArray/Sort over the used part of the buffer.
 using System;
 using System.Collections.Generic;
 
@@ -10,11 +9,6 @@ public partial class BetterList<T>
 
     public T[] buffer;
     public int size = 0;
-
-    public IEnumerator<T> GetEnumerator()
-    {
-        for (int i = 0; i < size; ++i) yield return buffer[i];
-    }
 
     public T this[int i]
     {
@@ -29,31 +23,10 @@ public partial class BetterList<T>
         buffer = more;
     }
 
-    public void Clear()
-    {
-        if (buffer != null) Array.Clear(buffer, 0, size);
-        size = 0;
-    }
-
-    public void Release()
-    {
-        size = 0;
-        buffer = null;
-    }
-
     public void Add(T item)
     {
         if (buffer == null || size == buffer.Length) Grow();
         buffer[size++] = item;
-    }
-
-    public void Insert(int index, T item)
-    {
-        if (index < 0 || index > size) throw new ArgumentOutOfRangeException("index");
-        if (buffer == null || size == buffer.Length) Grow();
-        Array.Copy(buffer, index, buffer, index + 1, size - index);
-        buffer[index] = item;
-        ++size;
     }
 
     public int IndexOf(T item)

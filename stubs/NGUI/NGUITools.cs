@@ -169,11 +169,6 @@ public static partial class NGUIMath
         return 1f - Mathf.Pow(1f - step, ms);
     }
 
-    public static Vector3 SpringLerp(Vector3 from, Vector3 to, float strength, float deltaTime)
-    {
-        return Vector3.Lerp(from, to, SpringLerp(strength, deltaTime));
-    }
-
     // Pivot as a fraction of the rectangle from its bottom-left corner.
     public static Vector2 GetPivotOffset(UIWidget.Pivot pv)
     {

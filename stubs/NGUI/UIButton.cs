@@ -16,20 +16,11 @@ public partial class UIButtonColor : MonoBehaviour
     public Color hover = new Color(225f / 255f, 200f / 255f, 150f / 255f, 1f);
     public Color pressed = new Color(183f / 255f, 163f / 255f, 123f / 255f, 1f);
     public Color disabledColor = Color.grey;
-    public float duration = 0.2f;
 
     [NonSerialized] protected Color mDefaultColor;
     [NonSerialized] protected bool mInitDone = false;
     [NonSerialized] protected UIWidget mWidget;
     [NonSerialized] protected State mState = State.Normal;
-
-    public State state { get { return mState; } set { SetState(value, false); } }
-
-    public Color defaultColor
-    {
-        get { if (!mInitDone) OnInit(); return mDefaultColor; }
-        set { if (!mInitDone) OnInit(); mDefaultColor = value; if (mState == State.Normal) UpdateColor(true); }
-    }
 
     public virtual bool isEnabled { get { return enabled; } set { enabled = value; } }
 

@@ -12,7 +12,6 @@
 // object as OnKey. While a message is sent, currentTouch, currentTouchID, currentCamera, lastHit and
 // hoveredObject describe the touch. The ray starts at the camera's near plane, so a UI camera at the widgets'
 // depth needs a negative nearClipPlane (NGUI's UI cameras use -10).
-using System;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -33,13 +32,10 @@ public partial class UICamera : MonoBehaviour
         public GameObject pressed;      // object that got OnPress(true)
         public GameObject dragged;      // object that gets the drag events
         public float pressTime;
-        public float clickTime;
         public ClickNotification clickNotification = ClickNotification.Always;
         public bool touchBegan = true;
         public bool pressStarted = false;
         public bool dragStarted = false;
-
-        public float deltaTime { get { return Time.unscaledTime - pressTime; } }
     }
 
     // Enabled UI cameras, highest camera depth first.
@@ -49,10 +45,8 @@ public partial class UICamera : MonoBehaviour
     public static int currentTouchID = -100;
     public static Camera currentCamera = null;
     public static RaycastHit lastHit;
-    public static Vector2 lastTouchPosition = Vector2.zero;
     public static GameObject hoveredObject;
     public static GameObject genericEventHandler;
-    public static bool isDragging = false;
     public static float tooltipDelay = 1f;
 
     public bool useMouse = true;
@@ -314,7 +308,6 @@ public partial class UICamera : MonoBehaviour
     {
         currentTouch = t;
         currentTouchID = id;
-        lastTouchPosition = t.pos;
         currentCamera = cachedCamera;
         t.current = Raycast(t.pos);
         hoveredObject = t.current;
@@ -360,7 +353,6 @@ public partial class UICamera : MonoBehaviour
         if (t.dragStarted)
         {
             if (t.pressedCam != null) currentCamera = t.pressedCam;
-            isDragging = true;
             if (started)
             {
                 Notify(t.dragged, "OnDragStart", null);
@@ -372,7 +364,6 @@ public partial class UICamera : MonoBehaviour
                 Notify(t.current, "OnDragOver", t.dragged);
             }
             if (started || t.delta != Vector2.zero) Notify(t.dragged, "OnDrag", t.delta);
-            isDragging = false;
             t.last = t.current;
         }
         if (t.clickNotification == ClickNotification.BasedOnDelta && t.totalDelta.sqrMagnitude > click * click)
@@ -400,7 +391,6 @@ public partial class UICamera : MonoBehaviour
                 if (mLastClick == t.pressed && now - mLastClickTime < 0.35f) Notify(t.pressed, "OnDoubleClick", null);
                 mLastClick = t.pressed;
                 mLastClickTime = now;
-                t.clickTime = now;
             }
         }
         else if (t.dragStarted)

@@ -34,8 +34,6 @@ public partial class UIDragDropItem : MonoBehaviour
         mCollider = GetComponent<Collider>();
     }
 
-    protected virtual void OnEnable() { }
-
     protected virtual void OnDisable()
     {
         if (mDragging) StopDragging(UICamera.hoveredObject);

@@ -28,14 +28,6 @@ public partial class UIInput : MonoBehaviour
         set { Set(value, true); }
     }
 
-    public string defaultText
-    {
-        get { Init(); return mDefaultText; }
-        set { Init(); mDefaultText = value ?? ""; UpdateLabel(); }
-    }
-
-    public bool isSelected { get { return UICamera.selectedObject == gameObject; } }
-
     protected virtual void Start() { Init(); UpdateLabel(); }
 
     protected void Init()
@@ -96,10 +88,6 @@ public partial class UIProgressBar : MonoBehaviour
     [SerializeField] protected UIWidget mFG;
     [SerializeField] protected float mValue = 1f;
     [SerializeField] protected FillDirection mFill = FillDirection.LeftToRight;
-
-    public UIWidget foregroundWidget { get { return mFG; } set { if (mFG != value) { mFG = value; ForceUpdate(); } } }
-    public UIWidget backgroundWidget { get { return mBG; } set { if (mBG != value) { mBG = value; ForceUpdate(); } } }
-    public FillDirection fillDirection { get { return mFill; } set { if (mFill != value) { mFill = value; ForceUpdate(); } } }
 
     public bool isHorizontal { get { return mFill == FillDirection.LeftToRight || mFill == FillDirection.RightToLeft; } }
     public bool isInverted { get { return mFill == FillDirection.RightToLeft || mFill == FillDirection.TopToBottom; } }

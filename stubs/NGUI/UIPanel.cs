@@ -20,7 +20,6 @@ public partial class UIPanel : UIRect
     [SerializeField] protected Vector2 mClipSoftness = new Vector2(4f, 4f);
     [SerializeField] protected Vector2 mClipOffset = Vector2.zero;
     [SerializeField] protected int mDepth = 0;
-    [SerializeField] protected int mSortingOrder = 0;
 
     [NonSerialized] List<UIWidget> mWidgets = new List<UIWidget>();
     [NonSerialized] bool mRebuild = true;
@@ -37,12 +36,6 @@ public partial class UIPanel : UIRect
         set { if (mDepth != value) { mDepth = value; list.Sort(CompareFunc); SetDirty(); } }
     }
 
-    public int sortingOrder
-    {
-        get { return mSortingOrder; }
-        set { if (mSortingOrder != value) { mSortingOrder = value; SetDirty(); } }
-    }
-
     public Clipping clipping
     {
         get { return mClipping; }
@@ -50,19 +43,6 @@ public partial class UIPanel : UIRect
     }
 
     public bool hasClipping { get { return mClipping == Clipping.SoftClip || mClipping == Clipping.TextureMask; } }
-
-    // Centre (x, y) and size (z, w) of the clip rectangle in the panel's space, before clipOffset.
-    public Vector4 baseClipRegion
-    {
-        get { return mClipRange; }
-        set { if (mClipRange != value) { mClipRange = value; SetDirty(); } }
-    }
-
-    public Vector2 clipOffset
-    {
-        get { return mClipOffset; }
-        set { if (mClipOffset != value) { mClipOffset = value; SetDirty(); } }
-    }
 
     public Vector2 clipSoftness
     {
@@ -92,37 +72,10 @@ public partial class UIPanel : UIRect
         }
     }
 
-    public override Vector3[] localCorners
-    {
-        get
-        {
-            Vector4 r = finalClipRegion;
-            float x0 = r.x - r.z * 0.5f, y0 = r.y - r.w * 0.5f, x1 = x0 + r.z, y1 = y0 + r.w;
-            return new Vector3[] { new Vector3(x0, y0, 0f), new Vector3(x0, y1, 0f), new Vector3(x1, y1, 0f), new Vector3(x1, y0, 0f) };
-        }
-    }
-
-    public override Vector3[] worldCorners
-    {
-        get
-        {
-            Vector3[] c = localCorners;
-            Transform t = cachedTransform;
-            for (int i = 0; i < 4; ++i) c[i] = t.TransformPoint(c[i]);
-            return c;
-        }
-    }
-
     // The next panel up the hierarchy.
     public UIPanel parentPanel
     {
         get { Transform t = cachedTransform.parent; return (t != null) ? Find(t) : null; }
-    }
-
-    // The widgets this panel draws, by depth.
-    public List<UIWidget> widgets
-    {
-        get { if (mRebuild) Refresh(); return mWidgets; }
     }
 
     // Whether a world point is inside the clip rectangles of this panel and the panels above it.
@@ -170,7 +123,6 @@ public partial class UIPanel : UIRect
         foreach (UIWidget w in cachedGameObject.GetComponentsInChildren<UIWidget>())
             if (w.enabled && w.panel == this) mWidgets.Add(w);
         mWidgets.Sort((a, b) => a.depth.CompareTo(b.depth));
-        foreach (UIWidget w in mWidgets) w.mChanged = false;
     }
 
     public static int CompareFunc(UIPanel a, UIPanel b)
@@ -256,12 +208,6 @@ public partial class UIRoot : MonoBehaviour
     {
         height = Mathf.Max(2, height);
         return (float)activeHeight / height;
-    }
-
-    public static float GetPixelSizeAdjustment(GameObject go)
-    {
-        UIRoot r = NGUITools.FindInParents<UIRoot>(go);
-        return (r != null) ? r.pixelSizeAdjustment : 1f;
     }
 
     public void UpdateScale()

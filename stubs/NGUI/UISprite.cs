@@ -49,13 +49,6 @@ public partial class UI2DSprite : UIBasicSprite
 
 public partial class UITexture : UIBasicSprite
 {
-    [SerializeField] protected Texture mTexture;
-
-    public Texture mainTexture
-    {
-        get { return mTexture; }
-        set { if (mTexture != value) { mTexture = value; MarkAsChanged(); } }
-    }
 }
 
 public partial class UIFont : MonoBehaviour

@@ -18,7 +18,6 @@ public abstract partial class UITweener : MonoBehaviour
     public bool ignoreTimeScale = true;
     public float delay = 0f;
     public float duration = 1f;
-    public int tweenGroup = 0;
     public List<EventDelegate> onFinished = new List<EventDelegate>();
 
     [NonSerialized] protected bool mStarted = false;
@@ -35,8 +34,6 @@ public abstract partial class UITweener : MonoBehaviour
             return (mAmountPerDelta < 0f) ? -rate : rate;
         }
     }
-
-    public float tweenFactor { get { return mFactor; } set { mFactor = Mathf.Clamp01(value); } }
 
     protected virtual void Update()
     {
@@ -84,37 +81,10 @@ public abstract partial class UITweener : MonoBehaviour
             case Method.EaseIn: v = 1f - Mathf.Cos(v * Mathf.PI * 0.5f); break;
             case Method.EaseOut: v = Mathf.Sin(v * Mathf.PI * 0.5f); break;
             case Method.EaseInOut: v = 0.5f - 0.5f * Mathf.Cos(v * Mathf.PI); break;
-            case Method.BounceIn: v = 1f - BounceOut(1f - v); break;
-            case Method.BounceOut: v = BounceOut(v); break;
+            case Method.BounceIn: v = 1f - DG.Tweening.EaseManager.OutBounce(1f - v); break;
+            case Method.BounceOut: v = DG.Tweening.EaseManager.OutBounce(v); break;
         }
         OnUpdate(v, isFinished);
-    }
-
-    static float BounceOut(float t)
-    {
-        const float n = 7.5625f, d = 2.75f;
-        if (t < 1f / d) return n * t * t;
-        if (t < 2f / d) { t -= 1.5f / d; return n * t * t + 0.75f; }
-        if (t < 2.5f / d) { t -= 2.25f / d; return n * t * t + 0.9375f; }
-        t -= 2.625f / d;
-        return n * t * t + 0.984375f;
-    }
-
-    public void Play(bool forward)
-    {
-        mAmountPerDelta = forward ? 1f : -1f;
-        enabled = true;
-    }
-
-    public void PlayForward() { Play(true); }
-
-    public void PlayReverse() { Play(false); }
-
-    public void ResetToBeginning()
-    {
-        mStarted = false;
-        mFactor = (mAmountPerDelta < 0f) ? 1f : 0f;
-        Sample(mFactor, false);
     }
 
     protected abstract void OnUpdate(float factor, bool isFinished);
@@ -138,8 +108,6 @@ public partial class TweenScale : UITweener
 {
     public Vector3 from = Vector3.one;
     public Vector3 to = Vector3.one;
-
-    public Transform cachedTransform { get { return transform; } }
 
     public Vector3 value { get { return transform.localScale; } set { transform.localScale = value; } }
 

@@ -4,7 +4,6 @@
 // Alpha multiplies down the rect hierarchy (finalAlpha); keepAspectRatio derives one side from the other;
 // autoResizeBoxCollider keeps the object's BoxCollider on the rectangle. A change marks the widget's panel to
 // refresh its widget list at the end of the frame.
-using System;
 using UnityEngine;
 
 public abstract partial class UIRect : MonoBehaviour
@@ -36,9 +35,6 @@ public abstract partial class UIRect : MonoBehaviour
 
     public UIRoot root { get { return NGUITools.FindInParents<UIRoot>(cachedTransform); } }
 
-    public abstract Vector3[] localCorners { get; }
-    public abstract Vector3[] worldCorners { get; }
-
     public virtual void ParentHasChanged() { }
 }
 
@@ -57,9 +53,6 @@ public partial class UIWidget : UIRect
 
     public bool autoResizeBoxCollider = false;
     public float aspectRatio = 1f;
-
-    // Set by every change, cleared when the panel refreshes (NGUI would rebuild its draw call then).
-    [NonSerialized] internal bool mChanged = true;
 
     public Color color
     {
@@ -83,13 +76,6 @@ public partial class UIWidget : UIRect
     public int raycastDepth
     {
         get { UIPanel p = panel; return (p != null) ? p.depth * 1000 + mDepth : mDepth; }
-    }
-
-    // The point of the rectangle that sits at the transform's position.
-    public Pivot pivot
-    {
-        get { return mPivot; }
-        set { if (mPivot != value) { mPivot = value; MarkAsChanged(); if (autoResizeBoxCollider) ResizeCollider(); } }
     }
 
     public Vector2 pivotOffset { get { return NGUIMath.GetPivotOffset(mPivot); } }
@@ -155,7 +141,7 @@ public partial class UIWidget : UIRect
         }
     }
 
-    public override Vector3[] localCorners
+    public Vector3[] localCorners
     {
         get
         {
@@ -166,7 +152,7 @@ public partial class UIWidget : UIRect
         }
     }
 
-    public override Vector3[] worldCorners
+    public Vector3[] worldCorners
     {
         get
         {
@@ -179,7 +165,6 @@ public partial class UIWidget : UIRect
 
     public virtual void MarkAsChanged()
     {
-        mChanged = true;
         UIPanel p = panel;
         if (p != null) p.SetDirty();
     }

@@ -11,26 +11,12 @@ namespace UnityEngine
 {
     public partial struct AnimatorStateInfo
     {
-        internal string m_Name;
         internal float m_Length;
-        internal float m_NormalizedTime;
 
         /// <summary>The state's length in seconds.</summary>
         public float length
         {
             get { return m_Length; }
-        }
-
-        /// <summary>Time in the state over its length: 1.5 is half way through the second loop.</summary>
-        public float normalizedTime
-        {
-            get { return m_NormalizedTime; }
-        }
-
-        /// <summary>The state's name, or "Base Layer." and the name.</summary>
-        public bool IsName(string name)
-        {
-            return m_Name != null && (name == m_Name || name == "Base Layer." + m_Name);
         }
     }
 
@@ -117,9 +103,7 @@ namespace UnityEngine
             float length = Length(state);
             return new AnimatorStateInfo
             {
-                m_Name = stateNames[state],
                 m_Length = length,
-                m_NormalizedTime = length > 0f ? stateTime / length : 0f,
             };
         }
 

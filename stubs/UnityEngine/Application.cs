@@ -1,7 +1,6 @@
 // Stand-in for UnityEngine's Application (the engine is not here): paths, platform, language, frame rate and the
 // other settings are plain settable properties (the player sets them from its options); Quit() asks the player
 // to stop (EngineLoop.QuitRequested); OpenURL logs the address; logMessageReceived is raised by Debug.Log*.
-using System;
 using System.IO;
 
 namespace UnityEngine
@@ -30,7 +29,7 @@ namespace UnityEngine
 
     public partial class Application
     {
-        static string s_DataPath, s_PersistentDataPath, s_StreamingAssetsPath, s_TemporaryCachePath;
+        static string s_DataPath, s_PersistentDataPath;
 
         // The game's data folder: "data" under the working folder unless set.
         public static string dataPath
@@ -50,29 +49,13 @@ namespace UnityEngine
             set { s_PersistentDataPath = Unity(value); Directory.CreateDirectory(s_PersistentDataPath); }
         }
 
-        public static string streamingAssetsPath
-        {
-            get { return s_StreamingAssetsPath ?? dataPath + "/StreamingAssets"; }
-            set { s_StreamingAssetsPath = Unity(value); }
-        }
-
-        public static string temporaryCachePath
-        {
-            get { return s_TemporaryCachePath ?? persistentDataPath + "/cache"; }
-            set { s_TemporaryCachePath = Unity(value); }
-        }
-
         public static RuntimePlatform platform { get; set; } = RuntimePlatform.LinuxPlayer;
         public static SystemLanguage systemLanguage { get; set; } = SystemLanguage.English;
         public static NetworkReachability internetReachability { get; set; } = NetworkReachability.ReachableViaLocalAreaNetwork;
         public static ThreadPriority backgroundLoadingPriority { get; set; } = ThreadPriority.BelowNormal;
-        public static bool isEditor { get; set; }
         public static bool isMobilePlatform { get { return platform == RuntimePlatform.Android || platform == RuntimePlatform.IPhonePlayer; } }
         public static bool isPlaying { get; set; } = true;
         public static string version { get; set; } = "1.0";
-        public static string identifier { get; set; } = "com.example.game";
-        public static string bundleIdentifier { get { return identifier; } set { identifier = value; } }
-        public static string productName { get; set; } = "Game";
         public static string companyName { get; set; } = "";
         public static int targetFrameRate { get; set; } = -1;
         public static bool runInBackground { get; set; }

@@ -250,7 +250,6 @@ namespace UnityEngine
         readonly uint crc;
         readonly ulong offset;
         AssetBundle bundle;
-        int frames;
 
         internal AssetBundleCreateRequest(string path, uint crc, ulong offset)
         {
@@ -264,31 +263,19 @@ namespace UnityEngine
         {
             get
             {
-                Finish();
+                LoadNow(Load);
                 return bundle;
             }
         }
 
         protected internal override void OnFrame()
         {
-            if (++frames == 1)
-                SetProgress(0.5f);
-            else
-                Finish();
+            LoadOnSecondFrame(Load);
         }
 
-        void Finish()
+        void Load()
         {
-            if (isDone)
-                return;
-            try
-            {
-                bundle = AssetBundle.LoadFromFile(path, crc, offset);
-            }
-            finally
-            {
-                Complete();
-            }
+            bundle = AssetBundle.LoadFromFile(path, crc, offset);
         }
     }
 
@@ -297,7 +284,6 @@ namespace UnityEngine
         readonly AssetBundle bundle;
         readonly Func<Object[]> load;
         Object[] assets = new Object[0];
-        int frames;
 
         internal AssetBundleRequest(AssetBundle bundle, Func<Object[]> load)
         {
@@ -310,7 +296,7 @@ namespace UnityEngine
         {
             get
             {
-                Finish();
+                LoadNow(Load);
                 return assets.Length > 0 ? assets[0] : null;
             }
         }
@@ -319,32 +305,20 @@ namespace UnityEngine
         {
             get
             {
-                Finish();
+                LoadNow(Load);
                 return assets;
             }
         }
 
         protected internal override void OnFrame()
         {
-            if (++frames == 1)
-                SetProgress(0.5f);
-            else
-                Finish();
+            LoadOnSecondFrame(Load);
         }
 
-        void Finish()
+        void Load()
         {
-            if (isDone)
-                return;
-            try
-            {
-                if (bundle.IsOpen)
-                    assets = load();
-            }
-            finally
-            {
-                Complete();
-            }
+            if (bundle.IsOpen)
+                assets = load();
         }
     }
 }

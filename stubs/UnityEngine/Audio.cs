@@ -69,10 +69,7 @@ namespace UnityEngine
     {
         AudioClip mClip;
         bool playing;           // started and not stopped (it may have run out: see isPlaying)
-        bool paused;
         float startClock;       // Time.unscaledTime at which position 0 was (or would have been) heard
-        float pausedAt;         // position when paused
-        float oneShotEnd = -1f; // Time.unscaledTime at which the last PlayOneShot ends
         float mPitch = 1f;
         const float ClockSlack = 1e-4f;   // float rounding of the clock: a 0.1 s clip ends after 6 frames at 60 fps
 
@@ -108,9 +105,7 @@ namespace UnityEngine
         {
             get
             {
-                if (Time.unscaledTime < oneShotEnd)
-                    return true;
-                if (!playing || paused || mClip == null)
+                if (!playing || mClip == null)
                     return false;
                 return loop || Elapsed() < mClip.length - ClockSlack;
             }
@@ -123,18 +118,14 @@ namespace UnityEngine
             {
                 if (!playing || mClip == null)
                     return 0f;
-                float pos = paused ? pausedAt : Elapsed();
+                float pos = Elapsed();
                 if (mClip.length <= 0f)
                     return 0f;
                 return loop ? pos % mClip.length : Math.Min(pos, mClip.length);
             }
             set
             {
-                if (!playing)
-                    return;
-                if (paused)
-                    pausedAt = value;
-                else
+                if (playing)
                     startClock = Time.unscaledTime - value / Rate();
             }
         }
@@ -144,37 +135,12 @@ namespace UnityEngine
             if (mClip == null)
                 return;
             playing = true;
-            paused = false;
             startClock = Time.unscaledTime;
         }
 
         public void Stop()
         {
             playing = false;
-            paused = false;
-            oneShotEnd = -1f;
-        }
-
-        public void Pause()
-        {
-            if (playing && !paused)
-            {
-                pausedAt = Elapsed();
-                paused = true;
-            }
-        }
-
-        public void PlayOneShot(AudioClip clip)
-        {
-            PlayOneShot(clip, 1f);
-        }
-
-        /// <summary>Plays the clip over the current one; isPlaying holds until it ends.</summary>
-        public void PlayOneShot(AudioClip clip, float volumeScale)
-        {
-            if (clip == null)
-                return;
-            oneShotEnd = Math.Max(oneShotEnd, Time.unscaledTime + clip.length / Rate() - ClockSlack);
         }
 
         float Elapsed()

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine's Camera and CameraClearFlags (the engine is not here): an orthographic camera
+// Stand-in for UnityEngine's Camera (the engine is not here): an orthographic camera
 // (the UI and the game use no other). It looks down its local +z from its world position and rotation (scale
 // does not count, as in the engine); the view is 2*orthographicSize high and aspect times that wide, mapped onto
 // pixelRect (rect in viewport units of the target texture, or of the Screen). The conversions between world,
@@ -6,22 +6,12 @@
 // leaves the target blank).
 namespace UnityEngine
 {
-    public enum CameraClearFlags
-    {
-        Skybox = 1,
-        SolidColor = 2,
-        Depth = 3,
-        Nothing = 4,
-    }
-
     public partial class Camera : Behaviour
     {
         public float orthographicSize = 5f;
         public float nearClipPlane = 0.3f;
         public int cullingMask = -1;
         public float depth;
-        public CameraClearFlags clearFlags = CameraClearFlags.Skybox;
-        public Color backgroundColor = new Color(0.19215687f, 0.3019608f, 0.4745098f, 0f);
         public RenderTexture targetTexture;
         Rect mRect = new Rect(0f, 0f, 1f, 1f);
 

@@ -26,8 +26,6 @@ namespace UnityEngine
         internal const int PhaseUpdate = 0, PhaseFixed = 1, PhaseEndOfFrame = 2;
 
         internal readonly MonoBehaviour m_Owner;
-        internal readonly IEnumerator m_Routine;
-        internal readonly string m_MethodName;
         internal bool m_Done;
         readonly Stack<IEnumerator> m_Stack = new Stack<IEnumerator>();
         List<Coroutine> m_Waiters;
@@ -35,11 +33,9 @@ namespace UnityEngine
         int m_WaitFrame, m_WaitFixedStep;
         double m_ResumeTime;
 
-        internal Coroutine(MonoBehaviour owner, IEnumerator routine, string methodName)
+        internal Coroutine(MonoBehaviour owner, IEnumerator routine)
         {
             m_Owner = owner;
-            m_Routine = routine;
-            m_MethodName = methodName;
             m_Stack.Push(routine);
         }
 
@@ -115,15 +111,7 @@ namespace UnityEngine
 
         public bool isDone { get { return m_IsDone; } }
         public float progress { get { return m_IsDone ? 1f : m_Progress; } }
-        public int priority { get; set; }
         public bool allowSceneActivation { get; set; }
-
-        // Raised when the operation completes; a handler added after completion is called at once.
-        public event Action<AsyncOperation> completed
-        {
-            add { if (m_IsDone) value(this); else m_Completed += value; }
-            remove { m_Completed -= value; }
-        }
 
         protected internal void SetProgress(float value) { m_Progress = value; }
 
@@ -141,5 +129,22 @@ namespace UnityEngine
 
         // Called once a frame (before coroutines resume) while the operation is not done; loaders override it.
         protected internal virtual void OnFrame() { }
+
+        int m_Frames;
+
+        // For loaders: half way on the first frame, loaded on the next.
+        protected internal void LoadOnSecondFrame(Action load)
+        {
+            if (++m_Frames == 1) SetProgress(0.5f);
+            else LoadNow(load);
+        }
+
+        // Runs the load and completes, unless already done (asking for the result before it is done loads at once).
+        protected internal void LoadNow(Action load)
+        {
+            if (m_IsDone) return;
+            try { load(); }
+            finally { Complete(); }
+        }
     }
 }

@@ -11,17 +11,9 @@ namespace UnityEngine
         [ThreadStatic] static bool s_InHandler;
 
         public static void Log(object message) { Write(LogType.Log, message, ""); }
-        public static void Log(object message, Object context) { Write(LogType.Log, message, ""); }
-        public static void LogFormat(string format, params object[] args) { Write(LogType.Log, string.Format(format, args), ""); }
-        public static void LogFormat(Object context, string format, params object[] args) { LogFormat(format, args); }
         public static void LogWarning(object message) { Write(LogType.Warning, message, ""); }
-        public static void LogWarning(object message, Object context) { LogWarning(message); }
-        public static void LogWarningFormat(string format, params object[] args) { Write(LogType.Warning, string.Format(format, args), ""); }
-        public static void LogWarningFormat(Object context, string format, params object[] args) { LogWarningFormat(format, args); }
         public static void LogError(object message) { Write(LogType.Error, message, Trace()); }
-        public static void LogError(object message, Object context) { LogError(message); }
         public static void LogErrorFormat(string format, params object[] args) { Write(LogType.Error, string.Format(format, args), Trace()); }
-        public static void LogErrorFormat(Object context, string format, params object[] args) { LogErrorFormat(format, args); }
         public static void LogException(Exception exception, Object context) { LogException(exception); }
 
         public static void LogException(Exception exception)

@@ -58,10 +58,6 @@ namespace UnityEngine
             PlayerPrefs.Save();
         }
 
-        public static void SendApplicationFocus(bool hasFocus) { SendToAll("OnApplicationFocus", hasFocus); }
-
-        public static void SendApplicationPause(bool pauseStatus) { SendToAll("OnApplicationPause", pauseStatus); }
-
         // Destroys every scene object at once and clears the loop and Time (for tests).
         public static void Reset()
         {

@@ -1,7 +1,7 @@
 // Stand-in for UnityEngine's GameObject (the engine is not here): a named node with a Transform and a list of
 // components; AddComponent (with RequireComponent) wakes a MonoBehaviour at once when the object is active;
 // SetActive/activeInHierarchy drive OnEnable/OnDisable down the tree; GetComponent(s)(InChildren/InParent);
-// layer, tag, SendMessage, GameObject.Find over the scene's root objects (EngineLoop keeps them).
+// layer, tag, SendMessage.
 // A prefab asset is a tree outside the scene (m_IsAsset on its root): never active, never woken, only copied.
 using System;
 using System.Collections.Generic;
@@ -21,11 +21,6 @@ namespace UnityEngine
         public GameObject() : this("New Game Object") { }
 
         public GameObject(string name) : this(name, true) { }
-
-        public GameObject(string name, params Type[] components) : this(name, true)
-        {
-            foreach (Type t in components) AddComponent(t);
-        }
 
         internal GameObject(string name, bool inScene)
         {
@@ -113,10 +108,6 @@ namespace UnityEngine
 
         public T[] GetComponents<T>() { return Cast<T>(GetComponents(typeof(T))); }
 
-        public void GetComponents<T>(List<T> results) { results.Clear(); results.AddRange(GetComponents<T>()); }
-
-        public Component GetComponentInChildren(Type type) { return GetComponentInChildren(type, false); }
-
         public Component GetComponentInChildren(Type type, bool includeInactive)
         {
             var list = new List<Component>();
@@ -124,10 +115,7 @@ namespace UnityEngine
             return list.Count > 0 ? list[0] : null;
         }
 
-        public T GetComponentInChildren<T>() { return GetComponentInChildren<T>(false); }
         public T GetComponentInChildren<T>(bool includeInactive) { return (T)(object)GetComponentInChildren(typeof(T), includeInactive); }
-
-        public Component[] GetComponentsInChildren(Type type) { return GetComponentsInChildren(type, false); }
 
         public Component[] GetComponentsInChildren(Type type, bool includeInactive)
         {
@@ -138,27 +126,6 @@ namespace UnityEngine
 
         public T[] GetComponentsInChildren<T>() { return GetComponentsInChildren<T>(false); }
         public T[] GetComponentsInChildren<T>(bool includeInactive) { return Cast<T>(GetComponentsInChildren(typeof(T), includeInactive)); }
-        public void GetComponentsInChildren<T>(List<T> results) { GetComponentsInChildren(false, results); }
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) { results.Clear(); results.AddRange(GetComponentsInChildren<T>(includeInactive)); }
-
-        public Component GetComponentInParent(Type type)
-        {
-            for (Transform t = m_Transform; (object)t != null; t = t.m_Parent)
-                if (t.m_GameObject.activeInHierarchy) { Component c = t.m_GameObject.GetComponent(type); if ((object)c != null) return c; }
-            return null;
-        }
-
-        public T GetComponentInParent<T>() { return (T)(object)GetComponentInParent(typeof(T)); }
-
-        public T[] GetComponentsInParent<T>() { return GetComponentsInParent<T>(false); }
-
-        public T[] GetComponentsInParent<T>(bool includeInactive)
-        {
-            var list = new List<T>();
-            for (Transform t = m_Transform; (object)t != null; t = t.m_Parent)
-                if (includeInactive || t.m_GameObject.activeInHierarchy) list.AddRange(t.m_GameObject.GetComponents<T>());
-            return list.ToArray();
-        }
 
         void CollectInChildren(Type type, bool includeInactive, bool active, List<Component> found, bool firstOnly)
         {
@@ -182,8 +149,6 @@ namespace UnityEngine
 
         // ---- messages ----
         public void SendMessage(string methodName) { SendMessage(methodName, null, SendMessageOptions.RequireReceiver); }
-        public void SendMessage(string methodName, object value) { SendMessage(methodName, value, SendMessageOptions.RequireReceiver); }
-        public void SendMessage(string methodName, SendMessageOptions options) { SendMessage(methodName, null, options); }
 
         public void SendMessage(string methodName, object value, SendMessageOptions options)
         {
@@ -202,44 +167,6 @@ namespace UnityEngine
             }
             if (!received && options == SendMessageOptions.RequireReceiver)
                 Debug.LogError("SendMessage " + methodName + " has no receiver!");
-        }
-
-        // ---- scene search ----
-        public static GameObject Find(string name)
-        {
-            if (string.IsNullOrEmpty(name)) return null;
-            string path = name.TrimStart('/');
-            int slash = path.IndexOf('/');
-            foreach (GameObject root in EngineLoop.s_Roots.ToArray())
-            {
-                if (!root.activeInHierarchy) continue;
-                if (slash >= 0 || name[0] == '/')
-                {
-                    string first = slash >= 0 ? path.Substring(0, slash) : path;
-                    if (root.name != first) continue;
-                    if (slash < 0) return root;
-                    Transform t = root.m_Transform.Find(path.Substring(slash + 1));
-                    if ((object)t != null && t.m_GameObject.activeInHierarchy) return t.m_GameObject;
-                }
-                else
-                {
-                    GameObject found = FindActive(root, name);
-                    if ((object)found != null) return found;
-                }
-            }
-            return null;
-        }
-
-        static GameObject FindActive(GameObject go, string name)
-        {
-            if (!go.m_ActiveSelf) return null;
-            if (go.name == name) return go;
-            foreach (Transform child in go.m_Transform.m_Children)
-            {
-                GameObject found = FindActive(child.m_GameObject, name);
-                if ((object)found != null) return found;
-            }
-            return null;
         }
 
         // ---- copying and destruction (used by Object) ----

@@ -2,8 +2,7 @@
 // device, so Input reports what the input device stand-in (InputDevice.cs) replays frame by frame.
 // Touches with id >= 0 are fingers; id -1 is the left mouse button (-2 right, -3 middle), which moves
 // mousePosition. With simulateMouseWithTouches (on, as in the engine) finger 0 also drives mouse button 0.
-// A key press lasts one frame: GetKeyDown and GetKey on its frame, GetKeyUp on the next.
-using System.Collections.Generic;
+// A key press lasts one frame: GetKeyDown and GetKey on its frame.
 
 namespace UnityEngine
 {
@@ -74,17 +73,6 @@ namespace UnityEngine
             return InputDevice.touches[index];
         }
 
-        public static Touch[] touches
-        {
-            get
-            {
-                Touch[] result = new Touch[touchCount];
-                for (int i = 0; i < result.Length; i++)
-                    result[i] = InputDevice.touches[i];
-                return result;
-            }
-        }
-
         public static Vector3 mousePosition
         {
             get { return InputDevice.mousePosition; }
@@ -115,18 +103,6 @@ namespace UnityEngine
         {
             int button = MouseButtonOf(key);
             return button >= 0 ? GetMouseButtonDown(button) : InputDevice.keysDown.Contains(key);
-        }
-
-        public static bool GetKeyUp(KeyCode key)
-        {
-            int button = MouseButtonOf(key);
-            return button >= 0 ? GetMouseButtonUp(button) : InputDevice.keysUp.Contains(key);
-        }
-
-        /// <summary>True while any key or mouse button is held.</summary>
-        public static bool anyKey
-        {
-            get { return InputDevice.keysHeld.Count > 0 || InputDevice.mouseHeld.Count > 0; }
         }
 
         static int MouseButtonOf(KeyCode key)

@@ -43,7 +43,6 @@ namespace UnityEngine
         internal static readonly HashSet<int> mouseUp = new HashSet<int>();
         internal static readonly HashSet<KeyCode> keysHeld = new HashSet<KeyCode>();
         internal static readonly HashSet<KeyCode> keysDown = new HashSet<KeyCode>();
-        internal static readonly HashSet<KeyCode> keysUp = new HashSet<KeyCode>();
 
         static InputDevice()
         {
@@ -104,19 +103,6 @@ namespace UnityEngine
             queue.Add(new Event { frame = frame, seq = nextSeq++, isKey = true, key = key });
         }
 
-        /// <summary>Drops the queued events and releases every finger, button and key.</summary>
-        public static void Clear()
-        {
-            queue.Clear();
-            touches.Clear();
-            mouseHeld.Clear();
-            mouseDown.Clear();
-            mouseUp.Clear();
-            keysHeld.Clear();
-            keysDown.Clear();
-            keysUp.Clear();
-        }
-
         static void OnBeforeFrame()
         {
             // What the previous frame ended: released fingers go, the others stand still, presses end.
@@ -131,8 +117,6 @@ namespace UnityEngine
             }
             mouseDown.Clear();
             mouseUp.Clear();
-            keysUp.Clear();
-            keysUp.UnionWith(keysHeld);
             keysHeld.Clear();
             keysDown.Clear();
 
@@ -148,7 +132,6 @@ namespace UnityEngine
                 {
                     keysDown.Add(e.key);
                     keysHeld.Add(e.key);
-                    keysUp.Remove(e.key);
                 }
                 else if (e.touchId < 0)
                 {

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine's Collider, BoxCollider, Physics, LayerMask, Renderer and MeshRenderer (the engine
+// Stand-in for UnityEngine's Collider, BoxCollider, Physics, Renderer and MeshRenderer (the engine
 // is not here): a BoxCollider is a box of `size` around `center` in its transform's local space (so it turns and
 // scales with the object); Physics.Raycast tests the ray against every enabled BoxCollider on an active object
 // of the scene whose layer is in the mask, and answers the nearest hit in front of the ray's origin (a ray
@@ -7,40 +7,9 @@ using System;
 
 namespace UnityEngine
 {
-    public partial struct LayerMask
-    {
-        public int value;
-
-        public static implicit operator int(LayerMask mask)
-        {
-            return mask.value;
-        }
-
-        public static implicit operator LayerMask(int value)
-        {
-            return new LayerMask { value = value };
-        }
-    }
-
     public partial class Collider : Component
     {
         public bool enabled = true;
-
-        /// <summary>World-space box around the collider; empty when it is disabled or its object inactive.</summary>
-        public Bounds bounds
-        {
-            get
-            {
-                if (!enabled || gameObject == null || !gameObject.activeInHierarchy)
-                    return new Bounds(Vector3.zero, Vector3.zero);
-                return WorldBounds();
-            }
-        }
-
-        internal virtual Bounds WorldBounds()
-        {
-            return new Bounds(transform.position, Vector3.zero);
-        }
 
         /// <summary>Distance along the ray to where it enters the collider, if it does (at or after the origin).</summary>
         internal virtual bool Intersect(Ray ray, float maxDistance, out RaycastHit hit)
@@ -54,19 +23,6 @@ namespace UnityEngine
     {
         public Vector3 center = Vector3.zero;
         public Vector3 size = Vector3.one;
-
-        internal override Bounds WorldBounds()
-        {
-            Transform t = transform;
-            Vector3 e = size * 0.5f;
-            Bounds b = new Bounds(t.TransformPoint(center), Vector3.zero);
-            for (int i = 0; i < 8; i++)
-            {
-                Vector3 corner = center + new Vector3((i & 1) != 0 ? e.x : -e.x, (i & 2) != 0 ? e.y : -e.y, (i & 4) != 0 ? e.z : -e.z);
-                b.Encapsulate(t.TransformPoint(corner));
-            }
-            return b;
-        }
 
         internal override bool Intersect(Ray ray, float maxDistance, out RaycastHit hit)
         {
@@ -108,43 +64,10 @@ namespace UnityEngine
 
     public static partial class Physics
     {
-        /// <summary>Every layer but Ignore Raycast (2).</summary>
-        public const int DefaultRaycastLayers = ~(1 << 2);
-
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo)
-        {
-            return Raycast(ray, out hitInfo, float.PositiveInfinity, DefaultRaycastLayers);
-        }
-
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
-        {
-            return Raycast(ray, out hitInfo, maxDistance, DefaultRaycastLayers);
-        }
-
-        /// <summary>The nearest enabled collider of an active scene object on a layer of the mask.</summary>
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance, int layerMask)
-        {
-            hitInfo = new RaycastHit();
-            bool found = false;
-            foreach (Object o in Object.FindObjectsOfType(typeof(Collider)))
-            {
-                Collider c = (Collider)o;
-                RaycastHit hit;
-                if (!c.enabled || (layerMask & (1 << c.gameObject.layer)) == 0)
-                    continue;
-                if (c.Intersect(ray, maxDistance, out hit) && (!found || hit.distance < hitInfo.distance))
-                {
-                    hitInfo = hit;
-                    found = true;
-                }
-            }
-            return found;
-        }
     }
 
     public partial class Renderer : Component
     {
-        public bool enabled = true;
     }
 
     public partial class MeshRenderer : Renderer

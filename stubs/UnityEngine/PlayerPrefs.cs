@@ -41,24 +41,12 @@ namespace UnityEngine
         }
 
         public static void SetInt(string key, int value) { lock (s_Lock) { Store d = Data; Remove(d, key); d.Int[key] = value; } }
-        public static void SetFloat(string key, float value) { lock (s_Lock) { Store d = Data; Remove(d, key); d.Float[key] = value; } }
         public static void SetString(string key, string value) { lock (s_Lock) { Store d = Data; Remove(d, key); d.String[key] = value; } }
 
-        public static int GetInt(string key) { return GetInt(key, 0); }
         public static int GetInt(string key, int defaultValue) { lock (s_Lock) { int v; return Data.Int.TryGetValue(key, out v) ? v : defaultValue; } }
-        public static float GetFloat(string key) { return GetFloat(key, 0f); }
-        public static float GetFloat(string key, float defaultValue) { lock (s_Lock) { float v; return Data.Float.TryGetValue(key, out v) ? v : defaultValue; } }
-        public static string GetString(string key) { return GetString(key, ""); }
         public static string GetString(string key, string defaultValue) { lock (s_Lock) { string v; return Data.String.TryGetValue(key, out v) ? v : defaultValue; } }
 
-        public static bool HasKey(string key)
-        {
-            lock (s_Lock) { Store d = Data; return d.Int.ContainsKey(key) || d.Float.ContainsKey(key) || d.String.ContainsKey(key); }
-        }
-
         public static void DeleteKey(string key) { lock (s_Lock) Remove(Data, key); }
-
-        public static void DeleteAll() { lock (s_Lock) { Data.Int.Clear(); s_Store.Float.Clear(); s_Store.String.Clear(); } }
 
         public static void Save()
         {

@@ -104,7 +104,6 @@ namespace UnityEngine
         readonly string path;
         readonly Type type;
         Object loaded;
-        int frames;
 
         internal ResourceRequest(string path, Type type)
         {
@@ -117,32 +116,19 @@ namespace UnityEngine
         {
             get
             {
-                Finish();
+                LoadNow(Load);
                 return loaded;
             }
         }
 
-        /// <summary>Half way on its first frame, loaded on the next.</summary>
         protected internal override void OnFrame()
         {
-            if (++frames == 1)
-                SetProgress(0.5f);
-            else
-                Finish();
+            LoadOnSecondFrame(Load);
         }
 
-        void Finish()
+        void Load()
         {
-            if (isDone)
-                return;
-            try
-            {
-                loaded = Resources.Load(path, type);
-            }
-            finally
-            {
-                Complete();
-            }
+            loaded = Resources.Load(path, type);
         }
     }
 }

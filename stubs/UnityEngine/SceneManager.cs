@@ -1,6 +1,6 @@
 // Stand-in for UnityEngine.SceneManagement's SceneManager, Scene and LoadSceneMode (the engine and the game's
-// scenes are not here): every scene is an empty placeholder known by its name (build index in order of first
-// use; the start scene, "Start", is 0). Loading one (Single) destroys the scene's root objects except those
+// scenes are not here): every scene is an empty placeholder known by its name (the start scene is "Start").
+// Loading one (Single) destroys the scene's root objects except those
 // marked DontDestroyOnLoad and makes it the active scene; Additive adds it beside the others. LoadScene takes
 // effect on the next frame; LoadSceneAsync's progress goes 0.3, 0.6, 0.9 over the next frames, waits at 0.9
 // while allowSceneActivation is false, then the scene is activated and the operation done.
@@ -23,29 +23,9 @@ namespace UnityEngine.SceneManagement
             get { return m_Data != null ? m_Data.name : null; }
         }
 
-        public int buildIndex
-        {
-            get { return m_Data != null ? m_Data.buildIndex : -1; }
-        }
-
         public bool isLoaded
         {
             get { return m_Data != null && m_Data.loaded; }
-        }
-
-        /// <summary>The active scene's root objects (DontDestroyOnLoad ones excepted); other scenes are empty.</summary>
-        public GameObject[] GetRootGameObjects()
-        {
-            List<GameObject> roots = new List<GameObject>();
-            if (isLoaded && m_Data == SceneManager.active)
-            {
-                foreach (GameObject go in EngineLoop.GetRootGameObjects())
-                {
-                    if (!go.m_DontDestroyOnLoad)
-                        roots.Add(go);
-                }
-            }
-            return roots.ToArray();
         }
     }
 
@@ -54,28 +34,16 @@ namespace UnityEngine.SceneManagement
         internal sealed partial class SceneData
         {
             public string name;
-            public int buildIndex;
             public bool loaded;
         }
 
-        static readonly List<string> buildNames = new List<string> { "Start" };
         static readonly List<SceneData> loadedScenes = new List<SceneData>();
         internal static SceneData active;
 
         static SceneManager()
         {
-            active = new SceneData { name = "Start", buildIndex = 0, loaded = true };
+            active = new SceneData { name = "Start", loaded = true };
             loadedScenes.Add(active);
-        }
-
-        public static Scene GetActiveScene()
-        {
-            return new Scene { m_Data = active };
-        }
-
-        public static void LoadScene(string sceneName)
-        {
-            LoadScene(sceneName, LoadSceneMode.Single);
         }
 
         /// <summary>Loads the scene at the next frame.</summary>
@@ -83,11 +51,6 @@ namespace UnityEngine.SceneManagement
         {
             if (CheckName(sceneName))
                 new SceneOperation(sceneName, mode, true);
-        }
-
-        public static AsyncOperation LoadSceneAsync(string sceneName)
-        {
-            return LoadSceneAsync(sceneName, LoadSceneMode.Single);
         }
 
         public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode)
@@ -122,13 +85,7 @@ namespace UnityEngine.SceneManagement
 
         static void Activate(string sceneName, LoadSceneMode mode)
         {
-            int index = buildNames.IndexOf(sceneName);
-            if (index < 0)
-            {
-                index = buildNames.Count;
-                buildNames.Add(sceneName);
-            }
-            SceneData scene = new SceneData { name = sceneName, buildIndex = index, loaded = true };
+            SceneData scene = new SceneData { name = sceneName, loaded = true };
             if (mode == LoadSceneMode.Single)
             {
                 DestroySceneRoots();
