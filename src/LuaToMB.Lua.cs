@@ -11,15 +11,16 @@ using intptr_t = System.IntPtr;
 ///
 /// Privedex.MB.Load(uri) and LoadData(json, bytes) return ids, rows, fields:
 ///   ids    IdColumn userdata: ids[id] is the row with that id (ids above 0), #ids the row count,
-///          pairs(ids)/ipairs(ids) walk (position, row) in file order;
+///          Privedex.MB.IdColumn.__pairs(ids) gives the iterator over (position, row) in file
+///          order (Lua 5.1's pairs and ipairs do not read __pairs/__ipairs);
 ///   rows   the rows in file order, rows[i] (the table behind ids);
 ///   fields field name -> column number (1-based, the order of the config's fields).
 /// A row is a table keyed by field name: int and float cells are numbers, strings are strings
-/// (backslash-n becomes a newline), int[] and float[] cells are Array userdata (a[i], #a, pairs;
-/// 0-based unless MBArray_SetZeroIndex(false)), string[] cells are 1-based tables, and a name
-/// given to several columns holds an ArrayMulti userdata of those columns' cells. A column that is
-/// mostly empty keeps its empty cells out of the rows; they read the default (0, "", empty array)
-/// through the rows' shared metatable.
+/// (backslash-n becomes a newline), int[] and float[] cells are Array userdata (a[i], #a,
+/// Privedex.MB.Array.__pairs(a); 0-based until Privedex.MB.Array.SetZeroIndex(false)), string[]
+/// cells are 1-based tables, and a name given to several columns holds an ArrayMulti userdata of
+/// those columns' cells. A column that is mostly empty keeps its empty cells out of the rows; they
+/// read the default (0, "", empty array) through the rows' shared metatable.
 /// Privedex.MB.Index(ids, id) gives the position of the row with that id and makes it the current
 /// line, GetCell(column) reads the current line's cell in that column, and CopyLine(row) (the
 /// current line when row is not a table) gives a plain table copy of a row, arrays included.

@@ -59,7 +59,7 @@ unsafe partial class LuaToMB
 
     /// <summary>
     /// Tables loaded ahead of time, keyed by uri. Context.GetTable takes each entry out once, and
-    /// Context.Dispose drops the whole dictionary.
+    /// Clear drops the whole dictionary.
     /// </summary>
     internal static Dictionary<string, RawTable> cacheTables;
 
@@ -475,6 +475,7 @@ unsafe partial class LuaToMB
             LuaRgsHelper.FunctionX("__index", MBArray_Index);
             LuaRgsHelper.FunctionX("__len", MBArray_Count);
             LuaRgsHelper.FunctionX("__tostring", MBArray_tostring);
+            LuaRgsHelper.FunctionX("SetZeroIndex", MBArray_SetZeroIndex);
 
             using (var _x = LuaToAddonMgr.MakeGuard())
             {
@@ -569,6 +570,8 @@ unsafe partial class LuaToMB
         {
             mContext.Dispose();
             mContext = null;
+            // Also drops every preloaded table that has not been used yet.
+            cacheTables = null;
         }
         return 0;
     }
@@ -1205,8 +1208,6 @@ unsafe partial class LuaToMB
                 }
             }
             rawTable.Dispose();
-            // Also drops every preloaded table that has not been used yet.
-            cacheTables = null;
         }
 
         /// <summary>

@@ -483,21 +483,21 @@ namespace Waste
 		}
 
 		/// <summary>
-		/// Rewrites the buffer in place, turning each backslash followed by a newline into a single
-		/// newline, and returns the shortened length; for example "a\\\nb" (4 chars) becomes "a\nb"
+		/// Rewrites the buffer in place, turning each backslash followed by 'n' into a single
+		/// newline, and returns the shortened length; for example "a\\nb" (4 chars) becomes "a\nb"
 		/// (3 chars).
 		/// </summary>
 		public static unsafe int MakeStringNewline(char* p, int c)
 		{
 			int loop = c - 1;
 			for (int i = 0; i < loop; ++i) {
-				if (p[i] == '\\' && p[i + 1] == '\n') {
+				if (p[i] == '\\' && p[i + 1] == 'n') {
 					p[i] = '\n';
 					int j = i + 2;
 					++i;
 					while (j < c) {
 						char ch = p[j];
-						if (ch == '\\' && j < loop && p[j + 1] == '\n') {
+						if (ch == '\\' && j < loop && p[j + 1] == 'n') {
 							p[i++] = '\n';
 							j += 2;
 						} else {
