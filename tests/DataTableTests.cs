@@ -16,21 +16,14 @@ public class DataTableTests : IDisposable
         { ""name"": ""name"", ""type"": ""string"" }, { ""name"": ""items"", ""type"": ""int[]"" }, { ""name"": ""rates"", ""type"": ""float[]"" }, { ""name"": ""tags"", ""type"": ""string[]"" } ], ";
     const string Text = "id\tspeed\tname\titems\trates\ttags\n7\t1.5\tseven\t10#20#30\t0.5#1.25\ta#b\n3\t-2.25\tthree\t4\t2\tc\n";
 
-    readonly StartedGame game;
     readonly string dir = Path.Combine(Path.GetTempPath(), "mb-tests-" + Guid.NewGuid().ToString("N"));
-    readonly int errors;
-
     public DataTableTests(StartedGame game)
     {
-        this.game = game;
-        errors = game.Errors.Count;
         Directory.CreateDirectory(dir);
     }
 
-    // The error paths log errors on purpose; they are not the start's.
     public void Dispose()
     {
-        game.Errors.RemoveRange(errors, game.Errors.Count - errors);
         Directory.Delete(dir, true);
     }
 

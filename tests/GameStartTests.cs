@@ -8,15 +8,16 @@ using Xunit;
 // needs the running game: the engine, Lua and the asset system are process-wide.
 public class StartedGame
 {
-    public readonly List<string> Errors = new List<string>();
+    public readonly List<string> Errors = new List<string>(); // logged during the start
     public readonly string Persistent = Path.Combine(Path.GetTempPath(), "game-tests-" + Guid.NewGuid().ToString("N"));
 
     public StartedGame()
     {
-        Application.logMessageReceived += (text, trace, type) =>
+        LogCallback record = (text, trace, type) =>
         {
             if (type != LogType.Log && type != LogType.Warning) { Errors.Add(text); }
         };
+        Application.logMessageReceived += record;
         int frames;
         GameApp.GameChoose mode;
         Assert.True(Player.Configure(new[] { "--data", DataDir(), "--persistent", Persistent }, out frames, out mode));
@@ -25,6 +26,7 @@ public class StartedGame
         {
             EngineLoop.RunFrame();
         }
+        Application.logMessageReceived -= record;
     }
 
     public static string DataDir()
