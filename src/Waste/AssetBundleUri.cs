@@ -177,7 +177,7 @@ namespace Waste
             if (!VerifyDir(dir))
                 return;
             File.Copy(file, dir + Path.GetFileName(file), true);
-            FWDebugUtil.Log("AssetBundleUri.SaveImg2Gallery : {0}", file);
+            FWDebugUtil.Log("AssetBundleUri.SaveImg2Gallery : {0} copied to {1}", file, dir);
         }
     }
 }
