@@ -339,9 +339,9 @@ internal class GoogleMobileAdsComponent : MonoBehaviour
     {
         AndroidJavaClass jc_ = new AndroidJavaClass("com.unity3d.player.UnityPlayer");
         AndroidJavaObject jo_ = jc_.GetStatic<AndroidJavaObject>("currentActivity");
-        // mShowingBanner is left unchanged here, so a later ShowBanner is skipped until a load
-        // failure resets the flag.
+        // Clearing the flag lets a later ShowBanner show the banner again.
         jo_.Call("AdmobCloseBanner");
+        mShowingBanner = false;
     }
 
     public void ShowRewardBasedVideo()

@@ -1,7 +1,7 @@
 // Stand-in for UnityEngine's AndroidJavaClass and AndroidJavaObject (the engine and the Java side are not
 // here): they stand in for the game's Java activity. Every static field read and method call is logged;
 // a method call also raises AndroidJavaObject.OnCall(methodName, args), through which the stand-ins of the
-// ad network and consent form (in partials of their own) answer the C# callbacks as the activity would.
+// ad network, consent form and store (AndroidJava.Services.cs) answer the C# callbacks as the activity would.
 // UnityPlayer.currentActivity is one shared activity object.
 using System;
 using System.Text;
