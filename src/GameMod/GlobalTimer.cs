@@ -8,8 +8,9 @@ namespace GameMod
 	/// <summary>
 	/// The per-frame service that scripts lean on: it counts Update ticks (tickUpdate), runs the
 	/// timers made by Privedex._Internal_CreateTimer, and steps the Lua collector while the Lua heap
-	/// is above luaGCTrigger KB. LuaToAddonMgr adds it to the GameApp object when the core module
-	/// loads; Unload removes it with its timers.
+	/// is above luaGCTrigger KB; it also drives the reload of changed addon files (LuaToLoadAddon).
+	/// LuaToAddonMgr adds it to the GameApp object when the core module loads; Unload removes it
+	/// with its timers.
 	/// </summary>
 	public class GlobalTimer : MonoBehaviour
 	{
@@ -82,6 +83,7 @@ namespace GameMod
 				t.updater.VCall(t.command);
 			}
 			StepLuaGC();
+			LuaToLoadAddon.Tick();
 		}
 
 		void StepLuaGC()
