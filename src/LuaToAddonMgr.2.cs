@@ -69,6 +69,7 @@ public partial class LuaToAddonMgr
 		LuaToHttpRequest.Register(m_L);
 		LuaToPrivedex.Register(m_L);
 		LuaToGameFunc.Register(m_L);
+		LuaToRandomFunc.Register(m_L);
 		LuaToCString.Register(m_L);
 
 		LuaToMB.Register(m_L);

@@ -51,6 +51,7 @@ namespace GameMod
 				LR.FunctionX("GetRandomName", GetRandomName);
 				LR.FunctionX("GetTickCount", GetTickCount);
                 LR.FunctionX("GetUpdateTickCount", GetUpdateTickCount);
+				LR.FunctionX("GetUnityTickCount", GetUnityTickCount);
 				LR.FunctionX("GetPerfTick", GetPerfTick);
 				LR.FunctionX("LoadScene", SceneLoad_Load);
 				LR.FunctionX("SceneLoad_GetProgress", SceneLoad_GetProgress);

@@ -10,6 +10,18 @@ namespace GameMod
 	/// </summary>
 	public class LuaToRandomFunc
     {
+        public static void Register(IntPtr L)
+        {
+            using (LuaRgsHelper.RgsModule rgs = LuaRgsHelper.RgsM(LuaToGameFunc.libName))
+            {
+                LuaRgsHelper.FunctionX("srand", srand);
+                LuaRgsHelper.FunctionX("rand_float_range", rand_float_range);
+                LuaRgsHelper.FunctionX("rand_float0", rand_float0);
+                LuaRgsHelper.FunctionX("rand_int", rand_int);
+                LuaRgsHelper.FunctionX("rand_float", rand_float);
+            }
+        }
+
         [MonoPInvokeCallback(typeof(LuaCSFunction))]
         private static int srand(IntPtr L)
         {
