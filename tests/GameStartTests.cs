@@ -13,20 +13,30 @@ public class StartedGame
 
     public StartedGame()
     {
+        Errors.AddRange(ErrorsOf(() =>
+        {
+            int frames;
+            GameApp.GameChoose mode;
+            Assert.True(Player.Configure(new[] { "--data", DataDir(), "--persistent", Persistent }, out frames, out mode));
+            Player.StartScene(mode);
+            for (int f = 0; f < 300 && !GameGlobal.IsAppStarted; ++f)
+            {
+                EngineLoop.RunFrame();
+            }
+        }));
+    }
+
+    // The errors logged while act runs.
+    public static List<string> ErrorsOf(Action act)
+    {
+        var errors = new List<string>();
         LogCallback record = (text, trace, type) =>
         {
-            if (type != LogType.Log && type != LogType.Warning) { Errors.Add(text); }
+            if (type != LogType.Log && type != LogType.Warning) { errors.Add(text); }
         };
         Application.logMessageReceived += record;
-        int frames;
-        GameApp.GameChoose mode;
-        Assert.True(Player.Configure(new[] { "--data", DataDir(), "--persistent", Persistent }, out frames, out mode));
-        Player.StartScene(mode);
-        for (int f = 0; f < 300 && !GameGlobal.IsAppStarted; ++f)
-        {
-            EngineLoop.RunFrame();
-        }
-        Application.logMessageReceived -= record;
+        try { act(); } finally { Application.logMessageReceived -= record; }
+        return errors;
     }
 
     public static string DataDir()

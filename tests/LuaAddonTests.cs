@@ -17,16 +17,6 @@ public class LuaAddonTests
     readonly StartedGame game;
     public LuaAddonTests(StartedGame game) { this.game = game; }
 
-    // The errors act logged, taken out of the game's list (which is for the start's own errors).
-    internal static List<string> ErrorsOf(StartedGame game, Action act)
-    {
-        int n = game.Errors.Count;
-        act();
-        List<string> e = game.Errors.GetRange(n, game.Errors.Count - n);
-        game.Errors.RemoveRange(n, e.Count);
-        return e;
-    }
-
     // A data folder of addon files (Application.dataPath while the test runs), its addons listed
     // in the game's addon table as the manifest lists them.
     sealed class TempData : IDisposable
@@ -74,7 +64,7 @@ public class LuaAddonTests
             Assert.Equal(top, LuaDLL.lua_gettop(LuaToAddonMgr.m_L));
             Assert.Equal(new object[] { "hi2!" }, Run("return addon_test.Last"));
 
-            List<string> errors = ErrorsOf(game, () =>
+            List<string> errors = StartedGame.ErrorsOf(() =>
             {
                 Assert.False(LuaToAddonMgr.CallCheck("addon_nope", "Greet"));
                 Assert.Equal(new object[] { false }, Run("return Privedex.LoadModule('addon_nope')"));

@@ -67,7 +67,7 @@ public class PrivedexCoreTests
         object[] alive = Run("return Privedex.Check(Doomed)");
         UnityEngine.Object.DestroyImmediate(go);
         object[] r = null;
-        List<string> errors = LuaAddonTests.ErrorsOf(game, () => r = Run(@"local ok, err = Privedex.PCall(function() error('boom 7') end)
+        List<string> errors = StartedGame.ErrorsOf(() => r = Run(@"local ok, err = Privedex.PCall(function() error('boom 7') end)
             local dead = Privedex.Check(Doomed)
             Doomed = nil
             return ok, err, Privedex.Check(0), dead"));
