@@ -67,7 +67,7 @@ namespace GameMod
             AssetBundleManager.Xpq3AssetInfo assetInfo = AssetBundleManager.GetAssetInfo(assetName);
             // Prefabs that came from a bundle are destroyed. Everything else goes through
             // Resources.UnloadAsset, which Unity does not allow on prefab GameObjects.
-            if (assetInfo.sourceType == (byte)AssetBundleManager.SourceType.AssetBundle && assetInfo.assetType == (byte)AssetBundleManager.LoadType.PrefabRef)
+            if (assetInfo.sourceType != (byte)AssetBundleManager.SourceType.Resources && asset is GameObject)
             {
                 UnityEngine.Object.Destroy(asset);
             }
