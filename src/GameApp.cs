@@ -257,6 +257,8 @@ class GameAppLoad
         GameApp.PreQualityDoInit();
         Waste.AssetBundleManager.Init();
         Waste.AssetBundleWorker.Init();
+        // The player's saved settings, which the sound calls read and write from here on.
+        GameGlobal.OnBeginScene();
         FWDebugUtil.LogNote("[GameAppLoad] basic init done");
         yield return null;
 
