@@ -42,13 +42,12 @@ public class SoundTests
     [Fact]
     public void AnUnknownSoundIdOrNameGivesNoHandle()
     {
-        int errors = game.Errors.Count;
-        object[] r = LuaToolkitTests.Run(@"local P = Privedex
+        object[] r = null;
+        var errors = StartedGame.ErrorsOf(() => r = LuaToolkitTests.Run(@"local P = Privedex
             return P.Game_PlaySound(9999), P.Game_PlaySound('sound/none'), P.Game_PlayMusic(9999, true),
-                P.Game_PlayMusic('sound/none', true), P.Game_IsSoundPlaying(0)");
+                P.Game_PlayMusic('sound/none', true), P.Game_IsSoundPlaying(0)"));
         Assert.Equal(new object[] { 0.0, 0.0, 0.0, 0.0, false }, r);
         // The name is reported as the asset system reports a name it cannot load, and once.
-        Assert.Equal(new[] { "Asset Error : Commit null sound/none" }, game.Errors.Skip(errors));
-        game.Errors.RemoveRange(errors, game.Errors.Count - errors);
+        Assert.Equal(new[] { "Asset Error : Commit null sound/none" }, errors);
     }
 }
