@@ -395,7 +395,6 @@ static class GameAppVers
 
     public static void StartUpdate()
     {
-        CheckFirstRun();
         GameUpdater.Init();
     }
     public static void CheckFirstRun()
@@ -506,6 +505,9 @@ static class GameAppVers
     }
     public static void PreloadUpdateBundle()
     {
+        // The first run after an app upgrade wipes the previous version's downloads before the
+        // config and the updater bundle are read from the update directory.
+        CheckFirstRun();
         if (!LoadConfig()) { return; }
         GameUpdater.PreloadUpdateBundle();
     }

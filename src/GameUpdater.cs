@@ -213,9 +213,9 @@ public class GameUpdater : MonoBehaviour {
 					}
 					
 					DbgLogErr("download got exception: ({0}){1}", ex.GetType().ToString(), ex.Message);
-					// Errors are reported through the helper, but asynTask is not pointed at it
-					// here. Whether the script sees the error depends on which task asynTask
-					// already holds.
+					// The error is reported through the helper, which becomes the current task so
+					// that onDownloadFinished sees it.
+					mInstance.asynTask = StreamCopyHelper.instance;
 					StreamCopyHelper.instance.fireError(ex.Message);
 				}
 			} else {
@@ -390,9 +390,8 @@ public class GameUpdater : MonoBehaviour {
 				catch (System.Exception ex)
 				{
 					FWDebugUtil.LogError("moveFile failed, {0} ({1} => {2})", ex.Message, fpath, tpath);
-					// This returns true even when the move failed, so the script cannot detect a
-					// failure from the result alone. The same applies to copyFile.
-					LuaDLL.lua_pushboolean(L, true);
+					// A failed move returns false, as does a failed copyFile.
+					LuaDLL.lua_pushboolean(L, false);
 				}
 			}
 			else
@@ -492,7 +491,7 @@ public class GameUpdater : MonoBehaviour {
 				catch (System.Exception ex)
 				{
 					DbgLogErr("copyFile failed, {0} ({1} => {2})", ex.Message, fpath, tpath);
-					LuaDLL.lua_pushboolean(L, true);
+					LuaDLL.lua_pushboolean(L, false);
 				}
 			}
 			else
@@ -969,6 +968,7 @@ public class GameUpdater : MonoBehaviour {
                             if (LuaDLL.lua_pcall(L, 1, 0, -3) != 0)
                             {
                                 DbgError(LuaDLL.lua_tostring(L, -1));
+                                LuaDLL.lua_pop(L, 1);
                             }
                         }
                         else
@@ -984,6 +984,7 @@ public class GameUpdater : MonoBehaviour {
                             if (LuaDLL.lua_pcall(L, 0, 0, -2) != 0)
                             {
                                 DbgError(LuaDLL.lua_tostring(L, -1));
+                                LuaDLL.lua_pop(L, 1);
                             }
                         }
                         else
@@ -1017,9 +1018,10 @@ public class GameUpdater : MonoBehaviour {
                     }
 
                     // The two arguments are the error flag and text, or two nils when no task was
-                    // created. The one result left on the stack is what the loop condition tests
-                    // next.
-                    if (LuaDLL.lua_pcall(L, 2, 1, -3) != 0)
+                    // created; the traceback sits below the function and both, at -4. The one
+                    // result left on the stack (or the error message) is what the loop condition
+                    // tests next.
+                    if (LuaDLL.lua_pcall(L, 2, 1, -4) != 0)
                     {
                         DbgError(LuaDLL.lua_tostring(L, -1));
                     }
@@ -1152,6 +1154,7 @@ public class GameUpdater : MonoBehaviour {
 	
 	private static void DbgNote(string msg)
 	{
+		FWDebugUtil.Log(msg);
 	}
 	
 	private static void DbgError(string msg)
@@ -1159,6 +1162,7 @@ public class GameUpdater : MonoBehaviour {
 		if (string.IsNullOrEmpty(msg)) {
 			return;
 		}
+		FWDebugUtil.LogError(msg);
 	}
 	
 	public static void DbgLog(string msg, params object[] args)
@@ -1325,10 +1329,10 @@ public class GameUpdater : MonoBehaviour {
 		{
 			val = m_ProgressBar.value;
             prg = SceneLoad.progress * 0.5f;
-			// The gap is what is still missing when the scene's half is counted in. With the bar
-			// at 0.6 and scene progress at 0.4, giving 0.2, the gap is 0.2, so the bar moves 2
-			// steps of 0.1.
-			float v = Mathf.Clamp01(1 - val - prg);
+			// The gap is how far the bar lags behind the update's half plus the scene's half. With
+			// the bar at 0.6 and scene progress at 0.6, giving 0.3, the gap is 0.2, so the bar
+			// moves 2 steps of 0.1.
+			float v = Mathf.Clamp01(0.5f + prg - val);
 			
             int t = Mathf.CeilToInt(v * 10);
             int n = 1;

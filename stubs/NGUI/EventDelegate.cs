@@ -1,6 +1,6 @@
 // Stand-in for NGUI's EventDelegate (NGUI is not here): one void() callback in a List<EventDelegate> such as
-// UIButton.onClick or UIToggle.onChange; Execute runs a list in order (one-shot entries are dropped after their
-// run).
+// UIButton.onClick or UIToggle.onChange, given in code or, as a prefab wires it, by a behaviour and the name of
+// its method (mTarget, mMethodName); Execute runs a list in order (one-shot entries are dropped after their run).
 using System;
 using System.Collections.Generic;
 
@@ -12,16 +12,29 @@ public partial class EventDelegate
     public bool oneShot = false;
 
     [NonSerialized] Callback mCallback;
+    [UnityEngine.SerializeField] UnityEngine.MonoBehaviour mTarget;
+    [UnityEngine.SerializeField] string mMethodName;
 
+    public EventDelegate() { }
 
     public EventDelegate(Callback call) { mCallback = call; }
+
+    Callback callback
+    {
+        get
+        {
+            if (mCallback == null && (object)mTarget != null && !string.IsNullOrEmpty(mMethodName))
+                mCallback = (Callback)Delegate.CreateDelegate(typeof(Callback), mTarget, mMethodName);
+            return mCallback;
+        }
+    }
 
     // A callback bound to a disabled behaviour does not run, as in NGUI.
     public bool isEnabled
     {
         get
         {
-            if (mCallback == null) return false;
+            if (callback == null) return false;
             UnityEngine.Behaviour b = mCallback.Target as UnityEngine.Behaviour;
             return (object)b == null || b.enabled;
         }
@@ -29,7 +42,7 @@ public partial class EventDelegate
 
     public bool Execute()
     {
-        if (mCallback == null) return false;
+        if (callback == null) return false;
         mCallback();
         return true;
     }

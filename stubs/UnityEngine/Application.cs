@@ -1,6 +1,7 @@
 // Stand-in for UnityEngine's Application (the engine is not here): paths, platform, language, frame rate and the
-// other settings are plain settable properties (the player sets them from its options); Quit() asks the player
-// to stop (EngineLoop.QuitRequested); OpenURL logs the address; logMessageReceived is raised by Debug.Log*.
+// other settings are plain settable properties (the player sets them from its options); internetReachability is
+// this machine's network state; Quit() asks the player to stop (EngineLoop.QuitRequested); OpenURL logs the
+// address; logMessageReceived is raised by Debug.Log*.
 using System.IO;
 
 namespace UnityEngine
@@ -51,7 +52,11 @@ namespace UnityEngine
 
         public static RuntimePlatform platform { get; set; } = RuntimePlatform.LinuxPlayer;
         public static SystemLanguage systemLanguage { get; set; } = SystemLanguage.English;
-        public static NetworkReachability internetReachability { get; set; } = NetworkReachability.ReachableViaLocalAreaNetwork;
+        // This machine's connection: a network interface other than loopback is up, or none.
+        public static NetworkReachability internetReachability
+        {
+            get { return System.Net.NetworkInformation.NetworkInterface.GetIsNetworkAvailable() ? NetworkReachability.ReachableViaLocalAreaNetwork : NetworkReachability.NotReachable; }
+        }
         public static ThreadPriority backgroundLoadingPriority { get; set; } = ThreadPriority.BelowNormal;
         public static bool isMobilePlatform { get { return platform == RuntimePlatform.Android || platform == RuntimePlatform.IPhonePlayer; } }
         public static bool isPlaying { get; set; } = true;
