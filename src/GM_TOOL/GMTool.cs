@@ -464,7 +464,7 @@ namespace GM_TOOL {
 
 			string json = JsonMapper.ToJson (GMConfigData);
 			
-			System.IO.File.WriteAllText(log_path, json, System.Text.Encoding.Default);
+			System.IO.File.WriteAllText(log_path, json, new System.Text.UTF8Encoding(false));
 		}
 		public static string LoadConfig (string name)
 		{
@@ -574,6 +574,12 @@ namespace GM_TOOL {
 
 			string jsonString = jArray.ToJson ();
 			
+			// Until the stream is up the packet waits in the cache, which OnConnect sends.
+			if (instance.m_tcpstream == null)
+			{
+				lock (async_locker) { pc.Add (jsonString); }
+				return;
+			}
 			instance.SendText(jsonString);
 		}
 
