@@ -179,7 +179,7 @@ namespace GameMod
         [MonoPInvokeCallback(typeof(LuaCSFunction))]
         static int GetFPS(IntPtr L)
         {
-            LuaRgsHelper.Put(GameGlobal.FPS);
+            LuaRgsHelper.Put(GameApp.GetFPS());
             return 1;
         }
         [MonoPInvokeCallback(typeof(LuaCSFunction))]
@@ -187,6 +187,7 @@ namespace GameMod
         {
             int fps = LuaRgsHelper.Get<int>(1);
             GameGlobal.FPS = fps;
+            GameApp.SetFPS(fps);
             return 0;
         }
         /// <summary>
@@ -288,6 +289,7 @@ namespace GameMod
 			{
                 GameDefine.clickSize[1] = list0[1];
 			}
+			SharedList<float>.PutList(list0);
 			return 0;
         }
         [MonoPInvokeCallback(typeof(LuaCSFunction))]
@@ -344,7 +346,7 @@ namespace GameMod
 				return 1;
 			}
 			string id = LuaRgsHelper.Get<string>(1);
-			var v = cfg[id];
+			var v = cfg.ContainKey(id) ? cfg[id] : null;
 			if (v != null) {
 				LuaRgsHelper.Put(v.AsString);
 			}
