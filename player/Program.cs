@@ -40,22 +40,44 @@ public static class Player
                 case "--frames": frames = int.Parse(v); break;
                 case "--platform": Application.platform = Enum.Parse<RuntimePlatform>(v, true); break;
                 case "--language": Application.systemLanguage = Enum.Parse<SystemLanguage>(v, true); break;
+                case "--input": InputDevice.Load(v); break;
                 default: Console.Error.WriteLine("unknown option " + args[i]); return false;
             }
         }
         return true;
     }
 
-    // The start scene: the GameApp object, with gamePlay set before it wakes.
+    // The start scene: NGUI's UI root and the GameApp object, with gamePlay set before it wakes.
     public static GameApp StartScene(GameApp.GameChoose mode)
     {
         PointGMToolAtThisMachine();
+        UIRootOfTheScene();
         var go = new GameObject("GameApp");
         go.SetActive(false);
         var app = go.AddComponent<GameApp>();
         app.gamePlay = mode;
         go.SetActive(true);
         return app;
+    }
+
+    // The UI root as NGUI sets one up, on the UI layer (5): a UIRoot fitting a 1080x1920 screen, and
+    // below it the orthographic Camera that draws the layer and the UICamera that sends it the touches.
+    static void UIRootOfTheScene()
+    {
+        var root = new GameObject("UI Root");
+        root.layer = 5;
+        UIRoot uiRoot = root.AddComponent<UIRoot>();
+        uiRoot.scalingStyle = UIRoot.Scaling.Constrained;
+        uiRoot.manualWidth = 1080;
+        uiRoot.manualHeight = 1920;
+        var cam = new GameObject("Camera");
+        cam.layer = 5;
+        cam.transform.SetParent(root.transform, false);
+        Camera camera = cam.AddComponent<Camera>();
+        camera.orthographicSize = 1f;
+        camera.nearClipPlane = -10f;
+        camera.cullingMask = 1 << 5;
+        cam.AddComponent<UICamera>();
     }
 
     // The GM tool connects at start to GMTool.json's server_ip and falls back to an address on

@@ -45,6 +45,15 @@ public class GameApp : MonoBehaviour
         // not trigger pool growth.
         DG.Tweening.DOTween.SetTweensCapacity(400, 200);
 
+        // The scene's UI root: frames are created under it and the scripts' screen points go
+        // through its camera.
+        UIRoot[] roots = FindObjectsOfType<UIRoot>();
+        if (roots.Length > 0)
+        {
+            M5UI2DParent.ParentCanvas = roots[0].gameObject;
+            M5UI2DParent.NGUICamera = roots[0].GetComponentInChildren<UICamera>(true);
+        }
+
         //MonoBirth
         LowMemoryManager.Load(gameObject);
         GM_TOOL.TcpClient.Load(gameObject);

@@ -57,7 +57,8 @@ public class LuaCSFrame : LuaToVariables
 	}
 
 	/// <summary>
-	/// peltatro.GetCurTime() of the last hide or show.
+	/// peltatro.GetCurTime() when the frame was last hidden; a shown frame is not fading out and
+	/// sorts after every hidden one (M5UI2DParent.gc looks at the first).
 	/// </summary>
 	public int GetFadeTime()
 	{
@@ -80,7 +81,7 @@ public class LuaCSFrame : LuaToVariables
 	public void BringToFront(float timer)
 	{
 		mBackground = false;
-		mFadeTime = peltatro.GetCurTime();
+		mFadeTime = int.MaxValue;
 		NGUITools.SetActive(gameObject, true);
 		UIPanel p = panel;
 		if (p == null)

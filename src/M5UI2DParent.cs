@@ -309,6 +309,7 @@ public static class M5UI2DParent
             ClearEventAndFrame(cc1);
             // cc1.name is the GameObject name, which GetOrCreateFrame set to the cache key.
             childsCSFrame.Remove(cc1.name);
+            NGUI.ToLua.LuaToNGUI.Unref(LuaToAddonMgr.m_L, cc1.name);
             DestroyGameObject(cc1.gameObject);
         }
     }

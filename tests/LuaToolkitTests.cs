@@ -16,7 +16,7 @@ public class LuaToolkitTests
         Assert.True(GameGlobal.IsAppStarted);
     }
 
-    static void Register(string module, params (string name, LuaCSFunction fn)[] fns)
+    internal static void Register(string module, params (string name, LuaCSFunction fn)[] fns)
     {
         using (RgsM(module))
         {
@@ -25,7 +25,7 @@ public class LuaToolkitTests
     }
 
     // Runs a chunk and hands back its results as the toolkit reads them (Get<object>).
-    static object[] Run(string chunk)
+    internal static object[] Run(string chunk)
     {
         IntPtr L = LuaToAddonMgr.m_L;
         int top = LuaDLL.lua_gettop(L);

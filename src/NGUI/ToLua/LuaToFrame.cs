@@ -192,9 +192,7 @@ namespace NGUI.ToLua
 			{
 				LuaDLL.luaL_error(L, "invalid arguments to method: Frame:SetFrameLevel");
 			}
-			// Declares one result though nothing is pushed, so the caller receives whatever sits
-			// on top of the stack.
-			return 1;
+			return 0;
 		}
 
 		[MonoPInvokeCallback(typeof(LuaCSFunction))]

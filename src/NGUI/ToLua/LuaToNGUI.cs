@@ -69,6 +69,7 @@ namespace NGUI.ToLua
 			{
 				csFrameName = LuaRgsHelper.Get<string>(1);
 				M5UI2DParent.DestroyCSFrame(csFrameName);
+				Unref(L, csFrameName);
 			}
 			return 0;
 		}
