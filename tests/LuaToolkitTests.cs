@@ -16,7 +16,7 @@ public class LuaToolkitTests
         Assert.True(GameGlobal.IsAppStarted);
     }
 
-    static void Register(string module, params (string name, LuaCSFunction fn)[] fns)
+    internal static void Register(string module, params (string name, LuaCSFunction fn)[] fns)
     {
         using (RgsM(module))
         {
