@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Text.Json.Nodes;
 using UnityEngine;
@@ -8,6 +9,9 @@ using UnityEngine;
 // frames or until the game quits, then sends OnApplicationQuit.
 public static class Player
 {
+    // The frames after which PrintWidgets runs (--widgets N, repeatable).
+    static readonly HashSet<int> widgetFrames = new HashSet<int>();
+
     public static int Main(string[] args)
     {
         int frames;
@@ -17,6 +21,7 @@ public static class Player
         for (int f = 0; f < frames && !EngineLoop.QuitRequested; ++f)
         {
             EngineLoop.RunFrame();
+            if (widgetFrames.Contains(Time.frameCount)) { PrintWidgets(); }
         }
         EngineLoop.SendApplicationQuit();
         Debug.Log("player: quit after " + Time.frameCount + " frames");
@@ -41,10 +46,33 @@ public static class Player
                 case "--platform": Application.platform = Enum.Parse<RuntimePlatform>(v, true); break;
                 case "--language": Application.systemLanguage = Enum.Parse<SystemLanguage>(v, true); break;
                 case "--input": InputDevice.Load(v); break;
+                case "--widgets": widgetFrames.Add(int.Parse(v)); break;
                 default: Console.Error.WriteLine("unknown option " + args[i]); return false;
             }
         }
         return true;
+    }
+
+    // In place of a screen: each visible widget, one a line, with its path, its rectangle on the screen
+    // (left,bottom width x height, in the pixels of the input file), what it draws (a sprite name, a
+    // text, a texture), and "touch" when an enabled collider on it takes touches.
+    public static void PrintWidgets()
+    {
+        Debug.Log("player: widgets at frame " + Time.frameCount);
+        foreach (UIWidget w in UnityEngine.Object.FindObjectsOfType<UIWidget>())
+        {
+            Camera cam = NGUITools.FindCameraForLayer(w.gameObject.layer);
+            if (!w.isVisible || cam == null) { continue; }
+            Vector3 a = cam.WorldToScreenPoint(w.worldCorners[0]), b = cam.WorldToScreenPoint(w.worldCorners[2]);
+            string path = w.name;
+            for (Transform t = w.transform.parent; t != null; t = t.parent) { path = t.name + "/" + path; }
+            string draws = w is UISprite sp ? "sprite " + sp.spriteName
+                : w is UILabel lb ? "text \"" + lb.text.Replace("\n", "\\n") + "\""
+                : w is UITexture ? "texture" : w.GetType().Name;
+            Collider c = w.GetComponent<Collider>();
+            Debug.Log(string.Format("widget {0} {1:0},{2:0} {3:0}x{4:0} {5}{6}", path, Math.Min(a.x, b.x), Math.Min(a.y, b.y),
+                Math.Abs(b.x - a.x), Math.Abs(b.y - a.y), draws, c != null && c.enabled ? " touch" : ""));
+        }
     }
 
     // The start scene: NGUI's UI root and the GameApp object, with gamePlay set before it wakes.

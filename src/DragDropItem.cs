@@ -45,6 +45,11 @@ public class DragDropItem : UIDragDropItem
 		callbackFunc[k] = func;
 	}
 
+	public LuaFunction GetScriptFunc(string k)
+	{
+		return callbackFunc.GetValueOrDefault(k);
+	}
+
 	/// <summary>
 	/// Moves the item to pos (local), which becomes its station; stay keeps it Staying there.
 	/// </summary>

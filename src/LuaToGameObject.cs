@@ -261,8 +261,7 @@ public class LuaToGameObject
 			LuaRgsHelper.FunctionX("GO_RotateDegree", GO_RotateDegree);
 			LuaRgsHelper.FunctionX("GO_TweenRotate2D", GO_TweenRotate2D);
 			LuaRgsHelper.FunctionX("GO_SetScript", LuaToScriptObject.SetScript);
-			// GO_RemoveScript is bound to the same SetScript as GO_SetScript.
-			LuaRgsHelper.FunctionX("GO_RemoveScript", LuaToScriptObject.SetScript);
+			LuaRgsHelper.FunctionX("GO_RemoveScript", LuaToScriptObject.RemoveScript);
 			LuaRgsHelper.FunctionX("GO_ShakePosition", LuaToScriptObject.ShakePosition);
 			LuaRgsHelper.FunctionX("GO_SetSortedBehavior", GO_SetSortedBehavior);
 			LuaRgsHelper.FunctionX("GO_GetNGUILazyTexture", GetNGUILazyTexture);

@@ -57,6 +57,11 @@ public class NGUIScriptListener : UIEventListener
         }
     }
 
+    public LuaFunction GetScriptFunc(string k)
+    {
+        return callbackFunc.GetValueOrDefault(k);
+    }
+
     void ClearScriptFunc()
     {
         Dictionary<string, LuaFunction>.Enumerator ator = callbackFunc.GetEnumerator();
@@ -215,8 +220,22 @@ public class LuaToScriptObject
     public static int GetScript(IntPtr L)
     {
         LuaRgsHelper.luaL_argcheck(L, 2, "Usage: GetScript(\"type\")");
+        GameObject obj = LuaRgsHelper.GetGameObject(1);
+        if (obj == null)
+        {
+            LuaDLL.luaL_error(L, "invalid self to method: LuaToScriptObject:GetScript");
+            return 0;
+        }
 
-        return 0;
+        // The function SetScript keeps for the name, on the component it went to; nil when none.
+        string strHandler = LuaRgsHelper.Get<string>(2);
+        DragDropItem dropScript = GCOptimize.X_GetComponent<DragDropItem>(obj);
+        NGUIScriptListener scriptListener = GCOptimize.X_GetComponent<NGUIScriptListener>(obj);
+        LuaFunction func = dropScript != null ? dropScript.GetScriptFunc(strHandler) : null;
+        if (func == null && scriptListener != null)
+            func = scriptListener.GetScriptFunc(strHandler);
+        LuaRgsHelper.PutVarObject(func);
+        return 1;
     }
     [MonoPInvokeCallback(typeof(LuaCSFunction))]
     public static int RemoveScript(IntPtr L)

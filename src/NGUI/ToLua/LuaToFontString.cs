@@ -138,8 +138,13 @@ namespace NGUI.ToLua
 		[MonoPInvokeCallback(typeof(LuaCSFunction))]
 		static int get_Text(IntPtr L)
 		{
-			// Pushes nothing, so reading .text in script yields no value.
-			return 0;
+			var fs = LuaRgsHelper.Get<UILabel>(1);
+			if (fs == null)
+			{
+				LuaDLL.luaL_error(L, "Attempt to index text on a nil value");
+			}
+			LuaRgsHelper.Put(fs.text);
+			return 1;
 		}
 
 		/// <summary> 获取文字组件 Frame:GetFontString(Component, "fontname / childIndex") 返回SimpleFontString userdata</summary>
