@@ -1003,22 +1003,27 @@ public class BlockPuzzle : MonoBehaviour
 
         float ZoomRadio = BlocksFooter.footer.initFooter.zoom / BlocksFooter.footer.footer.zoom;
         int finish = 0;
+        int moving = 0;
         for (int i = 0; i < mBoxWidgetRoots.Count; i++) {
             var root = mBoxWidgetRoots[i];
             // Pre-placed vacancy pieces stay where they are and are not animated.
             if (root.mIsLockVacancy == true) {
                 continue;
             }
+            moving += 1;
             mBoxShadowRoots[i].gameObject.SetActive(false);
             mBoxWidgetRoots[i].mIsSet = false;
             mBoxWidgetRoots[i].SetOutline(false);
             MouseUpAnimation(mBoxInitRoots[i], mBoxWidgetRoots[i], Vector3.one * ZoomRadio, 0.18f, () =>
             {
                 finish += 1;
-                // SetPoints runs for every root only when the number of finished callbacks equals
-                // the total root count.
-                if (mBoxWidgetRoots.Count == finish) {
+                // Once every moving root is back, SetPoints re-reads the tray points of the roots
+                // in the tray; locked vacancy pieces keep their board points.
+                if (moving == finish) {
                     for (int j = 0; j < mBoxWidgetRoots.Count; j++) {
+                        if (mBoxWidgetRoots[j].mIsLockVacancy == true) {
+                            continue;
+                        }
                         mBoxWidgetRoots[j].SetPoints(drawPoint, false);
                         mBoxShadowRoots[j].SetPoints(drawPoint, false);
                         mBoxInitRoots[j].SetPoints(drawPoint, false);
@@ -1171,7 +1176,7 @@ public class BlockPuzzle : MonoBehaviour
             if (boardIndex < 0) {
                 isUsed = false;
             }
-            if (mBoardInfos[boardIndex].index < 0) {
+            else if (mBoardInfos[boardIndex].index < 0) {
                 isUsed = false;
             }
             else if (mBoardInfos[boardIndex].index >= 0) {

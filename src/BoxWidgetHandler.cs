@@ -501,9 +501,9 @@ public class BoxWidgetHandler : MonoBehaviour
                         puzzle.SetDragCurrentRoot(mWidgetRoot);
                     }
 
-                    // SetDragCurrentRoot can refuse this root. The press is then cancelled, so no
-                    // drag follows.
-                    if(puzzle.mCurrentRoot == null )
+                    // Without a puzzle, or when SetDragCurrentRoot refuses this root, the press is
+                    // cancelled, so no drag follows.
+                    if(puzzle == null || puzzle.mCurrentRoot == null )
                     {
                         mWidgetRoot = null;
                         mPressed = false;

@@ -161,11 +161,17 @@ public class BoxWidgetRoot : MonoBehaviour
         return true;
     }
 
+    int GetItemIndex(out BlockPoint gapPoint, List<BoardInfo> boardInfos, BlockPoint currentRootPoint, int index)
+    {
+        return GetItemIndex(mInitPoints, out gapPoint, boardInfos, currentRootPoint, index);
+    }
+
     /// <summary>
     /// Shifts each cell by the offset that moves cell 0 onto currentRootPoint, then returns that
-    /// cell's board index, or -1 when it is off the board.
+    /// cell's board index, or -1 when it is off the board. The tray-fit test (CheckVaildInitPosition)
+    /// maps the cells the same way.
     /// </summary>
-    int GetItemIndex(out BlockPoint gapPoint, List<BoardInfo> boardInfos, BlockPoint currentRootPoint, int index)
+    internal static int GetItemIndex(List<BlockPoint> mInitPoints, out BlockPoint gapPoint, List<BoardInfo> boardInfos, BlockPoint currentRootPoint, int index)
     {
         int x = currentRootPoint.x - mInitPoints[0].x;
         int y = currentRootPoint.y - mInitPoints[0].y;

@@ -65,19 +65,12 @@ public class CheckVaildInitPosition
     }
 
     /// <summary>
-    /// Unlike the piece widget, this has no hex column-parity correction, so cells are shifted by a
-    /// plain offset.
+    /// Cells are shifted as the piece widget shifts them when it is placed, hex column parity
+    /// included.
     /// </summary>
     int GetItemIndex(out BlockPoint gapPoint, List<BoardInfo> boardInfos, BlockPoint currentRootPoint, int index)
     {
-        int x = currentRootPoint.x - mInitPoints[0].x;
-        int y = currentRootPoint.y - mInitPoints[0].y;
-
-        gapPoint = new BlockPoint(mInitPoints[index].x + x, mInitPoints[index].y + y);
-
-        BoardInfoFinder.point = new BlockPoint(gapPoint.x, gapPoint.y);
-        int boardIndex = boardInfos.FindIndex(BoardInfoFinder.CompareTo);
-        return boardIndex;
+        return BoxWidgetRoot.GetItemIndex(mInitPoints, out gapPoint, boardInfos, currentRootPoint, index);
     }
 
     public void SetInitValidPosition(List<BoardInfo> boardInfos, BlockPoint currentRootPoint, bool isSet)
@@ -154,16 +147,8 @@ public class CheckVaildInitPosition
         list.Add(new BlockPoint(point.x + 1, point.y - 1));
         list.Add(new BlockPoint(point.x + 1, point.y + 1));
 
-        // Unlike the piece widget, orientation here also honours the reversed flag.
-        bool isUp;
-        if (mIsReverse)
-        {
-            isUp = (point.x + point.y) % 2 != 0;
-        }
-        else
-        {
-            isUp = (point.x + point.y) % 2 == 0;
-        }
+        // The tray's own orientation, as for the piece widget: the tray is never reversed.
+        bool isUp = (point.x + point.y) % 2 == 0;
 
         if (isUp)
         {
