@@ -375,6 +375,9 @@ public class M3UIScrollEndless : MonoBehaviour
         if (ptrDir > 0) {
             for (int i = beCurrentID; i < PAGING_NUM; ++i) {
                 Transform t1 = mPagedSlots[i].transform;
+                if (!NGUITools.GetActive(t1.gameObject)) {
+                    continue;
+                }
                 int af = Mathf.FloorToInt(Mathf.Abs(t1.localPosition.y));
                 if (ax > af) {
                     closest = t1; ax = af;

@@ -174,7 +174,7 @@ public class M3UIScrollObjects : MonoBehaviour
                 pos.y += (b.max.y - b.min.y - bb.max.y + bb.min.y) * 0.5f - padding.y;
             } else {
                 pos.y = y + b.extents.y - b.center.y;
-                pos.y += (b.max.y - b.min.y - bb.max.y + bb.min.y) * 0.5f - padding.y;
+                pos.y -= (b.max.y - b.min.y - bb.max.y + bb.min.y) * 0.5f - padding.y;
             }
 
             x += (bb2.max.x - bb2.min.x) + padding.x * 2f;

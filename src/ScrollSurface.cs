@@ -24,8 +24,8 @@ public class ScrollSurface : LuaToVariables
 		}
 		set
 		{
-			// Set only when gid really changes. ResetItem forces it.
-			changed = index != value;
+			// Set when gid really changes; a pending change (e.g. from ResetItem) stays set.
+			changed |= index != value;
 			index = value;
 		}
 	}
