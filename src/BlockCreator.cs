@@ -271,9 +271,12 @@ public class BlockCreator
             }
         }
 
+        int failCount = 0;
         for (int i = 0; i < levelCount; i++)
         {
             MaxBoardInit();
+            // Each level grows on the uncropped board, whose triangles are not reversed.
+            mIsReverse = false;
             // MaxBoardInit cleared the size list, so each level gets a fresh set of sizes that do
             // not have to add up to any total.
             for (int j = 0; j < mBlockCount; j++)
@@ -284,7 +287,17 @@ public class BlockCreator
 
             // The open default board is one region, so pieces may never split it.
             mVacancyPermitCount = 1;
-            SetRandomTriLevel(true);
+            // A failed attempt is tried again, as in CreateTriLevel; after more than 100 failures
+            // the remaining levels are skipped.
+            if (!SetRandomTriLevel(true))
+            {
+                if (++failCount > 100)
+                {
+                    break;
+                }
+                i--;
+                continue;
+            }
             // Keeps the uncropped board, because mBoard is replaced by the cropped one below.
             mCopyBoard = Copy(mBoard);
 
@@ -597,15 +610,15 @@ public class BlockCreator
         return false;
     }
     /// <summary>
-    /// Lists the empty hexa neighbours of a point within mCopyBoard. Here even columns reach the
-    /// column beside them at y and y + 1, and odd columns at y - 1 and y. Every index into a
-    /// neighbouring column is bounds-checked.
+    /// Lists the empty hexa neighbours of a point within mCopyBoard. As in the other hexa routines,
+    /// odd columns reach the column beside them at y and y + 1, and even columns at y - 1 and y.
+    /// Every index into a neighbouring column is bounds-checked.
     /// </summary>
     private List<BlockPoint> GetHexaNeighborPoints(BlockPoint point)
     {
         List<BlockPoint> rets = new List<BlockPoint>();
         // The column parity decides which two rows of the side columns touch this cell.
-        bool innerPoint = (point.x % 2 == 0);
+        bool innerPoint = (point.x % 2 != 0);
         //"U"
         if (point.y + 1 < mCopyBoard[point.x].Length && mCopyBoard[point.x][point.y + 1] == 0)
         { rets.Add(new BlockPoint(point.x, point.y + 1)); }
@@ -1029,6 +1042,7 @@ public class BlockCreator
             }
         }
 
+        int failCount = 0;
         for (int i = 0; i < levelCount; i++)
         {
             MaxBoardInit();
@@ -1039,7 +1053,15 @@ public class BlockCreator
             }
 
             mVacancyPermitCount = 1;
-            SetRandomHexaLevel(true);
+            if (!SetRandomHexaLevel(true))
+            {
+                if (++failCount > 100)
+                {
+                    break;
+                }
+                i--;
+                continue;
+            }
             mCopyBoard = Copy(mBoard);
 
             int minX = 9999;
@@ -1071,6 +1093,8 @@ public class BlockCreator
                     }
                 }
             }
+            // The crop starts at an even column, so the odd columns keep their half-row shift.
+            minX -= minX % 2;
             mWidth = maxX - minX + 1;
             mHeight = maxY - minY + 1;
             mIsReverse = false;
@@ -2151,14 +2175,14 @@ public class BlockCreator
         return board;
     }
     /// <summary>
-    /// Reads the whole package. A missing file or empty content gives an empty list. The path here
-    /// is not lower-cased, unlike the path used when writing.
+    /// Reads the whole package, from the file BlockGlobal.LoadPackage reads. A missing file or empty
+    /// content gives an empty list.
     /// </summary>
     private List<BlockData.Level> GetLevels()
     {
         try
         {
-            string uri = BlockGameUri + packageName + "_package.json";
+            string uri = BlockGlobal.PackageUri(packageName);
             JsonData myLevelsData = null;
             if (File.Exists(uri))
             {
@@ -2209,7 +2233,7 @@ public class BlockCreator
         ConcatArray[0] = BlockGameUri;
         ConcatArray[1] = packageName;
         ConcatArray[2] = "_package.json";
-        string uri = string.Concat(ConcatArray).ToLower();
+        string uri = string.Concat(ConcatArray);
         string json = JsonHelper.Serialize(_levels, true);
         File.WriteAllText(uri,json, Encoding.UTF8);
     }
@@ -2236,7 +2260,7 @@ public class BlockCreator
         ConcatArray[0] = BlockGameUri;
         ConcatArray[1] = packageName;
         ConcatArray[2] = "_package.json";
-        string uri = string.Concat(ConcatArray).ToLower();
+        string uri = string.Concat(ConcatArray);
         string json = JsonHelper.Serialize(_levels, true);
         File.WriteAllText(uri, json, Encoding.UTF8);
     }
@@ -2266,7 +2290,7 @@ public class BlockCreator
         ConcatArray[0] = BlockGameUri;
         ConcatArray[1] = packageName;
         ConcatArray[2] = "_package.json";
-        string uri = string.Concat(ConcatArray).ToLower();
+        string uri = string.Concat(ConcatArray);
         string json = JsonHelper.Serialize(_levels, true);
         File.WriteAllText(uri, json, Encoding.UTF8);
     }
@@ -2315,9 +2339,7 @@ public class BlockCreator
         ConcatArray[0] = BlockGameUri;
         ConcatArray[1] = packageName;
         ConcatArray[2] = "_package.json";
-        // The file name is lower-cased on write, so package names that differ only by case share
-        // one file.
-        string uri = string.Concat(ConcatArray).ToLower();
+        string uri = string.Concat(ConcatArray);
         string json = JsonHelper.Serialize(_levels, true);
         File.WriteAllText(uri, json, Encoding.UTF8);
     }
@@ -2359,7 +2381,7 @@ public class BlockCreator
                 // The text before the first underscore is the package and the text after it is the
                 // level index, so package names containing an underscore do not split this way.
                 string[] mPort = ports[i].Split('_');
-                string portUri = BlockGameUri + mPort[0] + "_package.json";
+                string portUri = BlockGlobal.PackageUri(mPort[0]);
                 JsonData myLevelsData = JsonHelper.Reader(portUri);
                 if (myLevelsData != null)
                 {
@@ -2382,7 +2404,7 @@ public class BlockCreator
         ConcatArray[0] = BlockGameUri;
         ConcatArray[1] = packageName;
         ConcatArray[2] = "_package.json";
-        string uri = string.Concat(ConcatArray).ToLower();
+        string uri = string.Concat(ConcatArray);
         string json = JsonHelper.Serialize(_levels, true);
         File.WriteAllText(uri, json, Encoding.UTF8);
     }

@@ -34,12 +34,18 @@ public class BlockCreatorScene : MonoBehaviour
         M5UI2DParent.CallOnEvent("BLOCKFUN_CREATELEVEL_TEST", mLevel.num + 1);
     }
 
+    /// <summary>
+    /// Lua passes a 1-based index, so with 5 levels only 1..5 pass; the handlers return silently
+    /// on any other.
+    /// </summary>
+    static bool IsLevel(int index)
+    {
+        return index >= 1 && index - 1 < BlockGlobal.mPackage.GetCount();
+    }
+
     void OnClickLoad(int index)
     {
-        int count = BlockGlobal.mPackage.GetCount();
-        // Lua passes a 1-based index, so with 5 levels only 1..5 pass; out-of-range input returns
-        // silently. The other handlers index levels[index - 1] without this check.
-        if (index - 1 >= count || index < 1)
+        if (!IsLevel(index))
         {
             return;
         }
@@ -93,8 +99,13 @@ public class BlockCreatorScene : MonoBehaviour
         }
 
         // The package is reloaded after generating so mLevel is read from the freshly saved data
-        // rather than the copy held before the call.
+        // rather than the copy held before the call. An index of 0 appends the levels and draws
+        // none.
         BlockGlobal.LoadPackage(BlockGlobal.packageName);
+        if (!IsLevel(index))
+        {
+            return;
+        }
         mLevel = BlockGlobal.mPackage.levels[index - 1];
 
         mDrawCtrl.LoadLevelDraw(mLevel);
@@ -102,6 +113,10 @@ public class BlockCreatorScene : MonoBehaviour
 
     void OnClickUpdate(int index)
     {
+        if (!IsLevel(index))
+        {
+            return;
+        }
         int[][] board = mDrawCtrl.GetBoard();
 
         if (BlockGameMode.gameInt == BlockGameType.HEXA)
@@ -138,6 +153,10 @@ public class BlockCreatorScene : MonoBehaviour
     void OnClickLoadLevelDraw(int index)
     {
         BlockGlobal.LoadPackage(BlockGlobal.packageName);
+        if (!IsLevel(index))
+        {
+            return;
+        }
         mLevel = BlockGlobal.mPackage.levels[index - 1];
         mDrawCtrl.LoadLevelDraw(mLevel);
     }
@@ -169,6 +188,10 @@ public class BlockCreatorScene : MonoBehaviour
 	static int TOLUA_OnClickCopyLevel(System.IntPtr L)
 	{
 		int index = LuaRgsHelper.Get<int>(1);
+		if (!IsLevel(index))
+		{
+			return 0;
+		}
 		BlockData.Level level = BlockGlobal.mPackage.levels[index - 1];
 		BlockCreator.CopyToJsonInfo(level);
 		return 0;

@@ -42,19 +42,24 @@ public static class BlockGlobal
     }
 
     /// <summary>
-    /// Reads a package file into mPackage: the one under m_dir_package, where BlockCreator saves,
-    /// or else the one shipped in the data folder's package/. No file gives an empty package.
+    /// The file of a package: the one under m_dir_package, where BlockCreator saves, or else the
+    /// one shipped in the data folder's package/.
+    /// </summary>
+    public static string PackageUri(string name)
+    {
+        string file = name + "_package.json";
+        string uri = m_dir_package + file;
+        return File.Exists(uri) ? uri : Application.dataPath + "/package/" + file;
+    }
+
+    /// <summary>
+    /// Reads a package file (PackageUri) into mPackage. No file gives an empty package.
     /// </summary>
     public static void LoadPackage(string name)
     {
         BlockData.Package package = new BlockData.Package();
         package.name = name;
-        string file = name + "_package.json";
-        string uri = m_dir_package + file;
-        if (!File.Exists(uri))
-        {
-            uri = Application.dataPath + "/package/" + file;
-        }
+        string uri = PackageUri(name);
         if (File.Exists(uri))
         {
             JsonData data = JsonHelper.Reader(uri);
