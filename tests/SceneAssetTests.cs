@@ -15,6 +15,18 @@ using Xunit;
 // gets an empty one of its own.
 static class PlayerRun
 {
+    // A copy of the game's data folder at dir.
+    public static void CopyData(string dir)
+    {
+        string src = StartedGame.DataDir();
+        foreach (string f in Directory.GetFiles(src, "*", SearchOption.AllDirectories))
+        {
+            string to = Path.Combine(dir, Path.GetRelativePath(src, f));
+            Directory.CreateDirectory(Path.GetDirectoryName(to));
+            File.Copy(f, to);
+        }
+    }
+
     public static string Run(string persistent, string addon, Action<string> addData = null)
     {
         string root = Path.Combine(Path.GetTempPath(), "player-run-" + Guid.NewGuid().ToString("N"));
@@ -22,13 +34,7 @@ static class PlayerRun
         persistent ??= Path.Combine(root, "persistent");
         try
         {
-            string src = StartedGame.DataDir();
-            foreach (string f in Directory.GetFiles(src, "*", SearchOption.AllDirectories))
-            {
-                string to = Path.Combine(data, Path.GetRelativePath(src, f));
-                Directory.CreateDirectory(Path.GetDirectoryName(to));
-                File.Copy(f, to);
-            }
+            CopyData(data);
             string manifest = Path.Combine(data, "lua", "src", "module.json");
             var modules = JsonNode.Parse(File.ReadAllText(manifest));
             modules["run"] = JsonNode.Parse(@"{ ""files"": [""lua/ulua/run""], ""visible"": true }");

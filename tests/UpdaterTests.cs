@@ -33,12 +33,7 @@ public class UpdaterTests : IDisposable
         GameGlobal.IsAppStarted = false;
         data = Path.Combine(root, "data");
         persistent = Path.Combine(root, "persistent");
-        foreach (string f in Directory.GetFiles(StartedGame.DataDir(), "*", SearchOption.AllDirectories))
-        {
-            string to = Path.Combine(data, Path.GetRelativePath(StartedGame.DataDir(), f));
-            Directory.CreateDirectory(Path.GetDirectoryName(to));
-            File.Copy(f, to);
-        }
+        PlayerRun.CopyData(data);
         http.Start();
         using (var zip = ZipFile.Open(Path.Combine(data, "vers-config.xpq3"), ZipArchiveMode.Update))
         {
