@@ -24,8 +24,8 @@ public class M3UIScrollView : MonoBehaviour
 	/// </summary>
 	public float momentumAmount = 35f;
 	/// <summary>
-	/// Springs the content back inside the clip region on release (not for an endless list, whose
-	/// slots have no fixed bounds).
+	/// Springs the content back inside the clip region on release and when momentum carries it out
+	/// (not for an endless list, whose slots have no fixed bounds).
 	/// </summary>
 	public bool restrictWithinPanel = true;
 
@@ -157,6 +157,8 @@ public class M3UIScrollView : MonoBehaviour
 				return;
 			}
 			MoveRelative(mMomentum);
+			if (restrictWithinPanel && mEndless == null)
+				RestrictWithinBounds(false);
 			mMomentum *= Mathf.Pow(0.5f, Time.unscaledDeltaTime * 10f);
 			return;
 		}

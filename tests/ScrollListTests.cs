@@ -133,5 +133,17 @@ public class ScrollListTests : IDisposable
         // It followed the touch up 150, then its top sprang back to the clip's top edge (y 100).
         Assert.Equal(new object[] { 150.0 }, LuaToolkitTests.Run("return math.floor(Far + 0.5)"));
         Assert.Equal(-80f, Mathf.Round(items.localPosition.y));
+
+        // Flicked with momentum: down and back up to the edge fast, let go there; the momentum
+        // carries it on past the edge, and it comes to rest at the edge again.
+        list.transform.Find("Column").GetComponent<M3UIScrollView>().momentumAmount = 35f;
+        int f = Time.frameCount;
+        float[] ys = { 940, 890, 840, 890, 940 };
+        for (int i = 0; i < ys.Length; ++i) { InputDevice.Add(f + 1 + i, 0, i == 0 ? TouchPhase.Began : TouchPhase.Moved, 540, ys[i]); }
+        InputDevice.Add(f + 6, 0, TouchPhase.Ended, 540, 940);
+        Frames(6);
+        Assert.Equal(-80f, Mathf.Round(items.localPosition.y));
+        Frames(120);
+        Assert.Equal(-80f, Mathf.Round(items.localPosition.y));
     }
 }
