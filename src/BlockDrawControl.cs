@@ -217,6 +217,8 @@ public class BlockDrawControl : MonoBehaviour
 
         //決定要生出多少塊
         int nCount = Random.Range(min * blockcount, max * blockcount + 1);
+        // Besides the centre tile, the grid has room for width * height - 1 more.
+        nCount = Mathf.Min(nCount, BlocksFooter.footer.defaultFooter.width * BlocksFooter.footer.defaultFooter.height - 1);
 
         int startX = BlocksFooter.footer.defaultFooter.width / 2;
         int startY = BlocksFooter.footer.defaultFooter.height / 2;
@@ -230,7 +232,6 @@ public class BlockDrawControl : MonoBehaviour
             {
                 // Grows the shape from a random existing tile, so the result always stays
                 // connected. When the picked tile has no free neighbour, the iteration is retried.
-                // If the grid has fewer free cells than nCount, this loop never ends.
                 int randomBoard = Random.Range(0, mEditInfo.Count);
 
                 //找出鄰居空位有哪些
@@ -491,7 +492,7 @@ public class BlockDrawControl : MonoBehaviour
     public int[][] GetBoard()
     {
         // Works on copies so that the half-row shift below never moves the live tiles. With no
-        // placed tiles, the bounds stay at ±9999 and the array size becomes negative.
+        // placed tiles, the board is the one empty cell at 0, 0.
         System.Collections.Generic.List<EditInfo> tmpList = new System.Collections.Generic.List<EditInfo>();
 
         //複製一份
@@ -513,6 +514,10 @@ public class BlockDrawControl : MonoBehaviour
 
             if (mEditInfo[i].point.y < minY) minY = mEditInfo[i].point.y;
             if (mEditInfo[i].point.y > maxY) maxY = mEditInfo[i].point.y;
+        }
+        if (mEditInfo.Count == 0)
+        {
+            minX = maxX = minY = maxY = 0;
         }
 
         //取得整張圖的左上排底座標
@@ -737,8 +742,11 @@ public class BlockDrawControl : MonoBehaviour
 
         int Founded = mEditInfo.FindIndex(EditInfoFinder.CompareTo);
 
+        // As with tiles, a tap outside the grid places nothing.
+        if (!BlocksFooter.footer.defaultFooter.Contains(pointOut)) return;
+
         // Tapping an obstacle with the obstacle button does nothing. Tapping a tile replaces it
-        // with an obstacle. Unlike tile placement, there are no bounds checks here.
+        // with an obstacle.
         if (mEditInfo.Count > 0 && Founded >= 0)
         {
             if (mEditInfo[Founded].mIsHinder)
@@ -866,7 +874,8 @@ public class BlockDrawControl : MonoBehaviour
             }
         }
 
-        for (int i = 0; i < loadLevelDraw.hinder.Length; ++i)
+        // A level without obstacle data (hinder null) draws no obstacles.
+        for (int i = 0; loadLevelDraw.hinder != null && i < loadLevelDraw.hinder.Length; ++i)
         {
             BlockPoint tmp = footer.IndexToPuzzle(loadLevelDraw.hinder[i]);
 

@@ -104,8 +104,8 @@ public class BlockFlowHandler : MonoBehaviour
 
         ValuePosition.x = Random.Range(-width, width);
 
-        // The spawn y is fixed at the lower edge. For example, a height of 800 gives -400.
-        ValuePosition.y = -height / 2;
+        // The spawn y is fixed at the upper edge. For example, a height of 800 gives 400.
+        ValuePosition.y = height / 2;
 
         return ValuePosition;
     }

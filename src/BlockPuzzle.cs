@@ -1260,9 +1260,12 @@ public class BlockPuzzle : MonoBehaviour
         // Rotation data is not carried over, so the vacancy level has no rotated pieces.
         CreateLevel.rotateIndex = new byte[0];
 
-        int length = level.hinder.Length;
-        CreateLevel.hinder = new byte[length];
-        Array.Copy(level.hinder, CreateLevel.hinder, length);
+        // A level without obstacle data keeps a null hinder, which GenerateHinder reads as none.
+        if (level.hinder != null) {
+            int length = level.hinder.Length;
+            CreateLevel.hinder = new byte[length];
+            Array.Copy(level.hinder, CreateLevel.hinder, length);
+        }
         List<byte[]> newLevels = new List<byte[]>(level.level);
         List<byte> newIndexs = new List<byte>(level.index);
         int createFake = fakeCount;

@@ -300,7 +300,7 @@ public class M3UIScrollEndless : MonoBehaviour
                     beCurrentID = Mathf.Max(0, mCenterOnLastIndex >= 1 ? mCenterOnLastIndex - 1 : 0);
                 }
                 else {
-                    beCurrentID = Mathf.Min(PAGING_NUM - 1, mCenterOnLastIndex + 1);
+                    beCurrentID = Mathf.Min(Mathf.Min(PAGING_NUM, SURFACE_NUM) - 1, mCenterOnLastIndex + 1);
                 }
              }
             else {
@@ -325,9 +325,9 @@ public class M3UIScrollEndless : MonoBehaviour
             }
         }
         else {
-            // These loops index slots up to PAGING_NUM, which is within the array only while
-            // PAGING_NUM <= SURFACE_NUM.
-            for (int i = beCurrentID; i < PAGING_NUM; ++i) {
+            // These loops stop at the last slot that holds a page; slots are not recycled while
+            // centring, so pages past the slots have none.
+            for (int i = beCurrentID; i < Mathf.Min(PAGING_NUM, SURFACE_NUM); ++i) {
                 Transform t1 = mPagedSlots[i].transform;
                 if (!NGUITools.GetActive(t1.gameObject)) {
                     continue;
@@ -361,7 +361,7 @@ public class M3UIScrollEndless : MonoBehaviour
                 // Vertical pages grow downward, so a positive y means move to the next index, the
                 // reverse of the horizontal case.
                 if (ptrDir > 0) {
-                    beCurrentID = Mathf.Min(PAGING_NUM - 1, mCenterOnLastIndex + 1);
+                    beCurrentID = Mathf.Min(Mathf.Min(PAGING_NUM, SURFACE_NUM) - 1, mCenterOnLastIndex + 1);
                 }
                 else {
                     beCurrentID = Mathf.Max(0, mCenterOnLastIndex >= 1 ? mCenterOnLastIndex - 1 : 0);
@@ -373,7 +373,7 @@ public class M3UIScrollEndless : MonoBehaviour
         }
 
         if (ptrDir > 0) {
-            for (int i = beCurrentID; i < PAGING_NUM; ++i) {
+            for (int i = beCurrentID; i < Mathf.Min(PAGING_NUM, SURFACE_NUM); ++i) {
                 Transform t1 = mPagedSlots[i].transform;
                 if (!NGUITools.GetActive(t1.gameObject)) {
                     continue;
@@ -408,12 +408,12 @@ public class M3UIScrollEndless : MonoBehaviour
 	}
 
 	public void SetCenterOnIndex(int item) {
-        mCenterOnLastIndex = item;
         // Snapping to an index only works while every page has its own slot.
         if (SURFACE_NUM < PAGING_NUM) {
             FWDebugUtil.Log("No support SetCenterOnIndex");
             return;
         }
+        mCenterOnLastIndex = item;
 
         Transform closest = mPagedSlots[item].transform;
         if (closest != null)
@@ -499,8 +499,8 @@ public class M3UIScrollEndless : MonoBehaviour
 
             // The front slot has gone past the left edge. Up to |offset| front slots are moved to
             // after the tail with the next gids, and the count is limited by the pages left.
-            if (fs.gid < substPos + 1 && t1.x + clip07 < -SP07) {
-                int extra = substPos - fs.gid + 1;
+            if (fs.gid < substPos - 1 && t1.x + clip07 < -SP07) {
+                int extra = substPos - fs.gid - 1;
                 if (extra < countToLoop)
                 {
                     countToLoop = extra;
@@ -629,8 +629,8 @@ public class M3UIScrollEndless : MonoBehaviour
 
             // Downward pass: slots move below the bottom with gid + 1, limited by the pages
             // remaining.
-            if (fs.gid < substPos + 1 && t1.y - clip07 > SP07) {
-                int extra = substPos - fs.gid + 1;
+            if (fs.gid < substPos - 1 && t1.y - clip07 > SP07) {
+                int extra = substPos - fs.gid - 1;
                 if (extra < countToLoop) {
                     countToLoop = extra;
                 }

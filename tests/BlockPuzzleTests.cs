@@ -1,4 +1,6 @@
+using System.IO;
 using System.Linq;
+using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using UnityEngine;
 using Xunit;
@@ -104,7 +106,11 @@ public class BlockPuzzleTests
     public void AVacancyLevelKeepsItsLockedPiecesOnTheBoardThroughEachReply()
     {
         // Level 2's three pieces are alike: one is left in the tray with a decoy, the other two are locked in place.
-        LuaToolkitTests.Run("BlockPuzzle.LoadLevelVacancy(2, 1, 1)");
+        // The level comes from a package whose levels carry no obstacle data.
+        JsonArray levels = JsonNode.Parse(File.ReadAllText(Path.Combine(StartedGame.DataDir(), "package", "triangle_package.json"))).AsArray();
+        foreach (JsonNode l in levels) { l.AsObject().Remove("hinder"); }
+        File.WriteAllText(BlockGlobal.m_dir_package + "plain_package.json", levels.ToJsonString());
+        LuaToolkitTests.Run("BlockGlobal.LoadPackage('plain') BlockPuzzle.LoadLevelVacancy(2, 1, 1) BlockGlobal.LoadPackage('triangle')");
         Event();
         Frames(1);
         int free = Enumerable.Range(0, 3).Single(i => !Root("BoxBoardRoot-" + i).mIsLockVacancy);
@@ -142,6 +148,16 @@ public class BlockPuzzleTests
         double[] ys = Regex.Matches(log, @"t: piece \d at y (\S+)").Select(m => double.Parse(m.Groups[1].Value)).ToArray();
         Assert.Equal(6, ys.Length);
         Assert.All(ys, y => Assert.True(y < -400, "a piece left on the board at y " + y));
+    }
+
+    [Fact]
+    public void TheFlowAreaGivesSpawnPointsOnItsTopEdge()
+    {
+        // The flow area spans the 1080x1920 screen around its centre.
+        Frames(1);
+        object[] at = LuaToolkitTests.Run("return BlockFlowing.GetTopPosition()");
+        Assert.InRange((double)at[0], -540, 540);
+        Assert.Equal(960.0, at[1]);
     }
 
     [Fact]

@@ -110,7 +110,8 @@ public class LevelEditorTests : IDisposable
         LuaToolkitTests.Run(@"BlockGlobal.LoadPackage('Editor1')
             BlockGlobal.SetBlockCount(4) BlockGlobal.SetMinBlockTile(4) BlockGlobal.SetMaxBlockTile(6) BlockGlobal.SetLevelCount(1)
             BlockPackagePage.Porting('Editor1', 'triangle_0')");
-        // 18 tiles in columns 3-8 and rows 2-4, a tile put and taken away, and a tile made an obstacle.
+        // 18 tiles in columns 3-8 and rows 2-4, a tile put and taken away, a tile made an obstacle, and an
+        // obstacle clicked left of the grid, which places nothing.
         for (int x = 3; x <= 8; ++x)
         {
             for (int y = 2; y <= 4; ++y) { Click(0, x, y); }
@@ -119,6 +120,7 @@ public class LevelEditorTests : IDisposable
         Click(0, 10, 4);
         Click(0, 9, 3);
         Click(1, 9, 3);
+        Click(1, -2, 3);
         Assert.Equal(new object[] { "BLOCKFUN_CREATELEVEL_TILE", 18.0 }, Event());
 
         LuaToolkitTests.Run("BlockCreator.SaveLevel(1)");
@@ -149,6 +151,12 @@ public class LevelEditorTests : IDisposable
         redrawn();
         LuaToolkitTests.Run("BlockCreator.PlayGame(1)");
         Assert.Equal(new object[] { "BLOCKFUN_CREATELEVEL_TEST", 1.0 }, Event());
+
+        // A copy of the level without obstacle data is pasted as its tiles alone.
+        level.hinder = null;
+        BlockCreator.CopyToJsonInfo(level);
+        LuaToolkitTests.Run("BlockCreator.PasteLevel()");
+        Assert.Equal(tiles.Select(c => (c.x + 1, c.y)).ToHashSet(), BlockCreatorScene.main.mDrawCtrl.mEditInfo.Select(e => (e.point.x, e.point.y)).ToHashSet());
     }
 
     [Fact]
@@ -156,14 +164,16 @@ public class LevelEditorTests : IDisposable
     {
         LuaToolkitTests.Run(@"BlockGlobal.LoadPackage('Editor4')
             BlockGlobal.SetBlockCount(5) BlockGlobal.SetMinBlockTile(4) BlockGlobal.SetMaxBlockTile(6) BlockGlobal.SetLevelCount(1)
-            BlockPackagePage.Porting('Editor4', 'triangle_0')
-            BlockCreator.LoadLevelDraw(1)");
+            BlockPackagePage.Porting('Editor4', 'triangle_0')");
         string file = Path.Combine(game.Persistent, "package", "Editor4_package.json"), saved = File.ReadAllText(file);
 
-        // 17 tiles, where 5 pieces of 4 to 6 tiles need 20 to 30.
-        Event();
-        LuaToolkitTests.Run("BlockCreator.SaveLevel(1)");
-        Assert.Equal(new object[] { "BLOCKFUN_CREATELEVEL_INVALIDATE", 20.0, 30.0 }, Event());
+        // No tiles yet, then 17 tiles, where 5 pieces of 4 to 6 tiles need 20 to 30.
+        foreach (string draw in new[] { "", "BlockCreator.LoadLevelDraw(1)" })
+        {
+            Event();
+            LuaToolkitTests.Run(draw + " BlockCreator.SaveLevel(1)");
+            Assert.Equal(new object[] { "BLOCKFUN_CREATELEVEL_INVALIDATE", 20.0, 30.0 }, Event());
+        }
 
         LuaToolkitTests.Run(@"BlockGlobal.SetBlockCount(4)
             BlockCreator.SaveLevel(0) BlockCreator.LoadLevelDraw(0) BlockCreator.CopyLevel(0)");

@@ -116,6 +116,12 @@ public class ScrollListTests : IDisposable
         Frames(1);
         Assert.Equal(new float[] { 0, 100, 200 }, SlotXs());
         Assert.Equal(new object[] { 0.0, 1.0, 2.0 }, LuaToolkitTests.Run("return unpack(Changed)"));
+
+        // With more items than slots a script can't centre it on an item, but a drag still ends on the
+        // slot nearest the centre.
+        LuaToolkitTests.Run("Page = nil List:SetCapacity(20) List.centerOnChild = true List:SetCenterOnIndex(5)");
+        Assert.Empty(StartedGame.ErrorsOf(() => Drag(540, 960, -240, 0)));
+        Assert.Equal(new object[] { 2.0 }, LuaToolkitTests.Run("return Page"));
     }
 
     [Fact]
