@@ -104,6 +104,32 @@ public class AssetSystemTests : IDisposable
     }
 
     [Fact]
+    public void AnIndexSavedWithCrLfLineEndsOpensItsPackagesBundleEntries()
+    {
+        AssetBundleManager.Free();
+        Resources.UnloadAsset(Resources.Load<TextAsset>("xpq3_idx"));
+        File.WriteAllText(Path.Combine(data, "Resources", "xpq3_idx.txt"), "pack.xpq3\r\n");
+        AssetBundleManager.Init();
+        Assert.Equal("Box", Assert.IsType<GameObject>(Load("ui/box").asset).name);
+    }
+
+    [Fact]
+    public void AnAssetOfAnUnloadedBundleFailsAndTheLoadsBehindItGoOn()
+    {
+        AssetBundleManager.Free();
+        File.WriteAllText(Path.Combine(data, "Resources", "ab_idx.txt"), "cards.bytes");
+        File.WriteAllBytes(Path.Combine(data, "cards.bytes"), Bundle("assets/data/ui/card.prefab", @"{ ""name"": ""Card"" }"));
+        AssetBundleManager.Init();
+        Assert.True(AssetBundleManager.Exists("ui/card"));
+
+        AssetBundleManager.UnloadAssetBundle("cards.bytes");
+        Request card = AssetBundleManager.LoadAsync<UnityEngine.Object>("ui/card");
+        Assert.IsType<GameObject>(Load("ui/box").asset);
+        Assert.True(card.isDone);
+        Assert.Null(card.asset);
+    }
+
+    [Fact]
     public void TextAndBytesComeFromThePackageUnlessAnOverrideFileIsThere()
     {
         Assert.Equal("héllo package", AssetBundleManager.ABLoadText("cfg/hello", ".txt"));

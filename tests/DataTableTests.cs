@@ -109,6 +109,18 @@ public class DataTableTests : IDisposable
     }
 
     [Fact]
+    public void ARowPastTheReservedCountIsDroppedAndTheRowsBeforeItStillRead()
+    {
+        var view = new MBViewInt<mb_data_define>();
+        view.Reset(1);
+        view.Add(new mb_data_define { id = 3 });
+        view.Add(new mb_data_define { id = 5 });
+        Assert.Equal(1, view.Count);
+        Assert.Equal(3, view.Find(3).id);
+        Assert.Null(view.Find(5));
+    }
+
+    [Fact]
     public unsafe void CSharpReadsTheTypedRowsLoadedAtStart()
     {
         Assert.Equal(new[] { 40f, 60f }, GameDefine.clickSize);

@@ -63,10 +63,10 @@ namespace Waste
                 if (ta == null)
                     return AssetBundleManager.EmptyFiles;
 
-                // Lines split on '\n' only, so each line keeps any trailing '\r'. OpenPkgInAssets
-                // receives these strings without trimming, while the ab_idx loop trims its own
-                // entries.
-                String[] lines = ta.text.Split('\n');
+                // Lines split on '\n' and '\r', and empty lines are dropped, so an index saved with
+                // CRLF line ends or a final line break gives the same names. The ab_idx loop also
+                // trims its own entries.
+                String[] lines = ta.text.Split(new Char[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
                 return lines;
             }
 
@@ -1098,6 +1098,13 @@ namespace Waste
                             {
                                 AssetBundleManager.AssetBundleInfo abInfo = AssetBundleManager.assetBundleInfos[(int)assetInfo.sourceData];
                                 string assetName = abInfo.assetNames[assetInfo.fileData];
+                                // A bundle let go by UnloadAssetBundle has nothing left to load:
+                                // the request finishes with no asset, as a failed bundle does.
+                                if (abInfo.bundle == null)
+                                {
+                                    req.assetIsDone = true;
+                                    break;
+                                }
 
                                 AssetBundleRequest abReq = abInfo.bundle.LoadAssetAsync(assetName, typeof(UnityEngine.Object));
                                 req.assetReq = abReq;
@@ -1406,9 +1413,8 @@ namespace Waste
         private static void UpdateValueCache()
         {
             Int32 frame = Time.frameCount;
-            // The expiry scan only runs when no more than 300 frames have passed since the last
-            // scan.
-            if (frame - objectValueCacheFrame > 300)
+            // The expiry scan runs once 300 frames have passed since the last scan.
+            if (frame - objectValueCacheFrame < 300)
                 return;
 
             objectValueCacheFrame = frame;
@@ -2124,7 +2130,7 @@ namespace Waste
 
                     AssetBundleManager.AssetBundleInfo abInfo = AssetBundleManager.assetBundleInfos[(int)assetInfo.sourceData];
                     String abAssetName = abInfo.assetNames[assetInfo.fileData];
-                    result = abInfo.bundle.LoadAsset(abAssetName, typeof(UnityEngine.Object));
+                    result = abInfo.bundle != null ? abInfo.bundle.LoadAsset(abAssetName, typeof(UnityEngine.Object)) : null;
                     if (result == null)
                     {
                         FWDebugUtil.LogError("LoadSync error : AssetBundle.LoadAsset failed : {0}", assetName);
@@ -2301,12 +2307,12 @@ namespace Waste
 
             Byte[] raw = File.ReadAllBytes(path);
             Int32 c = raw.Length;
-            // A UTF-16 LE byte-order mark (FF FE) causes the whole file to be re-encoded as UTF-8.
-            // A UTF-8 byte-order mark is simply removed. For example, a 10-byte file starting with
+            // A UTF-16 LE byte-order mark (FF FE) causes the text after it to be re-encoded as
+            // UTF-8, without a mark. A UTF-8 byte-order mark is simply removed. For example, a 10-byte file starting with
             // EF BB BF becomes 7 bytes.
             if (c >= 2 && raw[0] == 0xff && raw[1] == 0xFE)
             {
-                Char[] chars = System.Text.Encoding.Unicode.GetChars(raw);
+                Char[] chars = System.Text.Encoding.Unicode.GetChars(raw, 2, c - 2);
                 raw = System.Text.Encoding.UTF8.GetBytes(chars);
             }
             else if (c >= 3 && raw[0] == 0xEF && raw[1] == 0xBB && raw[2] == 0xBF)

@@ -17,8 +17,9 @@ namespace Waste
 			try {
 				T d = item as T;
 				// If mData is full, the index throws; the error is logged, the item is dropped,
-				// and mCount has already advanced.
-				mData[mCount++] = d;
+				// and mCount stays as it was.
+				mData[mCount] = d;
+				mCount++;
 			}
 			catch (Exception ex) {
 				FWDebugUtil.LogError("表格[{0}] id:{1}\n error:{2}", item.ToString(), GCOptimize.X_IntToString(item.id), ex.Message);
