@@ -220,7 +220,7 @@ internal static class LuaRgsHelper
             IntPtr L = LuaToAddonMgr.m_L;
             object o = LuaToAddonMgr.mTranslator.getRawNetObject(L, i);
             if (o == null) return false;
-            T nt = (T)o;
+            T nt = o is T ? (T)o : default(T);
             return nt != null;
         }
 
@@ -1018,7 +1018,7 @@ internal static class LuaRgsHelper
         {
             object o = LuaToAddonMgr.mTranslator.getRawNetObject(LuaToAddonMgr.m_L, i);
             if (o == null) return false;
-            T nt = (T)o;
+            T nt = o is T ? (T)o : default(T);
             return nt != null;
         }
 
@@ -1057,7 +1057,7 @@ internal static class LuaRgsHelper
         {
             object o = LuaToAddonMgr.mTranslator.getRawNetObject(LuaToAddonMgr.m_L, i);
             if (o == null) return false;
-            GameObject nt = (GameObject)o;
+            GameObject nt = o as GameObject;
             return nt != null;
         }
 
@@ -1096,7 +1096,7 @@ internal static class LuaRgsHelper
         {
             object o = LuaToAddonMgr.mTranslator.getRawNetObject(LuaToAddonMgr.m_L, i);
             if (o == null) return false;
-            Transform nt = (Transform)o;
+            Transform nt = o as Transform;
             return nt != null;
         }
 
@@ -1170,7 +1170,9 @@ internal static class LuaRgsHelper
 
         public void Invoke()
         {
-            LuaRgsHelper.VCall(m_function);
+            // An entry that EventDelegate_Get added empty has no function yet and does nothing.
+            if (m_function != null)
+                LuaRgsHelper.VCall(m_function);
         }
     }
 
@@ -1190,9 +1192,19 @@ internal static class LuaRgsHelper
 
         public void InvokeL(IntPtr L, P1 p1)
         {
-            int top = LuaRgsHelper.PCallCreate(L, m_function);
-            LuaRgsHelper.Put(p1);
-            LuaRgsHelper.PCall(L, top, 1);
+            // Put writes to the shared m_L, so m_L points at L for the call, as in SafeCall.
+            IntPtr L0 = LuaToAddonMgr.m_L;
+            LuaToAddonMgr.m_L = L;
+            try
+            {
+                int top = LuaRgsHelper.PCallCreate(L, m_function);
+                LuaRgsHelper.Put(p1);
+                LuaRgsHelper.PCall(L, top, 1);
+            }
+            finally
+            {
+                LuaToAddonMgr.m_L = L0;
+            }
         }
     }
 
@@ -1883,7 +1895,7 @@ internal static class LuaRgsHelper
 
     /// <summary>
     /// For a type without a converter, the value is read untyped and compared by assignability. A
-    /// nil or absent slot yields null, which is dereferenced on the next line.
+    /// nil or absent slot yields null, which fails the check.
     /// </summary>
     public static bool IsType(int idx, Type type)
     {
@@ -1896,6 +1908,7 @@ internal static class LuaRgsHelper
 
         {
             object vo = GetVarObject(idx);
+            if (vo == null) return false;
             Type vt = vo.GetType();
             if (vt == type) return true;
             return type.IsAssignableFrom(vt);

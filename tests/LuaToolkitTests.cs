@@ -124,4 +124,55 @@ public class LuaToolkitTests
         Assert.Contains("boom 42", e.Message);
         Assert.Equal(top, LuaDLL.lua_gettop(LuaToAddonMgr.m_L));
     }
+
+    // The overload checks (IsType) answer false for another kind of object or for nothing.
+    [Fact]
+    public void TypeChecksAnswerFalseForAnotherObjectOrNothing()
+    {
+        var go = new GameObject("Typed");
+        UILabel label = go.AddComponent<UILabel>();
+        Register("TT", ("go", L => { Put(go); return 1; }), ("label", L => { Put(label); return 1; }),
+                       ("is", L =>
+                       {
+                           bool[] r = { IsType<GameObject>(1), IsType<Transform>(1), IsType<UISprite>(1), IsType<Texture2D>(1), IsType(1, typeof(UIWidget)) };
+                           Put(string.Concat(r.Select(b => b ? "1" : "0")));
+                           return 1;
+                       }));
+        try
+        {
+            Assert.Equal(new object[] { "10000", "00001", "00000" }, Run("return TT.is(TT.go()), TT.is(TT.label()), TT.is(nil)"));
+        }
+        finally
+        {
+            UnityEngine.Object.DestroyImmediate(go);
+        }
+    }
+
+    // A delegate invoked on another state (a finished coroutine here) gets its argument there.
+    [Fact]
+    public void ADelegateInvokedOnAnotherStateTakesItsArgumentThere()
+    {
+        IntPtr co = IntPtr.Zero;
+        LuaFunction f = null;
+        Register("TL", ("thread", L => { co = L; return 0; }), ("keep", L => { f = Get<LuaFunction>(1); return 0; }));
+        Run("Co = coroutine.create(function() TL.thread() end); coroutine.resume(Co); TL.keep(function(s) Got = s end)");
+        int top = LuaDLL.lua_gettop(LuaToAddonMgr.m_L);
+        MakeDelegateV<string>(f).InvokeL(co, "on thread");
+        Assert.Equal(top, LuaDLL.lua_gettop(LuaToAddonMgr.m_L));
+        Assert.Equal(new object[] { "on thread" }, Run("local g = Got; Got = nil; Co = nil; return g"));
+    }
+
+    // An NGUI event list read from Lua gets an empty entry, which fires nothing until a function is set.
+    [Fact]
+    public void AnEventListReadFromLuaFiresOnlyOnceAFunctionIsSet()
+    {
+        var list = new System.Collections.Generic.List<EventDelegate>();
+        Register("TD", ("get", L => { EventDelegate_Put(list); return 1; }), ("set", L => { EventDelegate_Set(list); return 0; }));
+        Run("TD.get()");
+        EventDelegate.Execute(list);
+        Run("TD.set(nil, nil, function() Fired = (Fired or 0) + 1 end)");
+        EventDelegate.Execute(list);
+        Assert.Single(list);
+        Assert.Equal(new object[] { 1.0 }, Run("local n = Fired; Fired = nil; return n"));
+    }
 }
