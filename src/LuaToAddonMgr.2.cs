@@ -368,6 +368,7 @@ public partial class LuaToAddonMgr
 			if(!ok)
 			{
 				FWDebugUtil.LogError("[LuaToAdodnMgr] failed load file {0} in module {1}", f, m.m_Name);
+				++ec;
 				// A file that fails to load or run is logged and skipped; the module is still
 				// marked Loaded and its other files still run.
 				continue;
@@ -381,6 +382,7 @@ public partial class LuaToAddonMgr
 				string err_msg = LuaDLL.lua_tostring(L, -1);
 				LuaDLL.lua_pop(L, 1);
 				FWDebugUtil.LogError("[LuaToAdodnMgr] failed call file {0} in module {1}, err :\n{2}", f, m.m_Name, err_msg);
+				++ec;
 				continue;
 			}
 		}
@@ -477,7 +479,7 @@ public partial class LuaToAddonMgr
 	public static bool CallCheckGlobal(int ref_name)
 	{
 		var L = m_L;
-		LuaDLL.lua_rawgeti(L, LuaIndexes.LUA_REGISTRYINDEX, m_ref_G_metatable);
+		LuaDLL.lua_pushvalue(L, LuaIndexes.LUA_GLOBALSINDEX);
 		LuaDLL.lua_rawgeti(L, LuaIndexes.LUA_REGISTRYINDEX, ref_name);
 		var fok = CallCheck();
 		return fok;

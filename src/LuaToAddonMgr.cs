@@ -167,6 +167,7 @@ class LuaToLoadAddon
 		DateTime max = DateTime.MinValue;
 		for (int ii = 0; ii < info.files.Length; ii++)
 		{
+			if (info.files[ii] == null) continue;
 			foreach(var path in info.files[ii])
 			{
 				if(File.Exists(path))

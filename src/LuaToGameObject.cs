@@ -354,7 +354,9 @@ public class LuaToGameObject
 			string childPath = LuaRgsHelper.Get<string>(topstack);
 			if (childPath != null && childPath.Length > 0)
 			{
-				self = GO_self.transform.Find(childPath).gameObject;
+				Transform child = GO_self.transform.Find(childPath);
+				if (child == null) return default(T);
+				self = child.gameObject;
 			} else {
 				FWDebugUtil.LogError("bad arg {0}, need child name.",topstack);
 			}
@@ -534,7 +536,7 @@ public class LuaToGameObject
 		GameObject child = GO_self;
 		
 		// Slot 2 may be a child path or a child index. Any other type, including nil, uses the
-		// object itself. A path that is not found, or an index at or past childCount, returns nil.
+		// object itself. A path that is not found, or an index out of range, returns nil.
 		switch (LuaDLL.lua_type(L, 2))
 		{
 		case LuaTypes.LUA_TSTRING:
@@ -552,7 +554,7 @@ public class LuaToGameObject
 			{
 				int child_index = (int)LuaDLL.lua_tonumber(L, 2);
 				Transform transform_self = GO_self.transform;
-				if(child_index >= transform_self.childCount) {
+				if(child_index < 0 || child_index >= transform_self.childCount) {
 					LuaRgsHelper.PutNil();
 					return 1;
 				}
@@ -593,7 +595,7 @@ public class LuaToGameObject
 			{
 				int child_index = (int)LuaDLL.lua_tonumber(L, 3);
 				Transform transform_self = GO_self.transform;
-				if(child_index >= transform_self.childCount) {
+				if(child_index < 0 || child_index >= transform_self.childCount) {
 					LuaRgsHelper.PutNil();
 					return 1;
 				}
@@ -680,7 +682,7 @@ public class LuaToGameObject
 		int child_index = LuaRgsHelper.Get<int>(2);
 		
 		Transform transform_self = GO_self.transform;
-		if(child_index >= transform_self.childCount) {
+		if(child_index < 0 || child_index >= transform_self.childCount) {
 			LuaRgsHelper.PutNil();
 			return 1;
 		}

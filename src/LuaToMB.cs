@@ -59,7 +59,7 @@ unsafe partial class LuaToMB
 
     /// <summary>
     /// Tables loaded ahead of time, keyed by uri. Context.GetTable takes each entry out once, and
-    /// Clear drops the whole dictionary.
+    /// Clear disposes the tables left and drops the whole dictionary.
     /// </summary>
     internal static Dictionary<string, RawTable> cacheTables;
 
@@ -570,7 +570,12 @@ unsafe partial class LuaToMB
         {
             mContext.Dispose();
             mContext = null;
-            // Also drops every preloaded table that has not been used yet.
+            // Also disposes and drops every preloaded table that has not been used yet.
+            if (cacheTables != null)
+            {
+                foreach (var kv in cacheTables)
+                    kv.Value.Dispose();
+            }
             cacheTables = null;
         }
         return 0;

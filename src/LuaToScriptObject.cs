@@ -123,11 +123,12 @@ public class LuaToScriptObject
             LuaDLL.luaL_error(L, "Lua callback type must be LuaFunction!");
             return 0;
         }
+        string strHandler = LuaRgsHelper.Get<string>(2);
+        // An unknown name makes Enum.Parse throw, before the function is taken. Matching is case
+        // sensitive.
+        NGUIScriptHandler enumHandler = (NGUIScriptHandler)Enum.Parse(typeof(NGUIScriptHandler), strHandler,false);
         LuaFunction func = LuaRgsHelper.Get<LuaFunction>(3);
 
-        string strHandler = LuaRgsHelper.Get<string>(2);
-        // An unknown name makes Enum.Parse throw. Matching is case sensitive.
-        NGUIScriptHandler enumHandler = (NGUIScriptHandler)Enum.Parse(typeof(NGUIScriptHandler), strHandler,false);
         switch (enumHandler)
         {
             case NGUIScriptHandler.OnSelect:

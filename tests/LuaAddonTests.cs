@@ -107,4 +107,50 @@ public class LuaAddonTests
             }
         }
     }
+
+    // A global function named by a registry ref (here tostring) is found in the globals and called.
+    [Fact]
+    public void CSharpCallsAGlobalFunctionByTheRefOfItsName()
+    {
+        IntPtr L = LuaToAddonMgr.m_L;
+        int top = LuaDLL.lua_gettop(L);
+        Assert.True(LuaToAddonMgr.CallCheckGlobal(LuaToAddonMgr.m_ref_tostring));
+        LuaDLL.lua_pushnumber(L, 42);
+        Assert.True(LuaToAddonMgr.CallFunction(1, 1));
+        Assert.Equal("42", LuaDLL.lua_tostring(L, -1));
+        Assert.Equal(top + 1, LuaDLL.lua_gettop(L));
+        LuaDLL.lua_settop(L, top);
+    }
+
+    // A watcher made while the loose-file folder is missing has no paths to watch; its timed
+    // checks on the frames after find nothing and log nothing.
+    [Fact]
+    public void AWatcherMadeWithoutTheLooseFileFolderChecksOnQuietly()
+    {
+        FieldInfo watcher = typeof(LuaToLoadAddon).GetField("instance", BindingFlags.NonPublic | BindingFlags.Static);
+        object started = watcher.GetValue(null);
+        string saved = Application.dataPath;
+        watcher.SetValue(null, null);
+        try
+        {
+            Application.dataPath = Path.Combine(Path.GetTempPath(), "addon-tests-none-" + Guid.NewGuid().ToString("N"));
+            LuaToLoadAddon.Init();
+            Application.dataPath = saved;
+            var clock = Stopwatch.StartNew();
+            List<string> errors = StartedGame.ErrorsOf(() =>
+            {
+                while (clock.ElapsedMilliseconds < 600)
+                {
+                    EngineLoop.RunFrame();
+                    Thread.Sleep(20);
+                }
+            });
+            Assert.Empty(errors);
+        }
+        finally
+        {
+            Application.dataPath = saved;
+            watcher.SetValue(null, started);
+        }
+    }
 }

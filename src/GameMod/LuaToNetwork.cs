@@ -18,7 +18,10 @@ namespace GameMod
             // and the caller's arguments stay intact.
             LuaDLL.lua_pushvalue(L, 2);   /* copy entry to the top of stack */
             // A second registration for the same cmd replaces the stored reference. The earlier
-            // reference is not released here.
+            // reference is released first.
+            int old;
+            if (LuaGlobalEvent.m_luaHandlers.TryGetValue(cmd, out old))
+                LuaDLL.luaL_unref(L, LuaIndexes.LUA_REGISTRYINDEX, old);
             LuaGlobalEvent.m_luaHandlers[cmd] = LuaDLL.luaL_ref(L, LuaIndexes.LUA_REGISTRYINDEX);
             return 0;
         }

@@ -124,9 +124,8 @@ namespace GameMod
             {
                 LuaDLL.lua_rawgeti(L, -1, 1);
                 LuaDLL.lua_pushvalue(L, 1);
-                // With a result count of -1 every value the getter returns is kept, yet only the
-                // top one is reported back to Lua.
-                LuaDLL.lua_call(L, 1, -1);
+                // One value is kept: the getter's first, or nil when it returns none.
+                LuaDLL.lua_call(L, 1, 1);
 
                 return 1;
             }

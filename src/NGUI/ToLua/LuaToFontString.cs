@@ -153,8 +153,8 @@ namespace NGUI.ToLua
 		{
 			GameObject thisGO = LuaRgsHelper.GetGameObject(1);
 			// Argument 2 selects the child by name or by index; any other type keeps the object
-			// itself.
-			switch (LuaDLL.lua_type(L, 2))
+			// itself, and no object goes straight to the check below.
+			switch (thisGO == null ? LuaTypes.LUA_TNONE : LuaDLL.lua_type(L, 2))
 			{
 			case LuaTypes.LUA_TSTRING:
 				{
@@ -172,9 +172,7 @@ namespace NGUI.ToLua
 				{
 					int childIndex = (int)LuaDLL.lua_tonumber(L, 2);
 					Transform parentTransform = thisGO.transform;
-					// Only the upper bound is checked; a negative index is passed to GetChild
-					// unchanged.
-					if (childIndex >= parentTransform.childCount)
+					if (childIndex < 0 || childIndex >= parentTransform.childCount)
 					{
 						LuaRgsHelper.PutNil();
 						return 1;

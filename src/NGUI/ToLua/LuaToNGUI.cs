@@ -259,9 +259,8 @@ namespace NGUI.ToLua
 				
 				cameraMask = captureCamera.cullingMask;
 				captureCamera.cullingMask = GameGlobal.nUiCamera2Culling;
-				// Stores the layer of thisGO, but restores it onto panelGO, which may be a parent
-				// panel.
-				panelLayer = thisGO.layer;
+				// Stores the layer of panelGO, which may be a parent panel, to restore it after.
+				panelLayer = panelGO.layer;
 				NGUITools.SetLayer(panelGO, GameGlobal.Gui2Culling);
 			}
 			// Builds draw calls now so widgets changed this frame appear in the manual Render.
@@ -340,6 +339,7 @@ namespace NGUI.ToLua
 			}
 			catch (SystemException e)
 			{
+				GameObject.DestroyImmediate(screenShot);
 				LuaDLL.luaL_error(L, "fail save file " + imagePath + " : " + e.ToString());
 			}
 
