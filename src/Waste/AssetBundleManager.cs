@@ -2308,8 +2308,8 @@ namespace Waste
             Byte[] raw = File.ReadAllBytes(path);
             Int32 c = raw.Length;
             // A UTF-16 LE byte-order mark (FF FE) causes the text after it to be re-encoded as
-            // UTF-8, without a mark. A UTF-8 byte-order mark is simply removed. For example, a 10-byte file starting with
-            // EF BB BF becomes 7 bytes.
+            // UTF-8, without a mark. A UTF-8 byte-order mark is simply removed. For example, a
+            // 10-byte file starting with EF BB BF becomes 7 bytes.
             if (c >= 2 && raw[0] == 0xff && raw[1] == 0xFE)
             {
                 Char[] chars = System.Text.Encoding.Unicode.GetChars(raw, 2, c - 2);
