@@ -398,26 +398,26 @@ public class BlockCreator
             {
                 // In free generation, the next seed is an empty cell that touches the pieces
                 // already placed, which keeps the generated shape in one connected mass.
-                // vacancyBoard holds the filled cells, because it collects the values above 0.
+                // filledBoard holds the cells already in pieces, the values above 0.
                 if (isRandomGeneration)
                 {
-                    List<BlockPoint> vacancyBoard = new List<BlockPoint>();
+                    List<BlockPoint> filledBoard = new List<BlockPoint>();
                     for (int x = 0; x < mCopyBoard.GetLength(0); x++)
                     {
                         for (int y = 0; y < mCopyBoard[x].Length; y++)
                         {
                             if (mCopyBoard[x][y] > 0)
                             {
-                                vacancyBoard.Add(new BlockPoint(x, y));
+                                filledBoard.Add(new BlockPoint(x, y));
                             }
                         }
                     }
 
-                    vacancyBoard = ShuppleList(vacancyBoard);
+                    filledBoard = ShuppleList(filledBoard);
 
-                    for (int j = 0; j < vacancyBoard.Count; j++)
+                    for (int j = 0; j < filledBoard.Count; j++)
                     {
-                        List<BlockPoint> neighbors = GetNeighborPoints(vacancyBoard[j]);
+                        List<BlockPoint> neighbors = GetNeighborPoints(filledBoard[j]);
                         if (neighbors.Count > 0)
                         {
                             point = neighbors[UnityEngine.Random.Range(0, neighbors.Count)];
@@ -1438,13 +1438,13 @@ public class BlockCreator
     /// </summary>
     private List<List<BlockPoint>> VacancyGroupHexa(int[][] source)
     {
-        bool[][] array = new bool[mWidth][];
+        bool[][] isOpen = new bool[mWidth][];
         for (int x = 0; x < mWidth; x++)
         {
-            array[x] = new bool[mHeight];
+            isOpen[x] = new bool[mHeight];
             for (int y = 0; y < mHeight; y++)
             {
-                array[x][y] = (source[x][y] != 0) ? false : true;
+                isOpen[x][y] = (source[x][y] != 0) ? false : true;
             }
         }
 
@@ -1457,23 +1457,23 @@ public class BlockCreator
         {
             for (int x = 0; x < mWidth; x++)
             {
-                if (array[x][y])
+                if (isOpen[x][y])
                 {
                     List<BlockPoint> points = new List<BlockPoint>();
                     points.Add(new BlockPoint(x, y));
-                    array[x][y] = false;
+                    isOpen[x][y] = false;
                     for (int i = 0; i < points.Count; i++)
                     {
                         //"U"
-                        if (points[i].y + 1 < mHeight && array[points[i].x][points[i].y + 1])
+                        if (points[i].y + 1 < mHeight && isOpen[points[i].x][points[i].y + 1])
                         {
-                            array[points[i].x][points[i].y + 1] = false;
+                            isOpen[points[i].x][points[i].y + 1] = false;
                             points.Add(new BlockPoint(points[i].x, points[i].y + 1));
                         }
                         //"D"
-                        if (points[i].y - 1 >= 0 && array[points[i].x][points[i].y - 1])
+                        if (points[i].y - 1 >= 0 && isOpen[points[i].x][points[i].y - 1])
                         {
-                            array[points[i].x][points[i].y - 1] = false;
+                            isOpen[points[i].x][points[i].y - 1] = false;
                             points.Add(new BlockPoint(points[i].x, points[i].y - 1));
                         }
                         //"LU"
@@ -1485,17 +1485,17 @@ public class BlockCreator
                             {
                                 if (points[i].x % 2 == 0)
                                 {
-                                    if (array[points[i].x - 1][points[i].y])
+                                    if (isOpen[points[i].x - 1][points[i].y])
                                     {
-                                        array[points[i].x - 1][points[i].y] = false;
+                                        isOpen[points[i].x - 1][points[i].y] = false;
                                         points.Add(new BlockPoint(points[i].x - 1, points[i].y));
                                     }
                                 }
                                 if (points[i].x % 2 != 0)
                                 {
-                                    if (array[points[i].x - 1][points[i].y + 1])
+                                    if (isOpen[points[i].x - 1][points[i].y + 1])
                                     {
-                                        array[points[i].x - 1][points[i].y + 1] = false;
+                                        isOpen[points[i].x - 1][points[i].y + 1] = false;
                                         points.Add(new BlockPoint(points[i].x - 1, points[i].y + 1));
                                     }
                                 }
@@ -1510,17 +1510,17 @@ public class BlockCreator
                             {
                                 if (points[i].x % 2 == 0)
                                 {
-                                    if (array[points[i].x - 1][points[i].y - 1])
+                                    if (isOpen[points[i].x - 1][points[i].y - 1])
                                     {
-                                        array[points[i].x - 1][points[i].y - 1] = false;
+                                        isOpen[points[i].x - 1][points[i].y - 1] = false;
                                         points.Add(new BlockPoint(points[i].x - 1, points[i].y - 1));
                                     }
                                 }
                                 if (points[i].x % 2 != 0)
                                 {
-                                    if (array[points[i].x - 1][points[i].y])
+                                    if (isOpen[points[i].x - 1][points[i].y])
                                     {
-                                        array[points[i].x - 1][points[i].y] = false;
+                                        isOpen[points[i].x - 1][points[i].y] = false;
                                         points.Add(new BlockPoint(points[i].x - 1, points[i].y));
                                     }
                                 }
@@ -1533,17 +1533,17 @@ public class BlockCreator
                             {
                                 if (points[i].x % 2 == 0)
                                 {
-                                    if (array[points[i].x + 1][points[i].y])
+                                    if (isOpen[points[i].x + 1][points[i].y])
                                     {
-                                        array[points[i].x + 1][points[i].y] = false;
+                                        isOpen[points[i].x + 1][points[i].y] = false;
                                         points.Add(new BlockPoint(points[i].x + 1, points[i].y));
                                     }
                                 }
                                 if (points[i].x % 2 != 0)
                                 {
-                                    if (array[points[i].x + 1][points[i].y + 1])
+                                    if (isOpen[points[i].x + 1][points[i].y + 1])
                                     {
-                                        array[points[i].x + 1][points[i].y + 1] = false;
+                                        isOpen[points[i].x + 1][points[i].y + 1] = false;
                                         points.Add(new BlockPoint(points[i].x + 1, points[i].y + 1));
                                     }
                                 }
@@ -1561,9 +1561,9 @@ public class BlockCreator
                             }
                             if (points[i].x % 2 == 0)
                             {
-                                if (array[points[i].x + 1][points[i].y - 1])
+                                if (isOpen[points[i].x + 1][points[i].y - 1])
                                 {
-                                    array[points[i].x + 1][points[i].y - 1] = false;
+                                    isOpen[points[i].x + 1][points[i].y - 1] = false;
                                     points.Add(new BlockPoint(points[i].x + 1, points[i].y - 1));
                                     // Right-down is the last direction, so this continue has the
                                     // same effect as falling through to the next point.
@@ -1572,9 +1572,9 @@ public class BlockCreator
                             }
                             if (points[i].x % 2 != 0)
                             {
-                                if (array[points[i].x + 1][points[i].y])
+                                if (isOpen[points[i].x + 1][points[i].y])
                                 {
-                                    array[points[i].x + 1][points[i].y] = false;
+                                    isOpen[points[i].x + 1][points[i].y] = false;
                                     points.Add(new BlockPoint(points[i].x + 1, points[i].y));
                                 }
                             }
@@ -1981,13 +1981,13 @@ public class BlockCreator
     /// </summary>
     private List<List<BlockPoint>> VacancyGroup(int[][] source)
     {
-        bool[][] array = new bool[mWidth][];
+        bool[][] isOpen = new bool[mWidth][];
         for (int x = 0; x < mWidth; x++)
         {
-            array[x] = new bool[mHeight];
+            isOpen[x] = new bool[mHeight];
             for (int y = 0; y < mHeight; y++)
             {
-                array[x][y] = (source[x][y] != 0) ? false : true;
+                isOpen[x][y] = (source[x][y] != 0) ? false : true;
             }
         }
 
@@ -2000,11 +2000,11 @@ public class BlockCreator
         {
             for (int x = 0; x < mWidth; x++)
             {
-                if (array[x][y])
+                if (isOpen[x][y])
                 {
                     List<BlockPoint> points = new List<BlockPoint>();
                     points.Add(new BlockPoint(x, y));
-                    array[x][y] = false;
+                    isOpen[x][y] = false;
                     for (int i = 0; i < points.Count; i++)
                     {
                         // The parity rule here compares x % 2 with y % 2: equal parities give an
@@ -2022,33 +2022,33 @@ public class BlockCreator
 
                         if (points[i].y + 1 < mHeight && isReverseBlock)
                         {
-                            if (array[points[i].x][points[i].y + 1])
+                            if (isOpen[points[i].x][points[i].y + 1])
                             {
-                                array[points[i].x][points[i].y + 1] = false;
+                                isOpen[points[i].x][points[i].y + 1] = false;
                                 points.Add(new BlockPoint(points[i].x, points[i].y + 1));
                             }
                         }
                         if (points[i].y - 1 >= 0 && !isReverseBlock)
                         {
-                            if (array[points[i].x][points[i].y - 1])
+                            if (isOpen[points[i].x][points[i].y - 1])
                             {
-                                array[points[i].x][points[i].y - 1] = false;
+                                isOpen[points[i].x][points[i].y - 1] = false;
                                 points.Add(new BlockPoint(points[i].x, points[i].y - 1));
                             }
                         }
                         if (points[i].x - 1 >= 0)
                         {
-                            if (array[points[i].x - 1][points[i].y])
+                            if (isOpen[points[i].x - 1][points[i].y])
                             {
-                                array[points[i].x - 1][points[i].y] = false;
+                                isOpen[points[i].x - 1][points[i].y] = false;
                                 points.Add(new BlockPoint(points[i].x - 1, points[i].y));
                             }
                         }
                         if (points[i].x + 1 < mWidth)
                         {
-                            if (array[points[i].x + 1][points[i].y])
+                            if (isOpen[points[i].x + 1][points[i].y])
                             {
-                                array[points[i].x + 1][points[i].y] = false;
+                                isOpen[points[i].x + 1][points[i].y] = false;
                                 points.Add(new BlockPoint(points[i].x + 1, points[i].y));
                             }
                         }
@@ -2208,20 +2208,20 @@ public class BlockCreator
     {
         packageName = pkgName;
         List<BlockData.Level> _levels = new List<BlockData.Level>();
-        List<BlockData.Level> t = GetLevels();
-        for (int i = 0; i < t.Count; i++)
+        List<BlockData.Level> oldLevels = GetLevels();
+        for (int i = 0; i < oldLevels.Count; i++)
         {
             if(i == index1)
             {
-                _levels.Add(t[index2]);
+                _levels.Add(oldLevels[index2]);
             }
             else if(i == index2)
             {
-                _levels.Add(t[index1]);
+                _levels.Add(oldLevels[index1]);
             }
             else
             {
-                _levels.Add(t[i]);
+                _levels.Add(oldLevels[i]);
             }
         }
         // num is rewritten to match list position after any reorder, so it always equals the index
@@ -2245,12 +2245,12 @@ public class BlockCreator
     {
         packageName = pkgName;
         List<BlockData.Level> _levels = new List<BlockData.Level>();
-        List<BlockData.Level> t = GetLevels();
-        for (int i = 0; i < t.Count; i++)
+        List<BlockData.Level> oldLevels = GetLevels();
+        for (int i = 0; i < oldLevels.Count; i++)
         {
             if (i != index)
             {
-                _levels.Add(t[i]);
+                _levels.Add(oldLevels[i]);
             }
         }
         for(int i = 0; i < _levels.Count; i++)
