@@ -1404,9 +1404,8 @@ public class BlockCreator
             int targetMaxX = -9999;
             int targetMinY = 9999;
             int targetMaxY = -9999;
-            int width1 = mCopyBoard.GetLength(0);
 
-            for (int indexX = 0; indexX < width1; ++indexX)
+            for (int indexX = 0; indexX < mCopyBoard.GetLength(0); ++indexX)
             {
                 for (int indexY = 0; indexY < mCopyBoard[indexX].Length; ++indexY)
                 {
@@ -2013,11 +2012,11 @@ public class BlockCreator
                         bool isReverseBlock = false;
                         if (!mIsReverse)
                         {
-                            isReverseBlock = ((points[i].x % 2 == points[i].y % 2)) ? false : true;
+                            isReverseBlock = (points[i].x % 2 == points[i].y % 2) ? false : true;
                         }
                         else
                         {
-                            isReverseBlock = ((points[i].x % 2 == points[i].y % 2)) ? true : false;
+                            isReverseBlock = (points[i].x % 2 == points[i].y % 2) ? true : false;
                         }
 
                         if (points[i].y + 1 < mHeight && isReverseBlock)
@@ -2094,11 +2093,11 @@ public class BlockCreator
                 bool isReverseBlock = false;
                 if (!mIsReverse)
                 {
-                    isReverseBlock = ((filledBoard[boardIndex].x % 2 == filledBoard[boardIndex].y % 2)) ? false : true;
+                    isReverseBlock = (filledBoard[boardIndex].x % 2 == filledBoard[boardIndex].y % 2) ? false : true;
                 }
                 else
                 {
-                    isReverseBlock = ((filledBoard[boardIndex].x % 2 == filledBoard[boardIndex].y % 2)) ? true : false;
+                    isReverseBlock = (filledBoard[boardIndex].x % 2 == filledBoard[boardIndex].y % 2) ? true : false;
                 }
                 // A vertical step is allowed only in the direction this cell's orientation
                 // permits. A disallowed direction falls through to the next one.
