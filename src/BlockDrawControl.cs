@@ -307,7 +307,7 @@ public class BlockDrawControl : MonoBehaviour
 
         // Column parity picks the neighbour offsets. Odd columns reach diagonally up (y+1), even
         // columns reach diagonally down (y-1).
-        bool evenRow = (point.x % 2 == 0);
+        bool evenColumn = (point.x % 2 == 0);
 
         //正上
         EditInfoFinder.point = new BlockPoint(point.x, point.y + 1);
@@ -334,7 +334,7 @@ public class BlockDrawControl : MonoBehaviour
             }
         }
 
-        if (!evenRow)
+        if (!evenColumn)
         {
             EditInfoFinder.point = new BlockPoint(point.x - 1, point.y + 1);
 
@@ -735,9 +735,9 @@ public class BlockDrawControl : MonoBehaviour
         return worldPos;
     }
 
-    private void BlockHinderEditInfo(UnityEngine.Vector3 Pos2)
+    private void BlockHinderEditInfo(Vector3 touchPos)
     {
-        BlockPoint pointOut = BlocksFooter.footer.defaultFooter.WorldToPuzzle(Pos2);
+        BlockPoint pointOut = BlocksFooter.footer.defaultFooter.WorldToPuzzle(touchPos);
         EditInfoFinder.point = pointOut;
 
         int Founded = mEditInfo.FindIndex(EditInfoFinder.CompareTo);
@@ -778,9 +778,9 @@ public class BlockDrawControl : MonoBehaviour
         UpdateCurrentTileCount();
     }
 
-    private void BlockCustomEditInfo(UnityEngine.Vector3 Pos2)
+    private void BlockCustomEditInfo(Vector3 touchPos)
     {
-        BlockPoint pointOut = BlocksFooter.footer.defaultFooter.WorldToPuzzle(Pos2);
+        BlockPoint pointOut = BlocksFooter.footer.defaultFooter.WorldToPuzzle(touchPos);
         EditInfoFinder.point = pointOut;
 
         int Founded = mEditInfo.FindIndex(EditInfoFinder.CompareTo);
