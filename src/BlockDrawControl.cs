@@ -79,10 +79,9 @@ public class BlockDrawControl : MonoBehaviour
             mSticker = GCOptimize.X_GetComponent<StretchedSticker>(Container);
             if (mSticker != null)
             {
-                var runOnlyOnce = mSticker.runOnlyOnce;
                 // Layout depends on the stretched container size, so all sizing waits for the
                 // sticker callback instead of running in Awake or Start.
-                mSticker.AddOnStretched(DoSticker, runOnlyOnce);
+                mSticker.AddOnStretched(DoSticker, mSticker.runOnlyOnce);
             }
         }
     }
@@ -101,8 +100,7 @@ public class BlockDrawControl : MonoBehaviour
 
         if (Container != null && mSticker != null)
         {
-            Transform controlTrans = Container.transform;
-            Vector3 scale = controlTrans.localScale;
+            Vector3 scale = Container.transform.localScale;
             float rawWidth = mSticker.rawWidth;
             // The drag area is the container's scaled raw width plus 8. For example, rawWidth 600
             // at scale 0.5 gives a width of 308.
@@ -191,14 +189,12 @@ public class BlockDrawControl : MonoBehaviour
     {
         if (mEditInfo[index].mBoard != null)
         {
-            GameObject goTemp = mEditInfo[index].mBoard.gameObject;
-            goTemp.GreenRecycle();
+            mEditInfo[index].mBoard.gameObject.GreenRecycle();
         }
 
         if (mEditInfo[index].mHinder != null)
         {
-            GameObject goTemp = mEditInfo[index].mHinder.gameObject;
-            goTemp.GreenRecycle();
+            mEditInfo[index].mHinder.gameObject.GreenRecycle();
         }
 
         mEditInfo.RemoveAt(index);
@@ -610,14 +606,12 @@ public class BlockDrawControl : MonoBehaviour
         {
             if (mEditInfo[i].mBoard != null)
             {
-                GameObject goTemp = mEditInfo[i].mBoard.gameObject;
-                goTemp.GreenRecycle();
+                mEditInfo[i].mBoard.gameObject.GreenRecycle();
             }
 
             if (mEditInfo[i].mHinder != null)
             {
-                GameObject goTemp = mEditInfo[i].mHinder.gameObject;
-                goTemp.GreenRecycle();
+                mEditInfo[i].mHinder.gameObject.GreenRecycle();
             }
         }
         mEditInfo.Clear();
@@ -727,12 +721,9 @@ public class BlockDrawControl : MonoBehaviour
 
         // Half of the portrait cutoff is removed from the screen x before scaling, so the touch
         // lines up with the board's local space.
-        int Divide = M5UI2DParent.PORTRAIT_CUTOFF / 2;
+        Vector2 divideOffset = new Vector2(M5UI2DParent.PORTRAIT_CUTOFF / 2, 0);
 
-        Vector2 divideOffset = new Vector2(Divide, 0);
-
-        Vector3 worldPos = (Vector3)((UICamera.currentTouch.pos - divideOffset) * pixelSize - position);
-        return worldPos;
+        return (UICamera.currentTouch.pos - divideOffset) * pixelSize - position;
     }
 
     private void BlockHinderEditInfo(Vector3 touchPos)
