@@ -90,16 +90,16 @@ public class BlockBoard : MonoBehaviour
     /// <summary>
     /// The prefab must match the mode that SetData later reads, or the wrong tile shape appears.
     /// </summary>
-    public static BlockBoard Create(GameObject parent2)
+    public static BlockBoard Create(GameObject parent)
     {
         BlockBoard board = null;
         if (BlockGameMode.gameInt == BlockGameType.HEXA)
         {
-            board = parent2.Spawn<BlockBoard>("addons/blockfun/HexaBoard", Vector3.zero);
+            board = parent.Spawn<BlockBoard>("addons/blockfun/HexaBoard", Vector3.zero);
         }
         else
         {
-            board = parent2.Spawn<BlockBoard>("addons/blockfun/BlockBoard", Vector3.zero);
+            board = parent.Spawn<BlockBoard>("addons/blockfun/BlockBoard", Vector3.zero);
         }
         return board;
     }

@@ -39,16 +39,16 @@ public class BlockHinder : MonoBehaviour
         }
     }
 
-    public static BlockHinder Create(GameObject parent2)
+    public static BlockHinder Create(GameObject parent)
     {
         BlockHinder hinder = null;
         if (BlockGameMode.gameInt == BlockGameType.HEXA)
         {
-            hinder = parent2.Spawn<BlockHinder>("addons/blockfun/HexaHinder", Vector3.zero);
+            hinder = parent.Spawn<BlockHinder>("addons/blockfun/HexaHinder", Vector3.zero);
         }
         else
         {
-            hinder = parent2.Spawn<BlockHinder>("addons/blockfun/BlockHinder", Vector3.zero);
+            hinder = parent.Spawn<BlockHinder>("addons/blockfun/BlockHinder", Vector3.zero);
         }
         return hinder;
     }
