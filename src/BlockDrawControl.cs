@@ -79,10 +79,9 @@ public class BlockDrawControl : MonoBehaviour
             mSticker = GCOptimize.X_GetComponent<StretchedSticker>(Container);
             if (mSticker != null)
             {
-                var runOnlyOnce = mSticker.runOnlyOnce;
                 // Layout depends on the stretched container size, so all sizing waits for the
                 // sticker callback instead of running in Awake or Start.
-                mSticker.AddOnStretched(DoSticker, runOnlyOnce);
+                mSticker.AddOnStretched(DoSticker, mSticker.runOnlyOnce);
             }
         }
     }
@@ -101,8 +100,7 @@ public class BlockDrawControl : MonoBehaviour
 
         if (Container != null && mSticker != null)
         {
-            Transform controlTrans = Container.transform;
-            Vector3 scale = controlTrans.localScale;
+            Vector3 scale = Container.transform.localScale;
             float rawWidth = mSticker.rawWidth;
             // The drag area is the container's scaled raw width plus 8. For example, rawWidth 600
             // at scale 0.5 gives a width of 308.
@@ -191,14 +189,12 @@ public class BlockDrawControl : MonoBehaviour
     {
         if (mEditInfo[index].mBoard != null)
         {
-            GameObject goTemp = mEditInfo[index].mBoard.gameObject;
-            goTemp.GreenRecycle();
+            mEditInfo[index].mBoard.gameObject.GreenRecycle();
         }
 
         if (mEditInfo[index].mHinder != null)
         {
-            GameObject goTemp = mEditInfo[index].mHinder.gameObject;
-            goTemp.GreenRecycle();
+            mEditInfo[index].mHinder.gameObject.GreenRecycle();
         }
 
         mEditInfo.RemoveAt(index);
@@ -307,7 +303,7 @@ public class BlockDrawControl : MonoBehaviour
 
         // Column parity picks the neighbour offsets. Odd columns reach diagonally up (y+1), even
         // columns reach diagonally down (y-1).
-        bool evenRow = (point.x % 2 == 0);
+        bool evenColumn = (point.x % 2 == 0);
 
         //正上
         EditInfoFinder.point = new BlockPoint(point.x, point.y + 1);
@@ -334,7 +330,7 @@ public class BlockDrawControl : MonoBehaviour
             }
         }
 
-        if (!evenRow)
+        if (!evenColumn)
         {
             EditInfoFinder.point = new BlockPoint(point.x - 1, point.y + 1);
 
@@ -610,14 +606,12 @@ public class BlockDrawControl : MonoBehaviour
         {
             if (mEditInfo[i].mBoard != null)
             {
-                GameObject goTemp = mEditInfo[i].mBoard.gameObject;
-                goTemp.GreenRecycle();
+                mEditInfo[i].mBoard.gameObject.GreenRecycle();
             }
 
             if (mEditInfo[i].mHinder != null)
             {
-                GameObject goTemp = mEditInfo[i].mHinder.gameObject;
-                goTemp.GreenRecycle();
+                mEditInfo[i].mHinder.gameObject.GreenRecycle();
             }
         }
         mEditInfo.Clear();
@@ -727,17 +721,14 @@ public class BlockDrawControl : MonoBehaviour
 
         // Half of the portrait cutoff is removed from the screen x before scaling, so the touch
         // lines up with the board's local space.
-        int Divide = M5UI2DParent.PORTRAIT_CUTOFF / 2;
+        Vector2 divideOffset = new Vector2(M5UI2DParent.PORTRAIT_CUTOFF / 2, 0);
 
-        Vector2 divideOffset = new Vector2(Divide, 0);
-
-        Vector3 worldPos = (Vector3)((UICamera.currentTouch.pos - divideOffset) * pixelSize - position);
-        return worldPos;
+        return (UICamera.currentTouch.pos - divideOffset) * pixelSize - position;
     }
 
-    private void BlockHinderEditInfo(UnityEngine.Vector3 Pos2)
+    private void BlockHinderEditInfo(Vector3 touchPos)
     {
-        BlockPoint pointOut = BlocksFooter.footer.defaultFooter.WorldToPuzzle(Pos2);
+        BlockPoint pointOut = BlocksFooter.footer.defaultFooter.WorldToPuzzle(touchPos);
         EditInfoFinder.point = pointOut;
 
         int Founded = mEditInfo.FindIndex(EditInfoFinder.CompareTo);
@@ -778,9 +769,9 @@ public class BlockDrawControl : MonoBehaviour
         UpdateCurrentTileCount();
     }
 
-    private void BlockCustomEditInfo(UnityEngine.Vector3 Pos2)
+    private void BlockCustomEditInfo(Vector3 touchPos)
     {
-        BlockPoint pointOut = BlocksFooter.footer.defaultFooter.WorldToPuzzle(Pos2);
+        BlockPoint pointOut = BlocksFooter.footer.defaultFooter.WorldToPuzzle(touchPos);
         EditInfoFinder.point = pointOut;
 
         int Founded = mEditInfo.FindIndex(EditInfoFinder.CompareTo);
