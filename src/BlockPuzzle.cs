@@ -80,8 +80,7 @@ public class BlockPuzzle : MonoBehaviour
             mSticker = Container.gameObject.GetComponent<StretchedSticker>();
             if (mSticker != null)
             {
-                var runOnlyOnce = mSticker.runOnlyOnce;
-                mSticker.AddOnAfterStretched(DoSticker, runOnlyOnce);
+                mSticker.AddOnAfterStretched(DoSticker, mSticker.runOnlyOnce);
             }
         }
         // The finger starts hidden and is shown only while a tutorial hint is animating.
@@ -109,23 +108,23 @@ public class BlockPuzzle : MonoBehaviour
     {
         if (mDragControl != null)
         {
-            var dereference = drawBoard.transform;
-            var v31 = dereference.InverseTransformPoint(topPosition.transform.position);
-            var v32 = dereference.InverseTransformPoint(bottomPosition.transform.position);
+            var boardTrans = drawBoard.transform;
+            var top = boardTrans.InverseTransformPoint(topPosition.transform.position);
+            var bottom = boardTrans.InverseTransformPoint(bottomPosition.transform.position);
             // The tray root is centred halfway between the top and bottom markers, in drawBoard
             // space. For example, top y 300 and bottom y -101 give an offset of 401, and 300 -
             // 401/2 (integer division) = 100.
-            int offset = Mathf.CeilToInt(v31.y - v32.y);
-            int num25 = Mathf.CeilToInt(v31.y) - offset / 2;
+            int offset = Mathf.CeilToInt(top.y - bottom.y);
+            int centerY = Mathf.CeilToInt(top.y) - offset / 2;
             // HEXA layouts shift the centre down by the default footer's own offset before the
             // even rounding.
             if (BlockGameMode.gameInt == BlockGameType.HEXA)
-                num25 -= BlocksFooter.footer.defaultFooter.Offset;
+                centerY -= BlocksFooter.footer.defaultFooter.Offset;
             // An odd y is bumped up by one so the root always sits on an even pixel row. For
             // example, 101 becomes 102 and 100 stays 100.
-            if (((((uint)(num25)) & 1) == 1))
-                num25++;
-            mTrans.localPosition = new Vector3(v31.x, num25, v31.z);
+            if ((centerY & 1) == 1)
+                centerY++;
+            mTrans.localPosition = new Vector3(top.x, centerY, top.z);
             topPosition.gameObject.SetActive(false);
             bottomPosition.gameObject.SetActive(false);
         }
