@@ -473,8 +473,7 @@ public class BlockPuzzle : MonoBehaviour
         float pointX = drawPoint_transform.position.x - differenceX;
         float pointY = drawPoint_transform.position.y - differenceY;
 
-        var temp = drawPoint_transform.parent;
-        Vector3 pointV3 = temp.InverseTransformPoint(new Vector3(pointX, pointY, 0));
+        Vector3 pointV3 = drawPoint_transform.parent.InverseTransformPoint(new Vector3(pointX, pointY, 0));
         // Adding 0.5 and flooring snaps the local position to whole units. For example, -29.6
         // becomes -30.
         pointV3.x = Mathf.FloorToInt(pointV3.x + 0.5f);
@@ -517,8 +516,7 @@ public class BlockPuzzle : MonoBehaviour
     private void ClearBoardWidget(int index = 0)
     {
         for (int i = index; i < mBoardWidgets.Count; i++) {
-            GameObject GO = mBoardWidgets[i].gameObject;
-            GO.GreenRecycle();
+            mBoardWidgets[i].gameObject.GreenRecycle();
         }
         // RemoveRange drops the recycled tail, so the list count matches the number of widgets
         // still in use.
@@ -528,8 +526,7 @@ public class BlockPuzzle : MonoBehaviour
     private void ClearInitBoardWidget(int index = 0)
     {
         for (int i = index; i < mInitBoardWidgets.Count; i++) {
-            GameObject GO = mInitBoardWidgets[i].gameObject;
-            GO.GreenRecycle();
+            mInitBoardWidgets[i].gameObject.GreenRecycle();
         }
         mInitBoardWidgets.RemoveRange(index, mInitBoardWidgets.Count - index);
     }
@@ -537,8 +534,7 @@ public class BlockPuzzle : MonoBehaviour
     private void ClearHinderWidget(int index = 0)
     {
         for (int i = index; i < mHinderWidgets.Count; i++) {
-            GameObject GO = mHinderWidgets[i].gameObject;
-            GO.GreenRecycle();
+            mHinderWidgets[i].gameObject.GreenRecycle();
         }
         mHinderWidgets.RemoveRange(index, mHinderWidgets.Count - index);
     }
@@ -924,7 +920,6 @@ public class BlockPuzzle : MonoBehaviour
             if (CallBack != null) {
                 CallBack();
             }
-            return;
         });
 
         var aimPosition = handler.transform.localPosition;
@@ -955,7 +950,6 @@ public class BlockPuzzle : MonoBehaviour
                handler.transform.parent = drawRoot.transform;
                handler.SwitchOverlay(false);
                UnityEngine.Object.Destroy(GO_HINT);
-               return;
            });
         // The hint starts at twice its size and shrinks to normal over 0.57 seconds. The holder is
         // then destroyed and the hint is reparented to drawRoot.
@@ -1225,7 +1219,6 @@ public class BlockPuzzle : MonoBehaviour
                     // until StopTutorial kills it or no hint remains. The 1.7 comes from a 0.2
                     // second delay, a 1 second move and a 0.5 second pause.
                     StartTutorial();
-                    return;
                 });
             sequence.Insert(0.2f, finger.transform.DOLocalMove(endPos, 1f, true));
             sequence.AppendInterval(0.5f);
@@ -1414,8 +1407,7 @@ public class BlockPuzzle : MonoBehaviour
                 widget.transform.localScale = Vector3.one;
                 widget.gameObject.SetActive(true);
                 widget.SetOutline(false);
-                var widgetInit = mBoxInitRoots[i];
-                widgetInit.gameObject.SetActive(false);
+                mBoxInitRoots[i].gameObject.SetActive(false);
                 // Their hints are marked used, so hints and the tutorial skip them.
                 if (mCurrentLevel.blockcount > i) {
                     var widgetHint = mBoxHintRoots[i];
@@ -1481,8 +1473,7 @@ public class BlockPuzzle : MonoBehaviour
         float pointX = drawPoint_transform.position.x - differenceX;
         float pointY = drawPoint_transform.position.y - differenceY;
 
-        var temp = drawPoint_transform.parent;
-        Vector3 pointV3 = temp.InverseTransformPoint(new Vector3(pointX, pointY, 0));
+        Vector3 pointV3 = drawPoint_transform.parent.InverseTransformPoint(new Vector3(pointX, pointY, 0));
         pointV3.x = Mathf.FloorToInt(pointV3.x + 0.5f);
         pointV3.y = Mathf.FloorToInt(pointV3.y + 0.5f);
         pointV3.z = 0;
