@@ -201,11 +201,11 @@ public class BlockPuzzle : MonoBehaviour
                     isUp = (((point.x + point.y) % 2) == 0);
                 }
 
-                var mBoardInfo = new BoardInfo();
-                mBoardInfo.point = new BlockPoint(point);
-                mBoardInfo.index = BlockPuzzle.FREE_INDEX;
-                mBoardInfo.isUp = isUp;
-                mBoardInfos.Add(mBoardInfo);
+                var boardInfo = new BoardInfo();
+                boardInfo.point = new BlockPoint(point);
+                boardInfo.index = BlockPuzzle.FREE_INDEX;
+                boardInfo.isUp = isUp;
+                mBoardInfos.Add(boardInfo);
 
                 // Board widgets are pooled. A new one is created only when the pool is shorter
                 // than the number of cells used so far, and the surplus after the last used cell
@@ -275,11 +275,11 @@ public class BlockPuzzle : MonoBehaviour
         int used = 0;
         for (int x = 0; x < BlocksFooter.footer.initFooter.width; x++) {
             for (int y = 0; y < BlocksFooter.footer.initFooter.height; y++) {
-                var mBoardInfo = new BoardInfo();
-                mBoardInfo.point = new BlockPoint(x, y);
-                mBoardInfo.index = BlockPuzzle.FREE_INDEX;
-                mBoardInfo.isUp = (((x + y) % 2) == 0);
-                mInitInfos.Add(mBoardInfo);
+                var boardInfo = new BoardInfo();
+                boardInfo.point = new BlockPoint(x, y);
+                boardInfo.index = BlockPuzzle.FREE_INDEX;
+                boardInfo.isUp = (((x + y) % 2) == 0);
+                mInitInfos.Add(boardInfo);
             }
         }
 
@@ -293,21 +293,21 @@ public class BlockPuzzle : MonoBehaviour
     /// </summary>
     private bool IsVaildInitPosition()
     {
-        List<BoardInfo> mInitInfos = new List<BoardInfo>();
+        List<BoardInfo> initInfos = new List<BoardInfo>();
 
         for (int x = 0; x < BlocksFooter.footer.initFooter.width; x++) {
             for (int y = 0; y < BlocksFooter.footer.initFooter.height; y++) {
-                var mBoardInfo = new BoardInfo();
-                mBoardInfo.point = new BlockPoint(x, y);
-                mBoardInfo.index = BlockPuzzle.FREE_INDEX;
-                mBoardInfo.isUp = (((x + y) % 2) == 0);
-                mInitInfos.Add(mBoardInfo);
+                var boardInfo = new BoardInfo();
+                boardInfo.point = new BlockPoint(x, y);
+                boardInfo.index = BlockPuzzle.FREE_INDEX;
+                boardInfo.isUp = (((x + y) % 2) == 0);
+                initInfos.Add(boardInfo);
             }
         }
         for (int i = 0; i < mCurrentLevel.index.Length; i++) {
             int useIndex = mCurrentLevel.index[i];
             vaildInitPosition.SetData(mCurrentLevel.level[useIndex], useIndex, mCurrentLevel.isReverse);
-            var point = vaildInitPosition.PixBlockPosition(mInitInfos);
+            var point = vaildInitPosition.PixBlockPosition(initInfos);
             // -100 on x is the "no free spot" result of PixBlockPosition. One piece that cannot
             // fit rejects this whole tray layout.
             if (point.x == -100) {
@@ -316,7 +316,7 @@ public class BlockPuzzle : MonoBehaviour
             else {
                 // Each piece marks its cells in the scratch grid, so the next piece has to fit
                 // around the ones already placed.
-                vaildInitPosition.SetInitValidPosition(mInitInfos, point, true);
+                vaildInitPosition.SetInitValidPosition(initInfos, point, true);
             }
         }
         return true;
@@ -1317,9 +1317,9 @@ public class BlockPuzzle : MonoBehaviour
         }
         mVacancyIndex.Clear();
         for (int i = 0; i < vacancyCount; i++) {
-            int printedIndex = UnityEngine.Random.Range(0, blockCount);
-            if (mVacancyIndex.Contains(printedIndex) == false) {
-                mVacancyIndex.Add(printedIndex);
+            int randomIndex = UnityEngine.Random.Range(0, blockCount);
+            if (mVacancyIndex.Contains(randomIndex) == false) {
+                mVacancyIndex.Add(randomIndex);
             }
             else {
                 i -= 1;
@@ -1360,14 +1360,14 @@ public class BlockPuzzle : MonoBehaviour
 
     private bool IsVacancyInitPosition()
     {
-        List<BoardInfo> mInitInfos = new List<BoardInfo>();
+        List<BoardInfo> initInfos = new List<BoardInfo>();
         for (int x = 0; x < BlocksFooter.footer.initFooter.width; x++) {
             for (int y = 0; y < BlocksFooter.footer.initFooter.height; y++) {
-                var mBoardInfo = new BoardInfo();
-                mBoardInfo.point = new BlockPoint(x, y);
-                mBoardInfo.index = BlockPuzzle.FREE_INDEX;
-                mBoardInfo.isUp = (((x + y) % 2) == 0);
-                mInitInfos.Add(mBoardInfo);
+                var boardInfo = new BoardInfo();
+                boardInfo.point = new BlockPoint(x, y);
+                boardInfo.index = BlockPuzzle.FREE_INDEX;
+                boardInfo.isUp = (((x + y) % 2) == 0);
+                initInfos.Add(boardInfo);
             }
         }
         for (int arrayI = 0; arrayI < mCurrentLevel.index.Length; arrayI++) {
@@ -1375,12 +1375,12 @@ public class BlockPuzzle : MonoBehaviour
             // Only tray pieces, meaning vacancies and decoys, need to fit in the tray layout.
             if (mVacancyIndex.Contains(widgetIndex) == true) {
                 vaildInitPosition.SetData(mCurrentLevel.level[widgetIndex], widgetIndex, mCurrentLevel.isReverse);
-                var point = vaildInitPosition.PixBlockPosition(mInitInfos);
+                var point = vaildInitPosition.PixBlockPosition(initInfos);
                 if (point.x == -100) {
                     return false;
                 }
                 else {
-                    vaildInitPosition.SetInitValidPosition(mInitInfos, point, true);
+                    vaildInitPosition.SetInitValidPosition(initInfos, point, true);
                 }
             }
         }
@@ -1422,8 +1422,8 @@ public class BlockPuzzle : MonoBehaviour
     {
         var footer = BlocksFooter.footer.initFooter;
         drawPoint.transform.localPosition = Vector3.zero;
-        for (int Index = 0; Index < mCurrentLevel.index.Length; Index++) {
-            int widgetIndex = mCurrentLevel.index[Index];
+        for (int useIndex = 0; useIndex < mCurrentLevel.index.Length; useIndex++) {
+            int widgetIndex = mCurrentLevel.index[useIndex];
             // Only vacancy and decoy pieces are packed into the tray.
             if (mVacancyIndex.Contains(widgetIndex) == false) {
                 continue;
