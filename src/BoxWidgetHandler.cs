@@ -164,7 +164,7 @@ public class BoxWidgetHandler : MonoBehaviour
 
         mBoxSprite.keepAspectRatio = UIWidget.AspectRatioSource.Free;
 
-        if (BlockGameMode.gameInt == BlockGameType.BLOCK)
+        if (BlockGameMode.gameInt == BlockGameType.TRIANGLE)
         {
             mBoxSprite.spriteName = BlockUri[index];
             // Triangle cells alternate orientation. Down-pointing cells are flipped vertically and
@@ -244,7 +244,7 @@ public class BoxWidgetHandler : MonoBehaviour
         //빈공간.
         if (mBlockType == BlockBoxType.INIT )
         {
-            if (BlockGameMode.gameInt == BlockGameType.BLOCK)
+            if (BlockGameMode.gameInt == BlockGameType.TRIANGLE)
             {
                 mBoxSprite.spriteName = BlockEmptyUri;
             }
@@ -279,7 +279,7 @@ public class BoxWidgetHandler : MonoBehaviour
         if (isShow)
         {
             mBoxShadow.gameObject.SetActive(true);
-            if (BlockGameMode.gameInt == BlockGameType.BLOCK)
+            if (BlockGameMode.gameInt == BlockGameType.TRIANGLE)
             {
                 Vector3 sOffset = (!mIsUp) ? ShadowOffset3 : ShadowOffset5;
                 mBoxShadow.transform.localPosition = sOffset;
@@ -292,7 +292,7 @@ public class BoxWidgetHandler : MonoBehaviour
         }
         else
         {
-            if (BlockGameMode.gameInt == BlockGameType.BLOCK)
+            if (BlockGameMode.gameInt == BlockGameType.TRIANGLE)
             {
                 Vector3 sOffset = (!mIsUp) ? ShadowOffset2 : ShadowOffset4;
                 mBoxShadow.transform.localPosition = sOffset;

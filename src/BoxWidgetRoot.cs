@@ -140,7 +140,8 @@ public class BoxWidgetRoot : MonoBehaviour
 
     /// <summary>
     /// The piece fits only if every cell maps to a board cell that exists and is unoccupied (index
-    /// &lt; 0). In mode 0 the first cell must also match the board cell's up/down orientation.
+    /// &lt; 0). In the triangle game the first cell must also match the board cell's up/down
+    /// orientation.
     /// </summary>
     public bool IsValidPosition(List<BoardInfo> boardInfos, BlockPoint currentRootPoint)
     {
@@ -154,7 +155,7 @@ public class BoxWidgetRoot : MonoBehaviour
                 return false;
             if (i == 0)
             {
-                if (boardInfos[boardIndex].isUp != mBoxWidgets[0].mIsUp && BlockGameMode.gameInt == 0)
+                if (boardInfos[boardIndex].isUp != mBoxWidgets[0].mIsUp && BlockGameMode.gameInt == BlockGameType.TRIANGLE)
                     return false;
             }
         }
@@ -293,7 +294,7 @@ public class BoxWidgetRoot : MonoBehaviour
 
                 neighborsList.Clear();
 
-                if (BlockGameMode.gameInt == BlockGameType.NORMAL)
+                if (BlockGameMode.gameInt == BlockGameType.TRIANGLE)
                 {
                     GetNeighborPoints(gapPoint, ref neighborsList);
                 }

@@ -56,7 +56,7 @@ public class CheckVaildInitPosition
                 return false;
             if (i == 0)
             {
-                if (boardInfos[index].isUp != mIsUp && BlockGameMode.gameInt == 0)
+                if (boardInfos[index].isUp != mIsUp && BlockGameMode.gameInt == BlockGameType.TRIANGLE)
                     return false;
             }
         }
@@ -86,7 +86,7 @@ public class CheckVaildInitPosition
 
                 neighborsList.Clear();
 
-                if (BlockGameMode.gameInt == BlockGameType.NORMAL)
+                if (BlockGameMode.gameInt == BlockGameType.TRIANGLE)
                 {
                     GetNeighborPoints(gapPoint, ref neighborsList);
                 }
