@@ -129,10 +129,10 @@ public class BoxWidgetRoot : MonoBehaviour
     public void UpdateVector3Int()
     {
         Vector3 localPos = mTrans.localPosition;
-        int monkey = Mathf.RoundToInt(localPos.x);
-        if ((monkey & 1) == 1)
-            monkey++;
-        localPos.x = monkey;
+        int x = Mathf.RoundToInt(localPos.x);
+        if ((x & 1) == 1)
+            x++;
+        localPos.x = x;
         localPos.y = Mathf.RoundToInt(localPos.y);
         localPos.z = 0f;
         mTrans.localPosition = localPos;
@@ -374,7 +374,7 @@ public class BoxWidgetRoot : MonoBehaviour
     /// </summary>
     void GetHexaNeighborPoints(BlockPoint point, ref SharedList<BlockPoint> list)
     {
-        bool isFlat = point.x % 2 != 0 ? true : false;
+        bool isFlat = point.x % 2 != 0;
         list.Add(new BlockPoint(point.x - 1, point.y + (isFlat ? 1 : 0)));
         list.Add(new BlockPoint(point.x - 1, point.y - (isFlat ? 0 : 1)));
         list.Add(new BlockPoint(point.x + 1, point.y + (isFlat ? 1 : 0)));

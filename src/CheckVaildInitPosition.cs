@@ -176,7 +176,7 @@ public class CheckVaildInitPosition
 
     void GetHexaNeighborPoints(BlockPoint point, ref SharedList<BlockPoint> list)
     {
-        bool isFlat = point.x % 2 != 0 ? true : false;
+        bool isFlat = point.x % 2 != 0;
         list.Add(new BlockPoint(point.x - 1, point.y + (isFlat ? 1 : 0)));
         list.Add(new BlockPoint(point.x - 1, point.y - (isFlat ? 0 : 1)));
         list.Add(new BlockPoint(point.x + 1, point.y + (isFlat ? 1 : 0)));
