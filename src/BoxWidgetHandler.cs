@@ -145,7 +145,7 @@ public class BoxWidgetHandler : MonoBehaviour
     {
         // Only NORMAL blocks are draggable and cast a shadow. INIT, SHADOW and HINT cells are
         // board markers.
-        bool isStrong = blockType == BlockBoxType.NORMAL ? true : false;
+        bool isStrong = blockType == BlockBoxType.NORMAL;
 
         mIsUp = isUp;
         mBlockType = blockType;
@@ -180,8 +180,7 @@ public class BoxWidgetHandler : MonoBehaviour
 
             mBoxShadow.SetDimensions(120, 112);
             mBoxShadow.flip = (!mIsUp) ? BlockFlips[0] : BlockFlips[1];
-            Vector3 sOffset = (!mIsUp) ? ShadowOffset2 : ShadowOffset4;
-            mBoxShadow.transform.localPosition = sOffset;
+            mBoxShadow.transform.localPosition = (!mIsUp) ? ShadowOffset2 : ShadowOffset4;
             if (mBlockType == BlockBoxType.NORMAL)
             {
                 mBoxSprite.SetDimensions(82, 73);
@@ -281,8 +280,7 @@ public class BoxWidgetHandler : MonoBehaviour
             mBoxShadow.gameObject.SetActive(true);
             if (BlockGameMode.gameInt == BlockGameType.TRIANGLE)
             {
-                Vector3 sOffset = (!mIsUp) ? ShadowOffset3 : ShadowOffset5;
-                mBoxShadow.transform.localPosition = sOffset;
+                mBoxShadow.transform.localPosition = (!mIsUp) ? ShadowOffset3 : ShadowOffset5;
                 mBoxShadow.width = 120;
             }
             else if (BlockGameMode.gameInt == BlockGameType.HEXA)
@@ -294,16 +292,14 @@ public class BoxWidgetHandler : MonoBehaviour
         {
             if (BlockGameMode.gameInt == BlockGameType.TRIANGLE)
             {
-                Vector3 sOffset = (!mIsUp) ? ShadowOffset2 : ShadowOffset4;
-                mBoxShadow.transform.localPosition = sOffset;
+                mBoxShadow.transform.localPosition = (!mIsUp) ? ShadowOffset2 : ShadowOffset4;
                 mBoxShadow.width = 116;
             }
 
 
             if (mWidgetRoot != null)
             {
-                bool enabled = !mWidgetRoot.mIsSet;
-                mBoxShadow.gameObject.SetActive(enabled);
+                mBoxShadow.gameObject.SetActive(!mWidgetRoot.mIsSet);
             }
         }
     }       
@@ -554,8 +550,7 @@ public class BoxWidgetHandler : MonoBehaviour
 
                 // A press ending without a drag restores the parent here. If a drag ran,
                 // OnDragDropRelease does it instead.
-                bool Contains =  draggedItems.Contains(mWidgetRoot);
-                if (!Contains &&  mWidgetRoot != null)
+                if (!draggedItems.Contains(mWidgetRoot) &&  mWidgetRoot != null)
                 {
                     if (mWidgetRootParent != null && isStaying)
                     {
