@@ -34,8 +34,7 @@ public class BlockFlowHandler : MonoBehaviour
             mSticker = GCOptimize.X_GetComponent<StretchedSticker>(Container);
             if (mSticker != null)
             {
-                var runOnlyOnce = mSticker.runOnlyOnce;
-                mSticker.AddOnAfterStretched(DoSticker, runOnlyOnce);
+                mSticker.AddOnAfterStretched(DoSticker, mSticker.runOnlyOnce);
             }
         }
     }
@@ -55,24 +54,19 @@ public class BlockFlowHandler : MonoBehaviour
             mSticker = Container == null ? null : GCOptimize.X_GetComponent<StretchedSticker>(Container);
         }
 
-        int RAW_SIZE = 2;
+        int rawWidth = 2;
         if (Container != null && mSticker != null)
         {
-            Transform controlTrans = Container.transform;
-            Vector3 scale = controlTrans.localScale;
-            float rawWidth = mSticker.rawWidth;
             // Overwritten below by the distance between the anchors, which is measured in this
             // transform's local space.
-            RAW_SIZE = 2 + Mathf.RoundToInt(rawWidth * scale.x);
+            rawWidth = 2 + Mathf.RoundToInt(mSticker.rawWidth * Container.transform.localScale.x);
         }
         else return;
 
-        Transform _lTrans = mTrans;
+        Vector3 vTopPointer = mTrans.InverseTransformPoint(topPosition.transform.position);
+        Vector3 vBottomPointer = mTrans.InverseTransformPoint(bottomPosition.transform.position);
 
-        Vector3 vTopPointer = _lTrans.InverseTransformPoint(topPosition.transform.position);
-        Vector3 vBottomPointer = _lTrans.InverseTransformPoint(bottomPosition.transform.position);
-
-        RAW_SIZE = Mathf.Abs(Mathf.CeilToInt(vTopPointer.x - vBottomPointer.x));
+        rawWidth = Mathf.Abs(Mathf.CeilToInt(vTopPointer.x - vBottomPointer.x));
         int rawHeight = Mathf.Abs(Mathf.CeilToInt(vTopPointer.y - vBottomPointer.y));
 
         if ((rawHeight & 1) == 1)
@@ -80,7 +74,7 @@ public class BlockFlowHandler : MonoBehaviour
             rawHeight++;
         }
 
-        mRawWidth = RAW_SIZE;
+        mRawWidth = rawWidth;
         mRawHeight = rawHeight;
 
         // The anchors are only needed for measuring, so they are hidden once that is done.
@@ -95,29 +89,29 @@ public class BlockFlowHandler : MonoBehaviour
     /// </summary>
     private Vector2 GetTopPosition()
     {
-        Vector2 ValuePosition = Vector2.zero;
+        Vector2 position = Vector2.zero;
 
         float height = mRawHeight;
         // This is integer division before the conversion to float, so an odd width loses its half.
         // For example, 301 gives a range of ±150.
         float width = mRawWidth / 2;
 
-        ValuePosition.x = Random.Range(-width, width);
+        position.x = Random.Range(-width, width);
 
         // The spawn y is fixed at the upper edge. For example, a height of 800 gives 400.
-        ValuePosition.y = height / 2;
+        position.y = height / 2;
 
-        return ValuePosition;
+        return position;
     }
 
     [MonoPInvokeCallback(typeof(LuaCSFunction))]
     private static int getTopPosition(System.IntPtr L)
     {
         // Throws if the handler has not woken up yet or has been destroyed.
-        var ValuePosition = BlockFlowHandler.main.GetTopPosition();
+        var position = BlockFlowHandler.main.GetTopPosition();
 
-        LuaRgsHelper.Put(ValuePosition.x);
-        LuaRgsHelper.Put(ValuePosition.y);
+        LuaRgsHelper.Put(position.x);
+        LuaRgsHelper.Put(position.y);
 
         // The return value tells Lua the call left two results, x and y.
         return 2;
