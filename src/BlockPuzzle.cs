@@ -195,10 +195,10 @@ public class BlockPuzzle : MonoBehaviour
                 // which parity points up. For example, (2,3) sums to 5, so it points down normally
                 // and up when reversed.
                 if (mCurrentLevel.isReverse == true) {
-                    isUp = (((point.x + point.y) % 2) != 0);
+                    isUp = (point.x + point.y) % 2 != 0;
                 }
                 else {
-                    isUp = (((point.x + point.y) % 2) == 0);
+                    isUp = (point.x + point.y) % 2 == 0;
                 }
 
                 var boardInfo = new BoardInfo();
@@ -240,10 +240,10 @@ public class BlockPuzzle : MonoBehaviour
                 BlockPoint point = BlocksFooter.footer.footer.IndexToPuzzle(mCurrentLevel.hinder[i]);
                 bool isUp;
                 if (mCurrentLevel.isReverse == true) {
-                    isUp = (((point.x + point.y) % 2) != 0);
+                    isUp = (point.x + point.y) % 2 != 0;
                 }
                 else {
-                    isUp = (((point.x + point.y) % 2) == 0);
+                    isUp = (point.x + point.y) % 2 == 0;
                 }
                 BlockHinder hinder = null;
                 if ((mHinderWidgets.Count - 1) < used) {
@@ -278,7 +278,7 @@ public class BlockPuzzle : MonoBehaviour
                 var boardInfo = new BoardInfo();
                 boardInfo.point = new BlockPoint(x, y);
                 boardInfo.index = BlockPuzzle.FREE_INDEX;
-                boardInfo.isUp = (((x + y) % 2) == 0);
+                boardInfo.isUp = (x + y) % 2 == 0;
                 mInitInfos.Add(boardInfo);
             }
         }
@@ -300,7 +300,7 @@ public class BlockPuzzle : MonoBehaviour
                 var boardInfo = new BoardInfo();
                 boardInfo.point = new BlockPoint(x, y);
                 boardInfo.index = BlockPuzzle.FREE_INDEX;
-                boardInfo.isUp = (((x + y) % 2) == 0);
+                boardInfo.isUp = (x + y) % 2 == 0;
                 initInfos.Add(boardInfo);
             }
         }
@@ -612,7 +612,7 @@ public class BlockPuzzle : MonoBehaviour
         }
         // Lua passes a 1-based level number. Values outside 1..count are ignored without loading
         // anything.
-        if (((index - 1) < MaxLevelCount) && (index > 0)) {
+        if ((index - 1 < MaxLevelCount) && (index > 0)) {
             BlockData.Level level = BlockGlobal.mPackage.levels[index - 1];
             main.LoadLevel(level, isTutorial);
         }
@@ -1366,7 +1366,7 @@ public class BlockPuzzle : MonoBehaviour
                 var boardInfo = new BoardInfo();
                 boardInfo.point = new BlockPoint(x, y);
                 boardInfo.index = BlockPuzzle.FREE_INDEX;
-                boardInfo.isUp = (((x + y) % 2) == 0);
+                boardInfo.isUp = (x + y) % 2 == 0;
                 initInfos.Add(boardInfo);
             }
         }
