@@ -172,10 +172,10 @@ public class BoxWidgetRoot : MonoBehaviour
     /// cell's board index, or -1 when it is off the board. The tray-fit test (CheckVaildInitPosition)
     /// maps the cells the same way.
     /// </summary>
-    internal static int GetItemIndex(List<BlockPoint> mInitPoints, out BlockPoint gapPoint, List<BoardInfo> boardInfos, BlockPoint currentRootPoint, int index)
+    internal static int GetItemIndex(List<BlockPoint> initPoints, out BlockPoint gapPoint, List<BoardInfo> boardInfos, BlockPoint currentRootPoint, int index)
     {
-        int x = currentRootPoint.x - mInitPoints[0].x;
-        int y = currentRootPoint.y - mInitPoints[0].y;
+        int x = currentRootPoint.x - initPoints[0].x;
+        int y = currentRootPoint.y - initPoints[0].y;
 
         // On the hex grid, odd and even columns are offset by half a row. When cell 0 and this
         // cell lie in columns of different parity and the shift is an odd number of columns, y is
@@ -183,9 +183,9 @@ public class BoxWidgetRoot : MonoBehaviour
         if (BlockGameMode.gameInt == BlockGameType.HEXA)
         {
             int hy = y;
-            if (mInitPoints[0].x % 2 == 0)
+            if (initPoints[0].x % 2 == 0)
             {
-                if (mInitPoints[index].x % 2 != 0)
+                if (initPoints[index].x % 2 != 0)
                 {
                     if (x % 2 != 0)
                     {
@@ -194,9 +194,9 @@ public class BoxWidgetRoot : MonoBehaviour
                 }
             }
 
-            if (mInitPoints[0].x % 2 != 0)
+            if (initPoints[0].x % 2 != 0)
             {
-                if (mInitPoints[index].x % 2 == 0)
+                if (initPoints[index].x % 2 == 0)
                 {
                     if (x % 2 != 0)
                     {
@@ -204,10 +204,10 @@ public class BoxWidgetRoot : MonoBehaviour
                     }
                 }
             }
-            gapPoint = new BlockPoint(mInitPoints[index].x + x, mInitPoints[index].y + hy);
+            gapPoint = new BlockPoint(initPoints[index].x + x, initPoints[index].y + hy);
         }
         else
-            gapPoint = new BlockPoint(mInitPoints[index].x + x, mInitPoints[index].y + y);
+            gapPoint = new BlockPoint(initPoints[index].x + x, initPoints[index].y + y);
 
         // FindIndex reads the static BoardInfoFinder.point, so this must be assigned right before
         // the search.
