@@ -80,8 +80,7 @@ public class BlockPuzzle : MonoBehaviour
             mSticker = Container.gameObject.GetComponent<StretchedSticker>();
             if (mSticker != null)
             {
-                var runOnlyOnce = mSticker.runOnlyOnce;
-                mSticker.AddOnAfterStretched(DoSticker, runOnlyOnce);
+                mSticker.AddOnAfterStretched(DoSticker, mSticker.runOnlyOnce);
             }
         }
         // The finger starts hidden and is shown only while a tutorial hint is animating.
@@ -109,23 +108,23 @@ public class BlockPuzzle : MonoBehaviour
     {
         if (mDragControl != null)
         {
-            var dereference = drawBoard.transform;
-            var v31 = dereference.InverseTransformPoint(topPosition.transform.position);
-            var v32 = dereference.InverseTransformPoint(bottomPosition.transform.position);
+            var boardTrans = drawBoard.transform;
+            var top = boardTrans.InverseTransformPoint(topPosition.transform.position);
+            var bottom = boardTrans.InverseTransformPoint(bottomPosition.transform.position);
             // The tray root is centred halfway between the top and bottom markers, in drawBoard
             // space. For example, top y 300 and bottom y -101 give an offset of 401, and 300 -
             // 401/2 (integer division) = 100.
-            int offset = Mathf.CeilToInt(v31.y - v32.y);
-            int num25 = Mathf.CeilToInt(v31.y) - offset / 2;
+            int offset = Mathf.CeilToInt(top.y - bottom.y);
+            int centerY = Mathf.CeilToInt(top.y) - offset / 2;
             // HEXA layouts shift the centre down by the default footer's own offset before the
             // even rounding.
             if (BlockGameMode.gameInt == BlockGameType.HEXA)
-                num25 -= BlocksFooter.footer.defaultFooter.Offset;
+                centerY -= BlocksFooter.footer.defaultFooter.Offset;
             // An odd y is bumped up by one so the root always sits on an even pixel row. For
             // example, 101 becomes 102 and 100 stays 100.
-            if (((((uint)(num25)) & 1) == 1))
-                num25++;
-            mTrans.localPosition = new Vector3(v31.x, num25, v31.z);
+            if ((centerY & 1) == 1)
+                centerY++;
+            mTrans.localPosition = new Vector3(top.x, centerY, top.z);
             topPosition.gameObject.SetActive(false);
             bottomPosition.gameObject.SetActive(false);
         }
@@ -196,17 +195,17 @@ public class BlockPuzzle : MonoBehaviour
                 // which parity points up. For example, (2,3) sums to 5, so it points down normally
                 // and up when reversed.
                 if (mCurrentLevel.isReverse == true) {
-                    isUp = (((point.x + point.y) % 2) != 0);
+                    isUp = (point.x + point.y) % 2 != 0;
                 }
                 else {
-                    isUp = (((point.x + point.y) % 2) == 0);
+                    isUp = (point.x + point.y) % 2 == 0;
                 }
 
-                var mBoardInfo = new BoardInfo();
-                mBoardInfo.point = new BlockPoint(point);
-                mBoardInfo.index = BlockPuzzle.FREE_INDEX;
-                mBoardInfo.isUp = isUp;
-                mBoardInfos.Add(mBoardInfo);
+                var boardInfo = new BoardInfo();
+                boardInfo.point = new BlockPoint(point);
+                boardInfo.index = BlockPuzzle.FREE_INDEX;
+                boardInfo.isUp = isUp;
+                mBoardInfos.Add(boardInfo);
 
                 // Board widgets are pooled. A new one is created only when the pool is shorter
                 // than the number of cells used so far, and the surplus after the last used cell
@@ -241,10 +240,10 @@ public class BlockPuzzle : MonoBehaviour
                 BlockPoint point = BlocksFooter.footer.footer.IndexToPuzzle(mCurrentLevel.hinder[i]);
                 bool isUp;
                 if (mCurrentLevel.isReverse == true) {
-                    isUp = (((point.x + point.y) % 2) != 0);
+                    isUp = (point.x + point.y) % 2 != 0;
                 }
                 else {
-                    isUp = (((point.x + point.y) % 2) == 0);
+                    isUp = (point.x + point.y) % 2 == 0;
                 }
                 BlockHinder hinder = null;
                 if ((mHinderWidgets.Count - 1) < used) {
@@ -276,11 +275,11 @@ public class BlockPuzzle : MonoBehaviour
         int used = 0;
         for (int x = 0; x < BlocksFooter.footer.initFooter.width; x++) {
             for (int y = 0; y < BlocksFooter.footer.initFooter.height; y++) {
-                var mBoardInfo = new BoardInfo();
-                mBoardInfo.point = new BlockPoint(x, y);
-                mBoardInfo.index = BlockPuzzle.FREE_INDEX;
-                mBoardInfo.isUp = (((x + y) % 2) == 0);
-                mInitInfos.Add(mBoardInfo);
+                var boardInfo = new BoardInfo();
+                boardInfo.point = new BlockPoint(x, y);
+                boardInfo.index = BlockPuzzle.FREE_INDEX;
+                boardInfo.isUp = (x + y) % 2 == 0;
+                mInitInfos.Add(boardInfo);
             }
         }
 
@@ -294,21 +293,21 @@ public class BlockPuzzle : MonoBehaviour
     /// </summary>
     private bool IsVaildInitPosition()
     {
-        List<BoardInfo> mInitInfos = new List<BoardInfo>();
+        List<BoardInfo> initInfos = new List<BoardInfo>();
 
         for (int x = 0; x < BlocksFooter.footer.initFooter.width; x++) {
             for (int y = 0; y < BlocksFooter.footer.initFooter.height; y++) {
-                var mBoardInfo = new BoardInfo();
-                mBoardInfo.point = new BlockPoint(x, y);
-                mBoardInfo.index = BlockPuzzle.FREE_INDEX;
-                mBoardInfo.isUp = (((x + y) % 2) == 0);
-                mInitInfos.Add(mBoardInfo);
+                var boardInfo = new BoardInfo();
+                boardInfo.point = new BlockPoint(x, y);
+                boardInfo.index = BlockPuzzle.FREE_INDEX;
+                boardInfo.isUp = (x + y) % 2 == 0;
+                initInfos.Add(boardInfo);
             }
         }
         for (int i = 0; i < mCurrentLevel.index.Length; i++) {
             int useIndex = mCurrentLevel.index[i];
             vaildInitPosition.SetData(mCurrentLevel.level[useIndex], useIndex, mCurrentLevel.isReverse);
-            var point = vaildInitPosition.PixBlockPosition(mInitInfos);
+            var point = vaildInitPosition.PixBlockPosition(initInfos);
             // -100 on x is the "no free spot" result of PixBlockPosition. One piece that cannot
             // fit rejects this whole tray layout.
             if (point.x == -100) {
@@ -317,7 +316,7 @@ public class BlockPuzzle : MonoBehaviour
             else {
                 // Each piece marks its cells in the scratch grid, so the next piece has to fit
                 // around the ones already placed.
-                vaildInitPosition.SetInitValidPosition(mInitInfos, point, true);
+                vaildInitPosition.SetInitValidPosition(initInfos, point, true);
             }
         }
         return true;
@@ -474,8 +473,7 @@ public class BlockPuzzle : MonoBehaviour
         float pointX = drawPoint_transform.position.x - differenceX;
         float pointY = drawPoint_transform.position.y - differenceY;
 
-        var temp = drawPoint_transform.parent;
-        Vector3 pointV3 = temp.InverseTransformPoint(new Vector3(pointX, pointY, 0));
+        Vector3 pointV3 = drawPoint_transform.parent.InverseTransformPoint(new Vector3(pointX, pointY, 0));
         // Adding 0.5 and flooring snaps the local position to whole units. For example, -29.6
         // becomes -30.
         pointV3.x = Mathf.FloorToInt(pointV3.x + 0.5f);
@@ -518,8 +516,7 @@ public class BlockPuzzle : MonoBehaviour
     private void ClearBoardWidget(int index = 0)
     {
         for (int i = index; i < mBoardWidgets.Count; i++) {
-            GameObject GO = mBoardWidgets[i].gameObject;
-            GO.GreenRecycle();
+            mBoardWidgets[i].gameObject.GreenRecycle();
         }
         // RemoveRange drops the recycled tail, so the list count matches the number of widgets
         // still in use.
@@ -529,8 +526,7 @@ public class BlockPuzzle : MonoBehaviour
     private void ClearInitBoardWidget(int index = 0)
     {
         for (int i = index; i < mInitBoardWidgets.Count; i++) {
-            GameObject GO = mInitBoardWidgets[i].gameObject;
-            GO.GreenRecycle();
+            mInitBoardWidgets[i].gameObject.GreenRecycle();
         }
         mInitBoardWidgets.RemoveRange(index, mInitBoardWidgets.Count - index);
     }
@@ -538,8 +534,7 @@ public class BlockPuzzle : MonoBehaviour
     private void ClearHinderWidget(int index = 0)
     {
         for (int i = index; i < mHinderWidgets.Count; i++) {
-            GameObject GO = mHinderWidgets[i].gameObject;
-            GO.GreenRecycle();
+            mHinderWidgets[i].gameObject.GreenRecycle();
         }
         mHinderWidgets.RemoveRange(index, mHinderWidgets.Count - index);
     }
@@ -617,7 +612,7 @@ public class BlockPuzzle : MonoBehaviour
         }
         // Lua passes a 1-based level number. Values outside 1..count are ignored without loading
         // anything.
-        if (((index - 1) < MaxLevelCount) && (index > 0)) {
+        if ((index - 1 < MaxLevelCount) && (index > 0)) {
             BlockData.Level level = BlockGlobal.mPackage.levels[index - 1];
             main.LoadLevel(level, isTutorial);
         }
@@ -925,7 +920,6 @@ public class BlockPuzzle : MonoBehaviour
             if (CallBack != null) {
                 CallBack();
             }
-            return;
         });
 
         var aimPosition = handler.transform.localPosition;
@@ -956,7 +950,6 @@ public class BlockPuzzle : MonoBehaviour
                handler.transform.parent = drawRoot.transform;
                handler.SwitchOverlay(false);
                UnityEngine.Object.Destroy(GO_HINT);
-               return;
            });
         // The hint starts at twice its size and shrinks to normal over 0.57 seconds. The holder is
         // then destroyed and the hint is reparented to drawRoot.
@@ -1226,7 +1219,6 @@ public class BlockPuzzle : MonoBehaviour
                     // until StopTutorial kills it or no hint remains. The 1.7 comes from a 0.2
                     // second delay, a 1 second move and a 0.5 second pause.
                     StartTutorial();
-                    return;
                 });
             sequence.Insert(0.2f, finger.transform.DOLocalMove(endPos, 1f, true));
             sequence.AppendInterval(0.5f);
@@ -1325,9 +1317,9 @@ public class BlockPuzzle : MonoBehaviour
         }
         mVacancyIndex.Clear();
         for (int i = 0; i < vacancyCount; i++) {
-            int printedIndex = UnityEngine.Random.Range(0, blockCount);
-            if (mVacancyIndex.Contains(printedIndex) == false) {
-                mVacancyIndex.Add(printedIndex);
+            int randomIndex = UnityEngine.Random.Range(0, blockCount);
+            if (mVacancyIndex.Contains(randomIndex) == false) {
+                mVacancyIndex.Add(randomIndex);
             }
             else {
                 i -= 1;
@@ -1368,14 +1360,14 @@ public class BlockPuzzle : MonoBehaviour
 
     private bool IsVacancyInitPosition()
     {
-        List<BoardInfo> mInitInfos = new List<BoardInfo>();
+        List<BoardInfo> initInfos = new List<BoardInfo>();
         for (int x = 0; x < BlocksFooter.footer.initFooter.width; x++) {
             for (int y = 0; y < BlocksFooter.footer.initFooter.height; y++) {
-                var mBoardInfo = new BoardInfo();
-                mBoardInfo.point = new BlockPoint(x, y);
-                mBoardInfo.index = BlockPuzzle.FREE_INDEX;
-                mBoardInfo.isUp = (((x + y) % 2) == 0);
-                mInitInfos.Add(mBoardInfo);
+                var boardInfo = new BoardInfo();
+                boardInfo.point = new BlockPoint(x, y);
+                boardInfo.index = BlockPuzzle.FREE_INDEX;
+                boardInfo.isUp = (x + y) % 2 == 0;
+                initInfos.Add(boardInfo);
             }
         }
         for (int arrayI = 0; arrayI < mCurrentLevel.index.Length; arrayI++) {
@@ -1383,12 +1375,12 @@ public class BlockPuzzle : MonoBehaviour
             // Only tray pieces, meaning vacancies and decoys, need to fit in the tray layout.
             if (mVacancyIndex.Contains(widgetIndex) == true) {
                 vaildInitPosition.SetData(mCurrentLevel.level[widgetIndex], widgetIndex, mCurrentLevel.isReverse);
-                var point = vaildInitPosition.PixBlockPosition(mInitInfos);
+                var point = vaildInitPosition.PixBlockPosition(initInfos);
                 if (point.x == -100) {
                     return false;
                 }
                 else {
-                    vaildInitPosition.SetInitValidPosition(mInitInfos, point, true);
+                    vaildInitPosition.SetInitValidPosition(initInfos, point, true);
                 }
             }
         }
@@ -1415,8 +1407,7 @@ public class BlockPuzzle : MonoBehaviour
                 widget.transform.localScale = Vector3.one;
                 widget.gameObject.SetActive(true);
                 widget.SetOutline(false);
-                var widgetInit = mBoxInitRoots[i];
-                widgetInit.gameObject.SetActive(false);
+                mBoxInitRoots[i].gameObject.SetActive(false);
                 // Their hints are marked used, so hints and the tutorial skip them.
                 if (mCurrentLevel.blockcount > i) {
                     var widgetHint = mBoxHintRoots[i];
@@ -1431,8 +1422,8 @@ public class BlockPuzzle : MonoBehaviour
     {
         var footer = BlocksFooter.footer.initFooter;
         drawPoint.transform.localPosition = Vector3.zero;
-        for (int Index = 0; Index < mCurrentLevel.index.Length; Index++) {
-            int widgetIndex = mCurrentLevel.index[Index];
+        for (int useIndex = 0; useIndex < mCurrentLevel.index.Length; useIndex++) {
+            int widgetIndex = mCurrentLevel.index[useIndex];
             // Only vacancy and decoy pieces are packed into the tray.
             if (mVacancyIndex.Contains(widgetIndex) == false) {
                 continue;
@@ -1482,8 +1473,7 @@ public class BlockPuzzle : MonoBehaviour
         float pointX = drawPoint_transform.position.x - differenceX;
         float pointY = drawPoint_transform.position.y - differenceY;
 
-        var temp = drawPoint_transform.parent;
-        Vector3 pointV3 = temp.InverseTransformPoint(new Vector3(pointX, pointY, 0));
+        Vector3 pointV3 = drawPoint_transform.parent.InverseTransformPoint(new Vector3(pointX, pointY, 0));
         pointV3.x = Mathf.FloorToInt(pointV3.x + 0.5f);
         pointV3.y = Mathf.FloorToInt(pointV3.y + 0.5f);
         pointV3.z = 0;

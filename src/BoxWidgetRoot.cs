@@ -129,10 +129,10 @@ public class BoxWidgetRoot : MonoBehaviour
     public void UpdateVector3Int()
     {
         Vector3 localPos = mTrans.localPosition;
-        int monkey = Mathf.RoundToInt(localPos.x);
-        if ((monkey & 1) == 1)
-            monkey++;
-        localPos.x = monkey;
+        int x = Mathf.RoundToInt(localPos.x);
+        if ((x & 1) == 1)
+            x++;
+        localPos.x = x;
         localPos.y = Mathf.RoundToInt(localPos.y);
         localPos.z = 0f;
         mTrans.localPosition = localPos;
@@ -140,7 +140,8 @@ public class BoxWidgetRoot : MonoBehaviour
 
     /// <summary>
     /// The piece fits only if every cell maps to a board cell that exists and is unoccupied (index
-    /// &lt; 0). In mode 0 the first cell must also match the board cell's up/down orientation.
+    /// &lt; 0). In the triangle game the first cell must also match the board cell's up/down
+    /// orientation.
     /// </summary>
     public bool IsValidPosition(List<BoardInfo> boardInfos, BlockPoint currentRootPoint)
     {
@@ -154,7 +155,7 @@ public class BoxWidgetRoot : MonoBehaviour
                 return false;
             if (i == 0)
             {
-                if (boardInfos[boardIndex].isUp != mBoxWidgets[0].mIsUp && BlockGameMode.gameInt == 0)
+                if (boardInfos[boardIndex].isUp != mBoxWidgets[0].mIsUp && BlockGameMode.gameInt == BlockGameType.TRIANGLE)
                     return false;
             }
         }
@@ -171,10 +172,10 @@ public class BoxWidgetRoot : MonoBehaviour
     /// cell's board index, or -1 when it is off the board. The tray-fit test (CheckVaildInitPosition)
     /// maps the cells the same way.
     /// </summary>
-    internal static int GetItemIndex(List<BlockPoint> mInitPoints, out BlockPoint gapPoint, List<BoardInfo> boardInfos, BlockPoint currentRootPoint, int index)
+    internal static int GetItemIndex(List<BlockPoint> initPoints, out BlockPoint gapPoint, List<BoardInfo> boardInfos, BlockPoint currentRootPoint, int index)
     {
-        int x = currentRootPoint.x - mInitPoints[0].x;
-        int y = currentRootPoint.y - mInitPoints[0].y;
+        int x = currentRootPoint.x - initPoints[0].x;
+        int y = currentRootPoint.y - initPoints[0].y;
 
         // On the hex grid, odd and even columns are offset by half a row. When cell 0 and this
         // cell lie in columns of different parity and the shift is an odd number of columns, y is
@@ -182,9 +183,9 @@ public class BoxWidgetRoot : MonoBehaviour
         if (BlockGameMode.gameInt == BlockGameType.HEXA)
         {
             int hy = y;
-            if (mInitPoints[0].x % 2 == 0)
+            if (initPoints[0].x % 2 == 0)
             {
-                if (mInitPoints[index].x % 2 != 0)
+                if (initPoints[index].x % 2 != 0)
                 {
                     if (x % 2 != 0)
                     {
@@ -193,9 +194,9 @@ public class BoxWidgetRoot : MonoBehaviour
                 }
             }
 
-            if (mInitPoints[0].x % 2 != 0)
+            if (initPoints[0].x % 2 != 0)
             {
-                if (mInitPoints[index].x % 2 == 0)
+                if (initPoints[index].x % 2 == 0)
                 {
                     if (x % 2 != 0)
                     {
@@ -203,10 +204,10 @@ public class BoxWidgetRoot : MonoBehaviour
                     }
                 }
             }
-            gapPoint = new BlockPoint(mInitPoints[index].x + x, mInitPoints[index].y + hy);
+            gapPoint = new BlockPoint(initPoints[index].x + x, initPoints[index].y + hy);
         }
         else
-            gapPoint = new BlockPoint(mInitPoints[index].x + x, mInitPoints[index].y + y);
+            gapPoint = new BlockPoint(initPoints[index].x + x, initPoints[index].y + y);
 
         // FindIndex reads the static BoardInfoFinder.point, so this must be assigned right before
         // the search.
@@ -293,7 +294,7 @@ public class BoxWidgetRoot : MonoBehaviour
 
                 neighborsList.Clear();
 
-                if (BlockGameMode.gameInt == BlockGameType.NORMAL)
+                if (BlockGameMode.gameInt == BlockGameType.TRIANGLE)
                 {
                     GetNeighborPoints(gapPoint, ref neighborsList);
                 }
@@ -373,7 +374,7 @@ public class BoxWidgetRoot : MonoBehaviour
     /// </summary>
     void GetHexaNeighborPoints(BlockPoint point, ref SharedList<BlockPoint> list)
     {
-        bool isFlat = point.x % 2 != 0 ? true : false;
+        bool isFlat = point.x % 2 != 0;
         list.Add(new BlockPoint(point.x - 1, point.y + (isFlat ? 1 : 0)));
         list.Add(new BlockPoint(point.x - 1, point.y - (isFlat ? 0 : 1)));
         list.Add(new BlockPoint(point.x + 1, point.y + (isFlat ? 1 : 0)));

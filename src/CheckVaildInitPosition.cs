@@ -56,7 +56,7 @@ public class CheckVaildInitPosition
                 return false;
             if (i == 0)
             {
-                if (boardInfos[index].isUp != mIsUp && BlockGameMode.gameInt == 0)
+                if (boardInfos[index].isUp != mIsUp && BlockGameMode.gameInt == BlockGameType.TRIANGLE)
                     return false;
             }
         }
@@ -86,7 +86,7 @@ public class CheckVaildInitPosition
 
                 neighborsList.Clear();
 
-                if (BlockGameMode.gameInt == BlockGameType.NORMAL)
+                if (BlockGameMode.gameInt == BlockGameType.TRIANGLE)
                 {
                     GetNeighborPoints(gapPoint, ref neighborsList);
                 }
@@ -176,7 +176,7 @@ public class CheckVaildInitPosition
 
     void GetHexaNeighborPoints(BlockPoint point, ref SharedList<BlockPoint> list)
     {
-        bool isFlat = point.x % 2 != 0 ? true : false;
+        bool isFlat = point.x % 2 != 0;
         list.Add(new BlockPoint(point.x - 1, point.y + (isFlat ? 1 : 0)));
         list.Add(new BlockPoint(point.x - 1, point.y - (isFlat ? 0 : 1)));
         list.Add(new BlockPoint(point.x + 1, point.y + (isFlat ? 1 : 0)));
