@@ -157,13 +157,11 @@ public class M3UIScrollEndless : MonoBehaviour
         mBasedOnDelta = Vector3.zero;
         pagedCar = 0;
         Transform t;
-        GameObject goSurf;
         float z;
         // Slots go back to Init's layout and pagedCar goes back to 0, so the ring starts again at
         // slot 0 with page 0.
         for (int i = 0; i < SURFACE_NUM; ++i) {
-            goSurf = mPagedSlots[i].gameObject;
-            t = goSurf.transform;
+            t = mPagedSlots[i].transform;
 
             z = t.localPosition.z;
             /// left to right OR up to down = 0 -= spacing, 1 -= spacing 
@@ -190,8 +188,7 @@ public class M3UIScrollEndless : MonoBehaviour
         mArrangeCapacity = maxCount;
         // Returns early only when slot 0 is empty. Calling this before Init has sized the array
         // would index out of range.
-        ScrollSurface s0 = mPagedSlots[0];
-        if (s0 == null)
+        if (mPagedSlots[0] == null)
         {
             return;
         }
@@ -213,9 +210,7 @@ public class M3UIScrollEndless : MonoBehaviour
        
         // The HideWithIn child is shown only when the pages do not fill every slot.
         bool s_e = totalItem < SURFACE_NUM;
-        IEnumerator enumerator = mTrans.GetEnumerator();
-        while (enumerator.MoveNext()) {
-            Transform t1 = (Transform)enumerator.Current;
+        foreach (Transform t1 in mTrans) {
             if (t1.tag == "HideWithIn") {
                 NGUITools.SetActiveSelf(t1.gameObject, s_e);
             }
@@ -254,9 +249,7 @@ public class M3UIScrollEndless : MonoBehaviour
     public void OnDragScroll(Vector3 delta)
     {
         mBasedOnDelta += delta;
-        IEnumerator enumerator = mTrans.GetEnumerator();
-        while (enumerator.MoveNext()) {
-            Transform t1 = (Transform)enumerator.Current;
+        foreach (Transform t1 in mTrans) {
             if (t1.tag == "HideWithIn" && !M5UITools.GetActive(t1.gameObject)) {
                 continue;
             }
@@ -468,7 +461,7 @@ public class M3UIScrollEndless : MonoBehaviour
     void HorizontalScroll(Vector4 clipRange)
     {
         int offset = 0; // (+) : > clipArea, (-) < clipArea
-        float uPos = spacing * 1f; /// " The setting value of CellWidth which is positive value "
+        float uPos = spacing; /// " The setting value of CellWidth which is positive value "
         // Whole spacing steps, truncated toward zero. Example: spacing 210 and delta -450 give
         // offset -2 with -30 left over.
         if (Mathf.Abs(mBasedOnDelta.x) > uPos) {
@@ -476,7 +469,6 @@ public class M3UIScrollEndless : MonoBehaviour
             mBasedOnDelta.x -= offset * uPos;
         }
         
-        int substPos = PAGING_NUM;
         int SURFACE_NUM = this.SURFACE_NUM;
         if (SURFACE_NUM < 1) {
             return;
@@ -499,8 +491,8 @@ public class M3UIScrollEndless : MonoBehaviour
 
             // The front slot has gone past the left edge. Up to |offset| front slots are moved to
             // after the tail with the next gids, and the count is limited by the pages left.
-            if (fs.gid < substPos - 1 && t1.x + clip07 < -SP07) {
-                int extra = substPos - fs.gid - 1;
+            if (fs.gid < PAGING_NUM - 1 && t1.x + clip07 < -SP07) {
+                int extra = PAGING_NUM - fs.gid - 1;
                 if (extra < countToLoop)
                 {
                     countToLoop = extra;
@@ -568,13 +560,12 @@ public class M3UIScrollEndless : MonoBehaviour
     void VerticalScroll(Vector4 clipRange)
     {
         int offset = 0;
-        float uPos = spacing * 1f;
+        float uPos = spacing;
         if (Mathf.Abs(mBasedOnDelta.y) > uPos) {
             offset = (int)(mBasedOnDelta.y / uPos);
             mBasedOnDelta.y -= offset * uPos;
         }
         
-        int substPos = PAGING_NUM;
         int SURFACE_NUM = this.SURFACE_NUM;
         if (SURFACE_NUM < 1) {
             return;
@@ -629,8 +620,8 @@ public class M3UIScrollEndless : MonoBehaviour
 
             // Downward pass: slots move below the bottom with gid + 1, limited by the pages
             // remaining.
-            if (fs.gid < substPos - 1 && t1.y - clip07 > SP07) {
-                int extra = substPos - fs.gid - 1;
+            if (fs.gid < PAGING_NUM - 1 && t1.y - clip07 > SP07) {
+                int extra = PAGING_NUM - fs.gid - 1;
                 if (extra < countToLoop) {
                     countToLoop = extra;
                 }
