@@ -76,7 +76,7 @@ public class M3UIScrollEndless : MonoBehaviour
     /// </summary>
     Vector3 mBasedOnDelta = Vector3.zero;
     Vector3 mBasedOnPos = Vector3.zero;
-    Vector3 mBasedOnTe = new Vector3(0f, 40, 6f);
+    Vector3 mHideWithInPos = new Vector3(0f, 40, 6f);
     float mBaseSoftness = 2f;
     
     /// <summary>
@@ -124,10 +124,10 @@ public class M3UIScrollEndless : MonoBehaviour
         mTrans = transform;
         // The first child tagged HideWithIn is kept, and its start position is restored by
         // ResetPosition.
-        foreach (Transform t1 in mTrans) {
-            if (t1.tag == "HideWithIn") {
-                mHideWithIn = t1;
-                mBasedOnTe = t1.localPosition; break;
+        foreach (Transform child in mTrans) {
+            if (child.tag == "HideWithIn") {
+                mHideWithIn = child;
+                mHideWithInPos = child.localPosition; break;
             }
         }
         mBasedOnPos = mTrans.localPosition;
@@ -138,10 +138,10 @@ public class M3UIScrollEndless : MonoBehaviour
         for (int i = 0; i < SURFACE_NUM; ++i) {
 		    GameObject goSurf = NGUITools.AddChild(gameObject, PrefabSurf);
 		    goSurf.name = "Scroll-" + GCOptimize.X_IntToString(i);
-		    Transform t2 = goSurf.transform;
-		    float z = t2.localPosition.z;
+		    Transform t = goSurf.transform;
+		    float z = t.localPosition.z;
 		    /// left to right OR up to down = 0 -= spacing, 1 -= spacing 
-		    t2.localPosition = side == Side.Horizontal ?
+		    t.localPosition = side == Side.Horizontal ?
                 new Vector3(mBaseSoftness + (spacing * i), 0, z) :
                 new Vector3(0, mBaseSoftness + (-spacing * i), z);
 
@@ -174,7 +174,7 @@ public class M3UIScrollEndless : MonoBehaviour
         }
         if (mHideWithIn != null)
         { 
-            mHideWithIn.localPosition = mBasedOnTe;
+            mHideWithIn.localPosition = mHideWithInPos;
         }
     }
 
@@ -209,10 +209,10 @@ public class M3UIScrollEndless : MonoBehaviour
         }
        
         // The HideWithIn child is shown only when the pages do not fill every slot.
-        bool s_e = totalItem < SURFACE_NUM;
-        foreach (Transform t1 in mTrans) {
-            if (t1.tag == "HideWithIn") {
-                NGUITools.SetActiveSelf(t1.gameObject, s_e);
+        bool showHideWithIn = totalItem < SURFACE_NUM;
+        foreach (Transform child in mTrans) {
+            if (child.tag == "HideWithIn") {
+                NGUITools.SetActiveSelf(child.gameObject, showHideWithIn);
             }
         }
     }
@@ -249,11 +249,11 @@ public class M3UIScrollEndless : MonoBehaviour
     public void OnDragScroll(Vector3 delta)
     {
         mBasedOnDelta += delta;
-        foreach (Transform t1 in mTrans) {
-            if (t1.tag == "HideWithIn" && !M5UITools.GetActive(t1.gameObject)) {
+        foreach (Transform child in mTrans) {
+            if (child.tag == "HideWithIn" && !M5UITools.GetActive(child.gameObject)) {
                 continue;
             }
-            t1.localPosition += delta;
+            child.localPosition += delta;
         }
     }
     
@@ -273,7 +273,7 @@ public class M3UIScrollEndless : MonoBehaviour
     /// </summary>
     void HorizontalCenterOnChild(ref int PagedID, ref Transform closest)
     {
-        int ax = int.MaxValue; //minimum value
+        int minDist = int.MaxValue; //minimum value
         int ptrDir = 0;
         int beCurrentID = 0;
         // With no previous snap the search starts at slot 0. Otherwise it starts at the last
@@ -283,10 +283,10 @@ public class M3UIScrollEndless : MonoBehaviour
             beCurrentID = 0;
         }
         else {
-            Transform t1 = mPagedSlots[mCenterOnLastIndex].transform;
-            ptrDir = Mathf.FloorToInt(t1.localPosition.x);
-            int cfX = Mathf.FloorToInt(Mathf.Abs(t1.localPosition.x));
-            if (cfX > mSegSurf) {
+            Transform t = mPagedSlots[mCenterOnLastIndex].transform;
+            ptrDir = Mathf.FloorToInt(t.localPosition.x);
+            int lastDist = Mathf.FloorToInt(Mathf.Abs(t.localPosition.x));
+            if (lastDist > mSegSurf) {
                 // Content moved right (positive x), so the page to the left becomes the start and
                 // the search runs toward index 0.
                 if (ptrDir > 0) {
@@ -305,13 +305,13 @@ public class M3UIScrollEndless : MonoBehaviour
             // Picks the active slot whose x is nearest 0, the panel centre. Ties keep the first
             // one found.
             for (int i = beCurrentID; i >= 0; --i) {
-                Transform t1 = mPagedSlots[i].transform;
-                if (!NGUITools.GetActive(t1.gameObject)) {
+                Transform t = mPagedSlots[i].transform;
+                if (!NGUITools.GetActive(t.gameObject)) {
                     continue;
                 }
-                int af = Mathf.FloorToInt(Mathf.Abs(t1.localPosition.x));
-                if (ax > af) {
-                    closest = t1; ax = af;
+                int dist = Mathf.FloorToInt(Mathf.Abs(t.localPosition.x));
+                if (minDist > dist) {
+                    closest = t; minDist = dist;
                     PagedID = mPagedSlots[i].gid;
                     mCenterOnLastIndex = i;
                 }
@@ -321,13 +321,13 @@ public class M3UIScrollEndless : MonoBehaviour
             // These loops stop at the last slot that holds a page; slots are not recycled while
             // centring, so pages past the slots have none.
             for (int i = beCurrentID; i < Mathf.Min(PAGING_NUM, SURFACE_NUM); ++i) {
-                Transform t1 = mPagedSlots[i].transform;
-                if (!NGUITools.GetActive(t1.gameObject)) {
+                Transform t = mPagedSlots[i].transform;
+                if (!NGUITools.GetActive(t.gameObject)) {
                     continue;
                 }
-                int af = Mathf.FloorToInt(Mathf.Abs(t1.localPosition.x));
-                if (ax > af) {
-                    closest = t1; ax = af;
+                int dist = Mathf.FloorToInt(Mathf.Abs(t.localPosition.x));
+                if (minDist > dist) {
+                    closest = t; minDist = dist;
                     PagedID = mPagedSlots[i].gid;
                     mCenterOnLastIndex = i;
                 }
@@ -340,17 +340,17 @@ public class M3UIScrollEndless : MonoBehaviour
     /// </summary>
     void VerticalCenterOnChild(ref int PagedID, ref Transform closest)
     {
-        int ax = int.MaxValue; //minimum value
+        int minDist = int.MaxValue; //minimum value
         int ptrDir = 0;
         int beCurrentID = 0;
         if (mCenterOnLastIndex == -1) {
             beCurrentID = 0;
         }
         else {
-            Transform t1 = mPagedSlots[mCenterOnLastIndex].transform;
-            ptrDir = Mathf.FloorToInt(t1.localPosition.y);
-            int cfX = Mathf.FloorToInt(Mathf.Abs(t1.localPosition.y));
-            if (cfX > mSegSurf) {
+            Transform t = mPagedSlots[mCenterOnLastIndex].transform;
+            ptrDir = Mathf.FloorToInt(t.localPosition.y);
+            int lastDist = Mathf.FloorToInt(Mathf.Abs(t.localPosition.y));
+            if (lastDist > mSegSurf) {
                 // Vertical pages grow downward, so a positive y means move to the next index, the
                 // reverse of the horizontal case.
                 if (ptrDir > 0) {
@@ -367,13 +367,13 @@ public class M3UIScrollEndless : MonoBehaviour
 
         if (ptrDir > 0) {
             for (int i = beCurrentID; i < Mathf.Min(PAGING_NUM, SURFACE_NUM); ++i) {
-                Transform t1 = mPagedSlots[i].transform;
-                if (!NGUITools.GetActive(t1.gameObject)) {
+                Transform t = mPagedSlots[i].transform;
+                if (!NGUITools.GetActive(t.gameObject)) {
                     continue;
                 }
-                int af = Mathf.FloorToInt(Mathf.Abs(t1.localPosition.y));
-                if (ax > af) {
-                    closest = t1; ax = af;
+                int dist = Mathf.FloorToInt(Mathf.Abs(t.localPosition.y));
+                if (minDist > dist) {
+                    closest = t; minDist = dist;
                     PagedID = mPagedSlots[i].gid;
                     mCenterOnLastIndex = i;
                 }
@@ -381,13 +381,13 @@ public class M3UIScrollEndless : MonoBehaviour
         }
         else {
             for (int i = beCurrentID; i >= 0; --i) {
-                Transform t1 = mPagedSlots[i].transform;
-                if (!NGUITools.GetActive(t1.gameObject)) {
+                Transform t = mPagedSlots[i].transform;
+                if (!NGUITools.GetActive(t.gameObject)) {
                     continue;
                 }
-                int af = Mathf.FloorToInt(Mathf.Abs(t1.localPosition.y));
-                if (ax > af) {
-                    closest = t1; ax = af;
+                int dist = Mathf.FloorToInt(Mathf.Abs(t.localPosition.y));
+                if (minDist > dist) {
+                    closest = t; minDist = dist;
                     PagedID = mPagedSlots[i].gid;
                     mCenterOnLastIndex = i;
                 }
@@ -449,11 +449,11 @@ public class M3UIScrollEndless : MonoBehaviour
         }
     }
 
-    private Vector3 BasedToPos(Transform t1)
+    private Vector3 BasedToPos(Transform t)
     {
         // Slot position in the parent's space, found by adding this object's start position rather
         // than its current dragged position.
-        return mBasedOnPos + t1.localPosition;
+        return mBasedOnPos + t.localPosition;
     }
     /// <summary>
     /// Internal use only.
@@ -461,24 +461,24 @@ public class M3UIScrollEndless : MonoBehaviour
     void HorizontalScroll(Vector4 clipRange)
     {
         int offset = 0; // (+) : > clipArea, (-) < clipArea
-        float uPos = spacing; /// " The setting value of CellWidth which is positive value "
+        float cellSize = spacing; /// " The setting value of CellWidth which is positive value "
         // Whole spacing steps, truncated toward zero. Example: spacing 210 and delta -450 give
         // offset -2 with -30 left over.
-        if (Mathf.Abs(mBasedOnDelta.x) > uPos) {
-            offset = (int)(mBasedOnDelta.x / uPos);
-            mBasedOnDelta.x -= offset * uPos;
+        if (Mathf.Abs(mBasedOnDelta.x) > cellSize) {
+            offset = (int)(mBasedOnDelta.x / cellSize);
+            mBasedOnDelta.x -= offset * cellSize;
         }
         
         int SURFACE_NUM = this.SURFACE_NUM;
         if (SURFACE_NUM < 1) {
             return;
         }
-        Vector3 testPos = new Vector3(spacing, 0, 0f);
+        Vector3 cellStep = new Vector3(spacing, 0, 0f);
         // Tail slot index. The added SURFACE_NUM keeps the modulo non-negative when pagedCar is 0.
         int i = (SURFACE_NUM + pagedCar - 1) % SURFACE_NUM;
-        float clip07 = (clipRange.z * 0.5f); // clip07 = [panel.width] / 2
+        float halfClip = (clipRange.z * 0.5f); // halfClip = [panel.width] / 2
         // Margin of two spacings beyond the half clip width before a slot counts as out of view.
-        float SP07 = 2 * spacing;
+        float margin = 2 * spacing;
 
         //Remove out-of-bounds from left to right.
         if (offset < 0) {
@@ -487,11 +487,11 @@ public class M3UIScrollEndless : MonoBehaviour
             ScrollSurface ss = mPagedSlots[pagedCar];  /// front item
             ScrollSurface fs = mPagedSlots[i];  /// tailer item
             
-            Vector3 t1 = BasedToPos(ss.transform);
+            Vector3 pos = BasedToPos(ss.transform);
 
             // The front slot has gone past the left edge. Up to |offset| front slots are moved to
             // after the tail with the next gids, and the count is limited by the pages left.
-            if (fs.gid < PAGING_NUM - 1 && t1.x + clip07 < -SP07) {
+            if (fs.gid < PAGING_NUM - 1 && pos.x + halfClip < -margin) {
                 int extra = PAGING_NUM - fs.gid - 1;
                 if (extra < countToLoop)
                 {
@@ -504,7 +504,7 @@ public class M3UIScrollEndless : MonoBehaviour
                     idxChain = (SURFACE_NUM + pagedCar + m) % SURFACE_NUM;
                     s = mPagedSlots[idxChain];
                     s.gid = ss.gid + 1;
-                    s.transform.localPosition = ss.transform.localPosition + testPos;
+                    s.transform.localPosition = ss.transform.localPosition + cellStep;
                     ss = s;
                     SetScrollSurface(s, s.gid < PAGING_NUM);
                 }
@@ -524,11 +524,11 @@ public class M3UIScrollEndless : MonoBehaviour
             ScrollSurface fs = mPagedSlots[i];  /// tailer item 
             ScrollSurface ss = mPagedSlots[pagedCar];  /// front item
 
-            Vector3 t1 = BasedToPos(fs.transform);
+            Vector3 pos = BasedToPos(fs.transform);
 
             // The mirror case: tail slots move before the front with gids counting down, limited
             // so gid does not go below 0.
-            if (ss.gid > 0 && t1.x - clip07 > SP07) {
+            if (ss.gid > 0 && pos.x - halfClip > margin) {
 
                 if (ss.gid < countToLoop)
                 {
@@ -541,7 +541,7 @@ public class M3UIScrollEndless : MonoBehaviour
                     idxChain = (SURFACE_NUM + i - m) % SURFACE_NUM;
                     s = mPagedSlots[idxChain];
                     s.gid = fs.gid - 1;
-                    s.transform.localPosition = fs.transform.localPosition - testPos;
+                    s.transform.localPosition = fs.transform.localPosition - cellStep;
                     fs = s;
                     SetScrollSurface(s, s.gid >= 0);
                 }
@@ -560,21 +560,21 @@ public class M3UIScrollEndless : MonoBehaviour
     void VerticalScroll(Vector4 clipRange)
     {
         int offset = 0;
-        float uPos = spacing;
-        if (Mathf.Abs(mBasedOnDelta.y) > uPos) {
-            offset = (int)(mBasedOnDelta.y / uPos);
-            mBasedOnDelta.y -= offset * uPos;
+        float cellSize = spacing;
+        if (Mathf.Abs(mBasedOnDelta.y) > cellSize) {
+            offset = (int)(mBasedOnDelta.y / cellSize);
+            mBasedOnDelta.y -= offset * cellSize;
         }
         
         int SURFACE_NUM = this.SURFACE_NUM;
         if (SURFACE_NUM < 1) {
             return;
         }
-        Vector3 testPos = new Vector3(0f, spacing, 0);
+        Vector3 cellStep = new Vector3(0f, spacing, 0);
         /// makes the first position in every round.
         int i = (SURFACE_NUM + pagedCar - 1) % SURFACE_NUM; //0-2 (SURFACE_NUM=3)
-        float clip07 = (clipRange.w * 0.5f); /// clip07 = [panel.height] / 2
-        float SP07 = 2 * spacing;
+        float halfClip = (clipRange.w * 0.5f); /// halfClip = [panel.height] / 2
+        float margin = 2 * spacing;
 
         //Remove out-of-bounds from up to down.
         if (offset < 0) {
@@ -583,11 +583,11 @@ public class M3UIScrollEndless : MonoBehaviour
             ScrollSurface ss = mPagedSlots[i];			/// front item
             ScrollSurface fs = mPagedSlots[pagedCar];	/// tailer item
 
-            Vector3 t1 = BasedToPos(ss.transform);
+            Vector3 pos = BasedToPos(ss.transform);
 
             // Upward pass: slots move above the current top with gid - 1, limited by the front gid
             // so it stays at or above 0.
-            if (fs.gid > 0 && t1.y + clip07 < -SP07) {
+            if (fs.gid > 0 && pos.y + halfClip < -margin) {
                 if (fs.gid < countToLoop) {
                     countToLoop = fs.gid;
                 }
@@ -598,7 +598,7 @@ public class M3UIScrollEndless : MonoBehaviour
                     idxChain = (SURFACE_NUM + i - m) % SURFACE_NUM;
                     s = mPagedSlots[idxChain];
                     s.gid = ss.gid - 1;
-                    s.transform.localPosition = ss.transform.localPosition + testPos;
+                    s.transform.localPosition = ss.transform.localPosition + cellStep;
                     ss = s;
                     SetScrollSurface(s, s.gid >= 0);
                 }
@@ -616,11 +616,11 @@ public class M3UIScrollEndless : MonoBehaviour
             ScrollSurface ss = mPagedSlots[pagedCar];   /// tailer item
             ScrollSurface fs = mPagedSlots[i];  /// front item
 
-            Vector3 t1 = BasedToPos(ss.transform);
+            Vector3 pos = BasedToPos(ss.transform);
 
             // Downward pass: slots move below the bottom with gid + 1, limited by the pages
             // remaining.
-            if (fs.gid < PAGING_NUM - 1 && t1.y - clip07 > SP07) {
+            if (fs.gid < PAGING_NUM - 1 && pos.y - halfClip > margin) {
                 int extra = PAGING_NUM - fs.gid - 1;
                 if (extra < countToLoop) {
                     countToLoop = extra;
@@ -632,7 +632,7 @@ public class M3UIScrollEndless : MonoBehaviour
                     idxChain = (SURFACE_NUM + pagedCar + m) % SURFACE_NUM; // modulo SURFACE_NUM to avoid -(-1) 
                     s = mPagedSlots[idxChain];
                     s.gid = fs.gid + 1;
-                    s.transform.localPosition = fs.transform.localPosition - testPos;
+                    s.transform.localPosition = fs.transform.localPosition - cellStep;
                     fs = s;
                     SetScrollSurface(s, s.gid < PAGING_NUM);
                 }
@@ -643,9 +643,9 @@ public class M3UIScrollEndless : MonoBehaviour
         }
     }
     
-    static void SetScrollSurface(ScrollSurface s, bool inst)
+    static void SetScrollSurface(ScrollSurface s, bool active)
     {
-        NGUITools.SetActive(s.gameObject, inst);
+        NGUITools.SetActive(s.gameObject, active);
     }
 
     public bool disableDragIfNoPaged
