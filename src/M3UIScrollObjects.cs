@@ -53,7 +53,7 @@ public class M3UIScrollObjects : MonoBehaviour
                     if (t && t.gameObject)
                     {
                         // With hideInactive on, inactive children are left out of the layout.
-                        if (!hideInactive || NGUITools.GetActive(t.gameObject) == true) { mChildren.Add(t); }
+                        if (!hideInactive || NGUITools.GetActive(t.gameObject)) { mChildren.Add(t); }
                     }
                 }
                 if (sorted) { mChildren.Sort(SortByName); }
@@ -195,7 +195,6 @@ public class M3UIScrollObjects : MonoBehaviour
     /// </summary>
     public void RepositionNow()
     {
-        Transform t = GetComponent<Transform>();
         // Clearing the cache makes children rescan, so added, removed or toggled children are
         // picked up.
         mChildren.Clear();
