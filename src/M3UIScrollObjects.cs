@@ -129,8 +129,8 @@ public class M3UIScrollObjects : MonoBehaviour
         Bounds[,] bounds = new Bounds[rows, cols];
         Bounds[] boundsCol = new Bounds[cols];
         Bounds[] boundsRow = new Bounds[rows];
-        int x1 = 0;
-        int y1 = 0;
+        int col = 0;
+        int row = 0;
         for (int i = 0, imax = children.Count; i < imax; ++i) {
             Transform t = children[i];
             Bounds b = NGUIMath.CalculateRelativeWidgetBounds(t);
@@ -139,12 +139,12 @@ public class M3UIScrollObjects : MonoBehaviour
             // drawn.
             b.min = Vector3.Scale(b.min, scale);
             b.max = Vector3.Scale(b.max, scale);
-            bounds[y1, x1] = b;
-            boundsCol[x1].Encapsulate(b);
-            boundsRow[y1].Encapsulate(b);
-            if (++x1 >= Column && Column > 0) {
-                x1 = 0;
-                y1++;
+            bounds[row, col] = b;
+            boundsCol[col].Encapsulate(b);
+            boundsRow[row].Encapsulate(b);
+            if (++col >= Column && Column > 0) {
+                col = 0;
+                row++;
             }
             BoxCollider boxCollider = t.GetComponent<Collider>() as BoxCollider;
             if (boxCollider != null)  {
@@ -156,36 +156,36 @@ public class M3UIScrollObjects : MonoBehaviour
             }
         }
 
-        x1 = 0;
-        y1 = 0;
+        col = 0;
+        row = 0;
         for (int i = 0, imax = children.Count; i < imax; ++i) {
             Transform t = children[i];
-            Bounds b = bounds[y1, x1];
-            Bounds bb2 = boundsCol[x1];
-            Bounds bb = boundsRow[y1];
+            Bounds b = bounds[row, col];
+            Bounds colBounds = boundsCol[col];
+            Bounds rowBounds = boundsRow[row];
             Vector3 pos = t.localPosition;
             // The first pass gathered every row's bounds. This pass puts each widget's left edge
             // at its column minimum plus padding.
             pos.x = x + b.extents.x - b.center.x;
-            pos.x += b.min.x - bb2.min.x + padding.x;
+            pos.x += b.min.x - colBounds.min.x + padding.x;
 
             if (direction == Direction.Down) {
                 pos.y = -y - b.extents.y - b.center.y;
-                pos.y += (b.max.y - b.min.y - bb.max.y + bb.min.y) * 0.5f - padding.y;
+                pos.y += (b.max.y - b.min.y - rowBounds.max.y + rowBounds.min.y) * 0.5f - padding.y;
             } else {
                 pos.y = y + b.extents.y - b.center.y;
-                pos.y -= (b.max.y - b.min.y - bb.max.y + bb.min.y) * 0.5f - padding.y;
+                pos.y -= (b.max.y - b.min.y - rowBounds.max.y + rowBounds.min.y) * 0.5f - padding.y;
             }
 
-            x += (bb2.max.x - bb2.min.x) + padding.x * 2f;
+            x += (colBounds.max.x - colBounds.min.x) + padding.x * 2f;
             t.localPosition = pos;
 
-            if (++x1 >= Column && Column > 0) {
-                x1 = 0;
-                y1++;
+            if (++col >= Column && Column > 0) {
+                col = 0;
+                row++;
                 x = 0f;
                 // Each row moves on by its height plus padding on both sides.
-                y += bb.size.y + padding.y * 2f;
+                y += rowBounds.size.y + padding.y * 2f;
             }
         }
     }
