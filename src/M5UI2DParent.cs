@@ -54,16 +54,15 @@ public static class M5UI2DParent
 	/// </summary>
 	public static int GetPPI()
 	{
-		float x = (float)Screen.width;
-		float y = (float)Screen.height;
-		float wi = x / (float)Screen.dpi;
-		float hi = y / (float)Screen.dpi;
+		float x = Screen.width;
+		float y = Screen.height;
+		float wi = x / Screen.dpi;
+		float hi = y / Screen.dpi;
 		float diag = Mathf.Sqrt(Mathf.Pow(wi,2) + Mathf.Pow(hi,2));
 		float diag_px = Mathf.Sqrt(Mathf.Pow(x,2) + Mathf.Pow(y,2));
 		float ppi = diag_px / diag;
 
-		int ret = Mathf.FloorToInt (ppi);
-		return ret;
+		return Mathf.FloorToInt (ppi);
 	}
 
 	public static void AdaptNGUIPortrait(UIRoot ScrGo)
