@@ -28,18 +28,18 @@ public static class M5UI2DParent
     private class FadeOutLowToHighComparer : IComparer<LuaCSFrame>
     {
         public FadeOutLowToHighComparer() { }
-        public int Compare(LuaCSFrame x1, LuaCSFrame y1)
+        public int Compare(LuaCSFrame x, LuaCSFrame y)
         {
             // Sorts ascending, so after sorting index 0 holds the frame with the smallest
             // GetFadeTime value.
-            return x1.GetFadeTime() - y1.GetFadeTime();
+            return x.GetFadeTime() - y.GetFadeTime();
         }
     }
     static FadeOutLowToHighComparer fnFrameSecsSorted = new FadeOutLowToHighComparer();
     /// <summary>
     /// Scratch list reused by gc so it does not allocate a new list on every call.
     /// </summary>
-    static List<LuaCSFrame> IDs = new List<LuaCSFrame>();
+    static List<LuaCSFrame> gcFrames = new List<LuaCSFrame>();
 
 	public static UIRoot GetNGUIRoot()
 	{
@@ -65,14 +65,14 @@ public static class M5UI2DParent
 		return Mathf.FloorToInt (ppi);
 	}
 
-	public static void AdaptNGUIPortrait(UIRoot ScrGo)
+	public static void AdaptNGUIPortrait(UIRoot root)
 	{
 		float hh = System.Convert.ToSingle(Screen.height);
 		float ww = System.Convert.ToSingle(Screen.width);
 		// Height over width. A 1080x1920 portrait screen gives 1.778, close to REFERENCE_RATIO.
 		float ratio = hh / ww;
 
-		float pas = ScrGo.pixelSizeAdjustment;
+		float pas = root.pixelSizeAdjustment;
 
 		// Taller screens lose the excess height. For 1080x2400 the ratio is 2.22, so final_height
 		// = floor(1.7788*1080) = 1921 and the cutoff is 2400-1921 = 479 pixels.
@@ -122,7 +122,7 @@ public static class M5UI2DParent
 	}
 
 
-    public static string cast1<T>() where T : MonoBehaviour
+    public static string TypeName<T>() where T : MonoBehaviour
     {
     	return typeof(T).Name;
     }
@@ -132,11 +132,11 @@ public static class M5UI2DParent
 	/// </summary>
 	public static LuaCSFrame GetLuaCSFrame(string name)
     {
-		LuaCSFrame cc1 = null;
-        if (childsCSFrame.TryGetValue(name, out cc1))
+		LuaCSFrame frame = null;
+        if (childsCSFrame.TryGetValue(name, out frame))
         {
-			cc1.BeCreate = false;
-        	return cc1;
+			frame.BeCreate = false;
+        	return frame;
         }
         return null;
     }
@@ -144,34 +144,34 @@ public static class M5UI2DParent
 	/// A null root falls back to ParentCanvas. BeCreate is true only for a frame instantiated by
 	/// this call.
 	/// </summary>
-	public static LuaCSFrame GetOrCreateFrame(string name, GameObject prefab, GameObject sROOT)
+	public static LuaCSFrame GetOrCreateFrame(string name, GameObject prefab, GameObject root)
 	{
-		LuaCSFrame cc1 = null;
-		if (childsCSFrame.TryGetValue(name, out cc1))
+		LuaCSFrame frame = null;
+		if (childsCSFrame.TryGetValue(name, out frame))
 		{
-			cc1.BeCreate = false;
-			return cc1;
+			frame.BeCreate = false;
+			return frame;
 		}
 
-        if(sROOT == null)
+        if(root == null)
         {
-            sROOT = ParentCanvas;
+            root = ParentCanvas;
         }
 
-		GameObject go2 = M5UI2DParent.AddChild(sROOT, prefab);
-		if (go2 == null)
+		GameObject go = M5UI2DParent.AddChild(root, prefab);
+		if (go == null)
 		{
             return null;
 		}
-		go2.name = name;
-		cc1 = GCOptimize.X_GetComponent<LuaCSFrame>(go2);
-		if (cc1 != null)
+		go.name = name;
+		frame = GCOptimize.X_GetComponent<LuaCSFrame>(go);
+		if (frame != null)
 		{
-			cc1.BeCreate = true;
-			cc1.BringToBack();
-			childsCSFrame.Add(name, cc1);
+			frame.BeCreate = true;
+			frame.BringToBack();
+			childsCSFrame.Add(name, frame);
 		}
-		return cc1;
+		return frame;
 	}
 
 	/// <summary>
@@ -205,19 +205,19 @@ public static class M5UI2DParent
 		{
 			if( obj is GameObject)
 			{
-				GameObject go2 = obj as GameObject;
-				Transform t = go2.transform;
+				GameObject go = obj as GameObject;
+				Transform t = go.transform;
 				// Destroy is deferred to the end of the frame. Detaching first takes the object
 				// out of its parent's children immediately. Outside play mode only
 				// DestroyImmediate is allowed.
 				if (Application.isPlaying)
 				{
 					t.parent = null;
-					GameObject.Destroy(go2);
+					GameObject.Destroy(go);
 				}
 				else
 				{
-					GameObject.DestroyImmediate(go2);
+					GameObject.DestroyImmediate(go);
 				}
 
             }
@@ -271,11 +271,11 @@ public static class M5UI2DParent
             return;
         }
         int ii, count = beo.list.size;
-        LuaCSFrame cc1;
+        LuaCSFrame frame;
         for (ii = 0; ii < count; ++ii)
         {
-            cc1 = beo.list[ii];
-            cc1.CallOnEvent(eventName, args);
+            frame = beo.list[ii];
+            frame.CallOnEvent(eventName, args);
         }
     }
 
@@ -290,26 +290,26 @@ public static class M5UI2DParent
         {
             return;
         }
-        IDs.Clear();
-        LuaCSFrame cc1;
+        gcFrames.Clear();
+        LuaCSFrame frame;
         foreach(KeyValuePair<string, LuaCSFrame> kvp in childsCSFrame)
         {
-            IDs.Add(kvp.Value);
+            gcFrames.Add(kvp.Value);
         }
-        IDs.Sort(fnFrameSecsSorted);
-        cc1 = IDs[0];
+        gcFrames.Sort(fnFrameSecsSorted);
+        frame = gcFrames[0];
         int curTime = peltatro.GetCurTime();
-        int outTime = curTime - cc1.GetFadeTime();
-        if(cc1.BACKGROUND && outTime > 15)
+        int outTime = curTime - frame.GetFadeTime();
+        if(frame.BACKGROUND && outTime > 15)
         {
 
-            cc1.DOFadeInDestroy();
+            frame.DOFadeInDestroy();
 
-            ClearEventAndFrame(cc1);
-            // cc1.name is the GameObject name, which GetOrCreateFrame set to the cache key.
-            childsCSFrame.Remove(cc1.name);
-            NGUI.ToLua.LuaToNGUI.Unref(LuaToAddonMgr.m_L, cc1.name);
-            DestroyGameObject(cc1.gameObject);
+            ClearEventAndFrame(frame);
+            // frame.name is the GameObject name, which GetOrCreateFrame set to the cache key.
+            childsCSFrame.Remove(frame.name);
+            NGUI.ToLua.LuaToNGUI.Unref(LuaToAddonMgr.m_L, frame.name);
+            DestroyGameObject(frame.gameObject);
         }
     }
 
