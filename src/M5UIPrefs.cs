@@ -24,22 +24,22 @@ public static class M5UIPrefs
 	/// </summary>
 	public static Transform FindCall(Transform Ts, string node)
 	{
-		Transform ts2 = Ts.Find(node);
-		if(ts2 == null)
+		Transform t = Ts.Find(node);
+		if(t == null)
 		{
 			return null;
 		}
-		return ts2;
+		return t;
 	}
 	
 	public static GameObject GO_FindCall(Transform Ts, string node)
     {
-		Transform ts2 = Ts.Find(node);
-		if(ts2 == null)
+		Transform t = Ts.Find(node);
+		if(t == null)
 		{
 			return null;
 		}
-		return ts2.gameObject;
+		return t.gameObject;
 	}
 	
 	public static GameObject GO_FindCall_X( this GameObject s, string n)

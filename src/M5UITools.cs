@@ -94,31 +94,31 @@ public class M5UITools
             if (obj is Transform)
             {
                 Transform t = obj as Transform;
-                GameObject go2 = t.gameObject;
+                GameObject go = t.gameObject;
                 if (Application.isPlaying)
                 {
                     t.parent = null;
-                    GameObject.Destroy(go2);
+                    GameObject.Destroy(go);
                 }
                 else
                 {
-                    GameObject.DestroyImmediate(go2);
+                    GameObject.DestroyImmediate(go);
                 }
             }
             else
 
             if (obj is GameObject)
             {
-                GameObject go2 = obj as GameObject;
-                Transform t = go2.transform;
+                GameObject go = obj as GameObject;
+                Transform t = go.transform;
                 if (Application.isPlaying)
                 {
                     t.parent = null;
-                    GameObject.Destroy(go2);
+                    GameObject.Destroy(go);
                 }
                 else
                 {
-                    GameObject.DestroyImmediate(go2);
+                    GameObject.DestroyImmediate(go);
                 }
             }
             else
