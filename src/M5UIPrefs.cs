@@ -8,15 +8,13 @@ public static class M5UIPrefs
 	/// </summary>
 	public static void SetLabelObvious(UILabel s, bool b)
 	{
-		GameObject go = s.gameObject;
-        M5UITools.SetActive(go, b);
+        M5UITools.SetActive(s.gameObject, b);
 	}
 
 
 	public static void SetSpriteObvious(UISprite s, bool b)
 	{
-		GameObject go = s.gameObject;
-        M5UITools.SetActive(go, b);
+        M5UITools.SetActive(s.gameObject, b);
 	}
 
 	/// <summary>
