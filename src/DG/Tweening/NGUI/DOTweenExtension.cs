@@ -37,15 +37,15 @@ namespace DG.Tweening.NGUI
 			return DOTween.To(sprite.AlphaGetter, sprite.AlphaSetter, endValue, duration);
 		}
 
-		public static Tweener SlideY(this Transform sprite , float yPos, float dur, Ease ease = Ease.OutQuad, float easeParam = 1.7f)
+		public static Tweener SlideY(this Transform t , float yPos, float dur, Ease ease = Ease.OutQuad, float easeParam = 1.7f)
 		{
 			// Jumps earlier tweens targeting this transform to their end state, so a repeated
 			// SlideY starts from the last target, not mid-flight.
-			DOTween.Complete(sprite, false);
+			DOTween.Complete(t, false);
 
 			// Moves to local (0, yPos, 0), so any local x or z offset is lost; SetTarget lets the
 			// next call's Complete find this tween.
-			return sprite.DOLocalMove(new Vector3(0,yPos,0), dur, false).SetEase(ease, easeParam).SetTarget(sprite);
+			return t.DOLocalMove(new Vector3(0,yPos,0), dur, false).SetEase(ease, easeParam).SetTarget(t);
 		}
 
 		public static Tweener Rotate(this GameObject go, float eulerZ , float dur)
