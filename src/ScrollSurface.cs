@@ -45,8 +45,7 @@ public class ScrollSurface : LuaToVariables
 
 		changed = false;
 		var L = LuaToAddonMgr.m_L;
-		var r = LuaToAddonMgr.m_ref_OnScrollChanged;
-		if (!LuaToAddonMgr.CallCheck(mLuaModule, r))
+		if (!LuaToAddonMgr.CallCheck(mLuaModule, LuaToAddonMgr.m_ref_OnScrollChanged))
 			return;
 		LuaInterface.LuaDLL.lua_rawgeti(L, LuaInterface.LuaIndexes.LUA_REGISTRYINDEX, m_ref_self);
 		// One argument, the self reference pushed above, and no results.
