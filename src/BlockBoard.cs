@@ -40,11 +40,11 @@ public class BlockBoard : MonoBehaviour
         }
 	}
     /// <summary>
-    /// Does nothing for game modes other than BLOCKFUN and HEXA.
+    /// Does nothing for game modes other than TRIANGLE and HEXA.
     /// </summary>
     public void SetData(bool isUp, bool isEdit)
     {
-        if (BlockGameMode.gameInt == BlockGameType.BLOCKFUN)
+        if (BlockGameMode.gameInt == BlockGameType.TRIANGLE)
         {
             if (isEdit)
             {

@@ -1860,7 +1860,7 @@ public class BlockCreator
         {
             level.level = ConvertHexaLevel();
         }
-        else if (BlockGameMode.gameInt == BlockGameType.TRI) //tri
+        else if (BlockGameMode.gameInt == BlockGameType.TRIANGLE) //tri
         {
             level.level = ConvertTriLevel();
         }

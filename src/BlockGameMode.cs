@@ -9,16 +9,11 @@ public static class BlockGameMode
 }
 
 /// <summary>
-/// Game types. The triangle game goes by several names in the code (and by the literal 0); they
-/// are all one value.
+/// Game types: the cell shape of the board.
 /// </summary>
 public static class BlockGameType
 {
     public const int TRIANGLE = 0;
-    public const int TRI = TRIANGLE;
-    public const int NORMAL = TRIANGLE;
-    public const int BLOCK = TRIANGLE;
-    public const int BLOCKFUN = TRIANGLE;
     public const int HEXA = 1;
     public const int SQUARE = 2;
 }

@@ -27,7 +27,7 @@ public class BlockHinder : MonoBehaviour
     /// </summary>
     public void SetData(bool isUp)
     {
-        if (BlockGameMode.gameInt == BlockGameType.BLOCKFUN)
+        if (BlockGameMode.gameInt == BlockGameType.TRIANGLE)
         {
             this.mHinder.spriteName = BlockHinder.BlockUri;
             this.mHinder.flip = isUp ? BlockHinder.HinderFlips[1] : BlockHinder.HinderFlips[0];
