@@ -381,17 +381,17 @@ public class BoxWidgetHandler : MonoBehaviour
     /// <summary>
     /// Picks the hexagon or triangle prefab by game mode. The caller must still call SetData.
     /// </summary>
-    public static BoxWidgetHandler Create(GameObject parent2)
+    public static BoxWidgetHandler Create(GameObject parent)
     {
         BoxWidgetHandler boxWidget = null;
 
         if (BlockGameMode.gameInt == BlockGameType.HEXA)
         {
-            boxWidget = PrefabPoolExtensions.Spawn<BoxWidgetHandler>(parent2, "addons/blockfun/HexaWidget", Vector3.zero);
+            boxWidget = PrefabPoolExtensions.Spawn<BoxWidgetHandler>(parent, "addons/blockfun/HexaWidget", Vector3.zero);
         }
         else
         {
-            boxWidget = PrefabPoolExtensions.Spawn<BoxWidgetHandler>(parent2, "addons/blockfun/BoxWidget", Vector3.zero);
+            boxWidget = PrefabPoolExtensions.Spawn<BoxWidgetHandler>(parent, "addons/blockfun/BoxWidget", Vector3.zero);
         }
 
 

@@ -447,9 +447,9 @@ public class BoxWidgetRoot : MonoBehaviour
         mBoxWidget.DOSpriteFade(endValue, duration);
     }
 
-    public static BoxWidgetRoot Create(GameObject parent2)
+    public static BoxWidgetRoot Create(GameObject parent)
     {
-        BoxWidgetRoot instance = parent2.Spawn<BoxWidgetRoot>("addons/blockfun/BoxWidgetRoot");
+        BoxWidgetRoot instance = parent.Spawn<BoxWidgetRoot>("addons/blockfun/BoxWidgetRoot");
         return instance;
     }
 }
