@@ -6,7 +6,6 @@ using System.Threading;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Text;
-using WasteType = System.UInt16;
 using Waste.PkgTools;
 
 namespace Waste
@@ -2604,7 +2603,7 @@ namespace Waste
                 this.mData = (char*)NativeMemory.Alloc((c + 1) * 2, memtype);
                 this.mSize = UTF8.Decode(this.mData, c, p, c);
 
-                *(WasteType*)(mData + this.mSize) = 0;
+                *(UInt16*)(mData + this.mSize) = 0;
             }
 
             unsafe public void Dispose()
