@@ -1070,8 +1070,8 @@ namespace Waste
                             if (r.isDone)
                             {
                                 req.assetIsDone = true;
-                                AssetBundleRequest xx = (r as AssetBundleRequest);
-                                UnityEngine.Object[] objs = xx.allAssets;
+                                AssetBundleRequest abReq = r as AssetBundleRequest;
+                                UnityEngine.Object[] objs = abReq.allAssets;
                                 // Only the first asset in the bundle is used. The bundle is then
                                 // unloaded with false, which keeps that asset alive.
                                 req.LoadAsset((objs != null && objs.Length > 0) ? objs[0] : null);
@@ -1121,8 +1121,8 @@ namespace Waste
                             {
                                 req.assetIsDone = true;
 
-                                AssetBundleRequest xx = (r as AssetBundleRequest);
-                                req.LoadAsset(xx.asset);
+                                AssetBundleRequest abReq = r as AssetBundleRequest;
+                                req.LoadAsset(abReq.asset);
                             }
                         }
                         break;
@@ -1665,10 +1665,10 @@ namespace Waste
             for (int j = 0; j < n; j++)
             {
                 int fileData = *(int*)p; p += 4;
-                byte v1 = *p++;
-                byte v2 = *p++;
-                String fileName = UTF8.GetString(p, v2);
-                p += v2;
+                byte types = *p++;
+                byte nameLength = *p++;
+                String fileName = UTF8.GetString(p, nameLength);
+                p += nameLength;
 
                 if (assetInfos.ContainsKey(fileName))
                     continue;
@@ -1678,8 +1678,8 @@ namespace Waste
                 info.name = fileName;
                 info.sourceType = (Byte)AssetBundleManager.SourceType.Package;
                 info.sourceData = (Byte)i;
-                info.fileType = (Byte)(v1 & 0x0f);
-                info.assetType = (Byte)(v1 >> 4);
+                info.fileType = (Byte)(types & 0x0f);
+                info.assetType = (Byte)(types >> 4);
                 info.fileData = fileData;
             }
             // The info buffer is freed only after every name has been copied into a managed
@@ -2249,10 +2249,10 @@ namespace Waste
                 else if (assetInfo.sourceType == (Byte)AssetBundleManager.SourceType.Package &&
                     assetInfo.fileType == (Byte)Xpq3FileType.Raw)
                 {
-                    int v = AssetBundleManager.LoadPackageRaw(assetInfo, out var pData);
-                    if (v >= 0)
+                    int size = AssetBundleManager.LoadPackageRaw(assetInfo, out var pData);
+                    if (size >= 0)
                     {
-                        String ret = UTF8.GetString(pData, v);
+                        String ret = UTF8.GetString(pData, size);
                         // The native buffer is freed right after decoding, because the returned
                         // string owns its own copy.
                         PkgFunctions.destroyBuffer(pData);
@@ -2356,15 +2356,15 @@ namespace Waste
                 else if (assetInfo.sourceType == (Byte)AssetBundleManager.SourceType.Package &&
                     assetInfo.fileType == (Byte)Xpq3FileType.Raw)
                 {
-                    int v = AssetBundleManager.LoadPackageRaw(assetInfo, out var pData);
-                    if (v >= 0)
+                    int size = AssetBundleManager.LoadPackageRaw(assetInfo, out var pData);
+                    if (size >= 0)
                     {
                         // The RawData takes ownership of pData from the package, and its Dispose
                         // is expected to free it.
                         return new RawData()
                         {
                             raw = pData,
-                            byteCount = v,
+                            byteCount = size,
                             data = null,
                         };
                     }
@@ -2647,12 +2647,12 @@ namespace Waste
 
             public override unsafe void OnDispose()
             {
-                IntPtr mDa = this.mData;
-                if (mDa != IntPtr.Zero)
+                IntPtr data = this.mData;
+                if (data != IntPtr.Zero)
                 {
                     this.mData = IntPtr.Zero;
                     this.mSize = 0;
-                    PkgFunctions.destroyBuffer(mDa);
+                    PkgFunctions.destroyBuffer(data);
                 }
 
                 Char* p = this.mCharp;
