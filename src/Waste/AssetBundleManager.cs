@@ -763,10 +763,10 @@ namespace Waste
                 case Xpq3FileType.AssetBundle:
                     {
                         var req1 = AssetBundleManager.GetBundleRequest(assetInfo, AssetBundleWorker.BundleRequest.State.BundleWait);
-                        // A size of zero or less means the entry cannot be read. The request is
+                        // An offset of zero or less means the entry cannot be read. The request is
                         // marked done without being queued, so it finishes with no asset.
-                        int size = PkgFunctions.getRawFileInfo(pkgInfo.handle, assetInfo.fileData);
-                        if (size <= 0)
+                        int offset = PkgFunctions.getRawFileInfo(pkgInfo.handle, assetInfo.fileData);
+                        if (offset <= 0)
                             req1.assetIsDone = true;
                         else
                             AssetBundleWorker.PostBundleRequest(req1);
@@ -963,14 +963,14 @@ namespace Waste
         private static UnityEngine.AssetBundleCreateRequest LoadAssetBundleInPkgAsync(AssetBundleManager.Xpq3AssetInfo assetInfo)
         {
             PackageInfo pkgInfo = AssetBundleManager.packageInfos[assetInfo.sourceData];
-            int size = PkgFunctions.getRawFileInfo(pkgInfo.handle, assetInfo.fileData);
-            if (size <= 0)
+            int offset = PkgFunctions.getRawFileInfo(pkgInfo.handle, assetInfo.fileData);
+            if (offset <= 0)
                 return null;
 
-            // The archive offset is added to the entry size to give the byte count for the read
-            // from the start of the archive file.
-            size += pkgInfo.offset;
-            AssetBundleCreateRequest abReq = AssetBundle.LoadFromFileAsync(pkgInfo.fileUri, 0, (ulong)size);
+            // The archive offset is added to the entry offset to give where the bundle starts,
+            // counted from the start of the archive file.
+            offset += pkgInfo.offset;
+            AssetBundleCreateRequest abReq = AssetBundle.LoadFromFileAsync(pkgInfo.fileUri, 0, (ulong)offset);
             AssetBundleManager.OnAssetBundleLoad(assetInfo);
 
             return abReq;
@@ -1907,17 +1907,17 @@ namespace Waste
                 case Xpq3FileType.AssetBundle:
                     {
                         AssetBundleManager.ABStackWrap.foo = "LoadPackage.AssetBundle";
-                        int size = PkgFunctions.getRawFileInfo(pkgInfo.handle, assetInfo.fileData);
-                        if (size <= 0)
+                        int offset = PkgFunctions.getRawFileInfo(pkgInfo.handle, assetInfo.fileData);
+                        if (offset <= 0)
                         {
                             FWDebugUtil.LogError("AssetBundleManager error : LoadPackage, getRawFileInfo failed, name={0}, xpq3 uri={1}, xpq3 offset={2}, file data={3}", 
                                 assetInfo.name, pkgInfo.fileUri, pkgInfo.offset, assetInfo.fileData);
                         }
                         else
                         {
-                            size += pkgInfo.offset;
+                            offset += pkgInfo.offset;
                             bool loaded = true;
-                            AssetBundle ab = AssetBundle.LoadFromFile(pkgInfo.fileUri, 0, (ulong)size);
+                            AssetBundle ab = AssetBundle.LoadFromFile(pkgInfo.fileUri, 0, (ulong)offset);
                             if (ab == null)
                             {
                                 // When a synchronous load fails while an async request for the
