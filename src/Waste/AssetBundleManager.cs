@@ -627,7 +627,7 @@ namespace Waste
 
         private static string[] EmptyFiles = new string[0];
 
-        private static Boolean forceInit1st = false;
+        private static Boolean initialized = false;
         private static Dictionary<string, Xpq3AssetInfo> allAssetInfos = null;
         private static Xpq3AssetInfo[] mResAssetInfos = null;
         private static AssetBundleInfo[] assetBundleInfos = null;
@@ -879,7 +879,7 @@ namespace Waste
                     break;
             }
 
-            using (new AssetBundleWorker.Xpq3ReqFoo(bundleReq.assetInfo.name, 
+            using (new AssetBundleWorker.Xpq3ReqTimer(bundleReq.assetInfo.name, 
                 "LoadAsyncBoost: LoadSync"))
             {
                 UnityEngine.Object o = AssetBundleManager.LoadSync(bundleReq.assetInfo, typeof(UnityEngine.Object)) as UnityEngine.Object;
@@ -952,7 +952,7 @@ namespace Waste
 
         private static void LoadRequestSync(AssetBundleWorker.BundleRequest req, AssetBundleManager.Xpq3AssetInfo assetInfo, string opName)
         {
-            using (new AssetBundleWorker.Xpq3ReqFoo(assetInfo.name, opName))
+            using (new AssetBundleWorker.Xpq3ReqTimer(assetInfo.name, opName))
             {
                 UnityEngine.Object o = AssetBundleManager.LoadSync(assetInfo, typeof(UnityEngine.Object)) as UnityEngine.Object;
                 req.LoadAsset(o);
@@ -1003,7 +1003,7 @@ namespace Waste
                         }
                         else
                         {
-                            using (new AssetBundleWorker.Xpq3ReqFoo(assetInfo.name, "BundleRequest.State.ResourcesWait"))
+                            using (new AssetBundleWorker.Xpq3ReqTimer(assetInfo.name, "BundleRequest.State.ResourcesWait"))
                             {
                                 ResourceRequest rreq = Resources.LoadAsync(assetInfo.name, typeof(UnityEngine.Object));
                                 req.assetReq = rreq;
@@ -1032,7 +1032,7 @@ namespace Waste
                         }
                         else
                         {
-                            using (new AssetBundleWorker.Xpq3ReqFoo(assetInfo.name, "BundleRequest.State.BundleWait"))
+                            using (new AssetBundleWorker.Xpq3ReqTimer(assetInfo.name, "BundleRequest.State.BundleWait"))
                             {
                                 AssetBundleCreateRequest abReq = AssetBundleManager.LoadAssetBundleInPkgAsync(assetInfo);
                                 req.bundleReq = abReq;
@@ -1053,7 +1053,7 @@ namespace Waste
                                 break;
                             }
 
-                            using (new AssetBundleWorker.Xpq3ReqFoo(assetInfo.name, "BundleRequest.State.BundleCreate"))
+                            using (new AssetBundleWorker.Xpq3ReqTimer(assetInfo.name, "BundleRequest.State.BundleCreate"))
                             {
                                 AssetBundleRequest abReq = ab.LoadAllAssetsAsync();
                                 req.assetReq = abReq;
@@ -1093,7 +1093,7 @@ namespace Waste
                         }
                         else
                         {
-                            using (new AssetBundleWorker.Xpq3ReqFoo(assetInfo.name, "BundleRequest.State.AssetWait"))
+                            using (new AssetBundleWorker.Xpq3ReqTimer(assetInfo.name, "BundleRequest.State.AssetWait"))
                             {
                                 AssetBundleManager.AssetBundleInfo abInfo = AssetBundleManager.assetBundleInfos[(int)assetInfo.sourceData];
                                 string assetName = abInfo.assetNames[assetInfo.fileData];
@@ -1807,9 +1807,9 @@ namespace Waste
         {
             // Init runs once per Free cycle. A failed init still sets the flag, so a later Init
             // call does nothing until Free is called.
-            if (forceInit1st)
+            if (initialized)
                 return;
-            forceInit1st = true;
+            initialized = true;
 
             try
             {
@@ -1829,9 +1829,9 @@ namespace Waste
 
         public static void Free()
         {
-            if (!forceInit1st)
+            if (!initialized)
                 return;
-            forceInit1st = false;
+            initialized = false;
 
             try
             {
@@ -1878,7 +1878,7 @@ namespace Waste
             {
                 case Xpq3FileType.Raw:
                     {
-                        AssetBundleManager.ABStackWrap.foo = "LoadPackage.Raw";
+                        AssetBundleManager.ABStackWrap.kind = "LoadPackage.Raw";
                         int size = PkgFunctions.getFileContent(pkgInfo.handle, assetInfo.fileData, out IntPtr p);
                         if (size < 0)
                             break;
@@ -1894,7 +1894,7 @@ namespace Waste
                 
                 case Xpq3FileType.Texture2D:
                     {
-                        AssetBundleManager.ABStackWrap.foo = "LoadPackage.Texture2D";
+                        AssetBundleManager.ABStackWrap.kind = "LoadPackage.Texture2D";
                         int size = PkgFunctions.getFileContent(pkgInfo.handle, assetInfo.fileData, out IntPtr p);
                         if (size < 0)
                             break;
@@ -1906,7 +1906,7 @@ namespace Waste
 
                 case Xpq3FileType.AssetBundle:
                     {
-                        AssetBundleManager.ABStackWrap.foo = "LoadPackage.AssetBundle";
+                        AssetBundleManager.ABStackWrap.kind = "LoadPackage.AssetBundle";
                         int offset = PkgFunctions.getRawFileInfo(pkgInfo.handle, assetInfo.fileData);
                         if (offset <= 0)
                         {
@@ -2125,7 +2125,7 @@ namespace Waste
                     break;
 
                 case AssetBundleManager.SourceType.AssetBundle:
-                    AssetBundleManager.ABStackWrap.foo = "AssetBundle.LoadAsset";
+                    AssetBundleManager.ABStackWrap.kind = "AssetBundle.LoadAsset";
 
                     AssetBundleManager.AssetBundleInfo abInfo = AssetBundleManager.assetBundleInfos[(int)assetInfo.sourceData];
                     String abAssetName = abInfo.assetNames[assetInfo.fileData];
@@ -2328,7 +2328,7 @@ namespace Waste
         /// </summary>
         private static Int32 LoadPackageRaw(Xpq3AssetInfo assetInfo, out IntPtr raw)
         {
-            AssetBundleManager.ABStackWrap.foo = "LoadPackageRaw";
+            AssetBundleManager.ABStackWrap.kind = "LoadPackageRaw";
             var pkgInfo = AssetBundleManager.packageInfos[assetInfo.sourceData];
             int size = PkgFunctions.getFileContent(pkgInfo.handle, assetInfo.fileData, out raw);
             return size;
@@ -3020,23 +3020,23 @@ namespace Waste
 
         public struct ABStackWrap : IDisposable
         {
-            public static String foo;
+            public static String kind;
 
             private String abName;
             private Int32 tick;
 
             public ABStackWrap(String name_, String kind_)
             {
-                // When notes are off, the shared foo label is also cleared. Because foo is static,
+                // When notes are off, the shared kind label is also cleared. Because kind is static,
                 // nested wrappers overwrite each other's label.
                 if (!AssetBundleUri.m_abnote_enable)
                 {
-                    foo = null; abName = null;
+                    kind = null; abName = null;
                     tick = 0;
                     return;
                 }
 
-                foo = kind_;
+                kind = kind_;
                 this.abName = name_;
                 this.tick = Environment.TickCount;
             }
@@ -3047,7 +3047,7 @@ namespace Waste
                     return;
 
                 Int32 dt = Environment.TickCount - this.tick;
-                FWDebugUtil.Log("Large Asset : {0}ms, {1}, {2}", dt, foo, this.abName);
+                FWDebugUtil.Log("Large Asset : {0}ms, {1}, {2}", dt, kind, this.abName);
             }
         }
     }

@@ -168,7 +168,7 @@ namespace Waste
         private void FinishDataRequest(DataRequest req)
         {
             AssetBundleManager.Xpq3AssetInfo assetInfo = req.assetInfo;
-            using (new Xpq3ReqFoo(assetInfo.name, "DataRequest.OnMain"))
+            using (new Xpq3ReqTimer(assetInfo.name, "DataRequest.OnMain"))
             {
                 try
                 {
@@ -190,13 +190,13 @@ namespace Waste
         /// <summary>
         /// Times one step of a request and logs it when asset notes are on.
         /// </summary>
-        public struct Xpq3ReqFoo : IDisposable
+        public struct Xpq3ReqTimer : IDisposable
         {
             private String assetName;
             private String opName;
             private Int32 tick;
 
-            public Xpq3ReqFoo(String assetName, String opName)
+            public Xpq3ReqTimer(String assetName, String opName)
             {
                 this.assetName = assetName;
                 this.opName = opName;
