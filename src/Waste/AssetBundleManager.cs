@@ -65,8 +65,7 @@ namespace Waste
                 // Lines split on '\n' and '\r', and empty lines are dropped, so an index saved with
                 // CRLF line ends or a final line break gives the same names. The ab_idx loop also
                 // trims its own entries.
-                String[] lines = ta.text.Split(new Char[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
-                return lines;
+                return ta.text.Split(new Char[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
             }
 
             private void LoadPackages()
@@ -258,8 +257,7 @@ namespace Waste
             {
                 public Int32 Compare(AssetBundleManager.Xpq3AssetInfo x, AssetBundleManager.Xpq3AssetInfo y)
                 {
-                    Int32 c = String.Compare(x.name, y.name, StringComparison.OrdinalIgnoreCase);
-                    return c;
+                    return String.Compare(x.name, y.name, StringComparison.OrdinalIgnoreCase);
                 }
             }
         }
@@ -707,15 +705,12 @@ namespace Waste
         {
             get
             {
-                Int32 c = AssetBundleWorker.mInstance.activeRequests.Count;
-                return c;
+                return AssetBundleWorker.mInstance.activeRequests.Count;
             }
         }
 
         private static Request LoadResourceAsync(AssetBundleManager.Xpq3AssetInfo assetInfo, Type objType)
 		{
-            String assetName = assetInfo.name;
-
             var req = AssetBundleManager.GetBundleRequest(assetInfo, AssetBundleWorker.BundleRequest.State.ResourcesWait);
             AssetBundleWorker.PostBundleRequest(req);
 
@@ -733,8 +728,7 @@ namespace Waste
         public static Int32 LoadPackageRawAsync(Xpq3AssetInfo assetInfo, out IntPtr raw)
         {
             PackageInfo pkgInfo = AssetBundleManager.packageInfos[assetInfo.sourceData];
-            Int32 size = PkgFunctions.getFileContent(pkgInfo.handle, assetInfo.fileData, out raw);
-            return size;
+            return PkgFunctions.getFileContent(pkgInfo.handle, assetInfo.fileData, out raw);
         }
 
         private static Request LoadPackageAsync(AssetBundleManager.Xpq3AssetInfo assetInfo)
@@ -846,8 +840,7 @@ namespace Waste
                 return AssetBundleManager.RequestDone.New(assetInfo, obj);
             }
 
-            Request msg = DoLoadAsync(assetInfo, objType);            
-            return msg;
+            return DoLoadAsync(assetInfo, objType);
         }
 
         /// <summary>
@@ -921,8 +914,7 @@ namespace Waste
             {                
                 if (AssetBundleManager.unloadUnusedAssets == null)
                 {
-                    Int32 c = AssetBundleWorker.mInstance.activeRequests.Count;
-                    if (c > 0)
+                    if (AssetBundleWorker.mInstance.activeRequests.Count > 0)
                         break;
 
                     AssetBundleManager.ClearCacheValue();
@@ -1095,7 +1087,7 @@ namespace Waste
                         {
                             using (new AssetBundleWorker.Xpq3ReqTimer(assetInfo.name, "BundleRequest.State.AssetWait"))
                             {
-                                AssetBundleManager.AssetBundleInfo abInfo = AssetBundleManager.assetBundleInfos[(int)assetInfo.sourceData];
+                                AssetBundleManager.AssetBundleInfo abInfo = AssetBundleManager.assetBundleInfos[assetInfo.sourceData];
                                 string assetName = abInfo.assetNames[assetInfo.fileData];
                                 // A bundle let go by UnloadAssetBundle has nothing left to load:
                                 // the request finishes with no asset, as a failed bundle does.
@@ -1257,8 +1249,6 @@ namespace Waste
             AssetBundleManager.Xpq3AssetInfo assetInfo = req.assetInfo;
             assetInfo.VerifyLoadType(asset);
 
-            UnityEngine.Object root = null;
-
 			AssetBundleManager.PrefabRefRequest o = AssetBundleManager.cacheAssetRefRequests.Get();
             // A pooled item with no requests has no dependencies, so the item goes back to the
             // pool and the asset commits right away.
@@ -1270,7 +1260,7 @@ namespace Waste
 
 			o.index = 0;
 			o.source = req;
-            o.assetRef = root;
+            o.assetRef = null;
             AssetBundleManager.assetRefRequests.Add(o);
             return true;
 		}
@@ -1446,8 +1436,7 @@ namespace Waste
             if (AssetBundleManager.mResAssetInfos == null)
                 return false;
 
-            Boolean exists = AssetBundleManager.allAssetInfos.ContainsKey(file);
-            return exists;
+            return AssetBundleManager.allAssetInfos.ContainsKey(file);
         }
 
         /// <summary>
@@ -1633,11 +1622,10 @@ namespace Waste
 
         public static PackageInfo OpenPkgInAssets(String pkgFileName)
         {
-            String fileName = pkgFileName;
             String uri = Application.dataPath + "!assets/" + pkgFileName;
             int offset = 0;
 
-            IntPtr handle = PkgFunctions.openPkgInAssets(fileName, out offset);
+            IntPtr handle = PkgFunctions.openPkgInAssets(pkgFileName, out offset);
             if (handle != IntPtr.Zero)
             {
                 var info = new PackageInfo()
@@ -2035,8 +2023,7 @@ namespace Waste
 
             using (new AssetBundleManager.ABStackWrap(name, "AssetBundleManager.Cache"))
             {
-                object obj = AssetBundleManager.LoadAuto(name, typeof(UnityEngine.Object));
-                return obj;
+                return AssetBundleManager.LoadAuto(name, typeof(UnityEngine.Object));
             }
         }
 
@@ -2082,16 +2069,14 @@ namespace Waste
         public static T GetAsset<T>(String name)
             where T : class
         {
-            T obj = AssetBundleManager.GetAsset(name) as T;
-            return obj;
+            return AssetBundleManager.GetAsset(name) as T;
         }
 
         public static object Load(string name, Type type)
         {
             using (new AssetBundleManager.ABStackWrap(name, "AssetBundleManager.Load"))
             {
-                object obj = LoadAuto(name, type);
-                return obj;
+                return LoadAuto(name, type);
             }
         }
 
@@ -2127,7 +2112,7 @@ namespace Waste
                 case AssetBundleManager.SourceType.AssetBundle:
                     AssetBundleManager.ABStackWrap.kind = "AssetBundle.LoadAsset";
 
-                    AssetBundleManager.AssetBundleInfo abInfo = AssetBundleManager.assetBundleInfos[(int)assetInfo.sourceData];
+                    AssetBundleManager.AssetBundleInfo abInfo = AssetBundleManager.assetBundleInfos[assetInfo.sourceData];
                     String abAssetName = abInfo.assetNames[assetInfo.fileData];
                     result = abInfo.bundle != null ? abInfo.bundle.LoadAsset(abAssetName, typeof(UnityEngine.Object)) : null;
                     if (result == null)
@@ -2156,10 +2141,9 @@ namespace Waste
             if (AssetBundleManager.allAssetInfos == null)
                 return null;
 
-            AssetBundleManager.Xpq3AssetInfo info = null;
+            AssetBundleManager.Xpq3AssetInfo info = GCOptimize.X_TryGetValue(AssetBundleManager.allAssetInfos, name);
             object obj = null;
 
-            info = GCOptimize.X_TryGetValue(AssetBundleManager.allAssetInfos, name);
             if (info == null)
             {
                 info = AssetBundleManager.AssetToAddResources(name);
@@ -2220,8 +2204,7 @@ namespace Waste
         public static T Load<T>(String name)
             where T : class
         {
-            T obj = AssetBundleManager.Load(name, typeof(T)) as T;
-            return obj;
+            return AssetBundleManager.Load(name, typeof(T)) as T;
         }
 
         private static object LoadResource(String name, Type objType)
@@ -2236,8 +2219,7 @@ namespace Waste
         {
             using (new AssetBundleManager.ABStackWrap(file, "AssetBundleManager.LoadText"))
             {
-                AssetBundleManager.Xpq3AssetInfo assetInfo = null;
-                assetInfo = GCOptimize.X_TryGetValue(AssetBundleManager.allAssetInfos, file);
+                AssetBundleManager.Xpq3AssetInfo assetInfo = GCOptimize.X_TryGetValue(AssetBundleManager.allAssetInfos, file);
                 // Resources covers text that is unregistered or Resources-backed. Among package
                 // entries only Raw files are read. Anything else returns null.
                 if (assetInfo == null || assetInfo.sourceType == (Byte)AssetBundleManager.SourceType.Resources)
@@ -2294,8 +2276,7 @@ namespace Waste
                 if (raw != null)
                     return raw;
             }
-            byte[] xpq3 = AssetBundleManager.LoadBytes(file);
-            return xpq3;
+            return AssetBundleManager.LoadBytes(file);
         }
 
         private static Byte[] LoadReplacementBytes(String dir, String file, String e)
@@ -2330,8 +2311,7 @@ namespace Waste
         {
             AssetBundleManager.ABStackWrap.kind = "LoadPackageRaw";
             var pkgInfo = AssetBundleManager.packageInfos[assetInfo.sourceData];
-            int size = PkgFunctions.getFileContent(pkgInfo.handle, assetInfo.fileData, out raw);
-            return size;
+            return PkgFunctions.getFileContent(pkgInfo.handle, assetInfo.fileData, out raw);
         }
 
         internal static RawData LoadRaw(String file)
@@ -2597,10 +2577,8 @@ namespace Waste
 
             unsafe private void LoadData(byte* p, int c)
             {
-                var memtype = NativeMemoryType.AssetBundle;
-
                 // One extra char is allocated so the decoded text can end with a zero terminator.
-                this.mData = (char*)NativeMemory.Alloc((c + 1) * 2, memtype);
+                this.mData = (char*)NativeMemory.Alloc((c + 1) * 2, NativeMemoryType.AssetBundle);
                 this.mSize = UTF8.Decode(this.mData, c, p, c);
 
                 *(UInt16*)(mData + this.mSize) = 0;
@@ -3001,8 +2979,7 @@ namespace Waste
 
         public static Request LoadAsync<T>(string name) where T : class
 		{
-            Request obj = AssetBundleManager.LoadAsync(name, typeof(T));
-            return obj;
+            return AssetBundleManager.LoadAsync(name, typeof(T));
 		}
 
         #region AssetCache
