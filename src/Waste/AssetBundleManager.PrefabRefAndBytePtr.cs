@@ -26,8 +26,7 @@ namespace Waste
                 if (this.mBytep != null)
                     return;
 
-                Byte[] raw = this.asset.bytes;
-                this.mBytep = CopyToNative(raw, out this.mBytec);
+                this.mBytep = CopyToNative(this.asset.bytes, out this.mBytec);
             }
         }
 
