@@ -2121,7 +2121,7 @@ namespace Waste
                     }
                     else
                     {
-                        result = CheckRawAssetText(assetName, (UnityEngine.Object)result, assetType);
+                        result = CheckRawAssetText(assetName, result, assetType);
                     }
                     break;
 
