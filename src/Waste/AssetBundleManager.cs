@@ -6,7 +6,6 @@ using System.Threading;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Text;
-using WasteType = System.UInt16;
 using Waste.PkgTools;
 
 namespace Waste
@@ -66,8 +65,7 @@ namespace Waste
                 // Lines split on '\n' and '\r', and empty lines are dropped, so an index saved with
                 // CRLF line ends or a final line break gives the same names. The ab_idx loop also
                 // trims its own entries.
-                String[] lines = ta.text.Split(new Char[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
-                return lines;
+                return ta.text.Split(new Char[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
             }
 
             private void LoadPackages()
@@ -259,8 +257,7 @@ namespace Waste
             {
                 public Int32 Compare(AssetBundleManager.Xpq3AssetInfo x, AssetBundleManager.Xpq3AssetInfo y)
                 {
-                    Int32 c = String.Compare(x.name, y.name, StringComparison.OrdinalIgnoreCase);
-                    return c;
+                    return String.Compare(x.name, y.name, StringComparison.OrdinalIgnoreCase);
                 }
             }
         }
@@ -628,7 +625,7 @@ namespace Waste
 
         private static string[] EmptyFiles = new string[0];
 
-        private static Boolean forceInit1st = false;
+        private static Boolean initialized = false;
         private static Dictionary<string, Xpq3AssetInfo> allAssetInfos = null;
         private static Xpq3AssetInfo[] mResAssetInfos = null;
         private static AssetBundleInfo[] assetBundleInfos = null;
@@ -708,15 +705,12 @@ namespace Waste
         {
             get
             {
-                Int32 c = AssetBundleWorker.mInstance.activeRequests.Count;
-                return c;
+                return AssetBundleWorker.mInstance.activeRequests.Count;
             }
         }
 
         private static Request LoadResourceAsync(AssetBundleManager.Xpq3AssetInfo assetInfo, Type objType)
 		{
-            String assetName = assetInfo.name;
-
             var req = AssetBundleManager.GetBundleRequest(assetInfo, AssetBundleWorker.BundleRequest.State.ResourcesWait);
             AssetBundleWorker.PostBundleRequest(req);
 
@@ -734,8 +728,7 @@ namespace Waste
         public static Int32 LoadPackageRawAsync(Xpq3AssetInfo assetInfo, out IntPtr raw)
         {
             PackageInfo pkgInfo = AssetBundleManager.packageInfos[assetInfo.sourceData];
-            Int32 size = PkgFunctions.getFileContent(pkgInfo.handle, assetInfo.fileData, out raw);
-            return size;
+            return PkgFunctions.getFileContent(pkgInfo.handle, assetInfo.fileData, out raw);
         }
 
         private static Request LoadPackageAsync(AssetBundleManager.Xpq3AssetInfo assetInfo)
@@ -764,10 +757,10 @@ namespace Waste
                 case Xpq3FileType.AssetBundle:
                     {
                         var req1 = AssetBundleManager.GetBundleRequest(assetInfo, AssetBundleWorker.BundleRequest.State.BundleWait);
-                        // A size of zero or less means the entry cannot be read. The request is
+                        // An offset of zero or less means the entry cannot be read. The request is
                         // marked done without being queued, so it finishes with no asset.
-                        int size = PkgFunctions.getRawFileInfo(pkgInfo.handle, assetInfo.fileData);
-                        if (size <= 0)
+                        int offset = PkgFunctions.getRawFileInfo(pkgInfo.handle, assetInfo.fileData);
+                        if (offset <= 0)
                             req1.assetIsDone = true;
                         else
                             AssetBundleWorker.PostBundleRequest(req1);
@@ -847,8 +840,7 @@ namespace Waste
                 return AssetBundleManager.RequestDone.New(assetInfo, obj);
             }
 
-            Request msg = DoLoadAsync(assetInfo, objType);            
-            return msg;
+            return DoLoadAsync(assetInfo, objType);
         }
 
         /// <summary>
@@ -880,7 +872,7 @@ namespace Waste
                     break;
             }
 
-            using (new AssetBundleWorker.Xpq3ReqFoo(bundleReq.assetInfo.name, 
+            using (new AssetBundleWorker.Xpq3ReqTimer(bundleReq.assetInfo.name, 
                 "LoadAsyncBoost: LoadSync"))
             {
                 UnityEngine.Object o = AssetBundleManager.LoadSync(bundleReq.assetInfo, typeof(UnityEngine.Object)) as UnityEngine.Object;
@@ -922,8 +914,7 @@ namespace Waste
             {                
                 if (AssetBundleManager.unloadUnusedAssets == null)
                 {
-                    Int32 c = AssetBundleWorker.mInstance.activeRequests.Count;
-                    if (c > 0)
+                    if (AssetBundleWorker.mInstance.activeRequests.Count > 0)
                         break;
 
                     AssetBundleManager.ClearCacheValue();
@@ -953,7 +944,7 @@ namespace Waste
 
         private static void LoadRequestSync(AssetBundleWorker.BundleRequest req, AssetBundleManager.Xpq3AssetInfo assetInfo, string opName)
         {
-            using (new AssetBundleWorker.Xpq3ReqFoo(assetInfo.name, opName))
+            using (new AssetBundleWorker.Xpq3ReqTimer(assetInfo.name, opName))
             {
                 UnityEngine.Object o = AssetBundleManager.LoadSync(assetInfo, typeof(UnityEngine.Object)) as UnityEngine.Object;
                 req.LoadAsset(o);
@@ -964,14 +955,14 @@ namespace Waste
         private static UnityEngine.AssetBundleCreateRequest LoadAssetBundleInPkgAsync(AssetBundleManager.Xpq3AssetInfo assetInfo)
         {
             PackageInfo pkgInfo = AssetBundleManager.packageInfos[assetInfo.sourceData];
-            int size = PkgFunctions.getRawFileInfo(pkgInfo.handle, assetInfo.fileData);
-            if (size <= 0)
+            int offset = PkgFunctions.getRawFileInfo(pkgInfo.handle, assetInfo.fileData);
+            if (offset <= 0)
                 return null;
 
-            // The archive offset is added to the entry size to give the byte count for the read
-            // from the start of the archive file.
-            size += pkgInfo.offset;
-            AssetBundleCreateRequest abReq = AssetBundle.LoadFromFileAsync(pkgInfo.fileUri, 0, (ulong)size);
+            // The archive offset is added to the entry offset to give where the bundle starts,
+            // counted from the start of the archive file.
+            offset += pkgInfo.offset;
+            AssetBundleCreateRequest abReq = AssetBundle.LoadFromFileAsync(pkgInfo.fileUri, 0, (ulong)offset);
             AssetBundleManager.OnAssetBundleLoad(assetInfo);
 
             return abReq;
@@ -1004,7 +995,7 @@ namespace Waste
                         }
                         else
                         {
-                            using (new AssetBundleWorker.Xpq3ReqFoo(assetInfo.name, "BundleRequest.State.ResourcesWait"))
+                            using (new AssetBundleWorker.Xpq3ReqTimer(assetInfo.name, "BundleRequest.State.ResourcesWait"))
                             {
                                 ResourceRequest rreq = Resources.LoadAsync(assetInfo.name, typeof(UnityEngine.Object));
                                 req.assetReq = rreq;
@@ -1033,7 +1024,7 @@ namespace Waste
                         }
                         else
                         {
-                            using (new AssetBundleWorker.Xpq3ReqFoo(assetInfo.name, "BundleRequest.State.BundleWait"))
+                            using (new AssetBundleWorker.Xpq3ReqTimer(assetInfo.name, "BundleRequest.State.BundleWait"))
                             {
                                 AssetBundleCreateRequest abReq = AssetBundleManager.LoadAssetBundleInPkgAsync(assetInfo);
                                 req.bundleReq = abReq;
@@ -1054,7 +1045,7 @@ namespace Waste
                                 break;
                             }
 
-                            using (new AssetBundleWorker.Xpq3ReqFoo(assetInfo.name, "BundleRequest.State.BundleCreate"))
+                            using (new AssetBundleWorker.Xpq3ReqTimer(assetInfo.name, "BundleRequest.State.BundleCreate"))
                             {
                                 AssetBundleRequest abReq = ab.LoadAllAssetsAsync();
                                 req.assetReq = abReq;
@@ -1071,8 +1062,8 @@ namespace Waste
                             if (r.isDone)
                             {
                                 req.assetIsDone = true;
-                                AssetBundleRequest xx = (r as AssetBundleRequest);
-                                UnityEngine.Object[] objs = xx.allAssets;
+                                AssetBundleRequest abReq = r as AssetBundleRequest;
+                                UnityEngine.Object[] objs = abReq.allAssets;
                                 // Only the first asset in the bundle is used. The bundle is then
                                 // unloaded with false, which keeps that asset alive.
                                 req.LoadAsset((objs != null && objs.Length > 0) ? objs[0] : null);
@@ -1094,9 +1085,9 @@ namespace Waste
                         }
                         else
                         {
-                            using (new AssetBundleWorker.Xpq3ReqFoo(assetInfo.name, "BundleRequest.State.AssetWait"))
+                            using (new AssetBundleWorker.Xpq3ReqTimer(assetInfo.name, "BundleRequest.State.AssetWait"))
                             {
-                                AssetBundleManager.AssetBundleInfo abInfo = AssetBundleManager.assetBundleInfos[(int)assetInfo.sourceData];
+                                AssetBundleManager.AssetBundleInfo abInfo = AssetBundleManager.assetBundleInfos[assetInfo.sourceData];
                                 string assetName = abInfo.assetNames[assetInfo.fileData];
                                 // A bundle let go by UnloadAssetBundle has nothing left to load:
                                 // the request finishes with no asset, as a failed bundle does.
@@ -1122,8 +1113,8 @@ namespace Waste
                             {
                                 req.assetIsDone = true;
 
-                                AssetBundleRequest xx = (r as AssetBundleRequest);
-                                req.LoadAsset(xx.asset);
+                                AssetBundleRequest abReq = r as AssetBundleRequest;
+                                req.LoadAsset(abReq.asset);
                             }
                         }
                         break;
@@ -1258,8 +1249,6 @@ namespace Waste
             AssetBundleManager.Xpq3AssetInfo assetInfo = req.assetInfo;
             assetInfo.VerifyLoadType(asset);
 
-            UnityEngine.Object root = null;
-
 			AssetBundleManager.PrefabRefRequest o = AssetBundleManager.cacheAssetRefRequests.Get();
             // A pooled item with no requests has no dependencies, so the item goes back to the
             // pool and the asset commits right away.
@@ -1271,7 +1260,7 @@ namespace Waste
 
 			o.index = 0;
 			o.source = req;
-            o.assetRef = root;
+            o.assetRef = null;
             AssetBundleManager.assetRefRequests.Add(o);
             return true;
 		}
@@ -1447,8 +1436,7 @@ namespace Waste
             if (AssetBundleManager.mResAssetInfos == null)
                 return false;
 
-            Boolean exists = AssetBundleManager.allAssetInfos.ContainsKey(file);
-            return exists;
+            return AssetBundleManager.allAssetInfos.ContainsKey(file);
         }
 
         /// <summary>
@@ -1634,11 +1622,10 @@ namespace Waste
 
         public static PackageInfo OpenPkgInAssets(String pkgFileName)
         {
-            String fileName = pkgFileName;
             String uri = Application.dataPath + "!assets/" + pkgFileName;
             int offset = 0;
 
-            IntPtr handle = PkgFunctions.openPkgInAssets(fileName, out offset);
+            IntPtr handle = PkgFunctions.openPkgInAssets(pkgFileName, out offset);
             if (handle != IntPtr.Zero)
             {
                 var info = new PackageInfo()
@@ -1666,10 +1653,10 @@ namespace Waste
             for (int j = 0; j < n; j++)
             {
                 int fileData = *(int*)p; p += 4;
-                byte v1 = *p++;
-                byte v2 = *p++;
-                String fileName = UTF8.GetString(p, v2);
-                p += v2;
+                byte types = *p++;
+                byte nameLength = *p++;
+                String fileName = UTF8.GetString(p, nameLength);
+                p += nameLength;
 
                 if (assetInfos.ContainsKey(fileName))
                     continue;
@@ -1679,8 +1666,8 @@ namespace Waste
                 info.name = fileName;
                 info.sourceType = (Byte)AssetBundleManager.SourceType.Package;
                 info.sourceData = (Byte)i;
-                info.fileType = (Byte)(v1 & 0x0f);
-                info.assetType = (Byte)(v1 >> 4);
+                info.fileType = (Byte)(types & 0x0f);
+                info.assetType = (Byte)(types >> 4);
                 info.fileData = fileData;
             }
             // The info buffer is freed only after every name has been copied into a managed
@@ -1808,9 +1795,9 @@ namespace Waste
         {
             // Init runs once per Free cycle. A failed init still sets the flag, so a later Init
             // call does nothing until Free is called.
-            if (forceInit1st)
+            if (initialized)
                 return;
-            forceInit1st = true;
+            initialized = true;
 
             try
             {
@@ -1830,9 +1817,9 @@ namespace Waste
 
         public static void Free()
         {
-            if (!forceInit1st)
+            if (!initialized)
                 return;
-            forceInit1st = false;
+            initialized = false;
 
             try
             {
@@ -1879,7 +1866,7 @@ namespace Waste
             {
                 case Xpq3FileType.Raw:
                     {
-                        AssetBundleManager.ABStackWrap.foo = "LoadPackage.Raw";
+                        AssetBundleManager.ABStackWrap.kind = "LoadPackage.Raw";
                         int size = PkgFunctions.getFileContent(pkgInfo.handle, assetInfo.fileData, out IntPtr p);
                         if (size < 0)
                             break;
@@ -1895,7 +1882,7 @@ namespace Waste
                 
                 case Xpq3FileType.Texture2D:
                     {
-                        AssetBundleManager.ABStackWrap.foo = "LoadPackage.Texture2D";
+                        AssetBundleManager.ABStackWrap.kind = "LoadPackage.Texture2D";
                         int size = PkgFunctions.getFileContent(pkgInfo.handle, assetInfo.fileData, out IntPtr p);
                         if (size < 0)
                             break;
@@ -1907,18 +1894,18 @@ namespace Waste
 
                 case Xpq3FileType.AssetBundle:
                     {
-                        AssetBundleManager.ABStackWrap.foo = "LoadPackage.AssetBundle";
-                        int size = PkgFunctions.getRawFileInfo(pkgInfo.handle, assetInfo.fileData);
-                        if (size <= 0)
+                        AssetBundleManager.ABStackWrap.kind = "LoadPackage.AssetBundle";
+                        int offset = PkgFunctions.getRawFileInfo(pkgInfo.handle, assetInfo.fileData);
+                        if (offset <= 0)
                         {
                             FWDebugUtil.LogError("AssetBundleManager error : LoadPackage, getRawFileInfo failed, name={0}, xpq3 uri={1}, xpq3 offset={2}, file data={3}", 
                                 assetInfo.name, pkgInfo.fileUri, pkgInfo.offset, assetInfo.fileData);
                         }
                         else
                         {
-                            size += pkgInfo.offset;
+                            offset += pkgInfo.offset;
                             bool loaded = true;
-                            AssetBundle ab = AssetBundle.LoadFromFile(pkgInfo.fileUri, 0, (ulong)size);
+                            AssetBundle ab = AssetBundle.LoadFromFile(pkgInfo.fileUri, 0, (ulong)offset);
                             if (ab == null)
                             {
                                 // When a synchronous load fails while an async request for the
@@ -2036,8 +2023,7 @@ namespace Waste
 
             using (new AssetBundleManager.ABStackWrap(name, "AssetBundleManager.Cache"))
             {
-                object obj = AssetBundleManager.LoadAuto(name, typeof(UnityEngine.Object));
-                return obj;
+                return AssetBundleManager.LoadAuto(name, typeof(UnityEngine.Object));
             }
         }
 
@@ -2083,16 +2069,14 @@ namespace Waste
         public static T GetAsset<T>(String name)
             where T : class
         {
-            T obj = AssetBundleManager.GetAsset(name) as T;
-            return obj;
+            return AssetBundleManager.GetAsset(name) as T;
         }
 
         public static object Load(string name, Type type)
         {
             using (new AssetBundleManager.ABStackWrap(name, "AssetBundleManager.Load"))
             {
-                object obj = LoadAuto(name, type);
-                return obj;
+                return LoadAuto(name, type);
             }
         }
 
@@ -2126,9 +2110,9 @@ namespace Waste
                     break;
 
                 case AssetBundleManager.SourceType.AssetBundle:
-                    AssetBundleManager.ABStackWrap.foo = "AssetBundle.LoadAsset";
+                    AssetBundleManager.ABStackWrap.kind = "AssetBundle.LoadAsset";
 
-                    AssetBundleManager.AssetBundleInfo abInfo = AssetBundleManager.assetBundleInfos[(int)assetInfo.sourceData];
+                    AssetBundleManager.AssetBundleInfo abInfo = AssetBundleManager.assetBundleInfos[assetInfo.sourceData];
                     String abAssetName = abInfo.assetNames[assetInfo.fileData];
                     result = abInfo.bundle != null ? abInfo.bundle.LoadAsset(abAssetName, typeof(UnityEngine.Object)) : null;
                     if (result == null)
@@ -2137,7 +2121,7 @@ namespace Waste
                     }
                     else
                     {
-                        result = CheckRawAssetText(assetName, (UnityEngine.Object)result, assetType);
+                        result = CheckRawAssetText(assetName, result, assetType);
                     }
                     break;
 
@@ -2157,10 +2141,9 @@ namespace Waste
             if (AssetBundleManager.allAssetInfos == null)
                 return null;
 
-            AssetBundleManager.Xpq3AssetInfo info = null;
+            AssetBundleManager.Xpq3AssetInfo info = GCOptimize.X_TryGetValue(AssetBundleManager.allAssetInfos, name);
             object obj = null;
 
-            info = GCOptimize.X_TryGetValue(AssetBundleManager.allAssetInfos, name);
             if (info == null)
             {
                 info = AssetBundleManager.AssetToAddResources(name);
@@ -2221,8 +2204,7 @@ namespace Waste
         public static T Load<T>(String name)
             where T : class
         {
-            T obj = AssetBundleManager.Load(name, typeof(T)) as T;
-            return obj;
+            return AssetBundleManager.Load(name, typeof(T)) as T;
         }
 
         private static object LoadResource(String name, Type objType)
@@ -2237,8 +2219,7 @@ namespace Waste
         {
             using (new AssetBundleManager.ABStackWrap(file, "AssetBundleManager.LoadText"))
             {
-                AssetBundleManager.Xpq3AssetInfo assetInfo = null;
-                assetInfo = GCOptimize.X_TryGetValue(AssetBundleManager.allAssetInfos, file);
+                AssetBundleManager.Xpq3AssetInfo assetInfo = GCOptimize.X_TryGetValue(AssetBundleManager.allAssetInfos, file);
                 // Resources covers text that is unregistered or Resources-backed. Among package
                 // entries only Raw files are read. Anything else returns null.
                 if (assetInfo == null || assetInfo.sourceType == (Byte)AssetBundleManager.SourceType.Resources)
@@ -2250,10 +2231,10 @@ namespace Waste
                 else if (assetInfo.sourceType == (Byte)AssetBundleManager.SourceType.Package &&
                     assetInfo.fileType == (Byte)Xpq3FileType.Raw)
                 {
-                    int v = AssetBundleManager.LoadPackageRaw(assetInfo, out var pData);
-                    if (v >= 0)
+                    int size = AssetBundleManager.LoadPackageRaw(assetInfo, out var pData);
+                    if (size >= 0)
                     {
-                        String ret = UTF8.GetString(pData, v);
+                        String ret = UTF8.GetString(pData, size);
                         // The native buffer is freed right after decoding, because the returned
                         // string owns its own copy.
                         PkgFunctions.destroyBuffer(pData);
@@ -2295,8 +2276,7 @@ namespace Waste
                 if (raw != null)
                     return raw;
             }
-            byte[] xpq3 = AssetBundleManager.LoadBytes(file);
-            return xpq3;
+            return AssetBundleManager.LoadBytes(file);
         }
 
         private static Byte[] LoadReplacementBytes(String dir, String file, String e)
@@ -2329,10 +2309,9 @@ namespace Waste
         /// </summary>
         private static Int32 LoadPackageRaw(Xpq3AssetInfo assetInfo, out IntPtr raw)
         {
-            AssetBundleManager.ABStackWrap.foo = "LoadPackageRaw";
+            AssetBundleManager.ABStackWrap.kind = "LoadPackageRaw";
             var pkgInfo = AssetBundleManager.packageInfos[assetInfo.sourceData];
-            int size = PkgFunctions.getFileContent(pkgInfo.handle, assetInfo.fileData, out raw);
-            return size;
+            return PkgFunctions.getFileContent(pkgInfo.handle, assetInfo.fileData, out raw);
         }
 
         internal static RawData LoadRaw(String file)
@@ -2357,15 +2336,15 @@ namespace Waste
                 else if (assetInfo.sourceType == (Byte)AssetBundleManager.SourceType.Package &&
                     assetInfo.fileType == (Byte)Xpq3FileType.Raw)
                 {
-                    int v = AssetBundleManager.LoadPackageRaw(assetInfo, out var pData);
-                    if (v >= 0)
+                    int size = AssetBundleManager.LoadPackageRaw(assetInfo, out var pData);
+                    if (size >= 0)
                     {
                         // The RawData takes ownership of pData from the package, and its Dispose
                         // is expected to free it.
                         return new RawData()
                         {
                             raw = pData,
-                            byteCount = v,
+                            byteCount = size,
                             data = null,
                         };
                     }
@@ -2598,13 +2577,11 @@ namespace Waste
 
             unsafe private void LoadData(byte* p, int c)
             {
-                var memtype = NativeMemoryType.AssetBundle;
-
                 // One extra char is allocated so the decoded text can end with a zero terminator.
-                this.mData = (char*)NativeMemory.Alloc((c + 1) * 2, memtype);
+                this.mData = (char*)NativeMemory.Alloc((c + 1) * 2, NativeMemoryType.AssetBundle);
                 this.mSize = UTF8.Decode(this.mData, c, p, c);
 
-                *(WasteType*)(mData + this.mSize) = 0;
+                *(UInt16*)(mData + this.mSize) = 0;
             }
 
             unsafe public void Dispose()
@@ -2648,12 +2625,12 @@ namespace Waste
 
             public override unsafe void OnDispose()
             {
-                IntPtr mDa = this.mData;
-                if (mDa != IntPtr.Zero)
+                IntPtr data = this.mData;
+                if (data != IntPtr.Zero)
                 {
                     this.mData = IntPtr.Zero;
                     this.mSize = 0;
-                    PkgFunctions.destroyBuffer(mDa);
+                    PkgFunctions.destroyBuffer(data);
                 }
 
                 Char* p = this.mCharp;
@@ -3002,8 +2979,7 @@ namespace Waste
 
         public static Request LoadAsync<T>(string name) where T : class
 		{
-            Request obj = AssetBundleManager.LoadAsync(name, typeof(T));
-            return obj;
+            return AssetBundleManager.LoadAsync(name, typeof(T));
 		}
 
         #region AssetCache
@@ -3021,23 +2997,23 @@ namespace Waste
 
         public struct ABStackWrap : IDisposable
         {
-            public static String foo;
+            public static String kind;
 
             private String abName;
             private Int32 tick;
 
             public ABStackWrap(String name_, String kind_)
             {
-                // When notes are off, the shared foo label is also cleared. Because foo is static,
+                // When notes are off, the shared kind label is also cleared. Because kind is static,
                 // nested wrappers overwrite each other's label.
                 if (!AssetBundleUri.m_abnote_enable)
                 {
-                    foo = null; abName = null;
+                    kind = null; abName = null;
                     tick = 0;
                     return;
                 }
 
-                foo = kind_;
+                kind = kind_;
                 this.abName = name_;
                 this.tick = Environment.TickCount;
             }
@@ -3048,7 +3024,7 @@ namespace Waste
                     return;
 
                 Int32 dt = Environment.TickCount - this.tick;
-                FWDebugUtil.Log("Large Asset : {0}ms, {1}, {2}", dt, foo, this.abName);
+                FWDebugUtil.Log("Large Asset : {0}ms, {1}, {2}", dt, kind, this.abName);
             }
         }
     }
