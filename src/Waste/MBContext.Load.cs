@@ -122,9 +122,7 @@ namespace Waste
 
 		private T[] GetArray<T>(int m)
 		{
-			ParserArray<T> parser = ParserArrayX<T>.parser;
-			var p = GetData(m);
-			return parser.ParseArray(p);
+			return ParserArrayX<T>.parser.ParseArray(GetData(m));
 		}
 
 		public static int ParseInt(Excel.RawText* p)

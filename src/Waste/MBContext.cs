@@ -183,8 +183,7 @@ namespace Waste
 			mTempText = Excel.RawText.Create(mChunkHeap, null, 0);
 			using (var en = parsers.GetEnumerator()) {
 				while (en.MoveNext()) {
-					var p = en.Current.Value;
-					p.Reset();
+					en.Current.Value.Reset();
 				}
 			}
 			mStringCache = new Dictionary<IntPtr, string>(mStringCacheSize, mRawTextComparer);
@@ -198,8 +197,7 @@ namespace Waste
 		{
 			using (var en = parsers.GetEnumerator()) {
 				while (en.MoveNext()) {
-					var p = en.Current.Value;
-					p.Clear();
+					en.Current.Value.Clear();
 				}
 			}
 			if (mStringCache.Count > mStringCacheSize) {
@@ -255,73 +253,57 @@ namespace Waste
 
 		public int GetInt32(int m)
 		{
-			var p = GetData(m);
-			var value = ParseInt(p);
-			return value;
+			return ParseInt(GetData(m));
 		}
 
 		public uint GetUInt32(int m)
 		{
-			var p = GetData(m);
-			var value = ParseUInt(p);
-			return value;
+			return ParseUInt(GetData(m));
 		}
 
 		public ulong GetUlong(int m)
 		{
-			var p = GetData(m);
-			var value = ParseUlong(p);
-			return value;
+			return ParseUlong(GetData(m));
 		}
 
 		public float GetSingle(int m)
 		{
-			var p = GetData(m);
-			var value = ParseFloatFull(p);
-			return value;
+			return ParseFloatFull(GetData(m));
 		}
 
 		public string GetString(int m)
 		{
-			var p = GetData(m);
-			string s = CacheStringLine(p);
-			return s;
+			return CacheStringLine(GetData(m));
 		}
 
 		public int[] GetArrayInt32(int m)
 		{
-			var s = GetArray<int>(m);
-			return s;
+			return GetArray<int>(m);
 		}
 
 		public float[] GetArraySingle(int m)
 		{
-			var s = GetArray<float>(m);
-			return s;
+			return GetArray<float>(m);
 		}
 
 		public string[] GetArrayString(int m)
 		{
-			var s = GetArray<string>(m);
-			return s;
+			return GetArray<string>(m);
 		}
 
 		public int[][] GetMultiArrayInt32(int m)
 		{
-			var s = GetMultiArray<int>(m);
-			return s;
+			return GetMultiArray<int>(m);
 		}
 
 		public float[][] GetMultiArraySingle(int m)
 		{
-			var s = GetMultiArray<float>(m);
-			return s;
+			return GetMultiArray<float>(m);
 		}
 
 		public string[][] GetMultiArrayString(int m)
 		{
-			var s = GetMultiArray<string>(m);
-			return s;
+			return GetMultiArray<string>(m);
 		}
 
 		/// <summary>
@@ -476,8 +458,7 @@ namespace Waste
 			int count = indices.Length;
 			T[][] ts = new T[count][];
 			for (int i = 0; i < count; ++i) {
-				var p = GetLine(indices[i]);
-				ts[i] = parser.ParseArray(p);
+				ts[i] = parser.ParseArray(GetLine(indices[i]));
 			}
 			return ts;
 		}
