@@ -105,13 +105,13 @@ namespace Waste
 			if (index >= 1000) {
 				index = mappingValue[index - 1000][0];
 			}
-			return GetLine(index);
+			return GetCell(index);
 		}
 
 		/// <summary>
 		/// The cell of the current line in raw column `column`.
 		/// </summary>
-		private Excel.RawText* GetLine(int column)
+		private Excel.RawText* GetCell(int column)
 		{
 			Excel.RawText* p = mRawLine->GetText(column);
 			if (p == null) {

@@ -458,7 +458,7 @@ namespace Waste
 			int count = indices.Length;
 			T[][] ts = new T[count][];
 			for (int i = 0; i < count; ++i) {
-				ts[i] = parser.ParseArray(GetLine(indices[i]));
+				ts[i] = parser.ParseArray(GetCell(indices[i]));
 			}
 			return ts;
 		}
