@@ -341,9 +341,8 @@ namespace Waste
 
 		private static int CV_FOURCC(char c1, char c2, char c3, char c4)
 		{
-			// Packs four characters into one int, first character in the high byte; cSmallSize is
-			// 16 here only because it matches the shift for the second byte.
-			return (c1 << 24) | (c2 << cSmallSize) | (c3 << 8) | (c4);
+			// Packs four characters into one int, first character in the high byte.
+			return (c1 << 24) | (c2 << 16) | (c3 << 8) | c4;
 		}
 
 		// SUPPRESS  CodeNaming
