@@ -320,7 +320,7 @@ namespace Waste.Excel
 				var rawFileCount = files.Length;
 				for (int i = 0; i < rawFileCount; ++i) {
 					var rawFile = files[i];
-					var b = (byte*)rawFile.bytep;
+					var b = rawFile.bytep;
 					var count = rawFile.byteCount;
 					// Two extra chars beyond the byte count leave room for the trailing characters
 					// the parser reads past end, such as the '\0' stop in quoted cells. UTF-8
@@ -378,8 +378,7 @@ namespace Waste.Excel
                 }
             }
             var lineStr = new string(pChars, 0, col);
-            var colCount = lineStr.Split('\t').Length;
-            return colCount;
+            return lineStr.Split('\t').Length;
         }
 
         private void CreateFields(int fieldc)
