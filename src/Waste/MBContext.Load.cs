@@ -105,13 +105,13 @@ namespace Waste
 			if (index >= 1000) {
 				index = mappingValue[index - 1000][0];
 			}
-			return GetLine(index);
+			return GetCell(index);
 		}
 
 		/// <summary>
 		/// The cell of the current line in raw column `column`.
 		/// </summary>
-		private Excel.RawText* GetLine(int column)
+		private Excel.RawText* GetCell(int column)
 		{
 			Excel.RawText* p = mRawLine->GetText(column);
 			if (p == null) {
@@ -122,9 +122,7 @@ namespace Waste
 
 		private T[] GetArray<T>(int m)
 		{
-			ParserArray<T> parser = ParserArrayX<T>.parser;
-			var p = GetData(m);
-			return parser.ParseArray(p);
+			return ParserArrayX<T>.parser.ParseArray(GetData(m));
 		}
 
 		public static int ParseInt(Excel.RawText* p)
