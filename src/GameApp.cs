@@ -546,14 +546,12 @@ static class GameAppVers
             var pkg = Waste.AssetBundleManager.OpenPkg(fileXpq3);
             if (pkg != null) { pkgs.Add(pkg); }
         }
-        string asXpq3 = zipName;
-        var asPkg = Waste.AssetBundleManager.OpenPkgInAssets(asXpq3);
+        var asPkg = Waste.AssetBundleManager.OpenPkgInAssets(zipName);
         if (asPkg != null) { pkgs.Add(asPkg); }
 
         for (int pi = 0; pi < pkgs.Count; ++pi)
         {
-            var pkg = pkgs[pi];
-            Waste.AssetBundleManager.LoadPkg(assetInfos, pkg, pi);
+            Waste.AssetBundleManager.LoadPkg(assetInfos, pkgs[pi], pi);
         }
         //----
         string scriptRaw = LoadText(
@@ -580,16 +578,14 @@ static class GameAppVers
         string chanceL10nText = null;
         if ("zh_cn" != l10n)
         {
-            string url3 = "update/l10n/" + l10n + "/text/update";
-            chanceL10nText = LoadText(url3, ".txt",
+            chanceL10nText = LoadText("update/l10n/" + l10n + "/text/update", ".txt",
                 assetInfos, pkgs);
         }
         mVersTexts = MBLocalization.LoadTexts(defaultL10nText, chanceL10nText);
         //----
         for (int pi = 0; pi < pkgs.Count; ++pi)
         {
-            var pkg = pkgs[pi];
-            ClosePkg(pkg);
+            ClosePkg(pkgs[pi]);
         }
 
         Waste.PkgTools.PkgFunctions.releaseAllPkg();
@@ -602,7 +598,7 @@ static class GameAppVers
         pkg.handle = IntPtr.Zero;
         Waste.PkgTools.PkgFunctions.closePkg(c);
     }
-    static string LoadText(string name, string e,
+    static string LoadText(string name, string ext,
         Dictionary<string, Waste.AssetBundleManager.Xpq3AssetInfo> assetInfos,
         List<Waste.AssetBundleManager.PackageInfo> packageInfos)
     {
@@ -616,14 +612,14 @@ static class GameAppVers
         }
         IntPtr outData = IntPtr.Zero;
         // sourceData is the package's index in packageInfos, as given to LoadPkg.
-        Waste.AssetBundleManager.PackageInfo pag = packageInfos[(int)info.sourceData];
-        int sz = Waste.PkgTools.PkgFunctions.getFileContent(pag.handle, info.fileData, out outData);
+        Waste.AssetBundleManager.PackageInfo pkg = packageInfos[info.sourceData];
+        int sz = Waste.PkgTools.PkgFunctions.getFileContent(pkg.handle, info.fileData, out outData);
         // A negative size means the read failed; no buffer is freed on that path.
         if (sz < 0) { return null; }
-        string name2 = Waste.UTF8.GetString(outData, sz);
+        string text = Waste.UTF8.GetString(outData, sz);
         // The native buffer is freed once its text has been copied into a managed string.
         Waste.PkgTools.PkgFunctions.destroyBuffer(outData);
-        return name2;
+        return text;
     }
     public static string getLocaleText(string l10nId)
     {
