@@ -201,7 +201,7 @@ class GameAppLoad
     {
         public Waste.Request request;
         public string name;
-        public object assetGo;
+        public object asset;
     }
     public List<RequestInfo> mRequestInfos = new List<RequestInfo>(100);
     public int mRequestIndex;
@@ -242,7 +242,7 @@ class GameAppLoad
             // The request is released once its asset is kept, and mRequestIndex never moves back,
             // so each request is harvested exactly once.
             r.request = null;
-            r.assetGo = req.asset;
+            r.asset = req.asset;
             req.Release();
             ++mRequestIndex;
         }
