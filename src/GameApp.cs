@@ -506,8 +506,7 @@ static class GameAppVers
         var iter = mRouteCfg as System.Collections.IDictionary;
         foreach (string k in iter.Keys)
         {
-            var node = mRouteCfg[k];
-            string v = node.AsString;
+            string v = mRouteCfg[k].AsString;
             if (v.StartsWith("http://", HttpUrlCmpInt) ||
                 v.StartsWith("https://", HttpUrlCmpInt)) { continue; }
             mRouteCfg[k] = "http://" + items[0] + mRouteCfg[k];
@@ -623,8 +622,7 @@ static class GameAppVers
     }
     public static string getLocaleText(string l10nId)
     {
-        string value = MBLocalization.Find(mVersTexts, l10nId);
-        return value;
+        return MBLocalization.Find(mVersTexts, l10nId);
     }
     //------------
     public static bool CheckNeedDownloadBase()
@@ -845,8 +843,7 @@ public static class GameDefine
 		var tmp = Waste.MBDefineInt<mb_data_define>.Find(nId);
 		if (tmp != null) 
 		{
-			var result = tmp.value.Split ('*');
-			return result;
+			return tmp.value.Split ('*');
 		}
 		return new string[0];
 	}
