@@ -168,14 +168,14 @@ public class GameUpdater : MonoBehaviour {
 			{
 				string uri = LuaDLL.lua_tostring(L, 1);
 				string path = LuaDLL.lua_tostring(L, 2);
-				int curCount = -1;
+				int expectedSize = -1;
 				
 				if (LuaDLL.lua_gettop(L) >= 3 && LuaDLL.lua_type(L, 3) == LuaTypes.LUA_TNUMBER) {
-					curCount = (int)LuaDLL.lua_tonumber(L, 3);
+					expectedSize = (int)LuaDLL.lua_tonumber(L, 3);
 				}
 				
 				DbgLog("download {0}", uri);
-				if (curCount <= 0 && File.Exists(path)) {
+				if (expectedSize <= 0 && File.Exists(path)) {
 					File.Delete(path);
 				}
 				
@@ -192,7 +192,7 @@ public class GameUpdater : MonoBehaviour {
 					// If the file already reaches the expected size, no request is made and the
 					// step finishes at once through the helper. For example, with 5000 bytes on
 					// disk and an expected size of 5000, it reports done without network use.
-					if (curCount > 0 && existentLength >= curCount) {
+					if (expectedSize > 0 && existentLength >= expectedSize) {
 						// The helper only exists inside doUpdate's using block. Outside that loop,
 						// instance is null.
 						mInstance.asynTask = StreamCopyHelper.instance;
@@ -583,8 +583,7 @@ public class GameUpdater : MonoBehaviour {
 		[MonoPInvokeCallback(typeof(LuaCSFunction))]
 		public static int PingByUDPAddr(System.IntPtr L)
 		{
-			bool pingUDPAllFail = GameAppVers.PingByUDPAddr();
-			LuaDLL.lua_pushboolean(L, pingUDPAllFail);
+			LuaDLL.lua_pushboolean(L, GameAppVers.PingByUDPAddr());
 			return 1;
 		}
 		
