@@ -24,7 +24,7 @@ public class GameUpdater : MonoBehaviour {
 		
 		static NetworkProxy()
 		{
-			getNetworkType = (FuncGetNetworkType)getNetworkTypeFromApplication;
+			getNetworkType = getNetworkTypeFromApplication;
 		}
 		
 		private static NetworkReachability getNetworkTypeFromApplication()
@@ -840,7 +840,7 @@ public class GameUpdater : MonoBehaviour {
 			return false;
 		}
 		
-		var go = (GameObject)GameObject.Instantiate(updateGo);
+		var go = GameObject.Instantiate(updateGo);
 		go.name = "GameUpdater";
 		
 		return true;
