@@ -236,9 +236,9 @@ namespace GM_TOOL {
 			{
 				this.m_connection.EndConnect(ar);
 			}
-			catch (Exception value)
+			catch (Exception e)
 			{
-				this.m_connectionException = value;
+				this.m_connectionException = e;
 			}
 			// Raised on failure too, and only after the exception is stored, so OnConnect sees the
 			// error.
@@ -255,10 +255,7 @@ namespace GM_TOOL {
 				if (this.m_ByConnectFirst) {
 					return ;
 				}
-				TcpClient.fprintf(LOG_TYPE.Error, "GMTool OnConnect error : {0}", new object[]
-				{
-					this.m_connectionException.ToString()
-				});
+				TcpClient.fprintf(LOG_TYPE.Error, "GMTool OnConnect error : {0}", this.m_connectionException.ToString());
 				// Replaces this component with a new one that connects after a wait, so failures
 				// retry indefinitely.
 				Reconnect(this.ServerIP);
@@ -304,12 +301,9 @@ namespace GM_TOOL {
 				}
 				
 			}
-			catch (Exception value)
+			catch (Exception e)
 			{
-				TcpClient.fprintf(LOG_TYPE.Error, "GMTool OnConnect error : {0}", new object[]
-				{
-					value.ToString()
-				});
+				TcpClient.fprintf(LOG_TYPE.Error, "GMTool OnConnect error : {0}", e.ToString());
 			}
 		}
 		
