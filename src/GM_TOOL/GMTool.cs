@@ -263,9 +263,9 @@ namespace GM_TOOL {
 			}
 			try
 			{
-				CSharpTcpStream connection = new CSharpTcpStream ();
-				connection.m_socket = this.m_connection;
-				this.m_tcpstream = connection;
+				CSharpTcpStream stream = new CSharpTcpStream ();
+				stream.m_socket = this.m_connection;
+				this.m_tcpstream = stream;
 				this.m_tcpstream.Start();
 
 				// The socket now belongs to m_tcpstream. Clearing it stops CloseConnection from
@@ -428,15 +428,15 @@ namespace GM_TOOL {
 				return ;
 
 			string dir_name = AssetBundleUri.m_dir_root + "gh/" ;
-			string log_path = dir_name + "GMTool.json" ;
+			string config_path = dir_name + "GMTool.json" ;
 			
-			if (!System.IO.File.Exists(log_path))
+			if (!System.IO.File.Exists(config_path))
 			{
 				GMConfigData = new Dictionary<string,string> ();
 				return ;
 			}
 			
-			string text = System.IO.File.ReadAllText(log_path, System.Text.Encoding.UTF8);
+			string text = System.IO.File.ReadAllText(config_path, System.Text.Encoding.UTF8);
 			GMConfigData = JsonMapper.ToObject<Dictionary<string,string>> ( text );
 		}
 
@@ -447,7 +447,7 @@ namespace GM_TOOL {
 			
 			AssetBundleUri.VerifyDir ( dir_name );
 
-			string log_path = dir_name + "GMTool.json";
+			string config_path = dir_name + "GMTool.json";
 
 			// A null value deletes the key.
 			if (value == null) {
@@ -458,7 +458,7 @@ namespace GM_TOOL {
 
 			string json = JsonMapper.ToJson (GMConfigData);
 			
-			System.IO.File.WriteAllText(log_path, json, new System.Text.UTF8Encoding(false));
+			System.IO.File.WriteAllText(config_path, json, new System.Text.UTF8Encoding(false));
 		}
 		public static string LoadConfig (string name)
 		{
@@ -519,9 +519,7 @@ namespace GM_TOOL {
 		/// </summary>
 		public static void Load(GameObject obj)
 		{
-			TcpClient tc = instance ;
-			
-			if (tc != null)
+			if (instance != null)
 				return ;
 
 			string ip = LoadConfigIP();
@@ -561,12 +559,12 @@ namespace GM_TOOL {
 				msg = string.Format (msg, args);
 			}
 			
-			JsonData jArray = new JsonData ();
-			jArray ["event"] = "log";
-			jArray ["type"] = t.ToString ();
-			jArray ["text"] = msg;
+			JsonData packet = new JsonData ();
+			packet ["event"] = "log";
+			packet ["type"] = t.ToString ();
+			packet ["text"] = msg;
 
-			string jsonString = jArray.ToJson ();
+			string jsonString = packet.ToJson ();
 			
 			// Until the stream is up the packet waits in the cache, which OnConnect sends.
 			if (instance.m_tcpstream == null)
@@ -606,24 +604,24 @@ namespace GM_TOOL {
 		/// </summary>
 		private static void SendSystemInfo()
 		{
-			JsonData jArray = new JsonData ();
-			jArray ["event"] = "SystemInfo";
+			JsonData packet = new JsonData ();
+			packet ["event"] = "SystemInfo";
 
-			jArray ["UnityEngine.SystemInfo.deviceModel"] = SystemInfo.deviceModel;
-			jArray ["UnityEngine.SystemInfo.deviceName"] = SystemInfo.deviceName;
-			jArray ["UnityEngine.SystemInfo.deviceType"] = SystemInfo.deviceType.ToString ();
-			jArray ["UnityEngine.SystemInfo.deviceUniqueIdentifier"] = SystemInfo.deviceUniqueIdentifier;
-			jArray ["UnityEngine.SystemInfo.graphicsDeviceName"] = SystemInfo.graphicsDeviceName;
-			jArray ["UnityEngine.SystemInfo.graphicsDeviceVendor"] = SystemInfo.graphicsDeviceVendor.ToString ();
-			jArray ["UnityEngine.SystemInfo.graphicsDeviceVersion"] = SystemInfo.graphicsDeviceVersion.ToString ();
-			jArray ["UnityEngine.SystemInfo.graphicsMemorySize"] = SystemInfo.graphicsMemorySize.ToString ();
-			jArray ["UnityEngine.SystemInfo.graphicsShaderLevel"] = SystemInfo.graphicsShaderLevel.ToString ();
-			jArray ["UnityEngine.SystemInfo.operatingSystem"] = SystemInfo.operatingSystem.ToString ();
-			jArray ["UnityEngine.SystemInfo.processorCount"] = SystemInfo.processorCount.ToString ();
-			jArray ["UnityEngine.SystemInfo.processorType"] = SystemInfo.processorType.ToString ();
-			jArray ["UnityEngine.SystemInfo.systemMemorySize"] = SystemInfo.systemMemorySize.ToString ();
+			packet ["UnityEngine.SystemInfo.deviceModel"] = SystemInfo.deviceModel;
+			packet ["UnityEngine.SystemInfo.deviceName"] = SystemInfo.deviceName;
+			packet ["UnityEngine.SystemInfo.deviceType"] = SystemInfo.deviceType.ToString ();
+			packet ["UnityEngine.SystemInfo.deviceUniqueIdentifier"] = SystemInfo.deviceUniqueIdentifier;
+			packet ["UnityEngine.SystemInfo.graphicsDeviceName"] = SystemInfo.graphicsDeviceName;
+			packet ["UnityEngine.SystemInfo.graphicsDeviceVendor"] = SystemInfo.graphicsDeviceVendor.ToString ();
+			packet ["UnityEngine.SystemInfo.graphicsDeviceVersion"] = SystemInfo.graphicsDeviceVersion.ToString ();
+			packet ["UnityEngine.SystemInfo.graphicsMemorySize"] = SystemInfo.graphicsMemorySize.ToString ();
+			packet ["UnityEngine.SystemInfo.graphicsShaderLevel"] = SystemInfo.graphicsShaderLevel.ToString ();
+			packet ["UnityEngine.SystemInfo.operatingSystem"] = SystemInfo.operatingSystem.ToString ();
+			packet ["UnityEngine.SystemInfo.processorCount"] = SystemInfo.processorCount.ToString ();
+			packet ["UnityEngine.SystemInfo.processorType"] = SystemInfo.processorType.ToString ();
+			packet ["UnityEngine.SystemInfo.systemMemorySize"] = SystemInfo.systemMemorySize.ToString ();
 
-			string jsonString = jArray.ToJson ();
+			string jsonString = packet.ToJson ();
 			
 			instance.SendText(jsonString);
 			
