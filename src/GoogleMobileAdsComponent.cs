@@ -117,7 +117,7 @@ internal class GoogleMobileAdsComponent : MonoBehaviour
 
     public void HandleAdLoaded()
     {
-        FWDebugUtil.Log("HandleAdLoaded event received", new object[0]);
+        FWDebugUtil.Log("HandleAdLoaded event received");
         // Setting waitplay and then calling ShowBanner shows the banner as soon as it loads, with
         // no script call needed.
         nStatus[(int)AdsType.banner] = (int)StatusInt.waitplay;
@@ -127,7 +127,7 @@ internal class GoogleMobileAdsComponent : MonoBehaviour
 
     public void HandleAdFailedToLoad(string msg)
     {
-        FWDebugUtil.Log("HandleFailedToReceiveAd event received with message: {0}", new object[]{msg});
+        FWDebugUtil.Log("HandleFailedToReceiveAd event received with message: {0}", msg);
         // Clearing the flag lets a later ShowBanner call go through again.
         mShowingBanner = false;
         nStatus[(int)AdsType.banner] = (int)StatusInt.free;
@@ -135,84 +135,84 @@ internal class GoogleMobileAdsComponent : MonoBehaviour
 
     public void HandleAdOpened()
     {
-        FWDebugUtil.Log("HandleAdOpened event received", new object[0]);
+        FWDebugUtil.Log("HandleAdOpened event received");
     }
 
     public void HandleAdClosed()
     {
-        FWDebugUtil.Log("HandleAdClosed event received", new object[0]);
+        FWDebugUtil.Log("HandleAdClosed event received");
         nStatus[(int)AdsType.banner] = (int)StatusInt.free;
     }
 
     public void HandleAdLeftApplication()
     {
-        FWDebugUtil.Log("HandleAdLeftApplication event received", new object[0]);
+        FWDebugUtil.Log("HandleAdLeftApplication event received");
     }
 
     public void HandleInterstitialLoaded()
     {
-        FWDebugUtil.Log("HandleInterstitialLoaded event received", new object[0]);
+        FWDebugUtil.Log("HandleInterstitialLoaded event received");
         nStatus[(int)AdsType.inters] = (int)StatusInt.waitplay;
     }
 
     public void HandleInterstitialFailedToLoad(string msg)
     {
-        FWDebugUtil.Log("HandleInterstitialFailedToLoad event received with message: {0}", new object[]{msg});
+        FWDebugUtil.Log("HandleInterstitialFailedToLoad event received with message: {0}", msg);
         nStatus[(int)AdsType.inters] = (int)StatusInt.free;
     }
 
     public void HandleInterstitialOpened()
     {
-        FWDebugUtil.Log("HandleInterstitialOpened event received", new object[0]);
+        FWDebugUtil.Log("HandleInterstitialOpened event received");
     }
 
     public void HandleInterstitialClosed()
     {
-        FWDebugUtil.Log("HandleInterstitialClosed event received", new object[0]);
+        FWDebugUtil.Log("HandleInterstitialClosed event received");
         // Both events fire before the slot goes back to free, so the status change reaches scripts
         // on the next frame after them.
-        M5UI2DParent.CallOnEvent("SCENE_VIDEOMUSIC_VERBOSE", new object[0]);
-        M5UI2DParent.CallOnEvent("ADMOB_INTERS_CLOSED", new object[0]);
+        M5UI2DParent.CallOnEvent("SCENE_VIDEOMUSIC_VERBOSE");
+        M5UI2DParent.CallOnEvent("ADMOB_INTERS_CLOSED");
         nStatus[(int)AdsType.inters] = (int)StatusInt.free;
     }
 
     public void HandleInterstitialLeftApplication()
     {
-        FWDebugUtil.Log("HandleInterstitialLeftApplication event received", new object[0]);
+        FWDebugUtil.Log("HandleInterstitialLeftApplication event received");
     }
 
     public void HandleRewardBasedVideoLoaded()
     {
-        FWDebugUtil.Log("HandleRewardBasedVideoLoaded event received", new object[0]);
+        FWDebugUtil.Log("HandleRewardBasedVideoLoaded event received");
         nStatus[(int)AdsType.reward] = (int)StatusInt.waitplay;
     }
 
     public void HandleRewardBasedVideoFailedToLoad(string msg)
     {
-        FWDebugUtil.Log("HandleRewardBasedVideoFailedToLoad event received with message: {0}", new object[]{msg});
+        FWDebugUtil.Log("HandleRewardBasedVideoFailedToLoad event received with message: {0}", msg);
         nStatus[(int)AdsType.reward] = (int)StatusInt.free;
     }
 
     public void HandleRewardBasedVideoOpened()
     {
-        FWDebugUtil.Log("HandleRewardBasedVideoOpened event received", new object[0]);
+        FWDebugUtil.Log("HandleRewardBasedVideoOpened event received");
     }
 
     public void HandleRewardBasedVideoStarted()
     {
-        FWDebugUtil.Log("HandleRewardBasedVideoStarted event received", new object[0]);
+        FWDebugUtil.Log("HandleRewardBasedVideoStarted event received");
     }
 
     public void HandleRewardBasedVideoClosed()
     {
-        FWDebugUtil.Log("HandleRewardBasedVideoClosed event received", new object[0]);
-        M5UI2DParent.CallOnEvent("SCENE_VIDEOMUSIC_VERBOSE", new object[0]);
+        FWDebugUtil.Log("HandleRewardBasedVideoClosed event received");
+        M5UI2DParent.CallOnEvent("SCENE_VIDEOMUSIC_VERBOSE");
         nStatus[(int)AdsType.reward] = (int)StatusInt.free;
     }
 
     public void HandleRewardBasedVideoRewarded(string type, string amount)
     {
-        FWDebugUtil.Log("HandleRewardBasedVideoRewarded event received for {0} {1}", new object[]{type, amount});
+        FWDebugUtil.Log("HandleRewardBasedVideoRewarded event received for {0} {1}", type, amount);
         // int.Parse throws on text that is not an integer, so a fractional or empty amount ends
         // the callback without setting nDone.
         nDone = int.Parse(amount);
@@ -220,12 +220,12 @@ internal class GoogleMobileAdsComponent : MonoBehaviour
 
     public void HandleRewardBasedVideoLeftApplication()
     {
-        FWDebugUtil.Log("HandleRewardBasedVideoLeftApplication event received", new object[0]);
+        FWDebugUtil.Log("HandleRewardBasedVideoLeftApplication event received");
     }
 
     public void HandleRewardBasedVideoCompleted()
     {
-        FWDebugUtil.Log("HandleRewardBasedVideoCompleted event received", new object[0]);
+        FWDebugUtil.Log("HandleRewardBasedVideoCompleted event received");
     }
 
     /// <summary>
