@@ -39,11 +39,11 @@ internal class GoogleMobileAdsComponent : MonoBehaviour
     public StatusIntDelegate onStatusChanged;
 
     /// <summary>
-    /// nStatus is written by the ad callbacks and by scripts; nSprite is the last value reported.
+    /// nStatus is written by the ad callbacks and by scripts; nReported is the last value reported.
     /// Update fires onStatusChanged only when the two differ.
     /// </summary>
     internal int[] nStatus = new int[(int)AdsType.max];
-    internal int[] nSprite = new int[(int)AdsType.max];
+    internal int[] nReported = new int[(int)AdsType.max];
     /// <summary>
     /// Returned as-is to scripts by GO_AdMobStatic, which also reports 1 when no component exists.
     /// </summary>
@@ -106,8 +106,8 @@ internal class GoogleMobileAdsComponent : MonoBehaviour
         // Both arrays start at free (0) and equal, so no change is reported until a slot moves.
         for (int i = 0; i < (int)AdsType.max; i++)
         {
-            nStatus[i] = 0;
-            nSprite[i] = 0;
+            nStatus[i] = (int)StatusInt.free;
+            nReported[i] = (int)StatusInt.free;
         }
     }
 
@@ -237,14 +237,14 @@ internal class GoogleMobileAdsComponent : MonoBehaviour
     {
         for (int i = 0; i < (int)AdsType.max; i++)
         {
-            if (nSprite[i] != nStatus[i])
+            if (nReported[i] != nStatus[i])
             {
-                nSprite[i] = nStatus[i];
+                nReported[i] = nStatus[i];
                 if (onStatusChanged != null)
                 {
                     // nDone travels with every report, so scripts can read a reward granted before
                     // the close.
-                    onStatusChanged(i, nSprite[i], nDone);
+                    onStatusChanged(i, nReported[i], nDone);
                 }
             }
         }
