@@ -261,8 +261,7 @@ internal class GoogleMobileAdsComponent : MonoBehaviour
         // sends 0.
         int nNPA = 0;
         // NPA /non-personalized
-        int npaValue = iap.instance.do_cmd("npa", string.Empty);
-        if (npaValue == 1)
+        if (iap.instance.do_cmd("npa", string.Empty) == 1)
         {
             nNPA = 1;
         }
@@ -289,8 +288,7 @@ internal class GoogleMobileAdsComponent : MonoBehaviour
 
         int nNPA = 0;
         // NPA /non-personalized
-        int npaValue = iap.instance.do_cmd("npa", string.Empty);
-        if (npaValue == 1)
+        if (iap.instance.do_cmd("npa", string.Empty) == 1)
         {
             nNPA = 1;
         }
@@ -315,8 +313,7 @@ internal class GoogleMobileAdsComponent : MonoBehaviour
 
         int nNPA = 0;
         // NPA /non-personalized
-        int npaValue = iap.instance.do_cmd("npa", string.Empty);
-        if (npaValue == 1)
+        if (iap.instance.do_cmd("npa", string.Empty) == 1)
         {
             nNPA = 1;
         }
