@@ -15,7 +15,7 @@ class xd_callback2 : System.IDisposable
 	/// 对lua回调监听函数的管理
     public class LuaFunc
     {
-        public int m_ref = -2;
+        public int m_ref = LuaIndexes.LUA_NOREF;
         public string m_name;
 
         public LuaFunc() { }
@@ -28,7 +28,7 @@ class xd_callback2 : System.IDisposable
 
             IntPtr L = LuaToAddonMgr.m_L;
             LuaDLL.luaL_unref(L, LuaIndexes.LUA_REGISTRYINDEX, m_ref);
-            m_ref = -2;
+            m_ref = LuaIndexes.LUA_NOREF;
         }
 
         /// 产生一个引用
@@ -77,10 +77,10 @@ class xd_callback2 : System.IDisposable
 
     public void InvokeCallBack(int cmdType, int cmd, int param, byte[] data)
     {
-        int eventname = MakeEventName(cmdType, cmd);
+        int eventKey = MakeEventKey(cmdType, cmd);
 
         LuaFunc func = null;
-        if (callBackMapLua.TryGetValue(eventname, out func))
+        if (callBackMapLua.TryGetValue(eventKey, out func))
         {
             LuaFunc.Call(func.m_ref, cmdType, cmd, param, data);
         }
@@ -88,12 +88,12 @@ class xd_callback2 : System.IDisposable
 
     public void Dispose()
     {
-        Dispose2(true);
+        Dispose(true);
         System.GC.SuppressFinalize(this);
     }
 
 	/// 析构
-    protected void Dispose2(bool disposing)
+    protected void Dispose(bool disposing)
     {
         ClearLuaCallback();
     }
@@ -101,7 +101,7 @@ class xd_callback2 : System.IDisposable
     /// <summary>
     /// 高16位是cmdType，低16位是cmd，例如(1,2)得到0x10002。cmd需要小于0x10000，否则会和其他事件混淆。
     /// </summary>
-    private int MakeEventName(int cmdType, int cmd)
+    private int MakeEventKey(int cmdType, int cmd)
     {
         return (cmdType << 0x10) | cmd;
     }
@@ -122,11 +122,11 @@ class xd_callback2 : System.IDisposable
             return;
         }
 
-        int eventname = MakeEventName(cmdType, cmd);
+        int eventKey = MakeEventKey(cmdType, cmd);
 
         LuaFunc func = null;
         // 同一事件已经注册了另一个名字时什么都不做，原来的回调保持不变。
-        if (callBackMapLua.TryGetValue(eventname, out func))
+        if (callBackMapLua.TryGetValue(eventKey, out func))
         {
             if (func.m_name == name)
             {
@@ -139,7 +139,7 @@ class xd_callback2 : System.IDisposable
         {
             LuaFunc new_func = new LuaFunc { m_name = name };
             new_func.Ref(index);
-            callBackMapLua.Add(eventname, new_func);
+            callBackMapLua.Add(eventKey, new_func);
         }
 
     }
@@ -147,10 +147,10 @@ class xd_callback2 : System.IDisposable
 
     public void RemoveCallBack(int cmdType, int cmd, int index, string name)
     {
-        int eventname = MakeEventName(cmdType, cmd);
+        int eventKey = MakeEventKey(cmdType, cmd);
 
         LuaFunc func = null;
-        if (callBackMapLua.TryGetValue(eventname, out func) == false)
+        if (callBackMapLua.TryGetValue(eventKey, out func) == false)
         {
             return;
         }
@@ -162,7 +162,7 @@ class xd_callback2 : System.IDisposable
             func = null;
 
             //再从callBackMap中去除掉
-            callBackMapLua.Remove(eventname);
+            callBackMapLua.Remove(eventKey);
         }
     }
 
