@@ -156,10 +156,9 @@ class xd_callback2 : System.IDisposable
         }
 
         //找到方法
-        if ((string.Compare(func.m_name, name)) == 0)
+        if (string.Compare(func.m_name, name) == 0)
         {
             func.Unref();
-            func = null;
 
             //再从callBackMap中去除掉
             callBackMapLua.Remove(eventKey);
@@ -179,8 +178,7 @@ class xd_callback2 : System.IDisposable
 
         foreach (var item in callBackMapLua)
         {
-            LuaFunc func = item.Value;
-            func.Unref();
+            item.Value.Unref();
         }
         callBackMapLua.Clear();
     }
