@@ -39,11 +39,11 @@ internal class GoogleMobileAdsComponent : MonoBehaviour
     public StatusIntDelegate onStatusChanged;
 
     /// <summary>
-    /// nStatus is written by the ad callbacks and by scripts; nSprite is the last value reported.
+    /// nStatus is written by the ad callbacks and by scripts; nReported is the last value reported.
     /// Update fires onStatusChanged only when the two differ.
     /// </summary>
     internal int[] nStatus = new int[(int)AdsType.max];
-    internal int[] nSprite = new int[(int)AdsType.max];
+    internal int[] nReported = new int[(int)AdsType.max];
     /// <summary>
     /// Returned as-is to scripts by GO_AdMobStatic, which also reports 1 when no component exists.
     /// </summary>
@@ -106,8 +106,8 @@ internal class GoogleMobileAdsComponent : MonoBehaviour
         // Both arrays start at free (0) and equal, so no change is reported until a slot moves.
         for (int i = 0; i < (int)AdsType.max; i++)
         {
-            nStatus[i] = 0;
-            nSprite[i] = 0;
+            nStatus[i] = (int)StatusInt.free;
+            nReported[i] = (int)StatusInt.free;
         }
     }
 
@@ -117,7 +117,7 @@ internal class GoogleMobileAdsComponent : MonoBehaviour
 
     public void HandleAdLoaded()
     {
-        FWDebugUtil.Log("HandleAdLoaded event received", new object[0]);
+        FWDebugUtil.Log("HandleAdLoaded event received");
         // Setting waitplay and then calling ShowBanner shows the banner as soon as it loads, with
         // no script call needed.
         nStatus[(int)AdsType.banner] = (int)StatusInt.waitplay;
@@ -127,7 +127,7 @@ internal class GoogleMobileAdsComponent : MonoBehaviour
 
     public void HandleAdFailedToLoad(string msg)
     {
-        FWDebugUtil.Log("HandleFailedToReceiveAd event received with message: {0}", new object[]{msg});
+        FWDebugUtil.Log("HandleFailedToReceiveAd event received with message: {0}", msg);
         // Clearing the flag lets a later ShowBanner call go through again.
         mShowingBanner = false;
         nStatus[(int)AdsType.banner] = (int)StatusInt.free;
@@ -135,84 +135,84 @@ internal class GoogleMobileAdsComponent : MonoBehaviour
 
     public void HandleAdOpened()
     {
-        FWDebugUtil.Log("HandleAdOpened event received", new object[0]);
+        FWDebugUtil.Log("HandleAdOpened event received");
     }
 
     public void HandleAdClosed()
     {
-        FWDebugUtil.Log("HandleAdClosed event received", new object[0]);
+        FWDebugUtil.Log("HandleAdClosed event received");
         nStatus[(int)AdsType.banner] = (int)StatusInt.free;
     }
 
     public void HandleAdLeftApplication()
     {
-        FWDebugUtil.Log("HandleAdLeftApplication event received", new object[0]);
+        FWDebugUtil.Log("HandleAdLeftApplication event received");
     }
 
     public void HandleInterstitialLoaded()
     {
-        FWDebugUtil.Log("HandleInterstitialLoaded event received", new object[0]);
+        FWDebugUtil.Log("HandleInterstitialLoaded event received");
         nStatus[(int)AdsType.inters] = (int)StatusInt.waitplay;
     }
 
     public void HandleInterstitialFailedToLoad(string msg)
     {
-        FWDebugUtil.Log("HandleInterstitialFailedToLoad event received with message: {0}", new object[]{msg});
+        FWDebugUtil.Log("HandleInterstitialFailedToLoad event received with message: {0}", msg);
         nStatus[(int)AdsType.inters] = (int)StatusInt.free;
     }
 
     public void HandleInterstitialOpened()
     {
-        FWDebugUtil.Log("HandleInterstitialOpened event received", new object[0]);
+        FWDebugUtil.Log("HandleInterstitialOpened event received");
     }
 
     public void HandleInterstitialClosed()
     {
-        FWDebugUtil.Log("HandleInterstitialClosed event received", new object[0]);
+        FWDebugUtil.Log("HandleInterstitialClosed event received");
         // Both events fire before the slot goes back to free, so the status change reaches scripts
         // on the next frame after them.
-        M5UI2DParent.CallOnEvent("SCENE_VIDEOMUSIC_VERBOSE", new object[0]);
-        M5UI2DParent.CallOnEvent("ADMOB_INTERS_CLOSED", new object[0]);
+        M5UI2DParent.CallOnEvent("SCENE_VIDEOMUSIC_VERBOSE");
+        M5UI2DParent.CallOnEvent("ADMOB_INTERS_CLOSED");
         nStatus[(int)AdsType.inters] = (int)StatusInt.free;
     }
 
     public void HandleInterstitialLeftApplication()
     {
-        FWDebugUtil.Log("HandleInterstitialLeftApplication event received", new object[0]);
+        FWDebugUtil.Log("HandleInterstitialLeftApplication event received");
     }
 
     public void HandleRewardBasedVideoLoaded()
     {
-        FWDebugUtil.Log("HandleRewardBasedVideoLoaded event received", new object[0]);
+        FWDebugUtil.Log("HandleRewardBasedVideoLoaded event received");
         nStatus[(int)AdsType.reward] = (int)StatusInt.waitplay;
     }
 
     public void HandleRewardBasedVideoFailedToLoad(string msg)
     {
-        FWDebugUtil.Log("HandleRewardBasedVideoFailedToLoad event received with message: {0}", new object[]{msg});
+        FWDebugUtil.Log("HandleRewardBasedVideoFailedToLoad event received with message: {0}", msg);
         nStatus[(int)AdsType.reward] = (int)StatusInt.free;
     }
 
     public void HandleRewardBasedVideoOpened()
     {
-        FWDebugUtil.Log("HandleRewardBasedVideoOpened event received", new object[0]);
+        FWDebugUtil.Log("HandleRewardBasedVideoOpened event received");
     }
 
     public void HandleRewardBasedVideoStarted()
     {
-        FWDebugUtil.Log("HandleRewardBasedVideoStarted event received", new object[0]);
+        FWDebugUtil.Log("HandleRewardBasedVideoStarted event received");
     }
 
     public void HandleRewardBasedVideoClosed()
     {
-        FWDebugUtil.Log("HandleRewardBasedVideoClosed event received", new object[0]);
-        M5UI2DParent.CallOnEvent("SCENE_VIDEOMUSIC_VERBOSE", new object[0]);
+        FWDebugUtil.Log("HandleRewardBasedVideoClosed event received");
+        M5UI2DParent.CallOnEvent("SCENE_VIDEOMUSIC_VERBOSE");
         nStatus[(int)AdsType.reward] = (int)StatusInt.free;
     }
 
     public void HandleRewardBasedVideoRewarded(string type, string amount)
     {
-        FWDebugUtil.Log("HandleRewardBasedVideoRewarded event received for {0} {1}", new object[]{type, amount});
+        FWDebugUtil.Log("HandleRewardBasedVideoRewarded event received for {0} {1}", type, amount);
         // int.Parse throws on text that is not an integer, so a fractional or empty amount ends
         // the callback without setting nDone.
         nDone = int.Parse(amount);
@@ -220,12 +220,12 @@ internal class GoogleMobileAdsComponent : MonoBehaviour
 
     public void HandleRewardBasedVideoLeftApplication()
     {
-        FWDebugUtil.Log("HandleRewardBasedVideoLeftApplication event received", new object[0]);
+        FWDebugUtil.Log("HandleRewardBasedVideoLeftApplication event received");
     }
 
     public void HandleRewardBasedVideoCompleted()
     {
-        FWDebugUtil.Log("HandleRewardBasedVideoCompleted event received", new object[0]);
+        FWDebugUtil.Log("HandleRewardBasedVideoCompleted event received");
     }
 
     /// <summary>
@@ -237,14 +237,14 @@ internal class GoogleMobileAdsComponent : MonoBehaviour
     {
         for (int i = 0; i < (int)AdsType.max; i++)
         {
-            if (nSprite[i] != nStatus[i])
+            if (nReported[i] != nStatus[i])
             {
-                nSprite[i] = nStatus[i];
+                nReported[i] = nStatus[i];
                 if (onStatusChanged != null)
                 {
                     // nDone travels with every report, so scripts can read a reward granted before
                     // the close.
-                    onStatusChanged(i, nSprite[i], nDone);
+                    onStatusChanged(i, nReported[i], nDone);
                 }
             }
         }
@@ -261,8 +261,7 @@ internal class GoogleMobileAdsComponent : MonoBehaviour
         // sends 0.
         int nNPA = 0;
         // NPA /non-personalized
-        int npaValue = iap.instance.do_cmd("npa", string.Empty);
-        if (npaValue == 1)
+        if (iap.instance.do_cmd("npa", string.Empty) == 1)
         {
             nNPA = 1;
         }
@@ -289,8 +288,7 @@ internal class GoogleMobileAdsComponent : MonoBehaviour
 
         int nNPA = 0;
         // NPA /non-personalized
-        int npaValue = iap.instance.do_cmd("npa", string.Empty);
-        if (npaValue == 1)
+        if (iap.instance.do_cmd("npa", string.Empty) == 1)
         {
             nNPA = 1;
         }
@@ -315,8 +313,7 @@ internal class GoogleMobileAdsComponent : MonoBehaviour
 
         int nNPA = 0;
         // NPA /non-personalized
-        int npaValue = iap.instance.do_cmd("npa", string.Empty);
-        if (npaValue == 1)
+        if (iap.instance.do_cmd("npa", string.Empty) == 1)
         {
             nNPA = 1;
         }
