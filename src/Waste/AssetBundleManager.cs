@@ -43,8 +43,8 @@ namespace Waste
                 c = AssetBundleManager.allAssetInfos.Count;
                 int ri = 0;
                 // This is a snapshot of the entries that exist at load time. Entries added later
-                // by AssetToAddResources never appear here, so GetFiles and Exists cannot see
-                // them.
+                // by AssetToAddResources never appear here, so GetFiles cannot see them (Exists
+                // reads allAssetInfos and does).
                 AssetBundleManager.mResAssetInfos = new AssetBundleManager.Xpq3AssetInfo[c];
                 foreach (var kv in AssetBundleManager.allAssetInfos)
                 {
@@ -1996,8 +1996,8 @@ namespace Waste
 
         public static Boolean MarkCache(string name, Boolean v)
         {
-            // Only names in the sorted index can be marked for caching. Names added later through
-            // the Resources fallback are refused.
+            // Only names in the index can be marked for caching. Names the Resources fallback
+            // has not added yet are refused.
             if (!AssetBundleManager.Exists(name))
             {
                 FWDebugUtil.LogError("AssetBundleManager.MarkCache failed : " + name);
