@@ -208,17 +208,14 @@ internal static class LuaRgsHelper
 
         T IConverter<T>.SafeGet(int i)
         {
-            IntPtr L = LuaToAddonMgr.m_L;
-            object o = LuaToAddonMgr.mTranslator.getRawNetObject(L, i);
+            object o = LuaToAddonMgr.mTranslator.getRawNetObject(LuaToAddonMgr.m_L, i);
             if (o == null) return default(T);
-            T nt = (T)o;
-            return nt;
+            return (T)o;
         }
 
         bool IVarObjectConverter.Check(int i)
         {
-            IntPtr L = LuaToAddonMgr.m_L;
-            object o = LuaToAddonMgr.mTranslator.getRawNetObject(L, i);
+            object o = LuaToAddonMgr.mTranslator.getRawNetObject(LuaToAddonMgr.m_L, i);
             if (o == null) return false;
             T nt = o is T ? (T)o : default(T);
             return nt != null;
@@ -265,14 +262,12 @@ internal static class LuaRgsHelper
 
         object IConverter<object>.Get(int i)
         {
-            object o = LuaRgsHelper.GetVarObject(i);
-            return o;
+            return LuaRgsHelper.GetVarObject(i);
         }
 
         object IConverter<object>.SafeGet(int i)
         {
-            object o = LuaRgsHelper.GetVarObject(i);
-            return o;
+            return LuaRgsHelper.GetVarObject(i);
         }
 
         bool IVarObjectConverter.Check(int i)
@@ -287,8 +282,7 @@ internal static class LuaRgsHelper
 
         object IVarObjectConverter.GetVarObject(int i)
         {
-            object o = LuaRgsHelper.GetVarObject(i);
-            return o;
+            return LuaRgsHelper.GetVarObject(i);
         }
     }
 
@@ -296,41 +290,32 @@ internal static class LuaRgsHelper
     {
         void IConverter<bool>.Put(bool v)
         {
-            var L = LuaToAddonMgr.m_L;
-            LuaDLL.lua_pushboolean(L, v);
+            LuaDLL.lua_pushboolean(LuaToAddonMgr.m_L, v);
         }
 
         bool IConverter<bool>.Get(int i)
         {
-            var L = LuaToAddonMgr.m_L;
-            bool v = LuaDLL.lua_toboolean(L, i);
-            return v;
+            return LuaDLL.lua_toboolean(LuaToAddonMgr.m_L, i);
         }
 
         bool IConverter<bool>.SafeGet(int i)
         {
-            var L = LuaToAddonMgr.m_L;
-            bool v = LuaDLL.lua_toboolean(L, i);
-            return v;
+            return LuaDLL.lua_toboolean(LuaToAddonMgr.m_L, i);
         }
 
         bool IVarObjectConverter.Check(int i)
         {
-            var L = LuaToAddonMgr.m_L;
-            bool rt = LuaDLL.lua_isboolean(L, i);
-            return rt;
+            return LuaDLL.lua_isboolean(LuaToAddonMgr.m_L, i);
         }
 
         void IVarObjectConverter.PutVarObject(object v)
         {
-            var L = LuaToAddonMgr.m_L;
-            LuaDLL.lua_pushboolean(L, (bool)v);
+            LuaDLL.lua_pushboolean(LuaToAddonMgr.m_L, (bool)v);
         }
 
         object IVarObjectConverter.GetVarObject(int i)
         {
-            var L = LuaToAddonMgr.m_L;
-            return LuaDLL.lua_toboolean(L, i);
+            return LuaDLL.lua_toboolean(LuaToAddonMgr.m_L, i);
         }
     }
 
@@ -338,42 +323,32 @@ internal static class LuaRgsHelper
     {
         void IConverter<sbyte>.Put(sbyte v)
         {
-            var L = LuaToAddonMgr.m_L;
-            LuaDLL.lua_pushinteger(L, v);
+            LuaDLL.lua_pushinteger(LuaToAddonMgr.m_L, v);
         }
 
         sbyte IConverter<sbyte>.Get(int i)
         {
-            IntPtr L = LuaToAddonMgr.m_L;
-            sbyte v = (sbyte)LuaDLL.lua_tonumber(L, i);
-            return v;
+            return (sbyte)LuaDLL.lua_tonumber(LuaToAddonMgr.m_L, i);
         }
 
         sbyte IConverter<sbyte>.SafeGet(int i)
         {
-            IntPtr L = LuaToAddonMgr.m_L;
-            sbyte v = (sbyte)LuaDLL.lua_tonumber(L, i);
-            return v;
+            return (sbyte)LuaDLL.lua_tonumber(LuaToAddonMgr.m_L, i);
         }
 
         bool IVarObjectConverter.Check(int i)
         {
-            IntPtr L = LuaToAddonMgr.m_L;
-            bool rt = LuaDLL.lua_isnumber(L, i);
-            return rt;
+            return LuaDLL.lua_isnumber(LuaToAddonMgr.m_L, i);
         }
 
         void IVarObjectConverter.PutVarObject(object v)
         {
-            IntPtr L = LuaToAddonMgr.m_L;
-            LuaDLL.lua_pushinteger(L, (sbyte)v);
+            LuaDLL.lua_pushinteger(LuaToAddonMgr.m_L, (sbyte)v);
         }
 
         object IVarObjectConverter.GetVarObject(int i)
         {
-            IntPtr L = LuaToAddonMgr.m_L;
-            sbyte v = (sbyte)LuaDLL.lua_tonumber(L, i);
-            return v;
+            return (sbyte)LuaDLL.lua_tonumber(LuaToAddonMgr.m_L, i);
         }
     }
 
@@ -390,40 +365,32 @@ internal static class LuaRgsHelper
 
         void IConverter<byte>.Put(byte v)
         {
-            var L = LuaToAddonMgr.m_L;
-            LuaDLL.lua_pushinteger(L, v);
+            LuaDLL.lua_pushinteger(LuaToAddonMgr.m_L, v);
         }
 
         byte IConverter<byte>.Get(int i)
         {
-            byte v = GetValue(i);
-            return v;
+            return GetValue(i);
         }
 
         byte IConverter<byte>.SafeGet(int i)
         {
-            byte v = GetValue(i);
-            return v;
+            return GetValue(i);
         }
 
         bool IVarObjectConverter.Check(int i)
         {
-            var L = LuaToAddonMgr.m_L;
-            bool rt = LuaDLL.lua_isnumber(L, i);
-            return rt;
+            return LuaDLL.lua_isnumber(LuaToAddonMgr.m_L, i);
         }
 
         void IVarObjectConverter.PutVarObject(object v)
         {
-            var L = LuaToAddonMgr.m_L;
-            LuaDLL.lua_pushinteger(L, (byte)v);
+            LuaDLL.lua_pushinteger(LuaToAddonMgr.m_L, (byte)v);
         }
 
         object IVarObjectConverter.GetVarObject(int i)
         {
-            var L = LuaToAddonMgr.m_L;
-            byte v = (byte)LuaDLL.lua_tonumber(L, i);
-            return v;
+            return (byte)LuaDLL.lua_tonumber(LuaToAddonMgr.m_L, i);
         }
     }
 
@@ -431,42 +398,32 @@ internal static class LuaRgsHelper
     {
         void IConverter<short>.Put(short v)
         {
-            var L = LuaToAddonMgr.m_L;
-            LuaDLL.lua_pushinteger(L, v);
+            LuaDLL.lua_pushinteger(LuaToAddonMgr.m_L, v);
         }
 
         short IConverter<short>.Get(int i)
         {
-            var L = LuaToAddonMgr.m_L;
-            short v = (short)LuaDLL.lua_tonumber(L, i);
-            return v;
+            return (short)LuaDLL.lua_tonumber(LuaToAddonMgr.m_L, i);
         }
 
         short IConverter<short>.SafeGet(int i)
         {
-            var L = LuaToAddonMgr.m_L;
-            short v = (short)LuaDLL.lua_tonumber(L, i);
-            return v;
+            return (short)LuaDLL.lua_tonumber(LuaToAddonMgr.m_L, i);
         }
 
         bool IVarObjectConverter.Check(int i)
         {
-            var L = LuaToAddonMgr.m_L;
-            bool rt = LuaDLL.lua_isnumber(L, i);
-            return rt;
+            return LuaDLL.lua_isnumber(LuaToAddonMgr.m_L, i);
         }
 
         void IVarObjectConverter.PutVarObject(object v)
         {
-            var L = LuaToAddonMgr.m_L;
-            LuaDLL.lua_pushinteger(L, (short)v);
+            LuaDLL.lua_pushinteger(LuaToAddonMgr.m_L, (short)v);
         }
 
         object IVarObjectConverter.GetVarObject(int i)
         {
-            var L = LuaToAddonMgr.m_L;
-            short v = (short)LuaDLL.lua_tonumber(L, i);
-            return v;
+            return (short)LuaDLL.lua_tonumber(LuaToAddonMgr.m_L, i);
         }
     }
 
@@ -481,40 +438,32 @@ internal static class LuaRgsHelper
 
         void IConverter<ushort>.Put(ushort v)
         {
-            var L = LuaToAddonMgr.m_L;
-            LuaDLL.lua_pushinteger(L, v);
+            LuaDLL.lua_pushinteger(LuaToAddonMgr.m_L, v);
         }
 
         ushort IConverter<ushort>.Get(int i)
         {
-            ushort v = GetValue(i);
-            return v;
+            return GetValue(i);
         }
 
         ushort IConverter<ushort>.SafeGet(int i)
         {
-            ushort v = GetValue(i);
-            return v;
+            return GetValue(i);
         }
 
         bool IVarObjectConverter.Check(int i)
         {
-            var L = LuaToAddonMgr.m_L;
-            bool rt = LuaDLL.lua_isnumber(L, i);
-            return rt;
+            return LuaDLL.lua_isnumber(LuaToAddonMgr.m_L, i);
         }
 
         void IVarObjectConverter.PutVarObject(object v)
         {
-            var L = LuaToAddonMgr.m_L;
-            LuaDLL.lua_pushinteger(L, (ushort)v);
+            LuaDLL.lua_pushinteger(LuaToAddonMgr.m_L, (ushort)v);
         }
 
         object IVarObjectConverter.GetVarObject(int i)
         {
-            var L = LuaToAddonMgr.m_L;
-            ushort v = (ushort)LuaDLL.lua_tonumber(L, i);
-            return v;
+            return (ushort)LuaDLL.lua_tonumber(LuaToAddonMgr.m_L, i);
         }
     }
 
@@ -522,42 +471,32 @@ internal static class LuaRgsHelper
     {
         void IConverter<int>.Put(int v)
         {
-            var L = LuaToAddonMgr.m_L;
-            LuaDLL.lua_pushinteger(L, v);
+            LuaDLL.lua_pushinteger(LuaToAddonMgr.m_L, v);
         }
 
         int IConverter<int>.Get(int i)
         {
-            IntPtr L = LuaToAddonMgr.m_L;
-            int v = (int)LuaDLL.lua_tonumber(L, i);
-            return v;
+            return (int)LuaDLL.lua_tonumber(LuaToAddonMgr.m_L, i);
         }
 
         int IConverter<int>.SafeGet(int i)
         {
-            IntPtr L = LuaToAddonMgr.m_L;
-            int v = (int)LuaDLL.lua_tonumber(L, i);
-            return v;
+            return (int)LuaDLL.lua_tonumber(LuaToAddonMgr.m_L, i);
         }
 
         bool IVarObjectConverter.Check(int i)
         {
-            IntPtr L = LuaToAddonMgr.m_L;
-            bool rt = LuaDLL.lua_isnumber(L, i);
-            return rt;
+            return LuaDLL.lua_isnumber(LuaToAddonMgr.m_L, i);
         }
 
         void IVarObjectConverter.PutVarObject(object v)
         {
-            IntPtr L = LuaToAddonMgr.m_L;
-            LuaDLL.lua_pushinteger(L, (int)v);
+            LuaDLL.lua_pushinteger(LuaToAddonMgr.m_L, (int)v);
         }
 
         object IVarObjectConverter.GetVarObject(int i)
         {
-            IntPtr L = LuaToAddonMgr.m_L;
-            int v = (int)LuaDLL.lua_tonumber(L, i);
-            return v;
+            return (int)LuaDLL.lua_tonumber(LuaToAddonMgr.m_L, i);
         }
     }
 
@@ -573,41 +512,33 @@ internal static class LuaRgsHelper
 
         void IConverter<uint>.Put(uint v)
         {
-            var L = LuaToAddonMgr.m_L;
             // uint goes out as a double. Every uint value is exact in a double.
-            LuaDLL.lua_pushnumber(L, v);
+            LuaDLL.lua_pushnumber(LuaToAddonMgr.m_L, v);
         }
 
         uint IConverter<uint>.Get(int i)
         {
-            uint v = GetValue(i);
-            return v;
+            return GetValue(i);
         }
 
         uint IConverter<uint>.SafeGet(int i)
         {
-            uint v = GetValue(i);
-            return v;
+            return GetValue(i);
         }
 
         bool IVarObjectConverter.Check(int i)
         {
-            var L = LuaToAddonMgr.m_L;
-            bool rt = LuaDLL.lua_isnumber(L, i);
-            return rt;
+            return LuaDLL.lua_isnumber(LuaToAddonMgr.m_L, i);
         }
 
         void IVarObjectConverter.PutVarObject(object v)
         {
-            var L = LuaToAddonMgr.m_L;
-            LuaDLL.lua_pushnumber(L, (uint)v);
+            LuaDLL.lua_pushnumber(LuaToAddonMgr.m_L, (uint)v);
         }
 
         object IVarObjectConverter.GetVarObject(int i)
         {
-            var L = LuaToAddonMgr.m_L;
-            uint v = (uint)LuaDLL.lua_tonumber(L, i);
-            return v;
+            return (uint)LuaDLL.lua_tonumber(LuaToAddonMgr.m_L, i);
         }
     }
 
@@ -623,14 +554,12 @@ internal static class LuaRgsHelper
 
         long IConverter<long>.Get(int i)
         {
-            long v = (long)GetULong(i);
-            return v;
+            return (long)GetULong(i);
         }
 
         long IConverter<long>.SafeGet(int i)
         {
-            long v = (long)GetULong(i);
-            return v;
+            return (long)GetULong(i);
         }
 
         /// <summary>
@@ -654,8 +583,7 @@ internal static class LuaRgsHelper
 
         object IVarObjectConverter.GetVarObject(int i)
         {
-            long v = (long)GetULong(i);
-            return v;
+            return (long)GetULong(i);
         }
     }
 
@@ -668,14 +596,12 @@ internal static class LuaRgsHelper
 
         ulong IConverter<ulong>.Get(int i)
         {
-            ulong v = GetULong(i);
-            return v;
+            return GetULong(i);
         }
 
         ulong IConverter<ulong>.SafeGet(int i)
         {
-            ulong v = GetULong(i);
-            return v;
+            return GetULong(i);
         }
 
         bool IVarObjectConverter.Check(int i)
@@ -695,8 +621,7 @@ internal static class LuaRgsHelper
 
         object IVarObjectConverter.GetVarObject(int i)
         {
-            ulong v = GetULong(i);
-            return v;
+            return GetULong(i);
         }
     }
 
@@ -704,42 +629,32 @@ internal static class LuaRgsHelper
     {
         void IConverter<float>.Put(float v)
         {
-            var L = LuaToAddonMgr.m_L;
-            LuaDLL.lua_pushnumber(L, v);
+            LuaDLL.lua_pushnumber(LuaToAddonMgr.m_L, v);
         }
 
         float IConverter<float>.Get(int i)
         {
-            var L = LuaToAddonMgr.m_L;
-            float v = (float)LuaDLL.lua_tonumber(L, i);
-            return v;
+            return (float)LuaDLL.lua_tonumber(LuaToAddonMgr.m_L, i);
         }
 
         float IConverter<float>.SafeGet(int i)
         {
-            var L = LuaToAddonMgr.m_L;
-            float v = (float)LuaDLL.lua_tonumber(L, i);
-            return v;
+            return (float)LuaDLL.lua_tonumber(LuaToAddonMgr.m_L, i);
         }
 
         bool IVarObjectConverter.Check(int i)
         {
-            var L = LuaToAddonMgr.m_L;
-            bool rt = LuaDLL.lua_isnumber(L, i);
-            return rt;
+            return LuaDLL.lua_isnumber(LuaToAddonMgr.m_L, i);
         }
 
         void IVarObjectConverter.PutVarObject(object v)
         {
-            var L = LuaToAddonMgr.m_L;
-            LuaDLL.lua_pushnumber(L, (float)v);
+            LuaDLL.lua_pushnumber(LuaToAddonMgr.m_L, (float)v);
         }
 
         object IVarObjectConverter.GetVarObject(int i)
         {
-            var L = LuaToAddonMgr.m_L;
-            float v = (float)LuaDLL.lua_tonumber(L, i);
-            return v;
+            return (float)LuaDLL.lua_tonumber(LuaToAddonMgr.m_L, i);
         }
     }
 
@@ -747,42 +662,32 @@ internal static class LuaRgsHelper
     {
         void IConverter<double>.Put(double v)
         {
-            var L = LuaToAddonMgr.m_L;
-            LuaDLL.lua_pushnumber(L, v);
+            LuaDLL.lua_pushnumber(LuaToAddonMgr.m_L, v);
         }
 
         double IConverter<double>.Get(int i)
         {
-            var L = LuaToAddonMgr.m_L;
-            double v = LuaDLL.lua_tonumber(L, i);
-            return v;
+            return LuaDLL.lua_tonumber(LuaToAddonMgr.m_L, i);
         }
 
         double IConverter<double>.SafeGet(int i)
         {
-            var L = LuaToAddonMgr.m_L;
-            double v = LuaDLL.lua_tonumber(L, i);
-            return v;
+            return LuaDLL.lua_tonumber(LuaToAddonMgr.m_L, i);
         }
 
         bool IVarObjectConverter.Check(int i)
         {
-            var L = LuaToAddonMgr.m_L;
-            bool rt = LuaDLL.lua_isnumber(L, i);
-            return rt;
+            return LuaDLL.lua_isnumber(LuaToAddonMgr.m_L, i);
         }
 
         void IVarObjectConverter.PutVarObject(object v)
         {
-            var L = LuaToAddonMgr.m_L;
-            LuaDLL.lua_pushnumber(L, (double)v);
+            LuaDLL.lua_pushnumber(LuaToAddonMgr.m_L, (double)v);
         }
 
         object IVarObjectConverter.GetVarObject(int i)
         {
-            var L = LuaToAddonMgr.m_L;
-            double v = LuaDLL.lua_tonumber(L, i);
-            return v;
+            return LuaDLL.lua_tonumber(LuaToAddonMgr.m_L, i);
         }
     }
 
@@ -792,26 +697,22 @@ internal static class LuaRgsHelper
     {
         void IConverter<string>.Put(string v)
         {
-            var L = LuaToAddonMgr.m_L;
-            LuaDLL.lua_pushstring(L, v);
+            LuaDLL.lua_pushstring(LuaToAddonMgr.m_L, v);
         }
 
         string IConverter<string>.Get(int i)
         {
-            string v = LuaDLL.lua_tostring(LuaToAddonMgr.m_L, i);
-            return v;
+            return LuaDLL.lua_tostring(LuaToAddonMgr.m_L, i);
         }
 
         string IConverter<string>.SafeGet(int i)
         {
-            string v = LuaDLL.lua_tostring(LuaToAddonMgr.m_L, i);
-            return v;
+            return LuaDLL.lua_tostring(LuaToAddonMgr.m_L, i);
         }
 
         bool IVarObjectConverter.Check(int i)
         {
-            bool rt = LuaDLL.lua_isstring(LuaToAddonMgr.m_L, i);
-            return rt;
+            return LuaDLL.lua_isstring(LuaToAddonMgr.m_L, i);
         }
 
         void IVarObjectConverter.PutVarObject(object v)
@@ -1004,14 +905,12 @@ internal static class LuaRgsHelper
 
         T IConverter<T>.Get(int i)
         {
-            T t = GetComponent<T>(i);
-            return t;
+            return GetComponent<T>(i);
         }
 
         T IConverter<T>.SafeGet(int i)
         {
-            T t = GetComponent<T>(i);
-            return t;
+            return GetComponent<T>(i);
         }
 
         bool IVarObjectConverter.Check(int i)
@@ -1029,8 +928,7 @@ internal static class LuaRgsHelper
 
         object IVarObjectConverter.GetVarObject(int i)
         {
-            object o = GetComponent<T>(i);
-            return o;
+            return GetComponent<T>(i);
         }
     }
 
@@ -1043,14 +941,12 @@ internal static class LuaRgsHelper
 
         GameObject IConverter<GameObject>.Get(int i)
         {
-            GameObject o = GetGameObject(i);
-            return o;
+            return GetGameObject(i);
         }
 
         GameObject IConverter<GameObject>.SafeGet(int i)
         {
-            GameObject o = GetGameObject(i);
-            return o;
+            return GetGameObject(i);
         }
 
         bool IVarObjectConverter.Check(int i)
@@ -1068,8 +964,7 @@ internal static class LuaRgsHelper
 
         object IVarObjectConverter.GetVarObject(int i)
         {
-            object o = GetGameObject(i);
-            return o;
+            return GetGameObject(i);
         }
     }
 
@@ -1082,14 +977,12 @@ internal static class LuaRgsHelper
 
         Transform IConverter<Transform>.Get(int i)
         {
-            Transform t = GetTransform(i);
-            return t;
+            return GetTransform(i);
         }
 
         Transform IConverter<Transform>.SafeGet(int i)
         {
-            Transform t = GetTransform(i);
-            return t;
+            return GetTransform(i);
         }
 
         bool IVarObjectConverter.Check(int i)
@@ -1107,8 +1000,7 @@ internal static class LuaRgsHelper
 
         object IVarObjectConverter.GetVarObject(int i)
         {
-            object o = GetTransform(i);
-            return o;
+            return GetTransform(i);
         }
     }
 
@@ -1131,8 +1023,7 @@ internal static class LuaRgsHelper
                 RgsError(safe, "Converter : bad function");
                 return null;
             }
-            LuaFunction v = LuaScriptMgr.ToLuaFunction(L, i);
-            return v;
+            return LuaScriptMgr.ToLuaFunction(L, i);
         }
 
         LuaFunction IConverter<LuaFunction>.Get(int i)
@@ -1147,8 +1038,7 @@ internal static class LuaRgsHelper
 
         bool IVarObjectConverter.Check(int i)
         {
-            IntPtr L = LuaToAddonMgr.m_L;
-            LuaTypes t = LuaDLL.lua_type(L, i);
+            LuaTypes t = LuaDLL.lua_type(LuaToAddonMgr.m_L, i);
             return t == LuaTypes.LUA_TFUNCTION;
         }
 
@@ -1280,8 +1170,7 @@ internal static class LuaRgsHelper
 
         bool IVarObjectConverter.Check(int i)
         {
-            IntPtr L = LuaToAddonMgr.m_L;
-            LuaTypes t = LuaDLL.lua_type(L, i);
+            LuaTypes t = LuaDLL.lua_type(LuaToAddonMgr.m_L, i);
             return t == LuaTypes.LUA_TTABLE;
         }
 
@@ -1468,15 +1357,13 @@ internal static class LuaRgsHelper
 
         public RgsModule(string name)
         {
-            var L = LuaToAddonMgr.m_L;
-            this.origTop = LuaDLL.lua_gettop(L);
+            this.origTop = LuaDLL.lua_gettop(LuaToAddonMgr.m_L);
             LuaRgsHelper.PushModule(name);
         }
 
         public void Dispose()
         {
-            var L = LuaToAddonMgr.m_L;
-            LuaDLL.lua_settop(L, origTop);
+            LuaDLL.lua_settop(LuaToAddonMgr.m_L, origTop);
         }
     }
 
@@ -1486,15 +1373,13 @@ internal static class LuaRgsHelper
 
         public RgsObject(string n, Type type = null, Type baseType = null)
         {
-            var L = LuaToAddonMgr.m_L;
-            this.origTop = LuaDLL.lua_gettop(L);
+            this.origTop = LuaDLL.lua_gettop(LuaToAddonMgr.m_L);
             LuaRgsHelper.PushObjectMetatable(n, type, baseType);
         }
 
         public void Dispose()
         {
-            var L = LuaToAddonMgr.m_L;
-            LuaDLL.lua_settop(L, origTop);
+            LuaDLL.lua_settop(LuaToAddonMgr.m_L, origTop);
         }
     }
 
@@ -1838,8 +1723,7 @@ internal static class LuaRgsHelper
 
     public static void PutNil()
     {
-        IntPtr L = LuaToAddonMgr.m_L;
-        LuaDLL.lua_pushnil(L);
+        LuaDLL.lua_pushnil(LuaToAddonMgr.m_L);
     }
 
     /// <summary>
@@ -1923,15 +1807,13 @@ internal static class LuaRgsHelper
 
     public static bool IsTable(int idx)
     {
-        IntPtr L = LuaToAddonMgr.m_L;
-        LuaTypes lt = LuaDLL.lua_type(L, idx);
+        LuaTypes lt = LuaDLL.lua_type(LuaToAddonMgr.m_L, idx);
         return lt == LuaTypes.LUA_TTABLE;
     }
 
     public static bool IsNil(int idx)
     {
-        IntPtr L = LuaToAddonMgr.m_L;
-        LuaTypes lt = LuaDLL.lua_type(L, idx);
+        LuaTypes lt = LuaDLL.lua_type(LuaToAddonMgr.m_L, idx);
         return lt == LuaTypes.LUA_TNIL;
     }
 
@@ -2373,8 +2255,7 @@ internal static class LuaRgsHelper
 
     public static RgsModule RgsM(string name)
     {
-        RgsModule rt = new RgsModule(name);
-        return rt;
+        return new RgsModule(name);
     }
 
     /// <summary>
@@ -2424,16 +2305,14 @@ internal static class LuaRgsHelper
 
     public static RgsObject RgsClass<T>(string name) where T : class
     {
-        RgsObject t = new RgsObject(name, typeof(T));
-        return t;
+        return new RgsObject(name, typeof(T));
     }
 
     public static RgsObject RgsClass<T, B>(string name)
         where T : class, B
         where B : class
     {
-        RgsObject t = new RgsObject(name, typeof(T), typeof(B));
-        return t;
+        return new RgsObject(name, typeof(T), typeof(B));
     }
 
     /// <summary>
