@@ -106,8 +106,7 @@ internal static class LuaRgsHelper
 
     internal static void EventDelegate_Put(List<EventDelegate> x)
     {
-        var d = EventDelegate_Get(x);
-        LuaRgsHelper.Put(d);
+        LuaRgsHelper.Put(EventDelegate_Get(x));
     }
 
     /// <summary>
@@ -251,8 +250,7 @@ internal static class LuaRgsHelper
                 return;
             }
 
-            IVarObjectConverter c = LuaRgsHelper.GetVarConverter(t);
-            c.PutVarObject(v);
+            LuaRgsHelper.GetVarConverter(t).PutVarObject(v);
         }
 
         void IConverter<object>.Put(object v)
@@ -1288,10 +1286,10 @@ internal static class LuaRgsHelper
                             {
                                 return type;
                             }
-                            ProxyType type2 = o as ProxyType;
-                            if (type2 != null)
+                            ProxyType proxyType = o as ProxyType;
+                            if (proxyType != null)
                             {
-                                return type2.UnderlyingSystemType;
+                                return proxyType.UnderlyingSystemType;
                             }
                             RgsError(safe, "need Type, got " + o.GetType().Name);
                         }
@@ -1473,7 +1471,7 @@ internal static class LuaRgsHelper
                 return;
             }
 
-            LuaDLL.lua_pushlightuserdata(L, (IntPtr)(fnIdx));
+            LuaDLL.lua_pushlightuserdata(L, (IntPtr)fnIdx);
             LuaDLL.lua_pushcclosure(L, mCallPtr, 1);
         }
 
@@ -1489,7 +1487,7 @@ internal static class LuaRgsHelper
             // With upCount 2 there are 3 upvalues in total. The marker is pushed and then moved
             // down to the third position from the top, below the two existing values.
             int tupCount = upCount + 1;
-            LuaDLL.lua_pushlightuserdata(L, (IntPtr)(fnIdx));
+            LuaDLL.lua_pushlightuserdata(L, (IntPtr)fnIdx);
             LuaDLL.lua_insert(L, -tupCount);
             LuaDLL.lua_pushcclosure(L, mCallPtr, tupCount);
         }
@@ -1501,8 +1499,7 @@ internal static class LuaRgsHelper
             // light userdata, not a pointer. Slot 0 is never issued, so any value outside
             // 1..mCount means the closure was not made by Make and is rejected before the cache is
             // indexed.
-            int x = LuaDLL.lua_upvalueindex(1);
-            int ri = (int)LuaDLL.lua_touserdata(L, x);
+            int ri = (int)LuaDLL.lua_touserdata(L, LuaDLL.lua_upvalueindex(1));
             if (ri <= 0 || ri > mCount)
             {
                 LuaDLL.luaL_error(L, "SafeCallApi : bad function index " + ri);
@@ -1539,8 +1536,7 @@ internal static class LuaRgsHelper
             }
             catch (Exception e)
             {
-                string ss = "[SafeCall] : exception \n" + e.ToString();
-                LuaDLL.luaL_error(L, ss);
+                LuaDLL.luaL_error(L, "[SafeCall] : exception \n" + e.ToString());
             }
             return 0;
         }
@@ -1643,8 +1639,7 @@ internal static class LuaRgsHelper
     }
     private static void RgsConverter<T, C>() where C : class, new()
     {
-        C c = new C();
-        RgsConverter(typeof(T), c);
+        RgsConverter(typeof(T), new C());
     }
 
     /// <summary>
@@ -1710,14 +1705,12 @@ internal static class LuaRgsHelper
 
     public static T Get<T>(int stackPos)
     {
-        IConverter<T> c = ConvertionX<T>.c;
-        return c.Get(stackPos);
+        return ConvertionX<T>.c.Get(stackPos);
     }
 
     public static int Put<T>(T v)
     {
-        IConverter<T> c = ConvertionX<T>.c;
-        c.Put(v);
+        ConvertionX<T>.c.Put(v);
         return 1;
     }
 
@@ -1801,8 +1794,7 @@ internal static class LuaRgsHelper
 
     public static bool IsType<T>(int idx)
     {
-        IConverter<T> c = ConvertionX<T>.c;
-        return c.Check(idx);
+        return ConvertionX<T>.c.Check(idx);
     }
 
     public static bool IsTable(int idx)
@@ -1827,14 +1819,12 @@ internal static class LuaRgsHelper
         }
 
         Type t = v.GetType();
-        IVarObjectConverter c = GetVarConverter(t);
-        c.PutVarObject(v);
+        GetVarConverter(t).PutVarObject(v);
     }
 
     public static object GetVarObject(int idx, System.Type type)
     {
-        IVarObjectConverter c = GetVarConverter(type);
-        return c.GetVarObject(idx);
+        return GetVarConverter(type).GetVarObject(idx);
     }
 
     public static int PCallCreate(IntPtr L, LuaFunction fn)
@@ -2294,8 +2284,7 @@ internal static class LuaRgsHelper
         LuaToAddonMgr.AddType(type);
 
         ClassTypeF f = new ClassTypeF() { mType = type };
-        LuaCSFunction g = f.Getter;
-        FunctionX("GetClassType", g);
+        FunctionX("GetClassType", f.Getter);
     }
 
     public static void ClassType<C>()
