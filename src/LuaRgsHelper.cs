@@ -106,8 +106,7 @@ internal static class LuaRgsHelper
 
     internal static void EventDelegate_Put(List<EventDelegate> x)
     {
-        var d = EventDelegate_Get(x);
-        LuaRgsHelper.Put(d);
+        LuaRgsHelper.Put(EventDelegate_Get(x));
     }
 
     /// <summary>
@@ -208,17 +207,14 @@ internal static class LuaRgsHelper
 
         T IConverter<T>.SafeGet(int i)
         {
-            IntPtr L = LuaToAddonMgr.m_L;
-            object o = LuaToAddonMgr.mTranslator.getRawNetObject(L, i);
+            object o = LuaToAddonMgr.mTranslator.getRawNetObject(LuaToAddonMgr.m_L, i);
             if (o == null) return default(T);
-            T nt = (T)o;
-            return nt;
+            return (T)o;
         }
 
         bool IVarObjectConverter.Check(int i)
         {
-            IntPtr L = LuaToAddonMgr.m_L;
-            object o = LuaToAddonMgr.mTranslator.getRawNetObject(L, i);
+            object o = LuaToAddonMgr.mTranslator.getRawNetObject(LuaToAddonMgr.m_L, i);
             if (o == null) return false;
             T nt = o is T ? (T)o : default(T);
             return nt != null;
@@ -254,8 +250,7 @@ internal static class LuaRgsHelper
                 return;
             }
 
-            IVarObjectConverter c = LuaRgsHelper.GetVarConverter(t);
-            c.PutVarObject(v);
+            LuaRgsHelper.GetVarConverter(t).PutVarObject(v);
         }
 
         void IConverter<object>.Put(object v)
@@ -265,14 +260,12 @@ internal static class LuaRgsHelper
 
         object IConverter<object>.Get(int i)
         {
-            object o = LuaRgsHelper.GetVarObject(i);
-            return o;
+            return LuaRgsHelper.GetVarObject(i);
         }
 
         object IConverter<object>.SafeGet(int i)
         {
-            object o = LuaRgsHelper.GetVarObject(i);
-            return o;
+            return LuaRgsHelper.GetVarObject(i);
         }
 
         bool IVarObjectConverter.Check(int i)
@@ -287,8 +280,7 @@ internal static class LuaRgsHelper
 
         object IVarObjectConverter.GetVarObject(int i)
         {
-            object o = LuaRgsHelper.GetVarObject(i);
-            return o;
+            return LuaRgsHelper.GetVarObject(i);
         }
     }
 
@@ -296,41 +288,32 @@ internal static class LuaRgsHelper
     {
         void IConverter<bool>.Put(bool v)
         {
-            var L = LuaToAddonMgr.m_L;
-            LuaDLL.lua_pushboolean(L, v);
+            LuaDLL.lua_pushboolean(LuaToAddonMgr.m_L, v);
         }
 
         bool IConverter<bool>.Get(int i)
         {
-            var L = LuaToAddonMgr.m_L;
-            bool v = LuaDLL.lua_toboolean(L, i);
-            return v;
+            return LuaDLL.lua_toboolean(LuaToAddonMgr.m_L, i);
         }
 
         bool IConverter<bool>.SafeGet(int i)
         {
-            var L = LuaToAddonMgr.m_L;
-            bool v = LuaDLL.lua_toboolean(L, i);
-            return v;
+            return LuaDLL.lua_toboolean(LuaToAddonMgr.m_L, i);
         }
 
         bool IVarObjectConverter.Check(int i)
         {
-            var L = LuaToAddonMgr.m_L;
-            bool rt = LuaDLL.lua_isboolean(L, i);
-            return rt;
+            return LuaDLL.lua_isboolean(LuaToAddonMgr.m_L, i);
         }
 
         void IVarObjectConverter.PutVarObject(object v)
         {
-            var L = LuaToAddonMgr.m_L;
-            LuaDLL.lua_pushboolean(L, (bool)v);
+            LuaDLL.lua_pushboolean(LuaToAddonMgr.m_L, (bool)v);
         }
 
         object IVarObjectConverter.GetVarObject(int i)
         {
-            var L = LuaToAddonMgr.m_L;
-            return LuaDLL.lua_toboolean(L, i);
+            return LuaDLL.lua_toboolean(LuaToAddonMgr.m_L, i);
         }
     }
 
@@ -338,42 +321,32 @@ internal static class LuaRgsHelper
     {
         void IConverter<sbyte>.Put(sbyte v)
         {
-            var L = LuaToAddonMgr.m_L;
-            LuaDLL.lua_pushinteger(L, v);
+            LuaDLL.lua_pushinteger(LuaToAddonMgr.m_L, v);
         }
 
         sbyte IConverter<sbyte>.Get(int i)
         {
-            IntPtr L = LuaToAddonMgr.m_L;
-            sbyte v = (sbyte)LuaDLL.lua_tonumber(L, i);
-            return v;
+            return (sbyte)LuaDLL.lua_tonumber(LuaToAddonMgr.m_L, i);
         }
 
         sbyte IConverter<sbyte>.SafeGet(int i)
         {
-            IntPtr L = LuaToAddonMgr.m_L;
-            sbyte v = (sbyte)LuaDLL.lua_tonumber(L, i);
-            return v;
+            return (sbyte)LuaDLL.lua_tonumber(LuaToAddonMgr.m_L, i);
         }
 
         bool IVarObjectConverter.Check(int i)
         {
-            IntPtr L = LuaToAddonMgr.m_L;
-            bool rt = LuaDLL.lua_isnumber(L, i);
-            return rt;
+            return LuaDLL.lua_isnumber(LuaToAddonMgr.m_L, i);
         }
 
         void IVarObjectConverter.PutVarObject(object v)
         {
-            IntPtr L = LuaToAddonMgr.m_L;
-            LuaDLL.lua_pushinteger(L, (sbyte)v);
+            LuaDLL.lua_pushinteger(LuaToAddonMgr.m_L, (sbyte)v);
         }
 
         object IVarObjectConverter.GetVarObject(int i)
         {
-            IntPtr L = LuaToAddonMgr.m_L;
-            sbyte v = (sbyte)LuaDLL.lua_tonumber(L, i);
-            return v;
+            return (sbyte)LuaDLL.lua_tonumber(LuaToAddonMgr.m_L, i);
         }
     }
 
@@ -390,40 +363,32 @@ internal static class LuaRgsHelper
 
         void IConverter<byte>.Put(byte v)
         {
-            var L = LuaToAddonMgr.m_L;
-            LuaDLL.lua_pushinteger(L, v);
+            LuaDLL.lua_pushinteger(LuaToAddonMgr.m_L, v);
         }
 
         byte IConverter<byte>.Get(int i)
         {
-            byte v = GetValue(i);
-            return v;
+            return GetValue(i);
         }
 
         byte IConverter<byte>.SafeGet(int i)
         {
-            byte v = GetValue(i);
-            return v;
+            return GetValue(i);
         }
 
         bool IVarObjectConverter.Check(int i)
         {
-            var L = LuaToAddonMgr.m_L;
-            bool rt = LuaDLL.lua_isnumber(L, i);
-            return rt;
+            return LuaDLL.lua_isnumber(LuaToAddonMgr.m_L, i);
         }
 
         void IVarObjectConverter.PutVarObject(object v)
         {
-            var L = LuaToAddonMgr.m_L;
-            LuaDLL.lua_pushinteger(L, (byte)v);
+            LuaDLL.lua_pushinteger(LuaToAddonMgr.m_L, (byte)v);
         }
 
         object IVarObjectConverter.GetVarObject(int i)
         {
-            var L = LuaToAddonMgr.m_L;
-            byte v = (byte)LuaDLL.lua_tonumber(L, i);
-            return v;
+            return (byte)LuaDLL.lua_tonumber(LuaToAddonMgr.m_L, i);
         }
     }
 
@@ -431,42 +396,32 @@ internal static class LuaRgsHelper
     {
         void IConverter<short>.Put(short v)
         {
-            var L = LuaToAddonMgr.m_L;
-            LuaDLL.lua_pushinteger(L, v);
+            LuaDLL.lua_pushinteger(LuaToAddonMgr.m_L, v);
         }
 
         short IConverter<short>.Get(int i)
         {
-            var L = LuaToAddonMgr.m_L;
-            short v = (short)LuaDLL.lua_tonumber(L, i);
-            return v;
+            return (short)LuaDLL.lua_tonumber(LuaToAddonMgr.m_L, i);
         }
 
         short IConverter<short>.SafeGet(int i)
         {
-            var L = LuaToAddonMgr.m_L;
-            short v = (short)LuaDLL.lua_tonumber(L, i);
-            return v;
+            return (short)LuaDLL.lua_tonumber(LuaToAddonMgr.m_L, i);
         }
 
         bool IVarObjectConverter.Check(int i)
         {
-            var L = LuaToAddonMgr.m_L;
-            bool rt = LuaDLL.lua_isnumber(L, i);
-            return rt;
+            return LuaDLL.lua_isnumber(LuaToAddonMgr.m_L, i);
         }
 
         void IVarObjectConverter.PutVarObject(object v)
         {
-            var L = LuaToAddonMgr.m_L;
-            LuaDLL.lua_pushinteger(L, (short)v);
+            LuaDLL.lua_pushinteger(LuaToAddonMgr.m_L, (short)v);
         }
 
         object IVarObjectConverter.GetVarObject(int i)
         {
-            var L = LuaToAddonMgr.m_L;
-            short v = (short)LuaDLL.lua_tonumber(L, i);
-            return v;
+            return (short)LuaDLL.lua_tonumber(LuaToAddonMgr.m_L, i);
         }
     }
 
@@ -481,40 +436,32 @@ internal static class LuaRgsHelper
 
         void IConverter<ushort>.Put(ushort v)
         {
-            var L = LuaToAddonMgr.m_L;
-            LuaDLL.lua_pushinteger(L, v);
+            LuaDLL.lua_pushinteger(LuaToAddonMgr.m_L, v);
         }
 
         ushort IConverter<ushort>.Get(int i)
         {
-            ushort v = GetValue(i);
-            return v;
+            return GetValue(i);
         }
 
         ushort IConverter<ushort>.SafeGet(int i)
         {
-            ushort v = GetValue(i);
-            return v;
+            return GetValue(i);
         }
 
         bool IVarObjectConverter.Check(int i)
         {
-            var L = LuaToAddonMgr.m_L;
-            bool rt = LuaDLL.lua_isnumber(L, i);
-            return rt;
+            return LuaDLL.lua_isnumber(LuaToAddonMgr.m_L, i);
         }
 
         void IVarObjectConverter.PutVarObject(object v)
         {
-            var L = LuaToAddonMgr.m_L;
-            LuaDLL.lua_pushinteger(L, (ushort)v);
+            LuaDLL.lua_pushinteger(LuaToAddonMgr.m_L, (ushort)v);
         }
 
         object IVarObjectConverter.GetVarObject(int i)
         {
-            var L = LuaToAddonMgr.m_L;
-            ushort v = (ushort)LuaDLL.lua_tonumber(L, i);
-            return v;
+            return (ushort)LuaDLL.lua_tonumber(LuaToAddonMgr.m_L, i);
         }
     }
 
@@ -522,42 +469,32 @@ internal static class LuaRgsHelper
     {
         void IConverter<int>.Put(int v)
         {
-            var L = LuaToAddonMgr.m_L;
-            LuaDLL.lua_pushinteger(L, v);
+            LuaDLL.lua_pushinteger(LuaToAddonMgr.m_L, v);
         }
 
         int IConverter<int>.Get(int i)
         {
-            IntPtr L = LuaToAddonMgr.m_L;
-            int v = (int)LuaDLL.lua_tonumber(L, i);
-            return v;
+            return (int)LuaDLL.lua_tonumber(LuaToAddonMgr.m_L, i);
         }
 
         int IConverter<int>.SafeGet(int i)
         {
-            IntPtr L = LuaToAddonMgr.m_L;
-            int v = (int)LuaDLL.lua_tonumber(L, i);
-            return v;
+            return (int)LuaDLL.lua_tonumber(LuaToAddonMgr.m_L, i);
         }
 
         bool IVarObjectConverter.Check(int i)
         {
-            IntPtr L = LuaToAddonMgr.m_L;
-            bool rt = LuaDLL.lua_isnumber(L, i);
-            return rt;
+            return LuaDLL.lua_isnumber(LuaToAddonMgr.m_L, i);
         }
 
         void IVarObjectConverter.PutVarObject(object v)
         {
-            IntPtr L = LuaToAddonMgr.m_L;
-            LuaDLL.lua_pushinteger(L, (int)v);
+            LuaDLL.lua_pushinteger(LuaToAddonMgr.m_L, (int)v);
         }
 
         object IVarObjectConverter.GetVarObject(int i)
         {
-            IntPtr L = LuaToAddonMgr.m_L;
-            int v = (int)LuaDLL.lua_tonumber(L, i);
-            return v;
+            return (int)LuaDLL.lua_tonumber(LuaToAddonMgr.m_L, i);
         }
     }
 
@@ -573,41 +510,33 @@ internal static class LuaRgsHelper
 
         void IConverter<uint>.Put(uint v)
         {
-            var L = LuaToAddonMgr.m_L;
             // uint goes out as a double. Every uint value is exact in a double.
-            LuaDLL.lua_pushnumber(L, v);
+            LuaDLL.lua_pushnumber(LuaToAddonMgr.m_L, v);
         }
 
         uint IConverter<uint>.Get(int i)
         {
-            uint v = GetValue(i);
-            return v;
+            return GetValue(i);
         }
 
         uint IConverter<uint>.SafeGet(int i)
         {
-            uint v = GetValue(i);
-            return v;
+            return GetValue(i);
         }
 
         bool IVarObjectConverter.Check(int i)
         {
-            var L = LuaToAddonMgr.m_L;
-            bool rt = LuaDLL.lua_isnumber(L, i);
-            return rt;
+            return LuaDLL.lua_isnumber(LuaToAddonMgr.m_L, i);
         }
 
         void IVarObjectConverter.PutVarObject(object v)
         {
-            var L = LuaToAddonMgr.m_L;
-            LuaDLL.lua_pushnumber(L, (uint)v);
+            LuaDLL.lua_pushnumber(LuaToAddonMgr.m_L, (uint)v);
         }
 
         object IVarObjectConverter.GetVarObject(int i)
         {
-            var L = LuaToAddonMgr.m_L;
-            uint v = (uint)LuaDLL.lua_tonumber(L, i);
-            return v;
+            return (uint)LuaDLL.lua_tonumber(LuaToAddonMgr.m_L, i);
         }
     }
 
@@ -623,14 +552,12 @@ internal static class LuaRgsHelper
 
         long IConverter<long>.Get(int i)
         {
-            long v = (long)GetULong(i);
-            return v;
+            return (long)GetULong(i);
         }
 
         long IConverter<long>.SafeGet(int i)
         {
-            long v = (long)GetULong(i);
-            return v;
+            return (long)GetULong(i);
         }
 
         /// <summary>
@@ -654,8 +581,7 @@ internal static class LuaRgsHelper
 
         object IVarObjectConverter.GetVarObject(int i)
         {
-            long v = (long)GetULong(i);
-            return v;
+            return (long)GetULong(i);
         }
     }
 
@@ -668,14 +594,12 @@ internal static class LuaRgsHelper
 
         ulong IConverter<ulong>.Get(int i)
         {
-            ulong v = GetULong(i);
-            return v;
+            return GetULong(i);
         }
 
         ulong IConverter<ulong>.SafeGet(int i)
         {
-            ulong v = GetULong(i);
-            return v;
+            return GetULong(i);
         }
 
         bool IVarObjectConverter.Check(int i)
@@ -695,8 +619,7 @@ internal static class LuaRgsHelper
 
         object IVarObjectConverter.GetVarObject(int i)
         {
-            ulong v = GetULong(i);
-            return v;
+            return GetULong(i);
         }
     }
 
@@ -704,42 +627,32 @@ internal static class LuaRgsHelper
     {
         void IConverter<float>.Put(float v)
         {
-            var L = LuaToAddonMgr.m_L;
-            LuaDLL.lua_pushnumber(L, v);
+            LuaDLL.lua_pushnumber(LuaToAddonMgr.m_L, v);
         }
 
         float IConverter<float>.Get(int i)
         {
-            var L = LuaToAddonMgr.m_L;
-            float v = (float)LuaDLL.lua_tonumber(L, i);
-            return v;
+            return (float)LuaDLL.lua_tonumber(LuaToAddonMgr.m_L, i);
         }
 
         float IConverter<float>.SafeGet(int i)
         {
-            var L = LuaToAddonMgr.m_L;
-            float v = (float)LuaDLL.lua_tonumber(L, i);
-            return v;
+            return (float)LuaDLL.lua_tonumber(LuaToAddonMgr.m_L, i);
         }
 
         bool IVarObjectConverter.Check(int i)
         {
-            var L = LuaToAddonMgr.m_L;
-            bool rt = LuaDLL.lua_isnumber(L, i);
-            return rt;
+            return LuaDLL.lua_isnumber(LuaToAddonMgr.m_L, i);
         }
 
         void IVarObjectConverter.PutVarObject(object v)
         {
-            var L = LuaToAddonMgr.m_L;
-            LuaDLL.lua_pushnumber(L, (float)v);
+            LuaDLL.lua_pushnumber(LuaToAddonMgr.m_L, (float)v);
         }
 
         object IVarObjectConverter.GetVarObject(int i)
         {
-            var L = LuaToAddonMgr.m_L;
-            float v = (float)LuaDLL.lua_tonumber(L, i);
-            return v;
+            return (float)LuaDLL.lua_tonumber(LuaToAddonMgr.m_L, i);
         }
     }
 
@@ -747,42 +660,32 @@ internal static class LuaRgsHelper
     {
         void IConverter<double>.Put(double v)
         {
-            var L = LuaToAddonMgr.m_L;
-            LuaDLL.lua_pushnumber(L, v);
+            LuaDLL.lua_pushnumber(LuaToAddonMgr.m_L, v);
         }
 
         double IConverter<double>.Get(int i)
         {
-            var L = LuaToAddonMgr.m_L;
-            double v = LuaDLL.lua_tonumber(L, i);
-            return v;
+            return LuaDLL.lua_tonumber(LuaToAddonMgr.m_L, i);
         }
 
         double IConverter<double>.SafeGet(int i)
         {
-            var L = LuaToAddonMgr.m_L;
-            double v = LuaDLL.lua_tonumber(L, i);
-            return v;
+            return LuaDLL.lua_tonumber(LuaToAddonMgr.m_L, i);
         }
 
         bool IVarObjectConverter.Check(int i)
         {
-            var L = LuaToAddonMgr.m_L;
-            bool rt = LuaDLL.lua_isnumber(L, i);
-            return rt;
+            return LuaDLL.lua_isnumber(LuaToAddonMgr.m_L, i);
         }
 
         void IVarObjectConverter.PutVarObject(object v)
         {
-            var L = LuaToAddonMgr.m_L;
-            LuaDLL.lua_pushnumber(L, (double)v);
+            LuaDLL.lua_pushnumber(LuaToAddonMgr.m_L, (double)v);
         }
 
         object IVarObjectConverter.GetVarObject(int i)
         {
-            var L = LuaToAddonMgr.m_L;
-            double v = LuaDLL.lua_tonumber(L, i);
-            return v;
+            return LuaDLL.lua_tonumber(LuaToAddonMgr.m_L, i);
         }
     }
 
@@ -792,26 +695,22 @@ internal static class LuaRgsHelper
     {
         void IConverter<string>.Put(string v)
         {
-            var L = LuaToAddonMgr.m_L;
-            LuaDLL.lua_pushstring(L, v);
+            LuaDLL.lua_pushstring(LuaToAddonMgr.m_L, v);
         }
 
         string IConverter<string>.Get(int i)
         {
-            string v = LuaDLL.lua_tostring(LuaToAddonMgr.m_L, i);
-            return v;
+            return LuaDLL.lua_tostring(LuaToAddonMgr.m_L, i);
         }
 
         string IConverter<string>.SafeGet(int i)
         {
-            string v = LuaDLL.lua_tostring(LuaToAddonMgr.m_L, i);
-            return v;
+            return LuaDLL.lua_tostring(LuaToAddonMgr.m_L, i);
         }
 
         bool IVarObjectConverter.Check(int i)
         {
-            bool rt = LuaDLL.lua_isstring(LuaToAddonMgr.m_L, i);
-            return rt;
+            return LuaDLL.lua_isstring(LuaToAddonMgr.m_L, i);
         }
 
         void IVarObjectConverter.PutVarObject(object v)
@@ -1004,14 +903,12 @@ internal static class LuaRgsHelper
 
         T IConverter<T>.Get(int i)
         {
-            T t = GetComponent<T>(i);
-            return t;
+            return GetComponent<T>(i);
         }
 
         T IConverter<T>.SafeGet(int i)
         {
-            T t = GetComponent<T>(i);
-            return t;
+            return GetComponent<T>(i);
         }
 
         bool IVarObjectConverter.Check(int i)
@@ -1029,8 +926,7 @@ internal static class LuaRgsHelper
 
         object IVarObjectConverter.GetVarObject(int i)
         {
-            object o = GetComponent<T>(i);
-            return o;
+            return GetComponent<T>(i);
         }
     }
 
@@ -1043,14 +939,12 @@ internal static class LuaRgsHelper
 
         GameObject IConverter<GameObject>.Get(int i)
         {
-            GameObject o = GetGameObject(i);
-            return o;
+            return GetGameObject(i);
         }
 
         GameObject IConverter<GameObject>.SafeGet(int i)
         {
-            GameObject o = GetGameObject(i);
-            return o;
+            return GetGameObject(i);
         }
 
         bool IVarObjectConverter.Check(int i)
@@ -1068,8 +962,7 @@ internal static class LuaRgsHelper
 
         object IVarObjectConverter.GetVarObject(int i)
         {
-            object o = GetGameObject(i);
-            return o;
+            return GetGameObject(i);
         }
     }
 
@@ -1082,14 +975,12 @@ internal static class LuaRgsHelper
 
         Transform IConverter<Transform>.Get(int i)
         {
-            Transform t = GetTransform(i);
-            return t;
+            return GetTransform(i);
         }
 
         Transform IConverter<Transform>.SafeGet(int i)
         {
-            Transform t = GetTransform(i);
-            return t;
+            return GetTransform(i);
         }
 
         bool IVarObjectConverter.Check(int i)
@@ -1107,8 +998,7 @@ internal static class LuaRgsHelper
 
         object IVarObjectConverter.GetVarObject(int i)
         {
-            object o = GetTransform(i);
-            return o;
+            return GetTransform(i);
         }
     }
 
@@ -1131,8 +1021,7 @@ internal static class LuaRgsHelper
                 RgsError(safe, "Converter : bad function");
                 return null;
             }
-            LuaFunction v = LuaScriptMgr.ToLuaFunction(L, i);
-            return v;
+            return LuaScriptMgr.ToLuaFunction(L, i);
         }
 
         LuaFunction IConverter<LuaFunction>.Get(int i)
@@ -1147,8 +1036,7 @@ internal static class LuaRgsHelper
 
         bool IVarObjectConverter.Check(int i)
         {
-            IntPtr L = LuaToAddonMgr.m_L;
-            LuaTypes t = LuaDLL.lua_type(L, i);
+            LuaTypes t = LuaDLL.lua_type(LuaToAddonMgr.m_L, i);
             return t == LuaTypes.LUA_TFUNCTION;
         }
 
@@ -1280,8 +1168,7 @@ internal static class LuaRgsHelper
 
         bool IVarObjectConverter.Check(int i)
         {
-            IntPtr L = LuaToAddonMgr.m_L;
-            LuaTypes t = LuaDLL.lua_type(L, i);
+            LuaTypes t = LuaDLL.lua_type(LuaToAddonMgr.m_L, i);
             return t == LuaTypes.LUA_TTABLE;
         }
 
@@ -1399,10 +1286,10 @@ internal static class LuaRgsHelper
                             {
                                 return type;
                             }
-                            ProxyType type2 = o as ProxyType;
-                            if (type2 != null)
+                            ProxyType proxyType = o as ProxyType;
+                            if (proxyType != null)
                             {
-                                return type2.UnderlyingSystemType;
+                                return proxyType.UnderlyingSystemType;
                             }
                             RgsError(safe, "need Type, got " + o.GetType().Name);
                         }
@@ -1468,15 +1355,13 @@ internal static class LuaRgsHelper
 
         public RgsModule(string name)
         {
-            var L = LuaToAddonMgr.m_L;
-            this.origTop = LuaDLL.lua_gettop(L);
+            this.origTop = LuaDLL.lua_gettop(LuaToAddonMgr.m_L);
             LuaRgsHelper.PushModule(name);
         }
 
         public void Dispose()
         {
-            var L = LuaToAddonMgr.m_L;
-            LuaDLL.lua_settop(L, origTop);
+            LuaDLL.lua_settop(LuaToAddonMgr.m_L, origTop);
         }
     }
 
@@ -1486,15 +1371,13 @@ internal static class LuaRgsHelper
 
         public RgsObject(string n, Type type = null, Type baseType = null)
         {
-            var L = LuaToAddonMgr.m_L;
-            this.origTop = LuaDLL.lua_gettop(L);
+            this.origTop = LuaDLL.lua_gettop(LuaToAddonMgr.m_L);
             LuaRgsHelper.PushObjectMetatable(n, type, baseType);
         }
 
         public void Dispose()
         {
-            var L = LuaToAddonMgr.m_L;
-            LuaDLL.lua_settop(L, origTop);
+            LuaDLL.lua_settop(LuaToAddonMgr.m_L, origTop);
         }
     }
 
@@ -1588,7 +1471,7 @@ internal static class LuaRgsHelper
                 return;
             }
 
-            LuaDLL.lua_pushlightuserdata(L, (IntPtr)(fnIdx));
+            LuaDLL.lua_pushlightuserdata(L, (IntPtr)fnIdx);
             LuaDLL.lua_pushcclosure(L, mCallPtr, 1);
         }
 
@@ -1604,7 +1487,7 @@ internal static class LuaRgsHelper
             // With upCount 2 there are 3 upvalues in total. The marker is pushed and then moved
             // down to the third position from the top, below the two existing values.
             int tupCount = upCount + 1;
-            LuaDLL.lua_pushlightuserdata(L, (IntPtr)(fnIdx));
+            LuaDLL.lua_pushlightuserdata(L, (IntPtr)fnIdx);
             LuaDLL.lua_insert(L, -tupCount);
             LuaDLL.lua_pushcclosure(L, mCallPtr, tupCount);
         }
@@ -1616,8 +1499,7 @@ internal static class LuaRgsHelper
             // light userdata, not a pointer. Slot 0 is never issued, so any value outside
             // 1..mCount means the closure was not made by Make and is rejected before the cache is
             // indexed.
-            int x = LuaDLL.lua_upvalueindex(1);
-            int ri = (int)LuaDLL.lua_touserdata(L, x);
+            int ri = (int)LuaDLL.lua_touserdata(L, LuaDLL.lua_upvalueindex(1));
             if (ri <= 0 || ri > mCount)
             {
                 LuaDLL.luaL_error(L, "SafeCallApi : bad function index " + ri);
@@ -1654,8 +1536,7 @@ internal static class LuaRgsHelper
             }
             catch (Exception e)
             {
-                string ss = "[SafeCall] : exception \n" + e.ToString();
-                LuaDLL.luaL_error(L, ss);
+                LuaDLL.luaL_error(L, "[SafeCall] : exception \n" + e.ToString());
             }
             return 0;
         }
@@ -1758,8 +1639,7 @@ internal static class LuaRgsHelper
     }
     private static void RgsConverter<T, C>() where C : class, new()
     {
-        C c = new C();
-        RgsConverter(typeof(T), c);
+        RgsConverter(typeof(T), new C());
     }
 
     /// <summary>
@@ -1825,21 +1705,18 @@ internal static class LuaRgsHelper
 
     public static T Get<T>(int stackPos)
     {
-        IConverter<T> c = ConvertionX<T>.c;
-        return c.Get(stackPos);
+        return ConvertionX<T>.c.Get(stackPos);
     }
 
     public static int Put<T>(T v)
     {
-        IConverter<T> c = ConvertionX<T>.c;
-        c.Put(v);
+        ConvertionX<T>.c.Put(v);
         return 1;
     }
 
     public static void PutNil()
     {
-        IntPtr L = LuaToAddonMgr.m_L;
-        LuaDLL.lua_pushnil(L);
+        LuaDLL.lua_pushnil(LuaToAddonMgr.m_L);
     }
 
     /// <summary>
@@ -1917,21 +1794,18 @@ internal static class LuaRgsHelper
 
     public static bool IsType<T>(int idx)
     {
-        IConverter<T> c = ConvertionX<T>.c;
-        return c.Check(idx);
+        return ConvertionX<T>.c.Check(idx);
     }
 
     public static bool IsTable(int idx)
     {
-        IntPtr L = LuaToAddonMgr.m_L;
-        LuaTypes lt = LuaDLL.lua_type(L, idx);
+        LuaTypes lt = LuaDLL.lua_type(LuaToAddonMgr.m_L, idx);
         return lt == LuaTypes.LUA_TTABLE;
     }
 
     public static bool IsNil(int idx)
     {
-        IntPtr L = LuaToAddonMgr.m_L;
-        LuaTypes lt = LuaDLL.lua_type(L, idx);
+        LuaTypes lt = LuaDLL.lua_type(LuaToAddonMgr.m_L, idx);
         return lt == LuaTypes.LUA_TNIL;
     }
 
@@ -1945,14 +1819,12 @@ internal static class LuaRgsHelper
         }
 
         Type t = v.GetType();
-        IVarObjectConverter c = GetVarConverter(t);
-        c.PutVarObject(v);
+        GetVarConverter(t).PutVarObject(v);
     }
 
     public static object GetVarObject(int idx, System.Type type)
     {
-        IVarObjectConverter c = GetVarConverter(type);
-        return c.GetVarObject(idx);
+        return GetVarConverter(type).GetVarObject(idx);
     }
 
     public static int PCallCreate(IntPtr L, LuaFunction fn)
@@ -2373,8 +2245,7 @@ internal static class LuaRgsHelper
 
     public static RgsModule RgsM(string name)
     {
-        RgsModule rt = new RgsModule(name);
-        return rt;
+        return new RgsModule(name);
     }
 
     /// <summary>
@@ -2413,8 +2284,7 @@ internal static class LuaRgsHelper
         LuaToAddonMgr.AddType(type);
 
         ClassTypeF f = new ClassTypeF() { mType = type };
-        LuaCSFunction g = f.Getter;
-        FunctionX("GetClassType", g);
+        FunctionX("GetClassType", f.Getter);
     }
 
     public static void ClassType<C>()
@@ -2424,16 +2294,14 @@ internal static class LuaRgsHelper
 
     public static RgsObject RgsClass<T>(string name) where T : class
     {
-        RgsObject t = new RgsObject(name, typeof(T));
-        return t;
+        return new RgsObject(name, typeof(T));
     }
 
     public static RgsObject RgsClass<T, B>(string name)
         where T : class, B
         where B : class
     {
-        RgsObject t = new RgsObject(name, typeof(T), typeof(B));
-        return t;
+        return new RgsObject(name, typeof(T), typeof(B));
     }
 
     /// <summary>
