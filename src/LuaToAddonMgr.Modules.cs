@@ -34,9 +34,7 @@ public partial class LuaToAddonMgr
 			// must be pushed after them for CallFunction's index arithmetic to hold.
 			if(!CallCheck(this, func)) return;
 
-			int arg = ReadyCall(args);
-			
-			CallFunction(arg, 0);
+			CallFunction(ReadyCall(args), 0);
 		}
 	}
 
@@ -60,7 +58,7 @@ public partial class LuaToAddonMgr
 	public static int m_ref_tostring;
 	public static int m_ref_OnScrollChanged;
 	public static int m_ref_OnData;
-	private static List<int> m_ref_ad;
+	private static List<int> m_refs;
 
 	static void InjectLibToLua()
 	{
@@ -133,7 +131,7 @@ public partial class LuaToAddonMgr
 			mScriptMgr.Start();
 		}
 
-		m_ref_ad = new List<int>(100);
+		m_refs = new List<int>(100);
 
 		var L = m_L;
 		// Builds a metatable whose __index is the global table, so module environments still see
@@ -173,12 +171,11 @@ public partial class LuaToAddonMgr
 		if (mScriptMgr == null) return;
 
 		var L = m_L;
-		for (int i = m_ref_ad.Count, j = 0; j < i; ++j)
+		for (int count = m_refs.Count, i = 0; i < count; ++i)
 		{
-			var r = m_ref_ad[j];
-			LuaDLL.luaL_unref(L, LuaIndexes.LUA_REGISTRYINDEX, r);
+			LuaDLL.luaL_unref(L, LuaIndexes.LUA_REGISTRYINDEX, m_refs[i]);
 		}
-		m_ref_ad = null;
+		m_refs = null;
 
 		mBaseState = null;
 	}
@@ -186,23 +183,21 @@ public partial class LuaToAddonMgr
 	public static void LoadCoreModule()
 	{
 		_isUnload = false;
-		var a = LuaToAddon.LoadModules();
-		mAddons = new Dictionary<string, AddonStruct>(a.Count);
-		for (int i = 0; i < a.Count; ++i) {
-			var meta = a[i];
+		var modules = LuaToAddon.LoadModules();
+		mAddons = new Dictionary<string, AddonStruct>(modules.Count);
+		for (int i = 0; i < modules.Count; ++i) {
+			var meta = modules[i];
 			var m = new AddonStruct {
 				m_Name = meta.m_Name,
 				m_Files = meta.m_Files,
-				m_Ref_Module = -2
+				m_Ref_Module = LuaToAddon.LUA_NOREF
 			};
 			mAddons[meta.m_Name] = m;
 		}
-		var app = GameApp.mInstance;
-		app.gameObject.AddComponent<GlobalTimer>();
+		GameApp.mInstance.gameObject.AddComponent<GlobalTimer>();
 		LuaToLoadAddon.Init();
 
-		var m0 = GetModule(m_L, "lua_core");
-		if (m0 == null)
+		if (GetModule(m_L, "lua_core") == null)
 			FWDebugUtil.LogError("failed load lua_core");
 	}
 
@@ -219,8 +214,8 @@ public partial class LuaToAddonMgr
 		foreach(var kvp in mAddons)
 		{
 			var m = kvp.Value;
-			// -2 marks a module that was never resolved, so no global table was created for it.
-			if(m.m_Ref_Module == -2) continue;
+			// LUA_NOREF marks a module that was never resolved, so no global table was created for it.
+			if(m.m_Ref_Module == LuaToAddon.LUA_NOREF) continue;
 			string [] sep = m.m_Name.Split(mDotSep);
 			if(sep == null || sep.Length == 0) continue;
 			// Only the first path segment is cleared; nested tables go away with their root.
@@ -236,14 +231,14 @@ public partial class LuaToAddonMgr
 	{
 		LuaDLL.lua_pushstring(m_L, v);
 		int r = LuaDLL.luaL_ref(m_L, LuaIndexes.LUA_REGISTRYINDEX);
-		m_ref_ad.Add(r);
+		m_refs.Add(r);
 		return r;
 	}
 
 	public static int GetRefGlobal()
 	{
 		int r = LuaDLL.luaL_ref(m_L, LuaIndexes.LUA_REGISTRYINDEX);
-		m_ref_ad.Add(r);
+		m_refs.Add(r);
 		return r;
 	}
 	
@@ -331,9 +326,8 @@ public partial class LuaToAddonMgr
 			}
 			// Substring(8) needs file to be at least 8 characters or it throws; the result is only
 			// the chunk name shown in error messages.
-			var xf = file.Substring(8) + e;
-			var p = v.bytep;
-			return LoadBuffer(p, v.byteCount, xf);
+			var chunkName = file.Substring(8) + e;
+			return LoadBuffer(v.bytep, v.byteCount, chunkName);
 		}
 	}
 
@@ -341,11 +335,9 @@ public partial class LuaToAddonMgr
 	{
 		// A trailing ".lua" is stripped ignoring case, then dots turn into folders: "ui.main.lua"
 		// becomes "lua/ulua/ui/main".
-		var last1 = name.ToLower();
-		if(last1.EndsWith(".lua"))
+		if(name.ToLower().EndsWith(".lua"))
 		{
-			int last2 = name.LastIndexOf('.');
-			name = name.Substring(0, last2);
+			name = name.Substring(0, name.LastIndexOf('.'));
 		}
 		name = name.Replace('.', '/');
 		var path = "lua/ulua/" + name;
@@ -364,8 +356,7 @@ public partial class LuaToAddonMgr
 		for(int i = 0, j = m.m_Files.Length; i < j; ++i)
 		{
 			string f = m.m_Files[i];
-			var ok = LoadRawFile(f, ".bytes");
-			if(!ok)
+			if(!LoadRawFile(f, ".bytes"))
 			{
 				FWDebugUtil.LogError("[LuaToAdodnMgr] failed load file {0} in module {1}", f, m.m_Name);
 				++ec;
@@ -402,8 +393,7 @@ public partial class LuaToAddonMgr
 	{
 		var L = m_L;
 		LuaDLL.lua_rawget(L, -2);
-		var dt = LuaDLL.lua_type(L, -1);
-		if(dt != LuaTypes.LUA_TFUNCTION)
+		if(LuaDLL.lua_type(L, -1) != LuaTypes.LUA_TFUNCTION)
 		{
 			LuaDLL.lua_pop(L, 2);
 			return false;
@@ -420,8 +410,7 @@ public partial class LuaToAddonMgr
 		if(m.m_Ref_Module < 0) return false;
 		LuaDLL.lua_rawgeti(L, LuaIndexes.LUA_REGISTRYINDEX, m.m_Ref_Module);
 		LuaDLL.lua_rawgeti(L, LuaIndexes.LUA_REGISTRYINDEX, ref_name);
-		var fok = CallCheck();
-		return fok;
+		return CallCheck();
 	}
 
 	static bool CallCheck(AddonStruct m, string name)
@@ -466,8 +455,7 @@ public partial class LuaToAddonMgr
 			for(int i = 0; i < arg; i++)
 				LuaScriptMgr.PushVarObject(L, args[i]);
 		}
-		var rok = CallFunction(arg, ret);
-		return rok;
+		return CallFunction(arg, ret);
 	}
 
 	public static void Call(string mod, string fn, params object[] args)
@@ -481,8 +469,7 @@ public partial class LuaToAddonMgr
 		var L = m_L;
 		LuaDLL.lua_pushvalue(L, LuaIndexes.LUA_GLOBALSINDEX);
 		LuaDLL.lua_rawgeti(L, LuaIndexes.LUA_REGISTRYINDEX, ref_name);
-		var fok = CallCheck();
-		return fok;
+		return CallCheck();
 	}
 
 	public static bool CallFunction(int arg, int ret)
