@@ -603,46 +603,44 @@ public partial class LuaToAddonMgr
 	public static Type GetType(string name)
 	{
 		Type t = null;
-		if(mDummyTypes.TryGetValue(name, out t))
+		if(mTypeCache.TryGetValue(name, out t))
 			return t;
 		t = Type.GetType(name);
 		if(t == null) {
 			t = mTranslator.FindType(name);
 		}
 		// Failed lookups are cached as null too, so a missing name is looked up only once.
-		mDummyTypes[name] = t;
+		mTypeCache[name] = t;
 		return t;
 	}
 
-	public static Dictionary<string,Type> mDummyTypes = MakeTypes();
+	public static Dictionary<string,Type> mTypeCache = MakeTypes();
 	private static Dictionary<string, Type> MakeTypes()
 	{
-		var list0 = new Type[]{
+		var types = new Type[]{
 			typeof(MeshRenderer),
 			typeof(BoxCollider),
 			typeof(Collider)
 		};
 		var r = new Dictionary<string, Type>(100);
-		for(int i = 0; i < list0.Length; ++i)
+		for(int i = 0; i < types.Length; ++i)
 		{
-			var ct = list0[i];
-			string fn = GetTypeName(ct);
-			r[fn] = ct;
+			var type = types[i];
+			r[GetTypeName(type)] = type;
 		}
 		return r;
 	}
 	static string GetTypeName(Type type)
 	{
 		string n = type.Name;
-		string nn = type.Namespace;
-		if(nn != null && nn.Length > 0)
-			n = nn + "." + n;
+		string ns = type.Namespace;
+		if(ns != null && ns.Length > 0)
+			n = ns + "." + n;
 		return n;
 	}
 	public static void AddType(Type type)
 	{
-		string n = GetTypeName(type);
-		mDummyTypes[n] = type;
+		mTypeCache[GetTypeName(type)] = type;
 	}
 
 	internal class Weak
@@ -658,19 +656,18 @@ public partial class LuaToAddonMgr
 				return;
 			}
 			var translator = mTranslator;
-			var udata = translator.weakTableRef;
+			var weakTableRef = translator.weakTableRef;
 			int index = -1;
 			// Reuses the userdata already made for this object if the weak table still holds it;
 			// otherwise the stale slot is freed and a new one is made.
-			bool found = translator.objectsBackMap.TryGetValue(o, out index);
-			if (found)
+			if (translator.objectsBackMap.TryGetValue(o, out index))
 			{
-				if (LuaDLL.tolua_pushudata(L, udata, index))
+				if (LuaDLL.tolua_pushudata(L, weakTableRef, index))
 					return;
 				translator.collectObject(index);
 			}
 			index = translator.addObject(o, false);
-			LuaDLL.tolua_pushnewudata(L, metaRef, udata, index);
+			LuaDLL.tolua_pushnewudata(L, metaRef, weakTableRef, index);
 		}
 
 		public static T CreateTypeInfo<T>(Type t)
@@ -702,21 +699,21 @@ public partial class LuaToAddonMgr
 		private static int GetMetatable(Type t)
 		{
 			var L = m_L;
-			var xn = t.AssemblyQualifiedName;
+			var typeName = t.AssemblyQualifiedName;
 			// Metatables are keyed by the assembly-qualified type name and built once; every call
 			// adds a new registry ref to the same table.
-			LuaDLL.luaL_getmetatable(L, xn);
+			LuaDLL.luaL_getmetatable(L, typeName);
 			if (LuaDLL.lua_isnil(L, -1))
 			{
 				LuaDLL.lua_settop(L, -2);
-				LuaDLL.luaL_newmetatable(L, xn);
+				LuaDLL.luaL_newmetatable(L, typeName);
 
 				LuaDLL.lua_pushstring(L, "cache");
 				LuaDLL.lua_newtable(L);
 				LuaDLL.lua_rawset(L, -3);
 
 				LuaDLL.lua_pushlightuserdata(L, LuaDLL.luanet_gettag());
-				LuaDLL.lua_pushnumber(L, (Double)1);
+				LuaDLL.lua_pushnumber(L, 1);
 				LuaDLL.lua_rawset(L, -3);
 
 				LuaDLL.lua_pushstring(L, "__index");
@@ -736,8 +733,7 @@ public partial class LuaToAddonMgr
 				LuaDLL.lua_pushstdcallcfunction(L, mTranslator.metaFunctions.newindexFunction);
 				LuaDLL.lua_rawset(L, -3);
 			}
-			int r = LuaDLL.luaL_ref(L, LuaIndexes.LUA_REGISTRYINDEX);
-			return r;
+			return LuaDLL.luaL_ref(L, LuaIndexes.LUA_REGISTRYINDEX);
 		}
 
 		private static TypeInfo GetTypeInfo(object o)
@@ -772,7 +768,7 @@ public partial class LuaToAddonMgr
 
 		public abstract class TypeInfo
 		{
-			public int meta = -2;
+			public int meta = LuaIndexes.LUA_NOREF;
 			public Type classType;
 			public abstract void Put(object obj);
 			public abstract TypeInfo New(Type t);
@@ -873,11 +869,10 @@ public partial class LuaToAddonMgr
 		public static void RefObject_Push(object obj, ref int luaRef, int meta)
 		{
 			var L = m_L;
-			int tt = luaRef;
-			// -2 means not created yet; otherwise the cached userdata is pushed, so the same
+			// LUA_NOREF means not created yet; otherwise the cached userdata is pushed, so the same
 			// object keeps one identity in Lua.
-			if (tt != -2) {
-				LuaDLL.lua_rawgeti(L, LuaIndexes.LUA_REGISTRYINDEX, tt);
+			if (luaRef != LuaIndexes.LUA_NOREF) {
+				LuaDLL.lua_rawgeti(L, LuaIndexes.LUA_REGISTRYINDEX, luaRef);
 				return;
 			}
 			int index = mTranslator.addObject(obj, true);
@@ -906,16 +901,16 @@ public partial class LuaToAddonMgr
 		public static void CopyMetatable(Type t, Type s)
 		{
 			var L = m_L;
-			var xn = t.AssemblyQualifiedName;
+			var typeName = t.AssemblyQualifiedName;
 
-			LuaDLL.luaL_getmetatable(L, xn);
+			LuaDLL.luaL_getmetatable(L, typeName);
 			if(!LuaDLL.lua_isnil(L, -1))
 			{
 				LuaDLL.lua_pop(L, 1);
 				return;
 			}
 			LuaDLL.lua_pop(L, 1);
-			LuaDLL.luaL_newmetatable(L, xn);
+			LuaDLL.luaL_newmetatable(L, typeName);
 			var ts = LuaDLL.lua_gettop(L);
 			LuaDLL.luaL_getmetatable(L, s.AssemblyQualifiedName);
 			var ti = ts + 1;
