@@ -29,8 +29,7 @@ public class LuaToAddon
 
 	private static string getstr(string filePath)
 	{
-		string s1 = Waste.AssetBundleManager.ABLoadText(filePath, ".json");
-		return s1;
+		return Waste.AssetBundleManager.ABLoadText(filePath, ".json");
 	}
 
 	/// <summary>
@@ -40,14 +39,14 @@ public class LuaToAddon
 	/// </summary>
 	private static bool LoadModule(List<AddonMetaData> modules, Dictionary<string, AddonMetaData> dict, string path)
 	{
-		var s1 = getstr(path);
-		if (s1 == null)
+		var json = getstr(path);
+		if (json == null)
 			return false;
 
 		JSONNode jo = null;
 		try
 		{
-			jo = JSON.Parse(s1);
+			jo = JSON.Parse(json);
 		}
 		catch (System.Exception e)
 		{

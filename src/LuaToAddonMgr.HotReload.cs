@@ -69,9 +69,9 @@ class LuaToLoadAddon
 			LuaToAddonMgr.AddonStruct addonInfo = addon.Value;
 			AddonTOC info = new AddonTOC();
 			info.addon = addonInfo;
-            int len2 = addonInfo.m_Files.Length;
-			string[][] files = new string[len2][];
-            for (int jj = 0; jj < len2; jj++)
+            int fileCount = addonInfo.m_Files.Length;
+			string[][] files = new string[fileCount][];
+            for (int jj = 0; jj < fileCount; jj++)
 			{
 				lst.Clear();
                 if (Waste.AssetBundleUri.m_exists_res)
@@ -225,8 +225,7 @@ class LuaToLoadAddon
 		for (int ii = 0; ii < mods.Count; ii++)
 		{
 			var m = mods[ii];
-			var a1 = ref_addons.X_TryGetValue(m.m_Name);
-			if (a1 == null) // if not exists, create
+			if (ref_addons.X_TryGetValue(m.m_Name) == null) // if not exists, create
 			{
 				var addon = new LuaToAddonMgr.AddonStruct
 				{
