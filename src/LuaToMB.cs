@@ -119,7 +119,7 @@ unsafe partial class LuaToMB
             }
             // Subtracting as unsigned turns every byte below '0' into a huge value, so one compare
             // rejects both sides of the digit range.
-            uint d = (uint)((uint)ch - (uint)'0');
+            uint d = (uint)ch - '0';
             if (d > '9' - '0')
                 break;
             v = v * 10 + d;
@@ -147,7 +147,7 @@ unsafe partial class LuaToMB
                 ++i;
                 continue;
             }
-            uint d = (uint)((uint)ch - (uint)'0');
+            uint d = (uint)ch - '0';
             if (d > '9' - '0')
                 break;
             v = v * 10 + d;
@@ -388,8 +388,7 @@ unsafe partial class LuaToMB
     [MonoPInvokeCallback(typeof(LuaCSFunction))]
     public static int MBArray_SetZeroIndex(intptr_t L)
     {
-        bool flag = LC.lua_toboolean(L, 1);
-        MBArrayZeroIndex = flag;
+        MBArrayZeroIndex = LC.lua_toboolean(L, 1);
         return 0;
     }
 
@@ -401,8 +400,7 @@ unsafe partial class LuaToMB
     {
         int size = dataSize * dataCount;
         // 4 byte align
-        int roundedSize = (size + 3) & ~3;
-        return roundedSize;
+        return (size + 3) & ~3;
     }
 
     //================================================================
@@ -558,8 +556,7 @@ unsafe partial class LuaToMB
     [MonoPInvokeCallback(typeof(LuaCSFunction))]
     private static int LoadCheck(intptr_t L)
     {
-        bool ok = MBLoadAssistor.LoadCheck();
-        LuaRgsHelper.Put<bool>(ok);
+        LuaRgsHelper.Put<bool>(MBLoadAssistor.LoadCheck());
         return 1;
     }
 
@@ -710,11 +707,10 @@ unsafe partial class LuaToMB
             {
                 var json = AssetBundleManager.ABLoadText(uri, ".json");
                 var cfg = LoadJsonConfig(json);
-                string[] files = cfg.files;
-                foreach (var x in files)
+                foreach (var file in cfg.files)
                 {
                     // File names in the config are relative to mb/.
-                    var path = @"mb/" + x;
+                    var path = @"mb/" + file;
                     if (!LoadText(path))
                     {
                         FWDebugUtil.LogError("LuaToMB failed load table text : {0}", path);
@@ -885,7 +881,7 @@ unsafe partial class LuaToMB
                                 p = d;
                                 goto EOF;
                             }
-                            char c = (char)(*p);
+                            char c = (char)*p;
                             switch (c)
                             {
                                 case '\t':
@@ -981,8 +977,7 @@ unsafe partial class LuaToMB
             {
                 for (int i = 0; i < rawDatasCount; ++i)
                 {
-                    RawData rawData = mRawDatas[i];
-                    rawData.Dispose();
+                    mRawDatas[i].Dispose();
                 }
                 mRawDatas.Clear();
             }
@@ -990,8 +985,7 @@ unsafe partial class LuaToMB
             {
                 for (int i = 0; i < mRawFiles.Length; ++i)
                 {
-                    RawAsset rawFile = mRawFiles[i];
-                    rawFile.Dispose();
+                    mRawFiles[i].Dispose();
                 }
                 mRawFiles = null;
             }
@@ -1068,8 +1062,7 @@ unsafe partial class LuaToMB
     {
         public override void Push(byte* p, int c)
         {
-            int v = ParseInt(p, c);
-            Add(v);
+            Add(ParseInt(p, c));
         }
         public override void Make()
         {
@@ -1081,8 +1074,7 @@ unsafe partial class LuaToMB
     {
         public override void Push(byte* p, int c)
         {
-            float v = ParseFloat(p, c);
-            Add(v);
+            Add(ParseFloat(p, c));
         }
         /// <summary>
         /// Builds from only the first m_pos values; slots beyond that may hold stale data from
@@ -1243,9 +1235,9 @@ unsafe partial class LuaToMB
         {
             // The table is disposed once Build finishes. Build has to copy out everything it
             // needs, because the cell bytes are released.
-            using (var _ = GetTable(uri))
+            using (var table = GetTable(uri))
             {
-                if (_ == null)
+                if (table == null)
                     return false;
                 bool ret = Build();
                 if (!ret)
@@ -1297,9 +1289,7 @@ unsafe partial class LuaToMB
             // it.
             LC.lua_rawget(L, cache);
 
-            var luatype = LC.lua_type(L, -1);
-
-            if (luatype != LuaTypes.LUA_TNIL)
+            if (LC.lua_type(L, -1) != LuaTypes.LUA_TNIL)
             {
                 // Cache hit: the key copy is removed, leaving just the cached array.
                 LC.lua_remove(L, -2);
@@ -1439,7 +1429,7 @@ unsafe partial class LuaToMB
                                 p = d;
                                 goto Finish;
                             }
-                            char c = (char)(*p);
+                            char c = (char)*p;
                             switch (c)
                             {
                                 case '\t':
