@@ -34,9 +34,7 @@ public partial class LuaToAddonMgr
 			// must be pushed after them for CallFunction's index arithmetic to hold.
 			if(!CallCheck(this, func)) return;
 
-			int arg = ReadyCall(args);
-			
-			CallFunction(arg, 0);
+			CallFunction(ReadyCall(args), 0);
 		}
 	}
 
@@ -60,7 +58,7 @@ public partial class LuaToAddonMgr
 	public static int m_ref_tostring;
 	public static int m_ref_OnScrollChanged;
 	public static int m_ref_OnData;
-	private static List<int> m_ref_ad;
+	private static List<int> m_refs;
 
 	static void InjectLibToLua()
 	{
@@ -133,7 +131,7 @@ public partial class LuaToAddonMgr
 			mScriptMgr.Start();
 		}
 
-		m_ref_ad = new List<int>(100);
+		m_refs = new List<int>(100);
 
 		var L = m_L;
 		// Builds a metatable whose __index is the global table, so module environments still see
@@ -173,12 +171,11 @@ public partial class LuaToAddonMgr
 		if (mScriptMgr == null) return;
 
 		var L = m_L;
-		for (int i = m_ref_ad.Count, j = 0; j < i; ++j)
+		for (int count = m_refs.Count, i = 0; i < count; ++i)
 		{
-			var r = m_ref_ad[j];
-			LuaDLL.luaL_unref(L, LuaIndexes.LUA_REGISTRYINDEX, r);
+			LuaDLL.luaL_unref(L, LuaIndexes.LUA_REGISTRYINDEX, m_refs[i]);
 		}
-		m_ref_ad = null;
+		m_refs = null;
 
 		mBaseState = null;
 	}
@@ -186,23 +183,21 @@ public partial class LuaToAddonMgr
 	public static void LoadCoreModule()
 	{
 		_isUnload = false;
-		var a = LuaToAddon.LoadModules();
-		mAddons = new Dictionary<string, AddonStruct>(a.Count);
-		for (int i = 0; i < a.Count; ++i) {
-			var meta = a[i];
+		var modules = LuaToAddon.LoadModules();
+		mAddons = new Dictionary<string, AddonStruct>(modules.Count);
+		for (int i = 0; i < modules.Count; ++i) {
+			var meta = modules[i];
 			var m = new AddonStruct {
 				m_Name = meta.m_Name,
 				m_Files = meta.m_Files,
-				m_Ref_Module = -2
+				m_Ref_Module = LuaToAddon.LUA_NOREF
 			};
 			mAddons[meta.m_Name] = m;
 		}
-		var app = GameApp.mInstance;
-		app.gameObject.AddComponent<GlobalTimer>();
+		GameApp.mInstance.gameObject.AddComponent<GlobalTimer>();
 		LuaToLoadAddon.Init();
 
-		var m0 = GetModule(m_L, "lua_core");
-		if (m0 == null)
+		if (GetModule(m_L, "lua_core") == null)
 			FWDebugUtil.LogError("failed load lua_core");
 	}
 
@@ -219,8 +214,8 @@ public partial class LuaToAddonMgr
 		foreach(var kvp in mAddons)
 		{
 			var m = kvp.Value;
-			// -2 marks a module that was never resolved, so no global table was created for it.
-			if(m.m_Ref_Module == -2) continue;
+			// LUA_NOREF marks a module that was never resolved, so no global table was created for it.
+			if(m.m_Ref_Module == LuaToAddon.LUA_NOREF) continue;
 			string [] sep = m.m_Name.Split(mDotSep);
 			if(sep == null || sep.Length == 0) continue;
 			// Only the first path segment is cleared; nested tables go away with their root.
@@ -236,14 +231,14 @@ public partial class LuaToAddonMgr
 	{
 		LuaDLL.lua_pushstring(m_L, v);
 		int r = LuaDLL.luaL_ref(m_L, LuaIndexes.LUA_REGISTRYINDEX);
-		m_ref_ad.Add(r);
+		m_refs.Add(r);
 		return r;
 	}
 
 	public static int GetRefGlobal()
 	{
 		int r = LuaDLL.luaL_ref(m_L, LuaIndexes.LUA_REGISTRYINDEX);
-		m_ref_ad.Add(r);
+		m_refs.Add(r);
 		return r;
 	}
 	
@@ -331,9 +326,8 @@ public partial class LuaToAddonMgr
 			}
 			// Substring(8) needs file to be at least 8 characters or it throws; the result is only
 			// the chunk name shown in error messages.
-			var xf = file.Substring(8) + e;
-			var p = v.bytep;
-			return LoadBuffer(p, v.byteCount, xf);
+			var chunkName = file.Substring(8) + e;
+			return LoadBuffer(v.bytep, v.byteCount, chunkName);
 		}
 	}
 
@@ -341,11 +335,9 @@ public partial class LuaToAddonMgr
 	{
 		// A trailing ".lua" is stripped ignoring case, then dots turn into folders: "ui.main.lua"
 		// becomes "lua/ulua/ui/main".
-		var last1 = name.ToLower();
-		if(last1.EndsWith(".lua"))
+		if(name.ToLower().EndsWith(".lua"))
 		{
-			int last2 = name.LastIndexOf('.');
-			name = name.Substring(0, last2);
+			name = name.Substring(0, name.LastIndexOf('.'));
 		}
 		name = name.Replace('.', '/');
 		var path = "lua/ulua/" + name;
@@ -364,8 +356,7 @@ public partial class LuaToAddonMgr
 		for(int i = 0, j = m.m_Files.Length; i < j; ++i)
 		{
 			string f = m.m_Files[i];
-			var ok = LoadRawFile(f, ".bytes");
-			if(!ok)
+			if(!LoadRawFile(f, ".bytes"))
 			{
 				FWDebugUtil.LogError("[LuaToAdodnMgr] failed load file {0} in module {1}", f, m.m_Name);
 				++ec;
@@ -402,8 +393,7 @@ public partial class LuaToAddonMgr
 	{
 		var L = m_L;
 		LuaDLL.lua_rawget(L, -2);
-		var dt = LuaDLL.lua_type(L, -1);
-		if(dt != LuaTypes.LUA_TFUNCTION)
+		if(LuaDLL.lua_type(L, -1) != LuaTypes.LUA_TFUNCTION)
 		{
 			LuaDLL.lua_pop(L, 2);
 			return false;
@@ -420,8 +410,7 @@ public partial class LuaToAddonMgr
 		if(m.m_Ref_Module < 0) return false;
 		LuaDLL.lua_rawgeti(L, LuaIndexes.LUA_REGISTRYINDEX, m.m_Ref_Module);
 		LuaDLL.lua_rawgeti(L, LuaIndexes.LUA_REGISTRYINDEX, ref_name);
-		var fok = CallCheck();
-		return fok;
+		return CallCheck();
 	}
 
 	static bool CallCheck(AddonStruct m, string name)
@@ -466,8 +455,7 @@ public partial class LuaToAddonMgr
 			for(int i = 0; i < arg; i++)
 				LuaScriptMgr.PushVarObject(L, args[i]);
 		}
-		var rok = CallFunction(arg, ret);
-		return rok;
+		return CallFunction(arg, ret);
 	}
 
 	public static void Call(string mod, string fn, params object[] args)
@@ -481,8 +469,7 @@ public partial class LuaToAddonMgr
 		var L = m_L;
 		LuaDLL.lua_pushvalue(L, LuaIndexes.LUA_GLOBALSINDEX);
 		LuaDLL.lua_rawgeti(L, LuaIndexes.LUA_REGISTRYINDEX, ref_name);
-		var fok = CallCheck();
-		return fok;
+		return CallCheck();
 	}
 
 	public static bool CallFunction(int arg, int ret)
@@ -616,46 +603,44 @@ public partial class LuaToAddonMgr
 	public static Type GetType(string name)
 	{
 		Type t = null;
-		if(mDummyTypes.TryGetValue(name, out t))
+		if(mTypeCache.TryGetValue(name, out t))
 			return t;
 		t = Type.GetType(name);
 		if(t == null) {
 			t = mTranslator.FindType(name);
 		}
 		// Failed lookups are cached as null too, so a missing name is looked up only once.
-		mDummyTypes[name] = t;
+		mTypeCache[name] = t;
 		return t;
 	}
 
-	public static Dictionary<string,Type> mDummyTypes = MakeTypes();
+	public static Dictionary<string,Type> mTypeCache = MakeTypes();
 	private static Dictionary<string, Type> MakeTypes()
 	{
-		var list0 = new Type[]{
+		var types = new Type[]{
 			typeof(MeshRenderer),
 			typeof(BoxCollider),
 			typeof(Collider)
 		};
 		var r = new Dictionary<string, Type>(100);
-		for(int i = 0; i < list0.Length; ++i)
+		for(int i = 0; i < types.Length; ++i)
 		{
-			var ct = list0[i];
-			string fn = GetTypeName(ct);
-			r[fn] = ct;
+			var type = types[i];
+			r[GetTypeName(type)] = type;
 		}
 		return r;
 	}
 	static string GetTypeName(Type type)
 	{
 		string n = type.Name;
-		string nn = type.Namespace;
-		if(nn != null && nn.Length > 0)
-			n = nn + "." + n;
+		string ns = type.Namespace;
+		if(ns != null && ns.Length > 0)
+			n = ns + "." + n;
 		return n;
 	}
 	public static void AddType(Type type)
 	{
-		string n = GetTypeName(type);
-		mDummyTypes[n] = type;
+		mTypeCache[GetTypeName(type)] = type;
 	}
 
 	internal class Weak
@@ -671,19 +656,18 @@ public partial class LuaToAddonMgr
 				return;
 			}
 			var translator = mTranslator;
-			var udata = translator.weakTableRef;
+			var weakTableRef = translator.weakTableRef;
 			int index = -1;
 			// Reuses the userdata already made for this object if the weak table still holds it;
 			// otherwise the stale slot is freed and a new one is made.
-			bool found = translator.objectsBackMap.TryGetValue(o, out index);
-			if (found)
+			if (translator.objectsBackMap.TryGetValue(o, out index))
 			{
-				if (LuaDLL.tolua_pushudata(L, udata, index))
+				if (LuaDLL.tolua_pushudata(L, weakTableRef, index))
 					return;
 				translator.collectObject(index);
 			}
 			index = translator.addObject(o, false);
-			LuaDLL.tolua_pushnewudata(L, metaRef, udata, index);
+			LuaDLL.tolua_pushnewudata(L, metaRef, weakTableRef, index);
 		}
 
 		public static T CreateTypeInfo<T>(Type t)
@@ -715,21 +699,21 @@ public partial class LuaToAddonMgr
 		private static int GetMetatable(Type t)
 		{
 			var L = m_L;
-			var xn = t.AssemblyQualifiedName;
+			var typeName = t.AssemblyQualifiedName;
 			// Metatables are keyed by the assembly-qualified type name and built once; every call
 			// adds a new registry ref to the same table.
-			LuaDLL.luaL_getmetatable(L, xn);
+			LuaDLL.luaL_getmetatable(L, typeName);
 			if (LuaDLL.lua_isnil(L, -1))
 			{
 				LuaDLL.lua_settop(L, -2);
-				LuaDLL.luaL_newmetatable(L, xn);
+				LuaDLL.luaL_newmetatable(L, typeName);
 
 				LuaDLL.lua_pushstring(L, "cache");
 				LuaDLL.lua_newtable(L);
 				LuaDLL.lua_rawset(L, -3);
 
 				LuaDLL.lua_pushlightuserdata(L, LuaDLL.luanet_gettag());
-				LuaDLL.lua_pushnumber(L, (Double)1);
+				LuaDLL.lua_pushnumber(L, 1);
 				LuaDLL.lua_rawset(L, -3);
 
 				LuaDLL.lua_pushstring(L, "__index");
@@ -749,8 +733,7 @@ public partial class LuaToAddonMgr
 				LuaDLL.lua_pushstdcallcfunction(L, mTranslator.metaFunctions.newindexFunction);
 				LuaDLL.lua_rawset(L, -3);
 			}
-			int r = LuaDLL.luaL_ref(L, LuaIndexes.LUA_REGISTRYINDEX);
-			return r;
+			return LuaDLL.luaL_ref(L, LuaIndexes.LUA_REGISTRYINDEX);
 		}
 
 		private static TypeInfo GetTypeInfo(object o)
@@ -785,7 +768,7 @@ public partial class LuaToAddonMgr
 
 		public abstract class TypeInfo
 		{
-			public int meta = -2;
+			public int meta = LuaIndexes.LUA_NOREF;
 			public Type classType;
 			public abstract void Put(object obj);
 			public abstract TypeInfo New(Type t);
@@ -886,11 +869,10 @@ public partial class LuaToAddonMgr
 		public static void RefObject_Push(object obj, ref int luaRef, int meta)
 		{
 			var L = m_L;
-			int tt = luaRef;
-			// -2 means not created yet; otherwise the cached userdata is pushed, so the same
+			// LUA_NOREF means not created yet; otherwise the cached userdata is pushed, so the same
 			// object keeps one identity in Lua.
-			if (tt != -2) {
-				LuaDLL.lua_rawgeti(L, LuaIndexes.LUA_REGISTRYINDEX, tt);
+			if (luaRef != LuaIndexes.LUA_NOREF) {
+				LuaDLL.lua_rawgeti(L, LuaIndexes.LUA_REGISTRYINDEX, luaRef);
 				return;
 			}
 			int index = mTranslator.addObject(obj, true);
@@ -919,16 +901,16 @@ public partial class LuaToAddonMgr
 		public static void CopyMetatable(Type t, Type s)
 		{
 			var L = m_L;
-			var xn = t.AssemblyQualifiedName;
+			var typeName = t.AssemblyQualifiedName;
 
-			LuaDLL.luaL_getmetatable(L, xn);
+			LuaDLL.luaL_getmetatable(L, typeName);
 			if(!LuaDLL.lua_isnil(L, -1))
 			{
 				LuaDLL.lua_pop(L, 1);
 				return;
 			}
 			LuaDLL.lua_pop(L, 1);
-			LuaDLL.luaL_newmetatable(L, xn);
+			LuaDLL.luaL_newmetatable(L, typeName);
 			var ts = LuaDLL.lua_gettop(L);
 			LuaDLL.luaL_getmetatable(L, s.AssemblyQualifiedName);
 			var ti = ts + 1;
