@@ -37,8 +37,8 @@ namespace NGUI.ToLua
             // the nil push after it is never reached.
             if (LuaRgsHelper.CheckTypes(1, typeof(UIInput)))
             {
-                UIInput type_InputField = LuaRgsHelper.Get<UIInput>(1);
-                LuaRgsHelper.Put(type_InputField.value);
+                UIInput input = LuaRgsHelper.Get<UIInput>(1);
+                LuaRgsHelper.Put(input.value);
                 return 1;
             }
             LuaDLL.luaL_error(L, "invalid arguments to method: InputField.text");
@@ -50,10 +50,10 @@ namespace NGUI.ToLua
         {
             if (LuaRgsHelper.CheckTypes(1, typeof(UIInput)))
             {
-                UIInput type_InputField = LuaRgsHelper.Get<UIInput>(1);
+                UIInput input = LuaRgsHelper.Get<UIInput>(1);
 
                 // This is a property setter, so the new value is taken from stack index 3, not 2.
-                type_InputField.value = LuaRgsHelper.Get<string>(3);
+                input.value = LuaRgsHelper.Get<string>(3);
             }
             else
             {
@@ -67,8 +67,8 @@ namespace NGUI.ToLua
         {
             if (LuaRgsHelper.CheckTypes(1, typeof(UIInput)))
             {
-                UIInput win = LuaRgsHelper.Get<UIInput>(1);
-                LuaRgsHelper.PutVarObject(win.label);
+                UIInput input = LuaRgsHelper.Get<UIInput>(1);
+                LuaRgsHelper.PutVarObject(input.label);
                 return 1;
             }
             LuaDLL.luaL_error(L, "invalid arguments to method: InputField:GetFontString");
@@ -84,8 +84,8 @@ namespace NGUI.ToLua
 
             if (LuaRgsHelper.CheckTypes(1, typeof(UIInput)))
             {
-                UIInput type_InputField = LuaRgsHelper.Get<UIInput>(1);
-                type_InputField.interactable = true;
+                UIInput input = LuaRgsHelper.Get<UIInput>(1);
+                input.interactable = true;
             }
             else
             {
@@ -100,8 +100,8 @@ namespace NGUI.ToLua
 
             if (LuaRgsHelper.CheckTypes(1, typeof(UIInput)))
             {
-                UIInput type_InputField = LuaRgsHelper.Get<UIInput>(1);
-                type_InputField.interactable = false;
+                UIInput input = LuaRgsHelper.Get<UIInput>(1);
+                input.interactable = false;
             }
             else
             {
