@@ -34,10 +34,10 @@ public class LuaToGameObject
 			    }
                 // -1 means loop forever with DOTween. Each Yoyo loop is one leg, so 2 goes out and
                 // comes back.
-                int LOOP = -1;
+                int loops = -1;
                 if (LuaRgsHelper.IsType(5, typeof(int)))
                 {
-                    LOOP = LuaRgsHelper.Get<int>(5);
+                    loops = LuaRgsHelper.Get<int>(5);
                 }
 
                 // The name is parsed without regard to case ("linear" and "Linear" both work). A
@@ -47,9 +47,9 @@ public class LuaToGameObject
 			    Tweener tweener = GO_self.DOLocalMove(targetPos, duration, true);
                 // Auto-kill is on only for a positive loop count. An endless swing stays alive
                 // until GO_TweenNGUIKill or a new tween on this Transform kills it.
-                tweener.SetTarget(GO_self).SetAutoKill(LOOP > 0);
+                tweener.SetTarget(GO_self).SetAutoKill(loops > 0);
 			    tweener.SetEase(ease);
-			    tweener.SetLoops (LOOP,LoopType.Yoyo);
+			    tweener.SetLoops (loops,LoopType.Yoyo);
                 tweener.PlayForward();
             }
 		return 0;
@@ -343,22 +343,22 @@ public class LuaToGameObject
     }
 
     /// <summary>
-    /// With a non-empty path in slot topstack, looks the component up on that child. An empty path
+    /// With a non-empty path in slot pathSlot, looks the component up on that child. An empty path
     /// logs an error and falls back to the object itself. Without the argument, self is used.
     /// </summary>
-    static T GetComponent<T>(GameObject GO_self, int topstack)
+    static T GetComponent<T>(GameObject GO_self, int pathSlot)
 	{
 		GameObject self = GO_self;
-		if (LuaRgsHelper.IsArg(topstack))
+		if (LuaRgsHelper.IsArg(pathSlot))
 		{
-			string childPath = LuaRgsHelper.Get<string>(topstack);
+			string childPath = LuaRgsHelper.Get<string>(pathSlot);
 			if (childPath != null && childPath.Length > 0)
 			{
 				Transform child = GO_self.transform.Find(childPath);
 				if (child == null) return default(T);
 				self = child.gameObject;
 			} else {
-				FWDebugUtil.LogError("bad arg {0}, need child name.",topstack);
+				FWDebugUtil.LogError("bad arg {0}, need child name.",pathSlot);
 			}
 		}
 
@@ -396,21 +396,21 @@ public class LuaToGameObject
 		
 		// Mode 1 uses only this object's world position, with no rotation or scale. Any other
 		// value does the full inverse transform.
-		Vector3 props = tn.localPosition;
+		Vector3 localPoint = tn.localPosition;
 		if (parentwidgetType == 1) {//world
 			Matrix4x4 matrix = new Matrix4x4();
 			matrix.SetTRS(tn.position, Quaternion.identity, Vector3.one);
-			props = matrix.inverse.MultiplyPoint(srcWorldPoint);
+			localPoint = matrix.inverse.MultiplyPoint(srcWorldPoint);
 		}else {
-			props = tn.InverseTransformPoint(srcWorldPoint);
+			localPoint = tn.InverseTransformPoint(srcWorldPoint);
 		}
 		
 		// Each axis rounds up: 2.1 becomes 3 and -1.5 becomes -1.
-		props.x = Mathf.CeilToInt(props.x);
-		props.y = Mathf.CeilToInt(props.y);
-		props.z = Mathf.CeilToInt(props.z);
+		localPoint.x = Mathf.CeilToInt(localPoint.x);
+		localPoint.y = Mathf.CeilToInt(localPoint.y);
+		localPoint.z = Mathf.CeilToInt(localPoint.z);
 		
-		LuaScriptMgr.Push(L, props);
+		LuaScriptMgr.Push(L, localPoint);
 		return 1;
 	}
 	
@@ -514,8 +514,8 @@ public class LuaToGameObject
 	public static int set_GO_gameId(IntPtr L)
 	{
 		GameObject GO_self = LuaRgsHelper.GetGameObject(1);
-		GameMod.GameIndexComponent other = GameMod.GameIndexComponent.CheckArg(GO_self);
-		other.gameId = LuaRgsHelper.Get<int>(3);
+		GameMod.GameIndexComponent indexComponent = GameMod.GameIndexComponent.CheckArg(GO_self);
+		indexComponent.gameId = LuaRgsHelper.Get<int>(3);
 		return 0;
 	}
 	
@@ -523,8 +523,8 @@ public class LuaToGameObject
 	public static int get_GO_gameId(IntPtr L)
 	{
 		GameObject GO_self = LuaRgsHelper.GetGameObject(1);
-		GameMod.GameIndexComponent other = GameMod.GameIndexComponent.CheckArg(GO_self);
-		LuaRgsHelper.Put<int>(other.gameId);
+		GameMod.GameIndexComponent indexComponent = GameMod.GameIndexComponent.CheckArg(GO_self);
+		LuaRgsHelper.Put<int>(indexComponent.gameId);
 		return 1;
 	}
 
@@ -637,7 +637,7 @@ public class LuaToGameObject
 	{
 		GameObject GO_self = LuaRgsHelper.GetGameObject(1);
 		Type type = LuaRgsHelper.Get<Type>(2);
-		bool IsButtonDestroyImmediate =  LuaRgsHelper.Get<bool>(3);
+		bool immediate =  LuaRgsHelper.Get<bool>(3);
 		Component compo = GO_self.X_GetComponent(type);
 		
 		if (compo==null) {
@@ -646,7 +646,7 @@ public class LuaToGameObject
 		
 		// Destroy takes effect at the end of the frame. DestroyImmediate removes the component
 		// before this call returns.
-		if (!IsButtonDestroyImmediate)
+		if (!immediate)
 		{
 			GameObject.Destroy(compo);
 		}
@@ -791,12 +791,12 @@ public class LuaToGameObject
 	}
 
 	/// <summary>
-	/// topstack is the slot of the optional child path for GetComponent.
+	/// pathSlot is the slot of the optional child path for GetComponent.
 	/// </summary>
-	internal static T GetSelfComponent<T>(int topstack)
+	internal static T GetSelfComponent<T>(int pathSlot)
 	{
 		GameObject GO_self = LuaRgsHelper.GetGameObject(1);
-		return GetComponent<T>(GO_self, topstack);
+		return GetComponent<T>(GO_self, pathSlot);
 	}
 
 	[MonoPInvokeCallback(typeof(LuaCSFunction))]
@@ -885,34 +885,34 @@ public class LuaToGameObject
 	static int GO_TweenRotate2D(IntPtr L)
 	{
 		GameObject GO_self = LuaRgsHelper.GetGameObject(1);
-		GameMod.Rotate2DComponent other = GameMod.Rotate2DComponent.CheckArg(GO_self);
+		GameMod.Rotate2DComponent rotate = GameMod.Rotate2DComponent.CheckArg(GO_self);
 		
 		// Mode 1 plays, 2 waits slot 3 seconds, 3 stops, and 4 plays in update mode. Modes 1 and 4
 		// default to an angle speed of 20 when slot 3 is not a float. Other values do nothing.
-		int arg1 = LuaRgsHelper.Get<int>(2);
-		if (arg1==1) {
-			float arg2 = 20;
+		int mode = LuaRgsHelper.Get<int>(2);
+		if (mode==1) {
+			float angleSpeed = 20;
 			if (LuaRgsHelper.IsType(3, typeof(float))) {
-				arg2 = LuaRgsHelper.Get<float>(3);
+				angleSpeed = LuaRgsHelper.Get<float>(3);
 			}
-            other.YO_angleSpeed = arg2;
-			GameMod.Rotate2DComponent.Play(other);
+            rotate.YO_angleSpeed = angleSpeed;
+			GameMod.Rotate2DComponent.Play(rotate);
 		}
-		else if (arg1==2) {
-			float arg2 = LuaRgsHelper.Get<float>(3);
-			other.Wait(arg2);
+		else if (mode==2) {
+			float seconds = LuaRgsHelper.Get<float>(3);
+			rotate.Wait(seconds);
 		}
-		else if (arg1==3) {
-			other.YO_angleUpdate = false;
-			other.Stop();
+		else if (mode==3) {
+			rotate.YO_angleUpdate = false;
+			rotate.Stop();
 		}
-		else if (arg1==4) {
-			float arg2 = 20;
+		else if (mode==4) {
+			float angleSpeed = 20;
 			if (LuaRgsHelper.IsType(3, typeof(float))) {
-				arg2 = LuaRgsHelper.Get<float>(3);
+				angleSpeed = LuaRgsHelper.Get<float>(3);
 			}
-            other.YO_angleSpeed = arg2;
-			GameMod.Rotate2DComponent.PlayUpdate(other);
+            rotate.YO_angleSpeed = angleSpeed;
+			GameMod.Rotate2DComponent.PlayUpdate(rotate);
 		}
 		return 0;
 	}
