@@ -22,7 +22,7 @@ public class LuaToGameObject
 			    // Passing false stops earlier tweens on this Transform where they are, so the
 			    // swing starts from wherever they left the object.
 			    DOTween.Kill(GO_self, false);
-                Vector3 targetPos = (Vector3)GO_self.localPosition;
+                Vector3 targetPos = GO_self.localPosition;
                 targetPos += LuaScriptMgr.GetVector3(L, 2);
                 // z is forced to 0 after adding the offset, so a swing always ends on the z = 0
                 // plane whatever the start depth.
@@ -311,8 +311,7 @@ public class LuaToGameObject
 	{
 		// Property setters in this class take the target from slot 1 and the value from slot 3.
 		Transform GO_self = LuaRgsHelper.GetTransform(1);
-		Vector3 point = LuaScriptMgr.GetVector3(L, 3);
-		GO_self.position = point;
+		GO_self.position = LuaScriptMgr.GetVector3(L, 3);
 		return 0;
 	}
 
@@ -362,8 +361,7 @@ public class LuaToGameObject
 			}
 		}
 
-		T compo = self.GetComponent<T>();
-		return compo;
+		return self.GetComponent<T>();
 	}
 
 	[MonoPInvokeCallback(typeof(LuaCSFunction))]
@@ -373,11 +371,9 @@ public class LuaToGameObject
 		float alpha = LuaRgsHelper.Get<float>(2);
 		
 		Transform tm = GO_self.transform;
-		Quaternion quaternion = tm.localRotation;
-		Quaternion quaternion2 = Quaternion.Euler(0, 0, alpha);
 		// Multiplying on the right turns the object about its own z axis, adding to its current
 		// rotation. Calling it with 90 twice gives 180.
-		tm.localRotation = quaternion * quaternion2;
+		tm.localRotation = tm.localRotation * Quaternion.Euler(0, 0, alpha);
 		return 0;
 	}
 	
@@ -502,8 +498,7 @@ public class LuaToGameObject
 
 		BoxCollider box = GO_self.X_GetComponent<BoxCollider>();
 		if (box != null) {
-			float depth = box.center.z;
-			LuaRgsHelper.Put<float>(depth);
+			LuaRgsHelper.Put<float>(box.center.z);
 			return 1;
 		}
 		// Returning no values makes Lua read nil.
@@ -558,14 +553,12 @@ public class LuaToGameObject
 					LuaRgsHelper.PutNil();
 					return 1;
 				}
-				Transform childTr = transform_self.GetChild(child_index);
-				child = childTr.gameObject;
+				child = transform_self.GetChild(child_index).gameObject;
 				break;
 			}
 		}
 
-		NGUILazyTexture compo = child.X_GetComponent<NGUILazyTexture>(); 
-		LuaRgsHelper.Put<NGUILazyTexture>(compo);
+		LuaRgsHelper.Put<NGUILazyTexture>(child.X_GetComponent<NGUILazyTexture>());
 		return 1;
 	}
 
@@ -599,14 +592,12 @@ public class LuaToGameObject
 					LuaRgsHelper.PutNil();
 					return 1;
 				}
-				Transform childTr = transform_self.GetChild(child_index);
-				child = childTr.gameObject;
+				child = transform_self.GetChild(child_index).gameObject;
 				break;
 			}
 		}
 
-		Component compo = child.X_GetComponent(type);
-		LuaRgsHelper.Put<Component>(compo);
+		LuaRgsHelper.Put<Component>(child.X_GetComponent(type));
 		return 1;
 	}
 	
@@ -627,8 +618,7 @@ public class LuaToGameObject
 			return 0;
 		}
 		
-		bool enabled = LuaRgsHelper.Get<bool>(3);
-		behaviour.enabled = enabled;
+		behaviour.enabled = LuaRgsHelper.Get<bool>(3);
 		return 0;
 	}
 	
@@ -876,8 +866,7 @@ public class LuaToGameObject
 		var animator = LuaRgsHelper.Get<Animator>(1); // 动画控制器;
         // Reads layer 0 only. The length is for the state playing now, which may not yet be the
         // one just asked for by Play.
-        float _time = animator.GetCurrentAnimatorStateInfo (0).length;
-		LuaRgsHelper.Put<float>(_time); // 动画全长
+		LuaRgsHelper.Put<float>(animator.GetCurrentAnimatorStateInfo (0).length); // 动画全长
 		return 1;
 	}
 
