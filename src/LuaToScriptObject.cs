@@ -64,10 +64,10 @@ public class NGUIScriptListener : UIEventListener
 
     void ClearScriptFunc()
     {
-        Dictionary<string, LuaFunction>.Enumerator ator = callbackFunc.GetEnumerator();
-        while(ator.MoveNext())
+        Dictionary<string, LuaFunction>.Enumerator enumerator = callbackFunc.GetEnumerator();
+        while(enumerator.MoveNext())
         {
-            LuaFunction func = ator.Current.Value;
+            LuaFunction func = enumerator.Current.Value;
             if (func != null)
             {
                 func.Dispose();
@@ -109,16 +109,15 @@ public class LuaToScriptObject
     {
         // Needs self, the handler name and the function: three arguments.
         LuaRgsHelper.luaL_argcheck(L, 3, "Usage: SetScript(\"type\", function)");
-        GameObject result = LuaRgsHelper.GetGameObject(1);
-        if (result == null)
+        GameObject obj = LuaRgsHelper.GetGameObject(1);
+        if (obj == null)
         {
             LuaDLL.luaL_error(L, "invalid self to method: LuaToScriptObject:SetScript");
             return 0;
         }
 
         // The type is checked before Get so that non-function callbacks raise a clear error.
-        LuaTypes luaType = LuaDLL.lua_type(L, 3);
-        if (luaType != LuaTypes.LUA_TFUNCTION)
+        if (LuaDLL.lua_type(L, 3) != LuaTypes.LUA_TFUNCTION)
         {
             LuaDLL.luaL_error(L, "Lua callback type must be LuaFunction!");
             return 0;
@@ -133,7 +132,7 @@ public class LuaToScriptObject
         {
             case NGUIScriptHandler.OnSelect:
                 {
-                    NGUIScriptListener listener = NGUIScriptListener.GetScript(result);
+                    NGUIScriptListener listener = NGUIScriptListener.GetScript(obj);
                     listener.SetScriptFunc(strHandler, func);
 
                     listener.onSelect = LuaRgsHelper.MakeDelegateV<GameObject, bool>(func).Invoke;
@@ -141,7 +140,7 @@ public class LuaToScriptObject
                 }
             case NGUIScriptHandler.OnTooltip:
                 {
-                    NGUIScriptListener listener = NGUIScriptListener.GetScript(result);
+                    NGUIScriptListener listener = NGUIScriptListener.GetScript(obj);
                     listener.SetScriptFunc(strHandler, func);
 
                     listener.onTooltip = LuaRgsHelper.MakeDelegateV<GameObject, bool>(func).Invoke;
@@ -149,7 +148,7 @@ public class LuaToScriptObject
                 }
             case NGUIScriptHandler.OnClick:
                 {
-                    NGUIScriptListener listener = NGUIScriptListener.GetScript(result);
+                    NGUIScriptListener listener = NGUIScriptListener.GetScript(obj);
                     listener.SetScriptFunc(strHandler, func);
 
                     listener.onClick = LuaRgsHelper.MakeDelegateV<GameObject>(func).Invoke;
@@ -157,7 +156,7 @@ public class LuaToScriptObject
                 }
             case NGUIScriptHandler.OnPointerDown:
                 {
-                    NGUIScriptListener listener = NGUIScriptListener.GetScript(result);
+                    NGUIScriptListener listener = NGUIScriptListener.GetScript(obj);
                     listener.SetScriptFunc(strHandler, func);
 
                     listener.onPress = LuaRgsHelper.MakeDelegateV<GameObject, bool>(func).Invoke;
@@ -165,7 +164,7 @@ public class LuaToScriptObject
                 }
             case NGUIScriptHandler.OnDragStart:
                 {
-                    NGUIScriptListener listener = NGUIScriptListener.GetScript(result);
+                    NGUIScriptListener listener = NGUIScriptListener.GetScript(obj);
                     listener.SetScriptFunc(strHandler, func);
 
                     listener.onDragStart = LuaRgsHelper.MakeDelegateV<GameObject>(func).Invoke;
@@ -173,7 +172,7 @@ public class LuaToScriptObject
                 }
             case NGUIScriptHandler.OnDrag:
                 {
-                    NGUIScriptListener listener = NGUIScriptListener.GetScript(result);
+                    NGUIScriptListener listener = NGUIScriptListener.GetScript(obj);
                     listener.SetScriptFunc(strHandler, func);
 
                     // NGUI's onDrag passes a Vector2 delta, so this case uses the Vector2 invoker.
@@ -182,7 +181,7 @@ public class LuaToScriptObject
                 }
             case NGUIScriptHandler.OnDragStop:
                 {
-                    NGUIScriptListener listener = NGUIScriptListener.GetScript(result);
+                    NGUIScriptListener listener = NGUIScriptListener.GetScript(obj);
                     listener.SetScriptFunc(strHandler, func);
 
                     listener.onDragEnd = LuaRgsHelper.MakeDelegateV<GameObject>(func).Invoke;
@@ -191,14 +190,14 @@ public class LuaToScriptObject
             case NGUIScriptHandler.OnDragDropStart:
                 {
                     // Drag and drop handlers go on a DragDropItem component, not on the listener.
-                    DragDropItem dragScript = DragDropItem.GetScript(result);
+                    DragDropItem dragScript = DragDropItem.GetScript(obj);
                     dragScript.SetScriptFunc(strHandler, func);
                     dragScript.onDragDropStart = LuaRgsHelper.MakeDelegateV<GameObject>(func).Invoke; 
                     break;
                 }
             case NGUIScriptHandler.OnDragDropRelease:
                 {
-                    DragDropItem dragScript = DragDropItem.GetScript(result);
+                    DragDropItem dragScript = DragDropItem.GetScript(obj);
                     dragScript.SetScriptFunc(strHandler, func);
                     dragScript.onDragDropRelease = LuaRgsHelper.MakeDelegateV<GameObject, GameObject>(func).Invoke;
                     break;
