@@ -41,7 +41,7 @@ using UnityEngine;
             }
             // Install and reset go through CheckArg and create the component if needed; the other
             // calls only look it up and do nothing when it is absent.
-            var ad = GoogleMobileAdsComponent.CheckArg(googleAdMobMgrGO); ; 
+            var ad = GoogleMobileAdsComponent.CheckArg(googleAdMobMgrGO);
             if (ad != null)
             {
                 // Any previous callback is dropped first, so calling with a non-function argument
@@ -72,7 +72,7 @@ using UnityEngine;
                 LuaDLL.luaL_error(L, "bad google admob mgr instance");
             }
 
-            var ad = GoogleMobileAdsComponent.CheckArg(googleAdMobMgrGO); ; 
+            var ad = GoogleMobileAdsComponent.CheckArg(googleAdMobMgrGO);
             if (ad != null)
             {
                 ad.appId = LuaRgsHelper.Get<string>(1);
@@ -176,8 +176,7 @@ using UnityEngine;
             {
                 LuaDLL.luaL_error(L, "bad google admob mgr instance");
             }
-            GameObject obj = googleAdMobMgrGO.gameObject;
-            var ad = GCOptimize.X_GetComponent<GoogleMobileAdsComponent>(obj); 
+            var ad = GCOptimize.X_GetComponent<GoogleMobileAdsComponent>(googleAdMobMgrGO); 
             if (ad != null)
             {
                 ad.ShowRewardBasedVideo();
@@ -193,8 +192,7 @@ using UnityEngine;
             {
                 LuaDLL.luaL_error(L, "bad google admob mgr instance");
             }
-            GameObject obj = googleAdMobMgrGO.gameObject;
-            var ad = GCOptimize.X_GetComponent<GoogleMobileAdsComponent>(obj); 
+            var ad = GCOptimize.X_GetComponent<GoogleMobileAdsComponent>(googleAdMobMgrGO); 
             if (ad != null)
             {
                 ad.ShowInterstitial();
@@ -210,8 +208,7 @@ using UnityEngine;
             {
                 LuaDLL.luaL_error(L, "bad google admob mgr instance");
             }
-            GameObject obj = googleAdMobMgrGO.gameObject;
-            var ad = GCOptimize.X_GetComponent<GoogleMobileAdsComponent>(obj); 
+            var ad = GCOptimize.X_GetComponent<GoogleMobileAdsComponent>(googleAdMobMgrGO); 
             if (ad != null)
             {
                 ad.ShowBanner();
