@@ -23,7 +23,7 @@ namespace NGUI.ToLua
 				LuaRgsHelper.FunctionX("GetPosition", LuaToGameObject.GO_GetPosition);
 	
 				LuaRgsHelper.FunctionX("SetTextColor", SetTextColor);
-				LuaRgsHelper.FunctionX("GetLeftPad", TOLUA_GetLeftPad);
+				LuaRgsHelper.FunctionX("GetLeftPad", GetLeftPad);
 	
 				LuaRgsHelper.PropertyX("text", get_Text, set_Text);
 			}
@@ -91,7 +91,7 @@ namespace NGUI.ToLua
 
 		/// <summary> 获取左偏移量 Frame:GetLeftPad(SimpleFontString)  返回左偏移量</summary>
 		[MonoPInvokeCallback(typeof(LuaCSFunction))]
-		static int TOLUA_GetLeftPad(IntPtr L)
+		static int GetLeftPad(IntPtr L)
 		{
 			if (LuaScriptMgr.CheckTypes(L, 1, typeof(UILabel)))
 			{
@@ -115,10 +115,9 @@ namespace NGUI.ToLua
 			var fs = LuaRgsHelper.Get<UILabel>(1);
 			if (fs == null)
 			{
-				LuaTypes types = LuaDLL.lua_type(L, 1);
 				// A table in slot 1 means the object is a script table without this member, so the
 				// message names the member instead of reporting nil.
-				if (types == LuaTypes.LUA_TTABLE)
+				if (LuaDLL.lua_type(L, 1) == LuaTypes.LUA_TTABLE)
 				{
 					LuaDLL.luaL_error(L, "Unknown member name text");
 				}
@@ -181,7 +180,7 @@ namespace NGUI.ToLua
 					thisGO = child.gameObject;
 				}
 				break;
-			};
+			}
 
 			if (thisGO == null)
 			{
