@@ -112,10 +112,10 @@ namespace NGUI.ToLua
             LuaRgsHelper.luaL_argcheck(L, 1, "Usage: GetCheckedTexture()");
             if (LuaRgsHelper.IsType<UIToggle>(1))
             {
-                UIToggle b = LuaRgsHelper.Get<UIToggle>(1);
+                UIToggle toggle = LuaRgsHelper.Get<UIToggle>(1);
                 // activeSprite may be another widget type; only a UISprite is returned, anything
                 // else gives nil.
-                UISprite sprite = b.activeSprite as UISprite;
+                UISprite sprite = toggle.activeSprite as UISprite;
                 if (sprite != null)
                 {
                     LuaRgsHelper.Put(sprite);

@@ -179,8 +179,7 @@ namespace NGUI.ToLua
             DragDropItem item = GCOptimize.X_GetComponent<DragDropItem>(go);
             if (item != null)
             {
-                bool flag = LuaRgsHelper.Get<bool>(3);
-                item.interactable = flag;
+                item.interactable = LuaRgsHelper.Get<bool>(3);
             }
             return 0;
         }

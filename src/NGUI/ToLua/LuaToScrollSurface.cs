@@ -17,13 +17,13 @@ namespace NGUI.ToLua
 		/// calls them.
 		/// </summary>
 		private static LuaCSFunction get_Surface_gidLC = new LuaCSFunction(get_Surface_gid);
-        static LuaCSFunction ResetItemLC1 = new LuaCSFunction(ResetItem);
+        static LuaCSFunction ResetItemLC = new LuaCSFunction(ResetItem);
         public static void Register(IntPtr L)
         {
             using (LuaRgsHelper.RgsObject rgsHelper = LuaRgsHelper.RgsClass<ScrollSurface, Component>(LuaToScrollSurface.TypeOfScrollSurface))
             {
 				LuaRgsHelper.ClassType<ScrollSurface>();
-            	LuaRgsHelper.FunctionX("ResetItem", ResetItemLC1);
+            	LuaRgsHelper.FunctionX("ResetItem", ResetItemLC);
                 // A null setter makes GO_index read-only, and it returns comp.gid.
                 LuaRgsHelper.PropertyX("GO_index", get_Surface_gidLC, null);
             }
