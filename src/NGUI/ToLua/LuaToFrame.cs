@@ -34,16 +34,15 @@ namespace NGUI.ToLua
 		[MonoPInvokeCallback(typeof(LuaCSFunction))]
 		static int RegisterEvent(IntPtr L)
 		{
-			string usage_reg_event = "Usage: RegisterEvent(\"event\")";
-			LuaRgsHelper.luaL_argcheck(L, 2, usage_reg_event);
+			LuaRgsHelper.luaL_argcheck(L, 2, "Usage: RegisterEvent(\"event\")");
 			if (LuaScriptMgr.CheckTypes(L, 1, typeof(LuaCSFrame)))
 			{
-				var _frame = LuaRgsHelper.Get<LuaCSFrame>(1);
-				string _event = LuaRgsHelper.Get<string>(2);
+				var frame = LuaRgsHelper.Get<LuaCSFrame>(1);
+				string eventName = LuaRgsHelper.Get<string>(2);
 
 				// Binding is held by M5UI2DParent, not the frame, so it must be undone with
 				// UnregisterEvent.
-				M5UI2DParent.BindEventAndFrame(_event, _frame);
+				M5UI2DParent.BindEventAndFrame(eventName, frame);
 			}
 			else
 			{
@@ -55,14 +54,13 @@ namespace NGUI.ToLua
 		[MonoPInvokeCallback(typeof(LuaCSFunction))]
 		static int UnregisterEvent(IntPtr L)
 		{
-			string usage_unreg_event = "Usage: UnregisterEvent(\"event\")";
-			LuaRgsHelper.luaL_argcheck(L, 2, usage_unreg_event);
+			LuaRgsHelper.luaL_argcheck(L, 2, "Usage: UnregisterEvent(\"event\")");
 			if (LuaRgsHelper.CheckTypes(1, typeof(LuaCSFrame)))
 			{
-				var _frame = LuaRgsHelper.Get<LuaCSFrame>(1);
-				string _event = LuaRgsHelper.Get<string>(2);
+				var frame = LuaRgsHelper.Get<LuaCSFrame>(1);
+				string eventName = LuaRgsHelper.Get<string>(2);
 
-				M5UI2DParent.RemoveEventAndFrame(_event, _frame);
+				M5UI2DParent.RemoveEventAndFrame(eventName, frame);
 			}
 			else
 			{
@@ -144,11 +142,10 @@ namespace NGUI.ToLua
 			if (LuaRgsHelper.CheckTypes(1, typeof(LuaCSFrame)))
 			{
 				var frame = LuaRgsHelper.Get<LuaCSFrame>(1);
-				int _stratValue = frame.GetFrameStrata();
+				int strata = frame.GetFrameStrata();
 				// Returns the enum member name; a value with no member comes back as its number in
 				// string form.
-				string _strata  = Enum.ToObject(typeof(NGUIFrameStrata), _stratValue).ToString();
-				LuaRgsHelper.Put(_strata);
+				LuaRgsHelper.Put(Enum.ToObject(typeof(NGUIFrameStrata), strata).ToString());
 			}
 			else
 			{
@@ -165,11 +162,11 @@ namespace NGUI.ToLua
 			if (LuaRgsHelper.CheckTypes(1, typeof(LuaCSFrame)))
 			{
 				var frame = LuaRgsHelper.Get<LuaCSFrame>(1);
-				string _stratString  = LuaRgsHelper.Get<string>(2);
+				string strataName  = LuaRgsHelper.Get<string>(2);
 				// Case-sensitive parse; an unknown name throws from Enum.Parse instead of reaching
 				// luaL_error.
-				int _stratValue = (int)Enum.Parse(typeof(NGUIFrameStrata), _stratString, false);
-				frame.SetFrameStrata(_stratValue);
+				int strata = (int)Enum.Parse(typeof(NGUIFrameStrata), strataName, false);
+				frame.SetFrameStrata(strata);
 			}
 			else
 			{
