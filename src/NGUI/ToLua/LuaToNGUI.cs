@@ -62,8 +62,7 @@ namespace NGUI.ToLua
 		[MonoPInvokeCallback(typeof(LuaCSFunction))]
 		static int DestroyFrame(IntPtr L)
 		{
-			string usage_create_event = "Usage: DestroyFrame(\"frameName\")";
-			LuaRgsHelper.luaL_argcheck(L, 1, usage_create_event);
+			LuaRgsHelper.luaL_argcheck(L, 1, "Usage: DestroyFrame(\"frameName\")");
 			string csFrameName = string.Empty;
 			if (LuaRgsHelper.IsType(1, typeof(string)))
 			{
@@ -85,8 +84,8 @@ namespace NGUI.ToLua
 		[MonoPInvokeCallback(typeof(LuaCSFunction))]
 		static int SendNGUIEvent(IntPtr L)
 		{
-			string _event_name = LuaRgsHelper.Get<string>(1);
-			M5UI2DParent.CallOnEvent(_event_name, new object[0]);
+			string eventName = LuaRgsHelper.Get<string>(1);
+			M5UI2DParent.CallOnEvent(eventName, new object[0]);
 			return 0;
 		}
 
@@ -266,11 +265,10 @@ namespace NGUI.ToLua
 			// Builds draw calls now so widgets changed this frame appear in the manual Render.
 			NGUITools.ImmediatelyCreateDrawCalls(panelGO);
 
-			var tr = thisGO.transform;
-			var b = NGUIMath.CalculateAbsoluteWidgetBounds(tr);
+			var bounds = NGUIMath.CalculateAbsoluteWidgetBounds(thisGO.transform);
 
-			Vector3 leftDown = captureCamera.WorldToScreenPoint(b.min);
-			Vector3 rightUp = captureCamera.WorldToScreenPoint(b.max);
+			Vector3 leftDown = captureCamera.WorldToScreenPoint(bounds.min);
+			Vector3 rightUp = captureCamera.WorldToScreenPoint(bounds.max);
 			// Bounds are clamped to the camera's pixel rect so ReadPixels stays inside the render
 			// texture.
 			if (leftDown.x < 0f)
@@ -297,8 +295,8 @@ namespace NGUI.ToLua
 			int startX = (int)(leftDown.x + 0.5f);
 
  			// Renders the whole camera view at full size, then crops the widget rectangle from it.
- 			RenderTexture rt1 = RenderTexture.GetTemporary(captureCamera.pixelWidth, captureCamera.pixelHeight, 24);
-			captureCamera.targetTexture = rt1;
+ 			RenderTexture renderTexture = RenderTexture.GetTemporary(captureCamera.pixelWidth, captureCamera.pixelHeight, 24);
+			captureCamera.targetTexture = renderTexture;
 			captureCamera.Render();
 
 			if (ForceFillBG)
@@ -308,7 +306,7 @@ namespace NGUI.ToLua
 			}
 			
 			// ReadPixels reads from the active render texture, so it must be set before reading.
-			RenderTexture.active = rt1;
+			RenderTexture.active = renderTexture;
 
 			TextureFormat format = RGBA32 ? TextureFormat.ARGB32 : TextureFormat.RGB24;
 			Texture2D screenShot = new Texture2D(width, height, format, false);
@@ -319,7 +317,7 @@ namespace NGUI.ToLua
 			// keep rendering into a returned buffer.
 			captureCamera.targetTexture = null;
 			RenderTexture.active = null;
-			RenderTexture.ReleaseTemporary(rt1);
+			RenderTexture.ReleaseTemporary(renderTexture);
 
 			try
 			{
