@@ -22,7 +22,7 @@ public class LuaToGameObject
 			    // Passing false stops earlier tweens on this Transform where they are, so the
 			    // swing starts from wherever they left the object.
 			    DOTween.Kill(GO_self, false);
-                Vector3 targetPos = (Vector3)GO_self.localPosition;
+                Vector3 targetPos = GO_self.localPosition;
                 targetPos += LuaScriptMgr.GetVector3(L, 2);
                 // z is forced to 0 after adding the offset, so a swing always ends on the z = 0
                 // plane whatever the start depth.
@@ -34,10 +34,10 @@ public class LuaToGameObject
 			    }
                 // -1 means loop forever with DOTween. Each Yoyo loop is one leg, so 2 goes out and
                 // comes back.
-                int LOOP = -1;
+                int loops = -1;
                 if (LuaRgsHelper.IsType(5, typeof(int)))
                 {
-                    LOOP = LuaRgsHelper.Get<int>(5);
+                    loops = LuaRgsHelper.Get<int>(5);
                 }
 
                 // The name is parsed without regard to case ("linear" and "Linear" both work). A
@@ -47,9 +47,9 @@ public class LuaToGameObject
 			    Tweener tweener = GO_self.DOLocalMove(targetPos, duration, true);
                 // Auto-kill is on only for a positive loop count. An endless swing stays alive
                 // until GO_TweenNGUIKill or a new tween on this Transform kills it.
-                tweener.SetTarget(GO_self).SetAutoKill(LOOP > 0);
+                tweener.SetTarget(GO_self).SetAutoKill(loops > 0);
 			    tweener.SetEase(ease);
-			    tweener.SetLoops (LOOP,LoopType.Yoyo);
+			    tweener.SetLoops (loops,LoopType.Yoyo);
                 tweener.PlayForward();
             }
 		return 0;
@@ -311,8 +311,7 @@ public class LuaToGameObject
 	{
 		// Property setters in this class take the target from slot 1 and the value from slot 3.
 		Transform GO_self = LuaRgsHelper.GetTransform(1);
-		Vector3 point = LuaScriptMgr.GetVector3(L, 3);
-		GO_self.position = point;
+		GO_self.position = LuaScriptMgr.GetVector3(L, 3);
 		return 0;
 	}
 
@@ -343,27 +342,26 @@ public class LuaToGameObject
     }
 
     /// <summary>
-    /// With a non-empty path in slot topstack, looks the component up on that child. An empty path
+    /// With a non-empty path in slot pathSlot, looks the component up on that child. An empty path
     /// logs an error and falls back to the object itself. Without the argument, self is used.
     /// </summary>
-    static T GetComponent<T>(GameObject GO_self, int topstack)
+    static T GetComponent<T>(GameObject GO_self, int pathSlot)
 	{
 		GameObject self = GO_self;
-		if (LuaRgsHelper.IsArg(topstack))
+		if (LuaRgsHelper.IsArg(pathSlot))
 		{
-			string childPath = LuaRgsHelper.Get<string>(topstack);
+			string childPath = LuaRgsHelper.Get<string>(pathSlot);
 			if (childPath != null && childPath.Length > 0)
 			{
 				Transform child = GO_self.transform.Find(childPath);
 				if (child == null) return default(T);
 				self = child.gameObject;
 			} else {
-				FWDebugUtil.LogError("bad arg {0}, need child name.",topstack);
+				FWDebugUtil.LogError("bad arg {0}, need child name.",pathSlot);
 			}
 		}
 
-		T compo = self.GetComponent<T>();
-		return compo;
+		return self.GetComponent<T>();
 	}
 
 	[MonoPInvokeCallback(typeof(LuaCSFunction))]
@@ -373,11 +371,9 @@ public class LuaToGameObject
 		float alpha = LuaRgsHelper.Get<float>(2);
 		
 		Transform tm = GO_self.transform;
-		Quaternion quaternion = tm.localRotation;
-		Quaternion quaternion2 = Quaternion.Euler(0, 0, alpha);
 		// Multiplying on the right turns the object about its own z axis, adding to its current
 		// rotation. Calling it with 90 twice gives 180.
-		tm.localRotation = quaternion * quaternion2;
+		tm.localRotation = tm.localRotation * Quaternion.Euler(0, 0, alpha);
 		return 0;
 	}
 	
@@ -396,21 +392,21 @@ public class LuaToGameObject
 		
 		// Mode 1 uses only this object's world position, with no rotation or scale. Any other
 		// value does the full inverse transform.
-		Vector3 props = tn.localPosition;
+		Vector3 localPoint = tn.localPosition;
 		if (parentwidgetType == 1) {//world
 			Matrix4x4 matrix = new Matrix4x4();
 			matrix.SetTRS(tn.position, Quaternion.identity, Vector3.one);
-			props = matrix.inverse.MultiplyPoint(srcWorldPoint);
+			localPoint = matrix.inverse.MultiplyPoint(srcWorldPoint);
 		}else {
-			props = tn.InverseTransformPoint(srcWorldPoint);
+			localPoint = tn.InverseTransformPoint(srcWorldPoint);
 		}
 		
 		// Each axis rounds up: 2.1 becomes 3 and -1.5 becomes -1.
-		props.x = Mathf.CeilToInt(props.x);
-		props.y = Mathf.CeilToInt(props.y);
-		props.z = Mathf.CeilToInt(props.z);
+		localPoint.x = Mathf.CeilToInt(localPoint.x);
+		localPoint.y = Mathf.CeilToInt(localPoint.y);
+		localPoint.z = Mathf.CeilToInt(localPoint.z);
 		
-		LuaScriptMgr.Push(L, props);
+		LuaScriptMgr.Push(L, localPoint);
 		return 1;
 	}
 	
@@ -502,8 +498,7 @@ public class LuaToGameObject
 
 		BoxCollider box = GO_self.X_GetComponent<BoxCollider>();
 		if (box != null) {
-			float depth = box.center.z;
-			LuaRgsHelper.Put<float>(depth);
+			LuaRgsHelper.Put<float>(box.center.z);
 			return 1;
 		}
 		// Returning no values makes Lua read nil.
@@ -514,8 +509,8 @@ public class LuaToGameObject
 	public static int set_GO_gameId(IntPtr L)
 	{
 		GameObject GO_self = LuaRgsHelper.GetGameObject(1);
-		GameMod.GameIndexComponent other = GameMod.GameIndexComponent.CheckArg(GO_self);
-		other.gameId = LuaRgsHelper.Get<int>(3);
+		GameMod.GameIndexComponent indexComponent = GameMod.GameIndexComponent.CheckArg(GO_self);
+		indexComponent.gameId = LuaRgsHelper.Get<int>(3);
 		return 0;
 	}
 	
@@ -523,8 +518,8 @@ public class LuaToGameObject
 	public static int get_GO_gameId(IntPtr L)
 	{
 		GameObject GO_self = LuaRgsHelper.GetGameObject(1);
-		GameMod.GameIndexComponent other = GameMod.GameIndexComponent.CheckArg(GO_self);
-		LuaRgsHelper.Put<int>(other.gameId);
+		GameMod.GameIndexComponent indexComponent = GameMod.GameIndexComponent.CheckArg(GO_self);
+		LuaRgsHelper.Put<int>(indexComponent.gameId);
 		return 1;
 	}
 
@@ -558,14 +553,12 @@ public class LuaToGameObject
 					LuaRgsHelper.PutNil();
 					return 1;
 				}
-				Transform childTr = transform_self.GetChild(child_index);
-				child = childTr.gameObject;
+				child = transform_self.GetChild(child_index).gameObject;
 				break;
 			}
 		}
 
-		NGUILazyTexture compo = child.X_GetComponent<NGUILazyTexture>(); 
-		LuaRgsHelper.Put<NGUILazyTexture>(compo);
+		LuaRgsHelper.Put<NGUILazyTexture>(child.X_GetComponent<NGUILazyTexture>());
 		return 1;
 	}
 
@@ -599,14 +592,12 @@ public class LuaToGameObject
 					LuaRgsHelper.PutNil();
 					return 1;
 				}
-				Transform childTr = transform_self.GetChild(child_index);
-				child = childTr.gameObject;
+				child = transform_self.GetChild(child_index).gameObject;
 				break;
 			}
 		}
 
-		Component compo = child.X_GetComponent(type);
-		LuaRgsHelper.Put<Component>(compo);
+		LuaRgsHelper.Put<Component>(child.X_GetComponent(type));
 		return 1;
 	}
 	
@@ -627,8 +618,7 @@ public class LuaToGameObject
 			return 0;
 		}
 		
-		bool enabled = LuaRgsHelper.Get<bool>(3);
-		behaviour.enabled = enabled;
+		behaviour.enabled = LuaRgsHelper.Get<bool>(3);
 		return 0;
 	}
 	
@@ -637,7 +627,7 @@ public class LuaToGameObject
 	{
 		GameObject GO_self = LuaRgsHelper.GetGameObject(1);
 		Type type = LuaRgsHelper.Get<Type>(2);
-		bool IsButtonDestroyImmediate =  LuaRgsHelper.Get<bool>(3);
+		bool immediate =  LuaRgsHelper.Get<bool>(3);
 		Component compo = GO_self.X_GetComponent(type);
 		
 		if (compo==null) {
@@ -646,7 +636,7 @@ public class LuaToGameObject
 		
 		// Destroy takes effect at the end of the frame. DestroyImmediate removes the component
 		// before this call returns.
-		if (!IsButtonDestroyImmediate)
+		if (!immediate)
 		{
 			GameObject.Destroy(compo);
 		}
@@ -791,12 +781,12 @@ public class LuaToGameObject
 	}
 
 	/// <summary>
-	/// topstack is the slot of the optional child path for GetComponent.
+	/// pathSlot is the slot of the optional child path for GetComponent.
 	/// </summary>
-	internal static T GetSelfComponent<T>(int topstack)
+	internal static T GetSelfComponent<T>(int pathSlot)
 	{
 		GameObject GO_self = LuaRgsHelper.GetGameObject(1);
-		return GetComponent<T>(GO_self, topstack);
+		return GetComponent<T>(GO_self, pathSlot);
 	}
 
 	[MonoPInvokeCallback(typeof(LuaCSFunction))]
@@ -876,8 +866,7 @@ public class LuaToGameObject
 		var animator = LuaRgsHelper.Get<Animator>(1); // 动画控制器;
         // Reads layer 0 only. The length is for the state playing now, which may not yet be the
         // one just asked for by Play.
-        float _time = animator.GetCurrentAnimatorStateInfo (0).length;
-		LuaRgsHelper.Put<float>(_time); // 动画全长
+		LuaRgsHelper.Put<float>(animator.GetCurrentAnimatorStateInfo (0).length); // 动画全长
 		return 1;
 	}
 
@@ -885,34 +874,34 @@ public class LuaToGameObject
 	static int GO_TweenRotate2D(IntPtr L)
 	{
 		GameObject GO_self = LuaRgsHelper.GetGameObject(1);
-		GameMod.Rotate2DComponent other = GameMod.Rotate2DComponent.CheckArg(GO_self);
+		GameMod.Rotate2DComponent rotate = GameMod.Rotate2DComponent.CheckArg(GO_self);
 		
 		// Mode 1 plays, 2 waits slot 3 seconds, 3 stops, and 4 plays in update mode. Modes 1 and 4
 		// default to an angle speed of 20 when slot 3 is not a float. Other values do nothing.
-		int arg1 = LuaRgsHelper.Get<int>(2);
-		if (arg1==1) {
-			float arg2 = 20;
+		int mode = LuaRgsHelper.Get<int>(2);
+		if (mode==1) {
+			float angleSpeed = 20;
 			if (LuaRgsHelper.IsType(3, typeof(float))) {
-				arg2 = LuaRgsHelper.Get<float>(3);
+				angleSpeed = LuaRgsHelper.Get<float>(3);
 			}
-            other.YO_angleSpeed = arg2;
-			GameMod.Rotate2DComponent.Play(other);
+            rotate.YO_angleSpeed = angleSpeed;
+			GameMod.Rotate2DComponent.Play(rotate);
 		}
-		else if (arg1==2) {
-			float arg2 = LuaRgsHelper.Get<float>(3);
-			other.Wait(arg2);
+		else if (mode==2) {
+			float seconds = LuaRgsHelper.Get<float>(3);
+			rotate.Wait(seconds);
 		}
-		else if (arg1==3) {
-			other.YO_angleUpdate = false;
-			other.Stop();
+		else if (mode==3) {
+			rotate.YO_angleUpdate = false;
+			rotate.Stop();
 		}
-		else if (arg1==4) {
-			float arg2 = 20;
+		else if (mode==4) {
+			float angleSpeed = 20;
 			if (LuaRgsHelper.IsType(3, typeof(float))) {
-				arg2 = LuaRgsHelper.Get<float>(3);
+				angleSpeed = LuaRgsHelper.Get<float>(3);
 			}
-            other.YO_angleSpeed = arg2;
-			GameMod.Rotate2DComponent.PlayUpdate(other);
+            rotate.YO_angleSpeed = angleSpeed;
+			GameMod.Rotate2DComponent.PlayUpdate(rotate);
 		}
 		return 0;
 	}
