@@ -335,14 +335,14 @@ namespace GameMod
 		{
 			// A table in argument 3 becomes the environment of the loaded chunk; any other value
 			// leaves the chunk's default environment.
-			bool weekEnv = !(LD.lua_istable(L,3)==0);
+			bool hasEnv = LD.lua_istable(L,3) != 0;
 			string luaFile = LR.Get<string>(1);
 			// On success the loader leaves the compiled chunk on top of the stack; on failure
 			// nothing is returned to Lua.
 			if (!LuaToAddonMgr.LoadRawFile(luaFile, ".bytes")) {
 				return 0;
 			}
-			if (weekEnv) {
+			if (hasEnv) {
 				LD.lua_pushvalue(L, 3); // x y g m(.) ...
 				LD.lua_setfenv(L, -2); // x y g m ...
 			}
@@ -597,9 +597,9 @@ namespace GameMod
 				bool success = AssetBundleUri.VerifyFileDir(fullPath);
 				if (success) {
 					string text= LD.lua_tostring(L, 2);
-					using (var BufferBin = File.Open(fullPath, FileMode.Create)) {
+					using (var stream = File.Open(fullPath, FileMode.Create)) {
 						byte[] bytes = Encoding.UTF8.GetBytes(text);
-						BufferBin.Write(bytes, 0, bytes.Length);
+						stream.Write(bytes, 0, bytes.Length);
 					}
 				}
                 LD.lua_pushboolean(L, success);
@@ -619,15 +619,15 @@ namespace GameMod
 			// Encoding.Default depends on the platform, so non-ASCII passwords can hash
 			// differently from device to device.
 			byte[] result = md5.ComputeHash(Encoding.Default.GetBytes(pwdString));
-			string og_key = null;
+			string md5Hex = null;
 			int byteSize = result.Length;
 			for(int i=0; i<byteSize; i++)
 			{
 				// Each byte becomes two lowercase hex digits, so a 16-byte MD5 gives a
 				// 32-character string.
-				og_key +=result[i].ToString("x2");
+				md5Hex +=result[i].ToString("x2");
 			}
-			LR.Put<string>(og_key);
+			LR.Put<string>(md5Hex);
 			return 1;
 		}
 
@@ -784,8 +784,8 @@ namespace GameMod
 			try {
 				bool success = AssetBundleUri.VerifyFileDir(fullPath);
 				if (success) {
-					FileStream BufferBin = File.Open(fullPath, FileMode.Create);
-					if (BufferBin == null) {
+					FileStream stream = File.Open(fullPath, FileMode.Create);
+					if (stream == null) {
 						LD.luaL_error(L, "fail create file " + fullPath); // no return
 						LD.lua_pushboolean(L, false);
 						return 1;
@@ -795,11 +795,11 @@ namespace GameMod
 					// is left empty rather than keeping its old contents.
 					byte use_edition = Encrypt.EncryptString(ref text, out bytes);
 					if (use_edition != 0) {
-						BufferBin.WriteByte(use_edition);
-						BufferBin.Write(bytes, 0, bytes.Length);
+						stream.WriteByte(use_edition);
+						stream.Write(bytes, 0, bytes.Length);
 					}
-					BufferBin.Close();
-					BufferBin.Dispose();				
+					stream.Close();
+					stream.Dispose();				
 				}
 				LD.lua_pushboolean(L, success);
 				return 1;
@@ -870,9 +870,9 @@ namespace GameMod
 				return 1;	
 			}
 			try {
-				string[] tt = Directory.GetFiles(fullPath);
-				for (int i = 0, n = tt.Length; i < n; ++i) {
-					var fn = tt[i];
+				string[] files = Directory.GetFiles(fullPath);
+				for (int i = 0, n = files.Length; i < n; ++i) {
+					var fn = files[i];
 					// The match is an ordinal suffix check on the file name, so ".TXT" does not
 					// match ".txt"; subdirectories are never visited.
 					if (fn.EndsWith(type, StringComparison.Ordinal)) {
