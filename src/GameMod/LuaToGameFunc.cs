@@ -154,16 +154,14 @@ namespace GameMod
 		{
 			// Time.time is in seconds; for example 12.3456 s becomes 12345 ms, truncated toward
 			// zero.
-			var cnt = (int)(Time.time*1000.0f);
-			LD.lua_pushinteger(L, cnt);
+			LD.lua_pushinteger(L, (int)(Time.time*1000.0f));
 			return 1;
 		}
 
 		[MonoPInvokeCallback(typeof(LuaCSFunction))]
 		static int GetUpdateTickCount(IntPtr L)
 		{
-			var cnt = GlobalTimer.instance.tickUpdate;
-			LD.lua_pushinteger(L, cnt);
+			LD.lua_pushinteger(L, GlobalTimer.instance.tickUpdate);
 			return 1;
 		}
 
@@ -182,9 +180,8 @@ namespace GameMod
 		[MonoPInvokeCallback(typeof(LuaCSFunction))]
 		static int GetPerfTick(IntPtr L)
 		{
-			double tick = TinyPerf.GetTick();
 			// The fractional part is dropped after scaling, so Lua always gets a whole number.
-			LD.lua_pushnumber(L, Math.Floor(tick * TinyPerf.cpu_factor));
+			LD.lua_pushnumber(L, Math.Floor(TinyPerf.GetTick() * TinyPerf.cpu_factor));
 			return 1;
 		}
 
@@ -195,7 +192,7 @@ namespace GameMod
 			LD.lua_insert(L, 1);																// [-1,+1,~]
 			// The traceback sits at index 1 and the callee at index 2, so gettop-2 is the argument
 			// count; LUA_MULTRET keeps every result the callee returns.
-			var retcode = (int)(LD.lua_pcall(L, LD.lua_gettop(L) -2 , -1, 1));					// [-(N+2),+M,~]
+			var retcode = LD.lua_pcall(L, LD.lua_gettop(L) -2 , -1, 1);					// [-(N+2),+M,~]
 			if (retcode!=0)	{
 				string lua_error = LD.lua_tostring(L, -1);
 				FWDebugUtil.LogError( "[PCall] failed : {0}", (lua_error ?? string.Empty));
@@ -249,9 +246,7 @@ namespace GameMod
 		{
 			//	第一个是系统编码
 			var checkutf8 = LD.lua_toboolean(L, 1);
-			string s = TidyAutoNamed.Get1(!checkutf8);
-			
-			LD.lua_pushstring(L, s);
+			LD.lua_pushstring(L, TidyAutoNamed.Get1(!checkutf8));
 			return 1;
 		}
 
@@ -302,8 +297,7 @@ namespace GameMod
 		[MonoPInvokeCallback(typeof(LuaCSFunction))]
 		static int SceneLoad_GetProgress(IntPtr L)
 		{
-			float progress = SceneLoad.progress;
-			LR.Put<float>(progress);
+			LR.Put<float>(SceneLoad.progress);
 			return 1;
 		}
 		
@@ -325,8 +319,7 @@ namespace GameMod
 		[MonoPInvokeCallback(typeof(LuaCSFunction))]
 		static int SceneLoad_IsLoading(IntPtr L)
 		{
-			bool is_loading = SceneLoad.IsLoading;
-			LR.Put<bool>(is_loading);
+			LR.Put<bool>(SceneLoad.IsLoading);
 			return 1;
 		}
 
@@ -360,10 +353,9 @@ namespace GameMod
 				// a chunk that returns no values by the logged error.
 				return 0;
 			}
-			var newtop = LD.lua_gettop(L);
 			// Only the chunk's results are returned; the traceback handler is still on the stack
 			// and makes up for the chunk slot consumed by the call.
-			return newtop - bottom;
+			return LD.lua_gettop(L) - bottom;
 		}
 
 		[MonoPInvokeCallback(typeof(LuaCSFunction))]
@@ -487,8 +479,7 @@ namespace GameMod
 		static int IsIOS(IntPtr L)
 		{
 			// The result is always 0 here, whatever the platform.
-			int isIOS = 0;
-			LD.lua_pushinteger(L, isIOS);
+			LD.lua_pushinteger(L, 0);
 			return 1;
 		}
 
@@ -518,9 +509,8 @@ namespace GameMod
 		[MonoPInvokeCallback(typeof(LuaCSFunction))]
 		static int OpenGDPR(IntPtr L)
 		{
-			AndroidJavaObject activity = null;
 			AndroidJavaClass jc = new AndroidJavaClass("com.unity3d.player.UnityPlayer");
-			activity = jc.GetStatic<AndroidJavaObject>("currentActivity");
+			AndroidJavaObject activity = jc.GetStatic<AndroidJavaObject>("currentActivity");
        		activity.Call("ShowGDPR");
 			return 0;
 		}
@@ -620,8 +610,7 @@ namespace GameMod
 			// differently from device to device.
 			byte[] result = md5.ComputeHash(Encoding.Default.GetBytes(pwdString));
 			string md5Hex = null;
-			int byteSize = result.Length;
-			for(int i=0; i<byteSize; i++)
+			for(int i=0; i<result.Length; i++)
 			{
 				// Each byte becomes two lowercase hex digits, so a 16-byte MD5 gives a
 				// 32-character string.
@@ -635,8 +624,7 @@ namespace GameMod
 		static int MakeLangAssetUri(IntPtr L)
 		{
 			string file = LR.Get<string>(1);
-			string uri = MBLocalization.MakeLangAssetUri(file);
-			LR.Put<string>(uri);
+			LR.Put<string>(MBLocalization.MakeLangAssetUri(file));
 			return 1;
 		}
 
@@ -654,8 +642,7 @@ namespace GameMod
 		[MonoPInvokeCallback(typeof(LuaCSFunction))]
 		static int GetDeviceID(IntPtr L)
 		{
-			string id = peltatro.GetDeviceID();
-			LR.Put<string>(id);
+			LR.Put<string>(peltatro.GetDeviceID());
 			return 1;
 		}
 
@@ -678,8 +665,7 @@ namespace GameMod
 		[MonoPInvokeCallback(typeof(LuaCSFunction))]
 		static int GetLang(IntPtr L)
 		{
-			var id = peltatro.GetCurLang();
-			LR.Put<string>(id);
+			LR.Put<string>(peltatro.GetCurLang());
 			return 1;
 		}
 
@@ -693,8 +679,7 @@ namespace GameMod
 			}
 			// The path is always relative to persistentDataPath; an empty name returns false.
 			string fullPath = AssetBundleUri.persistentDataPath + "/" + file;
-			bool exist = File.Exists(fullPath);
-			LD.lua_pushboolean(L, exist);
+			LD.lua_pushboolean(L, File.Exists(fullPath));
 			return 1;
 		}
 
@@ -720,8 +705,7 @@ namespace GameMod
 				return 1;
 			}
 			string fullPath = AssetBundleUri.persistentDataPath + "/" + file;
-			bool exist = Directory.Exists(fullPath);
-			LD.lua_pushboolean(L, exist);
+			LD.lua_pushboolean(L, Directory.Exists(fullPath));
 			return 1;
 		}
 
@@ -863,8 +847,7 @@ namespace GameMod
 			} else {
 				fullPath = AssetBundleUri.persistentDataPath + "/" + file;
 			}
-			bool success = AssetBundleUri.VerifyDir(fullPath);
-			if (!success) {
+			if (!AssetBundleUri.VerifyDir(fullPath)) {
 				LD.luaL_error(L, "bad directory"); // no return
 				LD.lua_pushboolean(L, false);
 				return 1;	
@@ -899,9 +882,7 @@ namespace GameMod
 			}
 			// Only the directory part of the given path is checked or created; the file itself is
 			// never touched.
-			string dir = Path.GetDirectoryName(file);
-			bool success = AssetBundleUri.VerifyDir(dir);
-			LD.lua_pushboolean(L, success);
+			LD.lua_pushboolean(L, AssetBundleUri.VerifyDir(Path.GetDirectoryName(file)));
 			return 1;
 		}
 
@@ -913,8 +894,7 @@ namespace GameMod
 				LD.lua_pushboolean(L, false);
 				return 1;
 			}
-			bool success = AssetBundleUri.VerifyDir(file);
-			LD.lua_pushboolean(L, success);
+			LD.lua_pushboolean(L, AssetBundleUri.VerifyDir(file));
 			return 1;
 		}
 
