@@ -106,8 +106,7 @@ namespace GameMod
         static int index(IntPtr L)
         {
             // Index 1 is the table being indexed and index 2 is the key.
-            int hasMetatable = LuaDLL.lua_getmetatable(L, 1);
-            if (hasMetatable == 0)
+            if (LuaDLL.lua_getmetatable(L, 1) == 0)
             {
                 FWDebugUtil.LogError("failed get Privedex metatable");
                 LuaDLL.lua_pushnil(L);
@@ -142,8 +141,7 @@ namespace GameMod
         [MonoPInvokeCallback(typeof(LuaCSFunction))]
         static int newindex(IntPtr L)
         {
-            int hasMetatable = LuaDLL.lua_getmetatable(L, 1);
-            if (hasMetatable == 0)
+            if (LuaDLL.lua_getmetatable(L, 1) == 0)
             {
                 FWDebugUtil.LogError("failed get Privedex metatable");
                 return 0;
@@ -198,8 +196,7 @@ namespace GameMod
         {
             MBLocalization obj = MBLocalization.instance;
             if (obj == null) return 0;
-            string l10nName = LuaRgsHelper.Get<string>(1);
-            obj.RetryLoad(l10nName);
+            obj.RetryLoad(LuaRgsHelper.Get<string>(1));
             return 0;
         }
 
@@ -212,8 +209,7 @@ namespace GameMod
         [MonoPInvokeCallback(typeof(LuaCSFunction))]
         static int SetNoADS(IntPtr L)
         {
-            int NoADS = LuaRgsHelper.Get<int>(1);
-            GameGlobal.NoADS = NoADS;
+            GameGlobal.NoADS = LuaRgsHelper.Get<int>(1);
             return 0;
         }
 		[MonoPInvokeCallback(typeof(LuaCSFunction))]
@@ -225,8 +221,7 @@ namespace GameMod
 		[MonoPInvokeCallback(typeof(LuaCSFunction))]
 		static int SetTestADS(IntPtr L)
 		{
-			int TestADS = LuaRgsHelper.Get<int>(1);
-			GameGlobal.TestADS = TestADS;
+			GameGlobal.TestADS = LuaRgsHelper.Get<int>(1);
 			return 0;
 		}
 		[MonoPInvokeCallback(typeof(LuaCSFunction))]
@@ -244,8 +239,7 @@ namespace GameMod
         [MonoPInvokeCallback(typeof(LuaCSFunction))]
         static int SetOptIP(IntPtr L)
         {
-            string OptIP = LuaRgsHelper.Get<string>(1);
-            GameGlobal.OptIP = OptIP;
+            GameGlobal.OptIP = LuaRgsHelper.Get<string>(1);
             return 0;
         }
         [MonoPInvokeCallback(typeof(LuaCSFunction))]
@@ -257,8 +251,7 @@ namespace GameMod
         [MonoPInvokeCallback(typeof(LuaCSFunction))]
         static int SetSwitchMusic(IntPtr L)
         {
-            int SwitchMusic = LuaRgsHelper.Get<int>(1);
-            GameGlobal.SwitchMusic = SwitchMusic;
+            GameGlobal.SwitchMusic = LuaRgsHelper.Get<int>(1);
             return 0;
         }
         /// <summary>
@@ -294,36 +287,31 @@ namespace GameMod
         [MonoPInvokeCallback(typeof(LuaCSFunction))]
         static int SetGoldInit(IntPtr L)
         {
-            int goldinit = LuaRgsHelper.Get<int>(1);
-            GameDefine.goldinit = goldinit;
+            GameDefine.goldinit = LuaRgsHelper.Get<int>(1);
             return 0;
         }
         [MonoPInvokeCallback(typeof(LuaCSFunction))]
         static int SetGoldDaily(IntPtr L)
         {
-            int golddaily = LuaRgsHelper.Get<int>(1);
-            GameDefine.golddaily = golddaily;
+            GameDefine.golddaily = LuaRgsHelper.Get<int>(1);
             return 0;
         }
         [MonoPInvokeCallback(typeof(LuaCSFunction))]
         static int SetGoldAds(IntPtr L)
         {
-            int goldads = LuaRgsHelper.Get<int>(1);
-            GameDefine.goldads = goldads;
+            GameDefine.goldads = LuaRgsHelper.Get<int>(1);
             return 0;
         }
         [MonoPInvokeCallback(typeof(LuaCSFunction))]
         static int SetTapOffset(IntPtr L)
         {
-            int tapOffset = LuaRgsHelper.Get<int>(1);
-            GameDefine.tapOffset = tapOffset;
+            GameDefine.tapOffset = LuaRgsHelper.Get<int>(1);
             return 0;
         }
         [MonoPInvokeCallback(typeof(LuaCSFunction))]
         static int SetDragForce(IntPtr L)
         {
-            int v = LuaRgsHelper.Get<int>(1);
-            GameDefine.dragforce = v;
+            GameDefine.dragforce = LuaRgsHelper.Get<int>(1);
             return 0;
         }
         [MonoPInvokeCallback(typeof(LuaCSFunction))]
