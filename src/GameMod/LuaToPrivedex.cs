@@ -262,26 +262,26 @@ namespace GameMod
         static int SetBlockBoxSize(IntPtr L)
         {
             string boxsize = LuaRgsHelper.Get<string>(1);
-            string[] temp = boxsize.Split('*');
-			var list0 = SharedList<float>.GetList();
-			foreach(string s in temp)
+            string[] parts = boxsize.Split('*');
+			var sizes = SharedList<float>.GetList();
+			foreach(string s in parts)
 			{
 				float v = 0.0f;
 				float.TryParse(s, out v);
-				list0.Add(v);
+				sizes.Add(v);
 			}
             // The array is replaced on every call, so any size the string omits resets to 0 and is
             // not kept from before.
             GameDefine.clickSize = new float[2];
-            if (list0.Count > 0)
+            if (sizes.Count > 0)
 			{
-                GameDefine.clickSize[0] = list0[0];
+                GameDefine.clickSize[0] = sizes[0];
 			}
-            if (list0.Count > 1)
+            if (sizes.Count > 1)
 			{
-                GameDefine.clickSize[1] = list0[1];
+                GameDefine.clickSize[1] = sizes[1];
 			}
-			SharedList<float>.PutList(list0);
+			SharedList<float>.PutList(sizes);
 			return 0;
         }
         [MonoPInvokeCallback(typeof(LuaCSFunction))]
