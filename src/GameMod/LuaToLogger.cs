@@ -53,16 +53,16 @@ namespace GameMod
             switch (logType)
             {
                 case GM_TOOL.LOG_TYPE.Error:
-                    FWDebugUtil.LogError(message, new object[0]);
+                    FWDebugUtil.LogError(message);
                     break;
                 case GM_TOOL.LOG_TYPE.Warning:
-                    FWDebugUtil.LogWarning(message, new object[0]);
+                    FWDebugUtil.LogWarning(message);
                     break;
                 case GM_TOOL.LOG_TYPE.Note:
-                    FWDebugUtil.LogNote(message, new object[0]);
+                    FWDebugUtil.LogNote(message);
                     break;
                 default:
-                    FWDebugUtil.Log(message, new object[0]);
+                    FWDebugUtil.Log(message);
                     break;
             }
         }
