@@ -27,15 +27,15 @@ namespace GameMod
 				}
 				
 				LuaFunction luaFunc = LuaRgsHelper.Get<LuaFunction>(2);
-				UnityEngine.Object tempOb = SceneLoad.GetPreloadAsset<UnityEngine.Object>(assetName,extension);
+				UnityEngine.Object asset = SceneLoad.GetPreloadAsset<UnityEngine.Object>(assetName,extension);
 				// The callback runs only when the preloaded asset is found. On a miss the script
 				// gets no call and no error.
-				if (tempOb != null)
+				if (asset != null)
 				{
 					// The callback gets the asset as its only argument. BeginPCall, PCall and
 					// EndPCall must run as a set so the Lua stack is balanced when this returns.
 					int error = luaFunc.BeginPCall();
-					LuaToAddonMgr.PushObject(tempOb);
+					LuaToAddonMgr.PushObject(asset);
 					luaFunc.PCall(error, 1);
 					luaFunc.EndPCall(error);
 				}
@@ -91,8 +91,7 @@ namespace GameMod
                 extension = LuaRgsHelper.Get<string>(2);
             }
 
-            object ret = AssetBundleManager.Cache(assetName);
-            LuaRgsHelper.Put<object>(ret);
+            LuaRgsHelper.Put<object>(AssetBundleManager.Cache(assetName));
             // Whatever Cache returns is pushed to Lua, null included.
             return 1;
         }
@@ -100,8 +99,7 @@ namespace GameMod
         [MonoPInvokeCallback(typeof(LuaCSFunction))]
         public static int GetRequestCount(IntPtr L)
         {
-            int ret = AssetBundleManager.requestCount;
-            LuaRgsHelper.Put<int>(ret);
+            LuaRgsHelper.Put<int>(AssetBundleManager.requestCount);
             return 1;
         }
 
