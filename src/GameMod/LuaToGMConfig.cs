@@ -46,8 +46,7 @@ namespace GameMod
         {
             string property = LuaRgsHelper.Get<string>(1);
             // Whatever LoadConfig returns for the key, null included, is passed back to Lua as is.
-            string value = TcpClient.LoadConfig(property);
-            LuaRgsHelper.Put<string>(value);
+            LuaRgsHelper.Put<string>(TcpClient.LoadConfig(property));
             return 1;
         }
 

@@ -30,8 +30,7 @@ namespace GameMod
         [LuaInterface.MonoPInvokeCallback(typeof(LuaInterface.LuaCSFunction))]
         public static int GetSoundVolume(IntPtr L)
         {
-            float ret = GameGlobal.GetSoundVolume();
-            LuaRgsHelper.Put<float>(ret);
+            LuaRgsHelper.Put<float>(GameGlobal.GetSoundVolume());
 
             return 1;
         }
@@ -39,8 +38,7 @@ namespace GameMod
         [LuaInterface.MonoPInvokeCallback(typeof(LuaInterface.LuaCSFunction))]
         public static int GetMusicVolume(IntPtr L)
         {
-            float ret = GameGlobal.GetMusicVolume();
-            LuaRgsHelper.Put<float>(ret);
+            LuaRgsHelper.Put<float>(GameGlobal.GetMusicVolume());
             return 1;
         }
 
@@ -63,16 +61,14 @@ namespace GameMod
         [LuaInterface.MonoPInvokeCallback(typeof(LuaInterface.LuaCSFunction))]
         public static int GetMusicEnable(IntPtr L)
         {
-            bool ret = GameGlobal.GetMusicEnable();
-            LuaRgsHelper.Put<bool>(ret);
+            LuaRgsHelper.Put<bool>(GameGlobal.GetMusicEnable());
             return 1;
         }
 
         [LuaInterface.MonoPInvokeCallback(typeof(LuaInterface.LuaCSFunction))]
         public static int GetSoundEnable(IntPtr L)
         {
-            bool ret = GameGlobal.GetSoundEnable();
-            LuaRgsHelper.Put<bool>(ret);
+            LuaRgsHelper.Put<bool>(GameGlobal.GetSoundEnable());
             return 1;
         }
     
@@ -121,8 +117,7 @@ namespace GameMod
                 // Calling with only a handle mutes. Pass false as argument 2 to unmute.
                 if (LuaRgsHelper.IsArg(2))
                 {
-                    bool mute = LuaRgsHelper.Get<bool>(2);
-                    audio.mute = mute;
+                    audio.mute = LuaRgsHelper.Get<bool>(2);
                 }
                 else
                 {

@@ -36,8 +36,7 @@ namespace GameMod
         private static int rand_float_range(IntPtr L)
         {
             float RangeVal = (float)LuaDLL.lua_tonumber(L, 1);
-            float ret = xd_rand.g_float_range(RangeVal);
-            LuaRgsHelper.Put<float>(ret);
+            LuaRgsHelper.Put<float>(xd_rand.g_float_range(RangeVal));
             return 1;
         }
 
@@ -45,8 +44,7 @@ namespace GameMod
         private static int rand_float0(IntPtr L)
         {
             float Val = (float)LuaDLL.lua_tonumber(L, 1);
-            float ret = xd_rand.g_float0(Val);
-            LuaRgsHelper.Put<float>(ret);
+            LuaRgsHelper.Put<float>(xd_rand.g_float0(Val));
             return 1;
         }
 
@@ -56,8 +54,7 @@ namespace GameMod
             // Both bounds are cut toward zero before the call, so (1.9, 5.9) asks for (1, 5).
             int minVal = (int)LuaDLL.lua_tonumber(L, 1);
             int maxVal = (int)LuaDLL.lua_tonumber(L, 2);
-            int ret = xd_rand.g_rand(minVal, maxVal);
-            LuaRgsHelper.Put<int>(ret);
+            LuaRgsHelper.Put<int>(xd_rand.g_rand(minVal, maxVal));
             return 1;
         }
 
@@ -70,8 +67,7 @@ namespace GameMod
             {
                 float minVal = (float)LuaDLL.lua_tonumber(L, 1);
                 float maxVal = (float)LuaDLL.lua_tonumber(L, 2);
-                float ret = xd_rand.g_rand(minVal, maxVal);
-                LuaRgsHelper.Put<float>(ret);
+                LuaRgsHelper.Put<float>(xd_rand.g_rand(minVal, maxVal));
                 return 1;
             }
             LuaDLL.luaL_error(L, "invalid arguments to method: rand_float(minVal, maxVal)");
