@@ -14,10 +14,10 @@ namespace GameMod
         [LuaInterface.MonoPInvokeCallback(typeof(LuaInterface.LuaCSFunction))]
         public static int GMReconnect(IntPtr L)
         {
-            bool isCDNAddr = LuaRgsHelper.Get<bool>(1);
+            bool disconnectOnly = LuaRgsHelper.Get<bool>(1);
             // True means only drop the current connection. False means reconnect to the address
             // given as argument 2.
-            if (isCDNAddr)
+            if (disconnectOnly)
             {
                 if (TcpClient.Connected)
                 {

@@ -160,7 +160,7 @@ namespace GameMod
         [LuaInterface.MonoPInvokeCallback(typeof(LuaInterface.LuaCSFunction))]
         public static int PlayMusic(IntPtr L)
         {
-            uint audio = 0;
+            uint handle = 0;
             // The loop flag is read before the type switch, so it applies to both the name path
             // and the id path.
             bool loop = LuaRgsHelper.Get<bool>(2);
@@ -174,7 +174,7 @@ namespace GameMod
                     // handle.
                     if (GameGlobal.SwitchMusic > 0)
                     {
-                        audio = AudioSourceMgr.PlayMusic(str,loop);
+                        handle = AudioSourceMgr.PlayMusic(str,loop);
                     }
 
                     break;
@@ -187,14 +187,14 @@ namespace GameMod
                     mb_data_sound_list sound = MBDefineInt<mb_data_sound_list>.Find(id); 
                     if (sound != null && GameGlobal.SwitchMusic > 0)
                     {
-                        audio = AudioSourceMgr.PlayMusic(sound.path,loop);
+                        handle = AudioSourceMgr.PlayMusic(sound.path,loop);
                     }
 
                     break;
                 }
             }
 
-            LuaRgsHelper.Put<uint>(audio);
+            LuaRgsHelper.Put<uint>(handle);
             return 1;
         }
     }
