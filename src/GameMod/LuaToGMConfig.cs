@@ -14,10 +14,10 @@ namespace GameMod
         [LuaInterface.MonoPInvokeCallback(typeof(LuaInterface.LuaCSFunction))]
         public static int GMReconnect(IntPtr L)
         {
-            bool isCDNAddr = LuaRgsHelper.Get<bool>(1);
+            bool disconnectOnly = LuaRgsHelper.Get<bool>(1);
             // True means only drop the current connection. False means reconnect to the address
             // given as argument 2.
-            if (isCDNAddr)
+            if (disconnectOnly)
             {
                 if (TcpClient.Connected)
                 {
@@ -46,8 +46,7 @@ namespace GameMod
         {
             string property = LuaRgsHelper.Get<string>(1);
             // Whatever LoadConfig returns for the key, null included, is passed back to Lua as is.
-            string value = TcpClient.LoadConfig(property);
-            LuaRgsHelper.Put<string>(value);
+            LuaRgsHelper.Put<string>(TcpClient.LoadConfig(property));
             return 1;
         }
 

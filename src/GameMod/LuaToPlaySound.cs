@@ -30,8 +30,7 @@ namespace GameMod
         [LuaInterface.MonoPInvokeCallback(typeof(LuaInterface.LuaCSFunction))]
         public static int GetSoundVolume(IntPtr L)
         {
-            float ret = GameGlobal.GetSoundVolume();
-            LuaRgsHelper.Put<float>(ret);
+            LuaRgsHelper.Put<float>(GameGlobal.GetSoundVolume());
 
             return 1;
         }
@@ -39,8 +38,7 @@ namespace GameMod
         [LuaInterface.MonoPInvokeCallback(typeof(LuaInterface.LuaCSFunction))]
         public static int GetMusicVolume(IntPtr L)
         {
-            float ret = GameGlobal.GetMusicVolume();
-            LuaRgsHelper.Put<float>(ret);
+            LuaRgsHelper.Put<float>(GameGlobal.GetMusicVolume());
             return 1;
         }
 
@@ -63,16 +61,14 @@ namespace GameMod
         [LuaInterface.MonoPInvokeCallback(typeof(LuaInterface.LuaCSFunction))]
         public static int GetMusicEnable(IntPtr L)
         {
-            bool ret = GameGlobal.GetMusicEnable();
-            LuaRgsHelper.Put<bool>(ret);
+            LuaRgsHelper.Put<bool>(GameGlobal.GetMusicEnable());
             return 1;
         }
 
         [LuaInterface.MonoPInvokeCallback(typeof(LuaInterface.LuaCSFunction))]
         public static int GetSoundEnable(IntPtr L)
         {
-            bool ret = GameGlobal.GetSoundEnable();
-            LuaRgsHelper.Put<bool>(ret);
+            LuaRgsHelper.Put<bool>(GameGlobal.GetSoundEnable());
             return 1;
         }
     
@@ -121,8 +117,7 @@ namespace GameMod
                 // Calling with only a handle mutes. Pass false as argument 2 to unmute.
                 if (LuaRgsHelper.IsArg(2))
                 {
-                    bool mute = LuaRgsHelper.Get<bool>(2);
-                    audio.mute = mute;
+                    audio.mute = LuaRgsHelper.Get<bool>(2);
                 }
                 else
                 {
@@ -165,7 +160,7 @@ namespace GameMod
         [LuaInterface.MonoPInvokeCallback(typeof(LuaInterface.LuaCSFunction))]
         public static int PlayMusic(IntPtr L)
         {
-            uint audio = 0;
+            uint handle = 0;
             // The loop flag is read before the type switch, so it applies to both the name path
             // and the id path.
             bool loop = LuaRgsHelper.Get<bool>(2);
@@ -179,7 +174,7 @@ namespace GameMod
                     // handle.
                     if (GameGlobal.SwitchMusic > 0)
                     {
-                        audio = AudioSourceMgr.PlayMusic(str,loop);
+                        handle = AudioSourceMgr.PlayMusic(str,loop);
                     }
 
                     break;
@@ -192,14 +187,14 @@ namespace GameMod
                     mb_data_sound_list sound = MBDefineInt<mb_data_sound_list>.Find(id); 
                     if (sound != null && GameGlobal.SwitchMusic > 0)
                     {
-                        audio = AudioSourceMgr.PlayMusic(sound.path,loop);
+                        handle = AudioSourceMgr.PlayMusic(sound.path,loop);
                     }
 
                     break;
                 }
             }
 
-            LuaRgsHelper.Put<uint>(audio);
+            LuaRgsHelper.Put<uint>(handle);
             return 1;
         }
     }
