@@ -100,10 +100,9 @@ namespace UnityEngine
         {
             if (layerIndex != 0 || stateNames.Length == 0)
                 return new AnimatorStateInfo();
-            float length = Length(state);
             return new AnimatorStateInfo
             {
-                m_Length = length,
+                m_Length = Length(state),
             };
         }
 

@@ -86,8 +86,7 @@ namespace UnityEngine
         {
             Vector3 v = ScreenToViewport(position);
             v.z = nearClipPlane;
-            Transform t = transform;
-            return new Ray(ViewportToWorld(v), t.rotation * Vector3.forward);
+            return new Ray(ViewportToWorld(v), transform.rotation * Vector3.forward);
         }
 
         /// <summary>Draws nothing: there is no device, and the target texture stays blank.</summary>
