@@ -48,6 +48,6 @@ namespace UnityEngine
 
         public static float Range(float min, float max) { return min + (max - min) * value; }
 
-        public static float value { get { return (float)s_Random.Next(0, 16777217) / 16777216f; } }
+        public static float value { get { return s_Random.Next(0, 16777217) / 16777216f; } }
     }
 }

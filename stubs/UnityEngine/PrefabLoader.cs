@@ -198,7 +198,7 @@ namespace UnityEngine
         {
             if (v.ValueKind == JsonValueKind.Null)
                 return type.IsValueType ? Activator.CreateInstance(type) : null;
-            if (v.ValueKind == JsonValueKind.Object && (v.TryGetProperty("ref", out JsonElement path)))
+            if (v.ValueKind == JsonValueKind.Object && v.TryGetProperty("ref", out JsonElement path))
                 return Reference(path.GetString(), v, type, ctx, where);
             if (v.ValueKind == JsonValueKind.Object && v.TryGetProperty("asset", out JsonElement asset))
             {
