@@ -35,8 +35,8 @@ namespace UnityEngine
         // The game's data folder: "data" under the working folder unless set.
         public static string dataPath
         {
-            get { return s_DataPath ?? (s_DataPath = Unity(Path.Combine(Directory.GetCurrentDirectory(), "data"))); }
-            set { s_DataPath = Unity(value); }
+            get { return s_DataPath ?? (s_DataPath = UnityPath(Path.Combine(Directory.GetCurrentDirectory(), "data"))); }
+            set { s_DataPath = UnityPath(value); }
         }
 
         // Saves, PlayerPrefs, downloads: a folder under the system's temporary folder unless set; made on first use.
@@ -47,7 +47,7 @@ namespace UnityEngine
                 if (s_PersistentDataPath == null) persistentDataPath = Path.Combine(Path.GetTempPath(), "game-persistent");
                 return s_PersistentDataPath;
             }
-            set { s_PersistentDataPath = Unity(value); Directory.CreateDirectory(s_PersistentDataPath); }
+            set { s_PersistentDataPath = UnityPath(value); Directory.CreateDirectory(s_PersistentDataPath); }
         }
 
         public static RuntimePlatform platform { get; set; } = RuntimePlatform.LinuxPlayer;
@@ -78,7 +78,7 @@ namespace UnityEngine
         }
 
         // Unity's paths use '/' and have no trailing separator.
-        static string Unity(string path)
+        static string UnityPath(string path)
         {
             return path == null ? null : Path.GetFullPath(path).Replace('\\', '/').TrimEnd('/');
         }
