@@ -55,8 +55,8 @@ namespace LuaInterface
                 if (!methodIds.TryGetValue(key, out id))
                 {
                     var found = new List<MethodInfo>();
-                    foreach (var m in t.GetMember(name, MemberTypes.Method, Members))
-                        if (!((MethodInfo)m).IsGenericMethodDefinition) found.Add((MethodInfo)m);
+                    foreach (MethodInfo m in t.GetMember(name, MemberTypes.Method, Members))
+                        if (!m.IsGenericMethodDefinition) found.Add(m);
                     id = 0;
                     if (found.Count > 0)
                     {
