@@ -11,8 +11,8 @@ public static partial class NGUITools
     {
         if (prefab == null) return null;
         GameObject go = (parent != null)
-            ? (GameObject)Object.Instantiate(prefab, parent.transform, false)
-            : (GameObject)Object.Instantiate(prefab);
+            ? Object.Instantiate(prefab, parent.transform, false)
+            : Object.Instantiate(prefab);
         if (go != null)
         {
             go.name = prefab.name;
