@@ -1,5 +1,5 @@
 // Stand-in for NGUI's UIBasicSprite, UISprite, UI2DSprite, UITexture, UILabel and UIFont (NGUI is not here;
-// nothing is drawn): the widgets keep what they would draw (sprite name, flip, fill, texture, text and font
+// nothing is drawn): the widgets keep what they would draw (sprite name, flip, fill, text and font
 // size), so the player can print it and the code can read it back.
 using UnityEngine;
 
