@@ -2,7 +2,7 @@ using System;
 using UnityEngine;
 
 /// <summary>
-/// Helpers that spare allocations or checks on hot paths. X_TryGetValue is in LuaToAddonMgr.HotReload.cs.
+/// Helpers that spare allocations or checks on hot paths. X_TryGetValue is in LuaToLoadAddon.cs.
 /// </summary>
 public static partial class GCOptimize
 {
