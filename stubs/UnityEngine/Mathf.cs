@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine's Mathf and Random (the engine is not here): float maths as Unity defines it
-// (RoundToInt rounds halves to even, as Math.Round does; Sign(0) is 1); Random draws from one seeded generator.
+// (RoundToInt rounds halves to even, as Math.Round does); Random draws from one shared generator.
 using System;
 
 namespace UnityEngine

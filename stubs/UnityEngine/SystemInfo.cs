@@ -152,7 +152,7 @@ namespace UnityEngine
             get { return Texture2D.MaxSize; }
         }
 
-        /// <summary>Every TextureFormat the stand-in names is accepted (raw data is kept, not decoded).</summary>
+        /// <summary>Every TextureFormat the stand-in names is accepted (raw data is checked, not kept).</summary>
         public static bool SupportsTextureFormat(TextureFormat format)
         {
             return Enum.IsDefined(typeof(TextureFormat), format);

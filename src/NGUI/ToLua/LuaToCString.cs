@@ -3,8 +3,7 @@ using System;
 namespace NGUI.ToLua
 {
 	/// <summary>
-	/// Registered with the other libraries at start-up. The scripts that used it are not in the
-	/// repository and nothing in the C# code names one of its functions, so it adds nothing to Lua.
+	/// Registered with the other libraries at start-up; it adds no functions to Lua.
 	/// </summary>
 	public class LuaToCString
 	{
